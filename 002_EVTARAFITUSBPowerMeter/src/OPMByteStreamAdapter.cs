@@ -14,7 +14,7 @@ namespace EVTARA.FIT.USBPowerMeter
         public OPMByteStreamAdapter(IMessageStream<byte[]> innerStream)
         {
             // Only Bluetooth streams get the buffering layer; USB streams are logged directly.
-            if (innerStream.ConnectionType.HasFlag(ConnectionType.BT) )
+            if (innerStream.ConnectionType.HasFlag(ConnectionType.Bluetooth) )
                 innerStream = new BufferedByteStreamAdapter(innerStream);
             var innerStreamLogger = new ByteStreamLoggingAdapter(innerStream, "OPMByteStreamLogger");
             innerStreamLogger.FormatAsHex = true;

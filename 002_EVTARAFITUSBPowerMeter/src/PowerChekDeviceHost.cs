@@ -4,6 +4,27 @@ namespace EVTARA.FIT.USBPowerMeter
     using EVTARA.FIT.Devices;
     using EVTARA.FIT.Communication.Adapters;
 
+    /// <summary>
+    /// The host of a PowerChek meter: an <see cref="OPMDeviceHost"/> with the tip selection.
+    /// </summary>
+    public class PowerChekDeviceHost : OPMDeviceHost
+    {
+        private SelectedTipProperty _selectedTipProp;
+
+        public PowerChekDeviceHost(IOPMDeviceInterface deviceInterface)
+            : base(deviceInterface)
+        {
+            _selectedTipProp = new SelectedTipProperty(_deviceInterface);
+            RegisterMember(_selectedTipProp);
+        }
+
+        public int SelectedTipIndex
+        {
+            get { return _selectedTipProp.Value; }
+            set { _selectedTipProp.SetValue(WaitTimeOut.Default, value); }
+        }
+    }
+
     public class PowerChekBTModuleInfo
     {
         public string DeviceAddress { get; set; }

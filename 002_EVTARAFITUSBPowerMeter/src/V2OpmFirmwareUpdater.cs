@@ -341,7 +341,7 @@ namespace EVTARA.FIT.USBPowerMeter
 
             foreach (IntelHexRecord record in hexRecords)
             {
-                if (record.Type == HexRecordType.Data)
+                if (record.Type == RecordType.DATA)
                 {
                     for (int i = 0; i < record.Length; i++)
                     {

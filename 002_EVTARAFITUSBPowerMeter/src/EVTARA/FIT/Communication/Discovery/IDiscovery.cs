@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+
+namespace EVTARA.FIT.Communication.Discovery
+{
+    /// <summary>
+    /// Finds items (streams, devices) and tells when they arrive and leave.
+    /// </summary>
+    public interface IDiscovery<T>
+    {
+        IEnumerable<T> GetAvailableItems();
+        event EventHandler45<T> ItemArrived;
+        event EventHandler45<T> ItemRemoved;
+    }
+}
