@@ -86,6 +86,14 @@ namespace EVTARA.FIT.USBPowerMeter
                 {
                     stream = _streamFactoryFunc(info);
                 }
+                else if (OPMHardwareIDs.Minnow.Contains(info.HardwareID))
+                {
+                    stream = new HIDByteStream(info.HIDPath, DeviceFamily.Minnow, "Minnow");
+                }
+                else if (OPMHardwareIDs.PowerChek.Contains(info.HardwareID))
+                {
+                    stream = new HIDByteStream(info.HIDPath, DeviceFamily.PowerChek, "PowerChek");
+                }
                 else
                 {
                     stream = new HIDByteStream(info.HIDPath);

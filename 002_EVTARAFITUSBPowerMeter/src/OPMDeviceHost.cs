@@ -661,9 +661,7 @@ namespace EVTARA.FIT.USBPowerMeter
             if (success && _storedWavelengths != null)
             {
                 int prevSel = Wavelength;
-                // ExecuteAndWait's return overwrites the device's own result, so success here
-                // means only that a reply arrived in 2000 ms.
-                success = _addStoredWavelength.ExecuteAndWait(2000, out success, wavelength);
+                _addStoredWavelength.ExecuteAndWait(2000, out success, wavelength);
 
                 if (success && _storedWavelengths != null)
                 {

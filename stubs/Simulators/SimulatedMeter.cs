@@ -1,0 +1,327 @@
+// Stand-in for a USB power meter of the Minnow family (HID 03EB:2013): a simulated device on the
+// simulated HID bus. It keeps its own state and answers each message the Minnow device interface
+// sends from that state, and sends readings unasked as a meter does.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using EVTARA.FIT.USBPowerMeter;
+using OSStubs;
+
+namespace Simulators
+{
+    public class SimulatedMeter : IDisposable
+    {
+        public const int VendorId = 0x03EB;
+        public const int ProductId = 0x2013;
+        const byte GetOp = 0;
+
+        readonly object _lock = new object();
+        readonly Dictionary<int, double> _inputPower = new Dictionary<int, double>();
+        readonly Random _random = new Random();
+        SimulatedHidDevice _device;
+        Timer _readingTimer;
+        int _upperCalIndex;
+
+        public SimulatedMeter(byte[] serialNumber, Version firmwareVersion, DeviceType deviceType)
+        {
+            SerialNumber = serialNumber;
+            FirmwareVersion = firmwareVersion;
+            FirmwareVersionV2 = new Version(2, 0, 0);
+            DeviceType = deviceType;
+            Wavelength = 1310;
+            Threshold = double.NaN;
+            PowerLevel = 3;
+            StoredWavelengths = new List<int> { 850, 1310, 1550 };
+            StoredRecords = new List<byte[]>();
+            ResistorCalibration = new double[8];
+            WavelengthCalibration = new Dictionary<byte, double>();
+            ReadingIntervalMs = 200;
+        }
+
+        #region State
+        public byte[] SerialNumber { get; private set; }
+        public Version FirmwareVersion { get; set; }
+        public Version FirmwareVersionV2 { get; set; }
+        public DeviceType DeviceType { get; private set; }
+
+        /// <summary>
+        /// The meter starts locked and refuses every unlock answer; only a test sets this.
+        /// </summary>
+        public bool IsUnlocked { get; set; }
+
+        public int Wavelength { get; private set; }
+        public bool AutoWavelength { get; private set; }
+        public double Threshold { get; private set; }
+        public bool PermPowerMode { get; private set; }
+        public int PowerLevel { get; private set; }
+        public bool IsRefMode { get; private set; }
+        public double Reference { get; private set; }
+        public List<int> StoredWavelengths { get; private set; }
+        public List<byte[]> StoredRecords { get; private set; }
+        public double[] ResistorCalibration { get; private set; }
+        public Dictionary<byte, double> WavelengthCalibration { get; private set; }
+        public int ReadingIntervalMs { get; set; }
+        public int BootCount { get; private set; }
+
+        /// <summary>
+        /// Puts light of the given power (dBm) and wavelength on the meter's input.
+        /// </summary>
+        public void SetInputPower(int wavelength, double dBm)
+        {
+            lock (_lock) _inputPower[wavelength] = dBm;
+        }
+        #endregion
+
+        #region Bus
+        public bool IsAttached
+        {
+            get { return _device != null; }
+        }
+
+        public void Attach()
+        {
+            var device = SimulatedHidBus.Attach(VendorId, ProductId, 65, 65);
+            _device = device;
+            new Thread(() => Serve(device)) { IsBackground = true, Name = "SimulatedMeter" }.Start();
+            _readingTimer = new Timer(o => SendReading(), null, ReadingIntervalMs, ReadingIntervalMs);
+        }
+
+        public void Detach()
+        {
+            var device = _device;
+            _device = null;
+            if (_readingTimer != null) _readingTimer.Dispose();
+            if (device != null) SimulatedHidBus.Detach(device);
+        }
+
+        public void Dispose()
+        {
+            Detach();
+        }
+
+        public void PressButton()
+        {
+            Send(DeviceMessageIDs.ButtonPress_Resp);
+        }
+
+        public void ReleaseButton()
+        {
+            Send(DeviceMessageIDs.ButtonRelease_Resp);
+        }
+
+        /// <summary>
+        /// Stores the current reading, as the meter's store key does.
+        /// </summary>
+        public void StoreReading()
+        {
+            lock (_lock) StoredRecords.Add(ReadingBytes());
+        }
+
+        void Send(byte id, params object[] parts)
+        {
+            var report = new List<byte> { 0, id };
+            foreach (var part in parts)
+            {
+                if (part is byte[]) report.AddRange((byte[])part);
+                else report.Add(Convert.ToByte(part));
+            }
+            var device = _device;
+            if (device != null)
+                device.WriteReport(report.ToArray());
+        }
+
+        void Serve(SimulatedHidDevice device)
+        {
+            byte[] report;
+            while ((report = device.ReadReport()) != null)
+            {
+                var msg = report.Skip(1).ToArray();
+                lock (_lock) Answer(msg);
+            }
+        }
+        #endregion
+
+        #region Messages
+        void SendReading()
+        {
+            lock (_lock) Send(DeviceMessageIDs.GetReadingValues_Resp, ReadingBytes());
+        }
+
+        /// <summary>
+        /// Power at the input for the selected wavelength (less the reference in reference mode),
+        /// wavelength, frequency, flags, reading type, range resistor, temperature.
+        /// </summary>
+        byte[] ReadingBytes()
+        {
+            if (AutoWavelength && _inputPower.Count > 0)
+                Wavelength = _inputPower.Keys.First();
+            double power;
+            bool hasLight = _inputPower.TryGetValue(Wavelength, out power);
+            if (!hasLight) power = -70;
+            if (IsRefMode) power -= Reference;
+            byte flags = (byte)((AutoWavelength ? 1 : 0) | (IsRefMode ? 2 : 0)
+                | (!double.IsNaN(Threshold) && power < Threshold ? 8 : 0));
+            var type = hasLight ? ReadingValueType.Valid : ReadingValueType.Low;
+            return Bytes(Single(power), UInt16(Wavelength), UInt16(0), flags, (byte)type,
+                (byte)(hasLight ? 3 : 7), Single(31.5));
+        }
+
+        void Answer(byte[] msg)
+        {
+            byte id = msg[0];
+            switch (id)
+            {
+                case DeviceMessageIDs.GetReadingValues:
+                    Send(DeviceMessageIDs.GetReadingValues_Resp, ReadingBytes());
+                    break;
+                case DeviceMessageIDs.GetFirmwareVer:
+                    Send(DeviceMessageIDs.GetFirmwareVer_Resp, VersionBytes(FirmwareVersion));
+                    break;
+                case DeviceMessageIDs.GetFirmwareVerV2:
+                    Send(id, VersionBytes(FirmwareVersionV2));
+                    break;
+                case DeviceMessageIDs.GetDeviceType:
+                    Send(id, (byte)DeviceType);
+                    break;
+                case DeviceMessageIDs.GetSerialNumber:
+                    Send(id, SerialNumber);
+                    break;
+                case DeviceMessageIDs.GetUnlockChallenge:
+                    var challenge = new byte[8];
+                    _random.NextBytes(challenge);
+                    Send(id, challenge);
+                    break;
+                case DeviceMessageIDs.Unlock:
+                    Send(id, IsUnlocked ? 1 : 0);
+                    break;
+                case DeviceMessageIDs.SetWavelength:
+                    Wavelength = BitConverter.ToUInt16(msg, 1);
+                    Send(DeviceMessageIDs.SetWavelength_Resp, UInt16(Wavelength));
+                    break;
+                case DeviceMessageIDs.GetWavelength:
+                    Send(id, UInt16(Wavelength));
+                    break;
+                case DeviceMessageIDs.SetAutoWaveMode:
+                    if (msg[1] != GetOp) AutoWavelength = msg[2] != 0;
+                    Send(id, AutoWavelength ? 1 : 0);
+                    break;
+                case DeviceMessageIDs.AddWavelength:
+                    int added = BitConverter.ToUInt16(msg, 1);
+                    bool canAdd = !StoredWavelengths.Contains(added) && StoredWavelengths.Count < 10;
+                    if (canAdd) StoredWavelengths.Add(added);
+                    Send(id, canAdd ? 1 : 0);
+                    break;
+                case DeviceMessageIDs.DelWavelength:
+                    Send(id, StoredWavelengths.Remove(BitConverter.ToUInt16(msg, 1)) ? 1 : 0);
+                    break;
+                case DeviceMessageIDs.GetDeviceWavlengths:
+                    Send(id, (byte)StoredWavelengths.Count, StoredWavelengths.SelectMany(UInt16).ToArray());
+                    break;
+                case DeviceMessageIDs.SetPermMode:
+                    if (msg[1] != GetOp) PermPowerMode = msg[2] != 0;
+                    Send(id, PermPowerMode ? 1 : 0);
+                    break;
+                case DeviceMessageIDs.SetThreshold:
+                    Threshold = BitConverter.ToSingle(msg, 1);
+                    Send(DeviceMessageIDs.GetThreshold_Resp, Single(Threshold));
+                    break;
+                case DeviceMessageIDs.GetThreshold:
+                    Send(id, Single(Threshold));
+                    break;
+                case DeviceMessageIDs.SetDBMode:
+                    if (msg[1] != GetOp) IsRefMode = msg[2] != 0;
+                    Send(id, IsRefMode ? 1 : 0);
+                    break;
+                case DeviceMessageIDs.SetReference:
+                    double power;
+                    Reference = _inputPower.TryGetValue(Wavelength, out power) ? power : -70;
+                    Send(id, 1);
+                    break;
+                case DeviceMessageIDs.HPWavCal:
+                    Send(id, (byte)_upperCalIndex++);
+                    break;
+                case DeviceMessageIDs.EndCalibration:
+                case DeviceMessageIDs.CalSavedToEEProm:
+                    Send(id, Encoding.ASCII.GetBytes("OK"));
+                    break;
+                case DeviceMessageIDs.PowerLevel:
+                    if (msg[1] != GetOp) PowerLevel = msg[2];
+                    Send(id, (byte)PowerLevel);
+                    break;
+                case DeviceMessageIDs.GetStoredValueCount:
+                    Send(id, UInt16(StoredRecords.Count));
+                    break;
+                case DeviceMessageIDs.ClearStoredValues:
+                    StoredRecords.Clear();
+                    Send(id, 1);
+                    break;
+                case DeviceMessageIDs.GetStoredValue:
+                    if (msg[1] < StoredRecords.Count)
+                        Send(id, msg[1], StoredRecords[msg[1]]);
+                    break;
+                case DeviceMessageIDs.RequestCalValues:
+                    for (int part = 0; part < 4; part++)
+                        Send((byte)(DeviceMessageIDs.ResistorCalValuesPart1 + part),
+                            Single(ResistorCalibration[2 * part]), Single(ResistorCalibration[2 * part + 1]));
+                    var waveCalIDs = new byte[] { 0x5A, 0x5B, 0x5C, 0x60, 0x61 };
+                    for (int part = 0; part < waveCalIDs.Length; part++)
+                    {
+                        double value;
+                        WavelengthCalibration.TryGetValue(waveCalIDs[part], out value);
+                        Send((byte)(DeviceMessageIDs.WavelengthCalValuesPart1 + part), Single(value));
+                    }
+                    break;
+                case DeviceMessageIDs.BootDevice:
+                    BootCount++;
+                    new Thread(Reboot) { IsBackground = true }.Start();
+                    break;
+                default:
+                    if (id >= DeviceMessageIDs.StoreFirstValue && id <= DeviceMessageIDs.StoreEightValue)
+                    {
+                        ResistorCalibration[id - DeviceMessageIDs.StoreFirstValue] = BitConverter.ToSingle(msg, 1);
+                        Send(id, msg.Skip(1).Take(4).ToArray());
+                    }
+                    else if (id == 0x5A || id == 0x5B || id == 0x5C || id == 0x60 || id == 0x61)
+                    {
+                        WavelengthCalibration[id] = BitConverter.ToSingle(msg, 1);
+                        Send(id, 0, msg.Skip(1).Take(4).ToArray());
+                    }
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// The meter leaves the bus and comes back, as after a reset.
+        /// </summary>
+        void Reboot()
+        {
+            Thread.Sleep(100);
+            Detach();
+            Thread.Sleep(1000);
+            Attach();
+        }
+
+        static byte[] VersionBytes(Version v)
+        {
+            return new[] { (byte)v.Major, (byte)v.Minor, (byte)Math.Max(0, v.Build) };
+        }
+
+        static byte[] UInt16(int value)
+        {
+            return BitConverter.GetBytes((ushort)value);
+        }
+
+        static byte[] Single(double value)
+        {
+            return BitConverter.GetBytes((float)value);
+        }
+
+        static byte[] Bytes(params object[] parts)
+        {
+            return parts.SelectMany(p => p is byte[] ? (byte[])p : new[] { (byte)p }).ToArray();
+        }
+        #endregion
+    }
+}
