@@ -13,8 +13,6 @@ namespace Simulators
 {
     public class SimulatedMeter : IDisposable
     {
-        public const int VendorId = 0x03EB;
-        public const int ProductId = 0x2013;
         const byte GetOp = 0;
 
         readonly object _lock = new object();
@@ -25,7 +23,14 @@ namespace Simulators
         int _upperCalIndex;
 
         public SimulatedMeter(byte[] serialNumber, Version firmwareVersion, DeviceType deviceType)
+            : this(serialNumber, firmwareVersion, deviceType, 0x03EB, 0x2013)
         {
+        }
+
+        protected SimulatedMeter(byte[] serialNumber, Version firmwareVersion, DeviceType deviceType, int vendorId, int productId)
+        {
+            VendorId = vendorId;
+            ProductId = productId;
             SerialNumber = serialNumber;
             FirmwareVersion = firmwareVersion;
             FirmwareVersionV2 = new Version(2, 0, 0);
@@ -41,6 +46,8 @@ namespace Simulators
         }
 
         #region State
+        public int VendorId { get; private set; }
+        public int ProductId { get; private set; }
         public byte[] SerialNumber { get; private set; }
         public Version FirmwareVersion { get; set; }
         public Version FirmwareVersionV2 { get; set; }
@@ -63,7 +70,7 @@ namespace Simulators
         public double[] ResistorCalibration { get; private set; }
         public Dictionary<byte, double> WavelengthCalibration { get; private set; }
         public int ReadingIntervalMs { get; set; }
-        public int BootCount { get; private set; }
+        public int BootCount { get; protected set; }
 
         /// <summary>
         /// Puts light of the given power (dBm) and wavelength on the meter's input.
@@ -85,19 +92,28 @@ namespace Simulators
             var device = SimulatedHidBus.Attach(VendorId, ProductId, 65, 65);
             _device = device;
             new Thread(() => Serve(device)) { IsBackground = true, Name = "SimulatedMeter" }.Start();
-            _readingTimer = new Timer(o => SendReading(), null, ReadingIntervalMs, ReadingIntervalMs);
+            StartReadings();
+        }
+
+        /// <summary>
+        /// The meter sends a reading every ReadingIntervalMs on the links it has.
+        /// </summary>
+        protected void StartReadings()
+        {
+            if (_readingTimer == null)
+                _readingTimer = new Timer(o => SendReading(), null, ReadingIntervalMs, ReadingIntervalMs);
         }
 
         public void Detach()
         {
             var device = _device;
             _device = null;
-            if (_readingTimer != null) _readingTimer.Dispose();
             if (device != null) SimulatedHidBus.Detach(device);
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
+            if (_readingTimer != null) _readingTimer.Dispose();
             Detach();
         }
 
@@ -119,27 +135,37 @@ namespace Simulators
             lock (_lock) StoredRecords.Add(ReadingBytes());
         }
 
-        void Send(byte id, params object[] parts)
+        protected void Send(byte id, params object[] parts)
         {
-            var report = new List<byte> { 0, id };
+            var msg = new List<byte> { id };
             foreach (var part in parts)
             {
-                if (part is byte[]) report.AddRange((byte[])part);
-                else report.Add(Convert.ToByte(part));
+                if (part is byte[]) msg.AddRange((byte[])part);
+                else msg.Add(Convert.ToByte(part));
             }
+            Transmit(msg.ToArray());
+        }
+
+        /// <summary>
+        /// Sends a message on every link the meter has.
+        /// </summary>
+        protected virtual void Transmit(byte[] msg)
+        {
             var device = _device;
             if (device != null)
-                device.WriteReport(report.ToArray());
+                device.WriteReport(new byte[] { 0 }.Concat(msg).ToArray());
         }
 
         void Serve(SimulatedHidDevice device)
         {
             byte[] report;
             while ((report = device.ReadReport()) != null)
-            {
-                var msg = report.Skip(1).ToArray();
-                lock (_lock) Answer(msg);
-            }
+                Receive(report.Skip(1).ToArray());
+        }
+
+        protected void Receive(byte[] msg)
+        {
+            lock (_lock) Answer(msg);
         }
         #endregion
 
@@ -147,6 +173,11 @@ namespace Simulators
         void SendReading()
         {
             lock (_lock) Send(DeviceMessageIDs.GetReadingValues_Resp, ReadingBytes());
+        }
+
+        protected void SendReadingNow()
+        {
+            Send(DeviceMessageIDs.GetReadingValues_Resp, ReadingBytes());
         }
 
         /// <summary>
@@ -168,7 +199,7 @@ namespace Simulators
                 (byte)(hasLight ? 3 : 7), Single(31.5));
         }
 
-        void Answer(byte[] msg)
+        protected virtual void Answer(byte[] msg)
         {
             byte id = msg[0];
             switch (id)
@@ -274,8 +305,7 @@ namespace Simulators
                     }
                     break;
                 case DeviceMessageIDs.BootDevice:
-                    BootCount++;
-                    new Thread(Reboot) { IsBackground = true }.Start();
+                    Reboot();
                     break;
                 default:
                     if (id >= DeviceMessageIDs.StoreFirstValue && id <= DeviceMessageIDs.StoreEightValue)
@@ -295,12 +325,16 @@ namespace Simulators
         /// <summary>
         /// The meter leaves the bus and comes back, as after a reset.
         /// </summary>
-        void Reboot()
+        protected void Reboot()
         {
-            Thread.Sleep(100);
-            Detach();
-            Thread.Sleep(1000);
-            Attach();
+            BootCount++;
+            new Thread(() =>
+            {
+                Thread.Sleep(100);
+                Detach();
+                Thread.Sleep(1000);
+                Attach();
+            }) { IsBackground = true }.Start();
         }
 
         static byte[] VersionBytes(Version v)
