@@ -307,6 +307,10 @@ namespace Simulators
                 case DeviceMessageIDs.BootDevice:
                     Reboot();
                     break;
+                case DeviceMessageIDs.BootIntoV2FwUpdateMode:
+                    if (msg.Skip(1).Take(V2FwUpdateKey.Length).SequenceEqual(V2FwUpdateKey))
+                        new Thread(EnterV2Bootloader) { IsBackground = true }.Start();
+                    break;
                 default:
                     if (id >= DeviceMessageIDs.StoreFirstValue && id <= DeviceMessageIDs.StoreEightValue)
                     {
@@ -336,6 +340,72 @@ namespace Simulators
                 Attach();
             }) { IsBackground = true }.Start();
         }
+
+        #region V2 bootloader
+        static readonly byte[] V2FwUpdateKey = { 0x42, 0x16, 0x67, 0x00, 0x45, 0x83, 0x27, 0x41 };
+        const int FlashSize = 0x100000;
+        const int FlashVersionAddress = 0x10000;
+
+        byte[] _flash = Enumerable.Repeat((byte)0xFF, FlashSize).ToArray();
+
+        /// <summary>
+        /// Set by a test: the next program command stores a wrong byte.
+        /// </summary>
+        public bool CorruptNextWrite { get; set; }
+
+        /// <summary>
+        /// The meter leaves the bus and its V2 bootloader (HID 04D8:003D) takes its place. The
+        /// bootloader speaks the framed commands of V2OpmFwUpdStream: erase (0x02), program one
+        /// Intel HEX record (0x03), CRC of a flash range (0x04) and reboot (0x05), after which the
+        /// meter comes back with the version held at the start of the program (0x10000).
+        /// </summary>
+        void EnterV2Bootloader()
+        {
+            Thread.Sleep(100);
+            Detach();
+            var bootloader = SimulatedHidBus.Attach(0x04D8, 0x003D, 65, 65);
+            var parser = new IntelHexParser();
+            byte[] report;
+            while ((report = bootloader.ReadReport()) != null)
+            {
+                var request = V2OpmFwUpdStream.UnwrapPayload(report.Skip(1).ToArray());
+                if (request == null || request.Length == 0)
+                    continue;
+                byte[] reply = { request[0] };
+                switch (request[0])
+                {
+                    case 0x02:
+                        _flash = Enumerable.Repeat((byte)0xFF, FlashSize).ToArray();
+                        break;
+                    case 0x03:
+                        var record = parser.ParseRecord(request.Skip(1).ToArray());
+                        if (record.Type == RecordType.DATA && record.IsCrcCorrect)
+                            Array.Copy(record.Data, 0, _flash, record.Address, record.Length);
+                        if (CorruptNextWrite && record.Type == RecordType.DATA)
+                        {
+                            _flash[record.Address] ^= 0xFF;
+                            CorruptNextWrite = false;
+                        }
+                        break;
+                    case 0x04:
+                        int start = BitConverter.ToInt32(request, 1), length = BitConverter.ToInt32(request, 5);
+                        var crc = V2OpmFwUpdStream.CalculateCRC(_flash.Skip(start).Take(length).ToArray());
+                        reply = Bytes(request[0], UInt16(crc));
+                        break;
+                }
+                bootloader.WriteReport(V2OpmFwUpdStream.WrapPayload(reply));
+                if (request[0] == 0x05)
+                {
+                    FirmwareVersionV2 = new Version(_flash[FlashVersionAddress], _flash[FlashVersionAddress + 1],
+                        _flash[FlashVersionAddress + 2]);
+                    Thread.Sleep(100);
+                    SimulatedHidBus.Detach(bootloader);
+                    Thread.Sleep(500);
+                    Attach();
+                }
+            }
+        }
+        #endregion
 
         static byte[] VersionBytes(Version v)
         {
