@@ -42,6 +42,60 @@ namespace Tests
         }
 
         [Fact]
+        public void U17_DfuUpdateFlashesTheLatestImageAndReconnects()
+        {
+            using (var session = new MeterSession())
+            {
+                var host = session.Host;
+                var devInterface = session.InterfaceDiscovery.GetAvailableItems().Single();
+                Version firmware;
+                Assert.True(host.GetFirmwareVersion(EVTARA.FIT.Devices.WaitTimeOut.Default, out firmware));
+                Assert.Equal(new Version(1, 2, 5), host.LatestFirmwareVersion);
+                var events = new List<string>();
+                Action<System.Threading.ManualResetEvent> started = e => events.Add("started");
+                Action bootComplete = () => events.Add("boot");
+                Action<OPMFirmwareResult> complete = r => events.Add("complete " + r);
+                OPMFirmwareUpdater.FirmwareUpdateStarted += started;
+                OPMFirmwareUpdater.FirmwareBootComplete += bootComplete;
+                OPMFirmwareUpdater.FirmwareUpdateComplete += complete;
+                try
+                {
+                    Assert.Equal(OPMFirmwareResult.Success, OPMFirmwareUpdater.UpdateFirmware(host));
+                }
+                finally
+                {
+                    OPMFirmwareUpdater.FirmwareUpdateStarted -= started;
+                    OPMFirmwareUpdater.FirmwareBootComplete -= bootComplete;
+                    OPMFirmwareUpdater.FirmwareUpdateComplete -= complete;
+                }
+                Assert.Equal(new[] { "started", "boot", "complete Success" }, events);
+                Assert.Equal(new Version(1, 2, 5), host.FirmwareVersion);
+                Assert.Same(devInterface, session.InterfaceDiscovery.GetAvailableItems().Single());
+                Assert.True(host.IsConnected);
+            }
+        }
+
+        [Fact]
+        public void U17_PowerChekIsReflashedWithDfuProgrammer()
+        {
+            using (var meter = new Simulators.SimulatedPowerChek(0x1A2B3C4D, new Version(2, 1, 0), 0x0010600A1B2F))
+            using (var usb = new HIDByteStreamDiscovery(OPMHardwareIDs.PowerChek))
+            {
+                meter.Attach();
+                MeterSession.WaitFor(() => usb.GetAvailableItems().FirstOrDefault());
+                var interfaces = new PCKDeviceInterfaceDiscovery(new PowerChekCompositeStreamDiscovery(usb));
+                var host = new PowerChekDeviceHost(interfaces.GetAvailableItems().Single());
+                host.BootDevice();
+                MeterSession.WaitFor(() => !meter.IsAttached);
+                System.Threading.Thread.Sleep(300);
+
+                Assert.Equal(OPMFirmwareResult.Success, OPMFirmwareUpdater.ReflashPowerChek());
+                MeterSession.WaitFor(() => meter.IsAttached);
+                Assert.Equal(new Version(3, 0, 2), meter.FirmwareVersion);
+            }
+        }
+
+        [Fact]
         public void U18_CorruptedWriteFailsTheVerify()
         {
             using (var session = new MeterSession(V2Serial))

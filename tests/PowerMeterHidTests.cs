@@ -355,9 +355,10 @@ namespace Tests
                 var removed = new ManualResetEvent(false);
                 session.InterfaceDiscovery.ItemRemoved += (s, e) => removed.Set();
                 host.BootDevice();
+                // The meter leaves the bus for its bootloader.
                 Assert.True(removed.WaitOne(5000));
                 Assert.Equal(1, session.Meter.BootCount);
-                MeterSession.WaitFor(() => session.InterfaceDiscovery.GetAvailableItems().FirstOrDefault());
+                Assert.False(session.Meter.IsAttached);
             }
         }
     }

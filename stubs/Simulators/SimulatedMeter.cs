@@ -113,6 +113,8 @@ namespace Simulators
 
         public virtual void Dispose()
         {
+            if (_dfuBootloader != null) _dfuBootloader.Dispose();
+            if (_v2Bootloader != null) SimulatedHidBus.Detach(_v2Bootloader);
             if (_readingTimer != null) _readingTimer.Dispose();
             Detach();
         }
@@ -305,7 +307,7 @@ namespace Simulators
                     }
                     break;
                 case DeviceMessageIDs.BootDevice:
-                    Reboot();
+                    EnterDfuBootloader(0x2FF9);
                     break;
                 case DeviceMessageIDs.BootIntoV2FwUpdateMode:
                     if (msg.Skip(1).Take(V2FwUpdateKey.Length).SequenceEqual(V2FwUpdateKey))
@@ -326,18 +328,24 @@ namespace Simulators
             }
         }
 
+        SimulatedDfuBootloader _dfuBootloader;
+
         /// <summary>
-        /// The meter leaves the bus and comes back, as after a reset.
+        /// The meter leaves the bus for its DFU bootloader, and comes back when the bootloader
+        /// restarts, with the version it was flashed with.
         /// </summary>
-        protected void Reboot()
+        protected void EnterDfuBootloader(int bootloaderProductId)
         {
             BootCount++;
             new Thread(() =>
             {
                 Thread.Sleep(100);
                 Detach();
-                Thread.Sleep(1000);
-                Attach();
+                _dfuBootloader = new SimulatedDfuBootloader(bootloaderProductId, version =>
+                {
+                    FirmwareVersion = version;
+                    new Thread(() => { Thread.Sleep(300); Attach(); }) { IsBackground = true }.Start();
+                });
             }) { IsBackground = true }.Start();
         }
 
@@ -347,6 +355,7 @@ namespace Simulators
         const int FlashVersionAddress = 0x10000;
 
         byte[] _flash = Enumerable.Repeat((byte)0xFF, FlashSize).ToArray();
+        SimulatedHidDevice _v2Bootloader;
 
         /// <summary>
         /// Set by a test: the next program command stores a wrong byte.
@@ -363,7 +372,7 @@ namespace Simulators
         {
             Thread.Sleep(100);
             Detach();
-            var bootloader = SimulatedHidBus.Attach(0x04D8, 0x003D, 65, 65);
+            var bootloader = _v2Bootloader = SimulatedHidBus.Attach(0x04D8, 0x003D, 65, 65);
             var parser = new IntelHexParser();
             byte[] report;
             while ((report = bootloader.ReadReport()) != null)
@@ -400,6 +409,7 @@ namespace Simulators
                         _flash[FlashVersionAddress + 2]);
                     Thread.Sleep(100);
                     SimulatedHidBus.Detach(bootloader);
+                    _v2Bootloader = null;
                     Thread.Sleep(500);
                     Attach();
                 }

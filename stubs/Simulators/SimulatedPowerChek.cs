@@ -148,7 +148,7 @@ namespace Simulators
                         Send(msg[0], msg.Skip(1).Take(6).ToArray());
                     break;
                 case DeviceMessageIDs.BootPowerChek:
-                    Reboot();
+                    EnterDfuBootloader(0x2FED);
                     break;
                 case DeviceMessageIDs.BootDevice:
                     // Not a PowerChek message.
