@@ -71,17 +71,15 @@ namespace EVTARA.FIT.USBPowerMeter
                 case "Wavelength":
                     return data == null ? Message(DeviceMessageIDs.GetWavelength)
                         : Message(DeviceMessageIDs.SetWavelength, UInt16Bytes((int)data));
-                case "AutoWavelengthMode":
-                    return Message(DeviceMessageIDs.SetAutoWaveMode, GetValueOp);
                 case "SetAutoWaveMode":
-                    return Message(DeviceMessageIDs.SetAutoWaveMode, SetValueOp, BoolByte(data));
+                    return data == null ? Message(DeviceMessageIDs.SetAutoWaveMode, GetValueOp)
+                        : Message(DeviceMessageIDs.SetAutoWaveMode, SetValueOp, BoolByte(data));
                 case "Threshold":
                     return data == null ? Message(DeviceMessageIDs.GetThreshold)
                         : Message(DeviceMessageIDs.SetThreshold, FloatBytes((double)data));
-                case "PermPowerMode":
-                    return Message(DeviceMessageIDs.SetPermMode, GetValueOp);
                 case "SetPermMode":
-                    return Message(DeviceMessageIDs.SetPermMode, SetValueOp, BoolByte(data));
+                    return data == null ? Message(DeviceMessageIDs.SetPermMode, GetValueOp)
+                        : Message(DeviceMessageIDs.SetPermMode, SetValueOp, BoolByte(data));
                 case "StoredWavelengths":
                     return data == null ? Message(DeviceMessageIDs.GetDeviceWavlengths) : null;
                 case "AddStoredWavelength":

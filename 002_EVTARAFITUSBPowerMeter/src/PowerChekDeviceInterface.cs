@@ -40,7 +40,6 @@ namespace EVTARA.FIT.USBPowerMeter
                 case "SelectedTipIndex":
                     return msg.Data == null ? Message(PowerChekMessageIDs.GetSelectedTip)
                         : Message(PowerChekMessageIDs.SetSelectedTip, (byte)(int)msg.Data);
-                case "PermPowerMode":
                 case "SetPermMode":
                 case "Threshold":
                     // These IDs stand for tips and power units on a PowerChek.

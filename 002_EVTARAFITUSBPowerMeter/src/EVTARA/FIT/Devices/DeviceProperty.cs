@@ -5,24 +5,25 @@ namespace EVTARA.FIT.Devices
 {
     /// <summary>
     /// A device value that can also be set. It asks for the value with the message
-    /// <c>getName</c> (no data) and sets it with the message <c>setName</c> (the new value as
-    /// data). Messages under either name update the value and end a waiting call.
+    /// <c>msgName</c> (no data) and sets it with the same message (the new value as data).
+    /// Messages under the message name or the property's name update the value and end a waiting
+    /// call.
     /// </summary>
     public class DeviceProperty<T> : ReadOnlyDeviceProperty<T>
     {
         #region - Constructors -
 
-        /// <param name="getName">The message that asks for the value; also the property's Name.</param>
-        /// <param name="setName">The message that sets the value.</param>
+        /// <param name="name">The property's Name.</param>
+        /// <param name="msgName">The message that asks for and sets the value.</param>
         /// <param name="msgSender">Where the property sends.</param>
-        public DeviceProperty(string getName, string setName, ISendInterfaceMessage msgSender)
-            : base(getName, setName, msgSender)
+        public DeviceProperty(string name, string msgName, ISendInterfaceMessage msgSender)
+            : base(name, msgName, msgSender)
         {
         }
 
         /// <param name="abortHandle">When set, every wait of this property ends at once as failed.</param>
-        public DeviceProperty(string getName, string setName, ISendInterfaceMessage msgSender, WaitHandle abortHandle)
-            : base(getName, setName, msgSender, abortHandle)
+        public DeviceProperty(string name, string msgName, ISendInterfaceMessage msgSender, WaitHandle abortHandle)
+            : base(name, msgName, msgSender, abortHandle)
         {
         }
 
@@ -58,11 +59,6 @@ namespace EVTARA.FIT.Devices
         }
 
         #endregion
-
-        internal override object RequestMessageType
-        {
-            get { return Name; }
-        }
 
         internal override IEnumerable<object> InputMessageTypes
         {
