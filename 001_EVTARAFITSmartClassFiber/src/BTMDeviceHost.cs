@@ -2,23 +2,17 @@ using System;
 using System.ComponentModel;
 using System.Collections.Generic;
 using System.Text;
-using EVTARA.FIT.SSTLibrary;
 using System.Diagnostics;
 using System.Threading;
 
 using EVTARA.FIT.Logging;
 using EVTARA.FIT.Devices;
 
-using EVTARA.FIT.Graphix;
-using USBPowerMeterLib;
-
-
 using EVTARA.FIT.Communication;
 
 using System.Collections.ObjectModel;
 
 using EVTARA.FIT.DotNetCommons;
-using EVTARA.FIT.DeviceNodes;
 
 namespace EVTARA.FIT.SmartClassFiber
 {

@@ -60,7 +60,7 @@ namespace EVTARA.FIT.SmartClassFiber
 
                 var stream = new COMPortStream(portName);
                 stream.UseByteArrayPool = UseByteArrayPool;
-                stream.ConnectionType = ConnectionType.Usb;
+                stream.ConnectionType = ConnectionType.USB;
                 stream.Properties.Add("HardwareID", id);
                 stream.Properties.Add("StreamFormat", "SCF");
                 stream.Properties.Add("DeviceFamily", SCFUtils.GetDeviceFamily(id));
@@ -216,7 +216,7 @@ namespace EVTARA.FIT.SmartClassFiber
                 // Holding _SLock across the whole query keeps the set of streams consistent with
                 // the cache while it is copied into an array.
                 arr = _usbComPortDisco.GetAvailableItems()
-                    .Select(info => COMPortStreamDiscovery.GetStream(info.PortName))
+                    .Select(info => COMPortStreamDiscovery.GetStream(info.PortName, info.HardwareID))
                     .Where(s => s != null).ToArray();
             }
 

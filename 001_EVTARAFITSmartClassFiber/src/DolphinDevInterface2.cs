@@ -1,6 +1,5 @@
 using EVTARA.FIT.Communication;
 using EVTARA.FIT.DotNetCommons.Collections;
-using EVTARA.FIT.DotNetCommons.RegressionTest;
 using EVTARA.FIT.FiberChek.Microscopes;
 using EVTARA.FIT.Logging;
 using EVTARA.FIT.SmartClassFiber;

@@ -8,7 +8,6 @@ using EVTARA.FIT.Communication;
 using EVTARA.FIT.Devices;
 using EVTARA.FIT.SmartClassFiber.Firmware;
 using EVTARA.FIT.Logging;
-using EVTARA.FIT.SSTLibrary;
 using EVTARA.FIT.DotNetCommons;
 
 namespace EVTARA.FIT.SmartClassFiber
@@ -2161,7 +2160,7 @@ namespace EVTARA.FIT.SmartClassFiber
             var data = ((IP5000iFirmwarePackage)package).GetHex(this.Model, this.FirmwareVersion);
             //Resetting back to factory always kills the existing in app FW so
             //send down the hex.
-            if (base.UpdateFirmware(data) != FirmwareResult.Success)
+            if (base.UpdateFirmware(data) != FirmwareResult.FirmwareSuccess)
             {
                 return FactoryResetResult.Error;
             }

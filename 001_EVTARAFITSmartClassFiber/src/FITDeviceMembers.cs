@@ -7,13 +7,6 @@ using EVTARA.FIT.Logging;
 
 namespace EVTARA.FIT.SmartClassFiber
 {
-    public interface IFITDeviceMember
-    {
-        string Command { get; }
-
-        CmdPartsMatching CmdPartsMatchingMode { get; }
-    }
-
     public abstract class FITDeviceMemberBase<TSend, TReceive> : IFITDeviceMember, IReceiveSCFStringMessage
     {
         /// <summary>

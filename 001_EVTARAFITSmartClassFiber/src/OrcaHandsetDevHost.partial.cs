@@ -10,19 +10,19 @@ using EVTARA.FIT.Devices.Firmware;
 using EVTARA.FIT.DotNetCommons;
 using EVTARA.FIT.Logging;
 using EVTARA.FIT.SmartClassFiber.Firmware;
-using EVTARA.FIT.SSTLibrary;
 using System.ComponentModel;
 using System.IO;
 using System.IO.Ports;
 using EVTARA.FIT.Communication;
 using System.Collections;
 using System.Globalization;
-using EVTARA.FIT.SmartClassFiber.Properties;
 
 namespace EVTARA.FIT.SmartClassFiber
 {
     public class OrcaHandsetDevHost : SCFDeviceHostBase, IDiscoverable
     {
+        private static readonly ILogger _Logger = LoggingService.GetLogger(typeof(OrcaHandsetDevHost));
+
         public Dictionary<string, string> DeviceProfileMap { get; private set; }
 
         #region Members
@@ -235,9 +235,9 @@ namespace EVTARA.FIT.SmartClassFiber
 
             TryUnlock();
 
-            _deviceInterface.ProcessVideoFrames = false;
-            _deviceInterface.LostHeartbeat += scfDevInterface_LostHeartbeat;
-            _deviceInterface.RegainedHeartbeat += scfDevInterface_RegainedHeartbeat;
+            _scfDevInterface.ProcessVideoFrames = false;
+            _scfDevInterface.LostHeartbeat += scfDevInterface_LostHeartbeat;
+            _scfDevInterface.RegainedHeartbeat += scfDevInterface_RegainedHeartbeat;
 
             // HD and Dolphin switch video off by message filter. Other families use VID OFF.
             if(_deviceFamily == DeviceFamily.HD || _deviceFamily == DeviceFamily.Dolphin)
@@ -1164,6 +1164,7 @@ namespace EVTARA.FIT.SmartClassFiber
         const int DeleteDataTimeout = 5000;
         
         private const int DEFAULT_ORCA_TIMEOUT = 500;
+        private const int COMMAND_TIMEOUT = DEFAULT_ORCA_TIMEOUT;
         private const int DEFAULT_ORCA_GETMODEL_TIMEOUT = 2500;
         private const int DEFAULT_IMPORT_TIMEOUT = 20000;
         private const int FILE_UPLOAD_TIMEOUT = 300000;//Fixed 300s Timoue value

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using EVTARA.FIT.DotNetCommons.Threading;
 using EVTARA.FIT.Logging;
@@ -82,7 +83,7 @@ namespace EVTARA.FIT.SmartClassFiber
 				UnresponsiveDeviceConnected(this, scfByteStream);
 
 				if(scfByteStream.DeviceFamily != DeviceFamily.SmartClass || 
-					!scfByteStream.ConnectionType.HasFlag(ConnectionType.USB | ConnectionType.Bluetooth))
+					!(scfByteStream.ConnectionType.HasFlag(ConnectionType.USB) || scfByteStream.ConnectionType.HasFlag(ConnectionType.Bluetooth)))
 				{
 					scfByteStream.Dispose();
 					return;

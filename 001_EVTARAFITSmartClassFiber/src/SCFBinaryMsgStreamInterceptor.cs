@@ -42,7 +42,13 @@ namespace EVTARA.FIT.SmartClassFiber
 			// Intercepted msg goes from scfByteStreamServer (client origin) to scfByteStreamClient (server destination)
 			if (OnClientToServerMsg(msg))
 			{
-				_scfByteStreamClient.Send(msg);
+				// The server hands on each text line without its '\r'; the device reads lines, so
+				// the line is sent as the application sent it, "\r" + text + "\r".
+				var line = new byte[msg.Payload.Length + 2];
+				line[0] = (byte)'\r';
+				System.Array.Copy(msg.Payload, 0, line, 1, msg.Payload.Length);
+				line[line.Length - 1] = (byte)'\r';
+				_scfByteStreamClient.Send(new SCFBinaryMessage(msg.Header, line));
 			}
 		}
 

@@ -59,6 +59,11 @@ namespace EVTARA.FIT.SmartClassFiber
 			if (_deviceFamilyFilter.HasValue && _deviceFamilyFilter.Value != msgStream.DeviceFamily)
 				return;
 
+			// Composites are keyed by serial number, so a stream without one (a device that did
+			// not answer) joins none.
+			if (msgStream.SerialNumber == null)
+				return;
+
 			// Only exact connection types are routed; a stream with combined or other flags is
 			// dropped.
 			if (msgStream.ConnectionType == ConnectionType.USB)
@@ -214,6 +219,12 @@ namespace EVTARA.FIT.SmartClassFiber
 				{
 					RemoveItem(compositeStream);
 				}
+				else if (compositeStream.USBStream == null && compositeStream.BTStream != null)
+				{
+					// Without USB, the BT link that remains takes over.
+					compositeStream.SetInput("BT");
+					compositeStream.SetOutput("BT");
+				}
 			}
 		}
 
@@ -255,6 +266,12 @@ namespace EVTARA.FIT.SmartClassFiber
 				if (compositeStream.StreamCount == 0)
 				{
 					RemoveItem(compositeStream);
+				}
+				else if (compositeStream.USBStream == null && compositeStream.TCPStream != null)
+				{
+					// Without USB, the TCP link that remains takes over.
+					compositeStream.SetInput("TCP");
+					compositeStream.SetOutput("TCP");
 				}
 			}
 		}

@@ -11,6 +11,7 @@ using EVTARA.FIT.DotNetCommons.Threading;
 using EVTARA.FIT.Devices;
 using EVTARA.FIT.Logging;
 using EVTARA.FIT.SmartClassFiber.Firmware;
+using EVTARA.FIT.USBPowerMeter;
 
 #endregion
 

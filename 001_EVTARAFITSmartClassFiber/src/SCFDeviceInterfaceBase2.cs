@@ -5,7 +5,6 @@ using EVTARA.FIT.Communication;
 using EVTARA.FIT.Communication.ObjectProxies;
 using EVTARA.FIT.DotNetCommons;
 using EVTARA.FIT.DotNetCommons.Collections;
-using EVTARA.FIT.DotNetCommons.RegressionTest;
 using EVTARA.FIT.DotNetCommons.Threading;
 using EVTARA.FIT.FiberChek.Microscopes;
 using EVTARA.FIT.Logging;
@@ -277,8 +276,18 @@ namespace EVTARA.FIT.SmartClassFiber
             if (IsOpen)
             {
                 _msgProcessor.Send(msg);
+
+                if (MessageSent != null)
+                {
+                    MessageSent(this, msg);
+                }
             }
         }
+
+        /// <summary>
+        /// Occurs after a message has been handed to the device (not when the interface is closed).
+        /// </summary>
+        public event EventHandler45<InterfaceMessage> MessageSent;
         #endregion
 
         #region IReceiveMessage<InterfaceMessage> Members

@@ -14,16 +14,11 @@ using EVTARA.FIT.Communication;
 using EVTARA.FIT.Communication.ObjectProxies;
 using EVTARA.FIT.DotNetCommons;
 using EVTARA.FIT.DotNetCommons.Collections;
-using EVTARA.FIT.DotNetCommons.Reporting;
-using EVTARA.FIT.SmartClassFiber.Properties;
 using EVTARA.FIT.Logging;
-using EVTARA.FIT.SSTLibrary;
 using EVTARA.FIT.USBPowerMeter;
 using EVTARA.FIT.USBPowerMeter.LocalInterfaceMessageParsers;
-using USBPowerMeter.LocalInterfaceMessageParsers.Microscope;
-using USBPowerMeter.LocalInterfaceMessageParsers.Spectrum;
-using USBPowerMeter.LocalInterfaceMessageParsers.USBPowerMeter;
 using EVTARA.FIT.Devices;
+using InterfaceMessage = EVTARA.FIT.Communication.ObjectProxies.InterfaceMessage;
 
 namespace EVTARA.FIT.SmartClassFiber
 {
@@ -485,7 +480,7 @@ namespace EVTARA.FIT.SmartClassFiber
             switch (cmdParts[0])
             {
                 case "LCD":
-                    return new InterfaceMessage(InterfaceMessageMap.LCDStreamState, response == "1" && cmdParts[1] == MiscUtils.ToInvariantString(LCDStreamState.SENDFRAMES) ? LCDStreamState.SENDFRAMES : LCDStreamState.NOSENDFRAMES);
+                    return new InterfaceMessage(InterfaceMessageMap.LCDStreamState, response == "1" && cmdParts[1] == MiscUtils.ToInvariantString(LCDStreamState.SENDFRAMES) ? LCDStreamState.SENDFRAMES : LCDStreamState.STOPFRAMES);
                 case "RTC":
                     int milliseconds;
                     if ((cmdParts.Length > 1) && (cmdParts[1] == "EPOCH") && Int32.TryParse(response, out milliseconds))

@@ -1,7 +1,6 @@
 using EVTARA.FIT.Devices;
 using EVTARA.FIT.DotNetCommons;
 using EVTARA.FIT.DotNetCommons.Collections;
-using EVTARA.FIT.DotNetCommons.IO;
 using EVTARA.FIT.SST;
 using System;
 using System.Collections.Generic;

@@ -29,6 +29,14 @@ namespace EVTARA.FIT.SmartClassFiber
 
     public class UploadInfo
     {
+        /// <summary>
+        /// The UploadStatus values the device reports (UPL = status).
+        /// </summary>
+        public enum UploadStatusType
+        {
+            COMPLETED_OK = 1
+        }
+
         public int UploadStatus { get; set; }
         public int UploadSize { get; set; }
         public int UploadChecksum { get; set; }

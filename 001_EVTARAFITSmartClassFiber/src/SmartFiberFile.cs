@@ -4,9 +4,9 @@ using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Globalization;
+using System.Drawing;
 
 using EVTARA.FIT.DotNetCommons;
-using EVTARA.FIT.FiberChek.Graphix;
 
 namespace EVTARA.FIT.SmartClassFiber
 {
@@ -51,6 +51,9 @@ namespace EVTARA.FIT.SmartClassFiber
             Byte[] data = null;
             using (StringWriter sw = new StringWriter())
             {
+                // CR LF on every platform, as in the device's other text files (see
+                // UnparseProfileData).
+                sw.NewLine = "\r\n";
                 sw.WriteLine("connectorname \"{0}\"", connector.Name);
 
                 // if schema has not been set by the server then set it to zero
@@ -123,6 +126,8 @@ namespace EVTARA.FIT.SmartClassFiber
             // same on any machine locale.
             using (StringWriter sw = new StringWriter(CultureInfo.InvariantCulture))
             {
+                // CR LF on every platform: ParseProfileData splits lines on '\r'.
+                sw.NewLine = "\r\n";
                 // Lines are written in the dictionary's enumeration order. The keys are written as
                 // given, but they are matched case-insensitively, and keys that are not listed
                 // here are dropped.
@@ -343,9 +348,12 @@ namespace EVTARA.FIT.SmartClassFiber
                             break;
                         case "profilekind":
                             int schema = 0;
-                            // The value is parsed as bare hex digits. A "0x" prefix, as written by
-                            // UnparseProfileData, fails TryParse, and the line is then skipped.
-                            if (!Int32.TryParse(matchCol[1].Value, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out schema))
+                            // The value is hex digits, with the "0x" prefix UnparseProfileData
+                            // writes or without it. An unparsable value skips the line.
+                            String kind = matchCol[1].Value;
+                            if (kind.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+                                kind = kind.Substring(2);
+                            if (!Int32.TryParse(kind, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out schema))
                                 continue;
                             profileDict[matchCol[0].Value] = schema;
                             break;

@@ -455,7 +455,7 @@ namespace EVTARA.FIT.SmartClassFiber
 
                 EVTARA.FIT.USBPowerMeter.OPMRecord rec = new EVTARA.FIT.USBPowerMeter.OPMRecord(readingTime, power, units,
                     refOffset, limit, waveLength, freq, frequencyAutoDetect, model, deviceID,
-                    EVTARA.FIT.USBPowerMeter.ReadingValueType.System);
+                    EVTARA.FIT.USBPowerMeter.ReadingValueType.Unknown);
 
                 return rec;
             }

@@ -33,17 +33,20 @@ namespace EVTARA.FIT.SmartClassFiber
 		}
 
 		/// <summary>
-		/// Constructor
+		/// Constructor. Listens on the given local address at once; its streams are of the "SCF"
+		/// format.
 		/// </summary>
 		/// <param name="port"></param>
 		public TCPDeviceStreamDiscovery(int port, string ipAddress)
 			: base(s => ((SystemIOStreamWrapper)s).ConnectionString)
 		{
 			_port = port;
-			this.IPAddress = ipAddress;
+			StreamFormat = "SCF";
 			RestartDelayMS = 1000;
 			SendBufferSize = 4096;
 			ReceiveBufferSize = 4096;
+			// Set last: it starts the first server, which takes the settings above.
+			this.IPAddress = ipAddress;
 		}
 
 		/// <summary>

@@ -76,6 +76,8 @@ namespace EVTARA.FIT.SmartClassFiber
 
 				_tcpServer = new TCPServerStream(_ipAddress, _port);
 				_tcpServer.UseByteArrayPool = UseByteArrayPool;
+				// Tantor devices speak SCF; SCFBinaryMsgStreamDiscovery takes only streams so tagged.
+				_tcpServer.Properties["StreamFormat"] = "SCF";
 				_tcpServer.Connected += tcpServer_Connected;
 				_tcpServer.Disposed += tcpServer_Disposed;
 				_tcpServer.Start();

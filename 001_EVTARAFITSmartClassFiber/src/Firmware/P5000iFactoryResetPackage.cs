@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
-using EVTARA.FIT.Core;
 using EVTARA.FIT.DotNetCommons;
 using EVTARA.FIT.Devices.Firmware;
 using EVTARA.FIT.Logging;

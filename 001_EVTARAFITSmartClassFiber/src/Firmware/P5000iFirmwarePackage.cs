@@ -2,7 +2,6 @@ using System;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Globalization;
-using EVTARA.FIT.Core;
 using EVTARA.FIT.DotNetCommons;
 using EVTARA.FIT.DotNetCommons.Collections;
 using EVTARA.FIT.Devices.Firmware;

@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Collections.ObjectModel;
 using System.Security.Cryptography;
-using EVTARA.FIT.Core;
 using EVTARA.FIT.DotNetCommons;
 using EVTARA.FIT.Devices.Firmware;
 using EVTARA.FIT.Logging;

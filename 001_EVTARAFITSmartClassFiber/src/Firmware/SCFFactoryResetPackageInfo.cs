@@ -6,7 +6,6 @@ using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using EVTARA.FIT.Logging;
 using EVTARA.FIT.SST;
-using EVTARA.FIT.Core;
 
 namespace EVTARA.FIT.SmartClassFiber.Firmware
 {

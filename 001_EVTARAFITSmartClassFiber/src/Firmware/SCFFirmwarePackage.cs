@@ -7,11 +7,9 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Collections.ObjectModel;
 using System.Globalization;
-using EVTARA.FIT.Core;
 using EVTARA.FIT.DotNetCommons;
 using EVTARA.FIT.Devices.Firmware;
 using EVTARA.FIT.Logging;
-using EVTARA.FitChek;
 using EVTARA.FIT.FiberChek;
 
 namespace EVTARA.FIT.SmartClassFiber.Firmware

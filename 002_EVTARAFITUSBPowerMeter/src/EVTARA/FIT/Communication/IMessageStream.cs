@@ -4,9 +4,9 @@ using System.Collections.Generic;
 namespace EVTARA.FIT.Communication
 {
     /// <summary>
-    /// A connection that sends and receives whole messages of type T.
+    /// A connection, whatever the type of its messages.
     /// </summary>
-    public interface IMessageStream<T> : IDisposable
+    public interface IMessageStream : IDisposable
     {
         /// <summary>
         /// Names the connection (a device path, a port name, an address).
@@ -20,12 +20,6 @@ namespace EVTARA.FIT.Communication
         bool IsOpen { get; }
 
         bool IsDisposed { get; }
-
-        void Send(T msg);
-
-        event EventHandler45<T> MessageReceived;
-
-        event EventHandler45<T> MessageSent;
 
         event EventHandler Disposed;
 

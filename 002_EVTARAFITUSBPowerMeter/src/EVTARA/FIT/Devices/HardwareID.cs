@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace EVTARA.FIT.Devices
 {
@@ -8,6 +9,16 @@ namespace EVTARA.FIT.Devices
     /// </summary>
     public sealed class HardwareID : IEquatable<HardwareID>
     {
+        private static readonly Regex TextForm = new Regex(@"^VID_([0-9A-F]{1,4})&PID_([0-9A-F]{1,4})$",
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
+        /// <summary>
+        /// The id 0000:0000, which no device has.
+        /// </summary>
+        public HardwareID()
+        {
+        }
+
         public HardwareID(int vendorID, int productID)
         {
             VendorID = vendorID;
@@ -17,6 +28,23 @@ namespace EVTARA.FIT.Devices
         public int VendorID { get; private set; }
 
         public int ProductID { get; private set; }
+
+        /// <summary>
+        /// Reads an id in the form <see cref="ToString"/> writes, "VID_158E&amp;PID_2022" (hex,
+        /// any case). On success the id is stored in <paramref name="hardwareID"/>; otherwise it is
+        /// left as it was and false is returned.
+        /// </summary>
+        public static bool TryParse(string text, ref HardwareID hardwareID)
+        {
+            Match match = text == null ? null : TextForm.Match(text);
+            if (match == null || !match.Success)
+                return false;
+
+            hardwareID = new HardwareID(
+                int.Parse(match.Groups[1].Value, NumberStyles.HexNumber, CultureInfo.InvariantCulture),
+                int.Parse(match.Groups[2].Value, NumberStyles.HexNumber, CultureInfo.InvariantCulture));
+            return true;
+        }
 
         public bool Equals(HardwareID other)
         {

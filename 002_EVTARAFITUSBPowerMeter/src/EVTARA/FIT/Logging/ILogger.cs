@@ -8,11 +8,12 @@ namespace EVTARA.FIT.Logging
     public interface ILogger
     {
         string Name { get; }
+        void Trace(string format, params object[] args);
         void Debug(string format, params object[] args);
         void Info(string format, params object[] args);
         void Warn(string format, params object[] args);
         void Warn(string message, Exception exception);
-        void Error(string message);
+        void Error(string format, params object[] args);
         void Error(string message, Exception exception);
     }
 }

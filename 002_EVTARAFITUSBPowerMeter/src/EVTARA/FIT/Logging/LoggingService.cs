@@ -7,6 +7,10 @@ namespace EVTARA.FIT.Logging
 {
     public enum LogLevel
     {
+        /// <summary>
+        /// Each message on a link, and the like.
+        /// </summary>
+        Trace,
         Debug,
         Info,
         Warn,
@@ -54,11 +58,12 @@ namespace EVTARA.FIT.Logging
 
             public string Name { get; private set; }
 
+            public void Trace(string format, params object[] args) { Write(LogLevel.Trace, format, args, null); }
             public void Debug(string format, params object[] args) { Write(LogLevel.Debug, format, args, null); }
             public void Info(string format, params object[] args) { Write(LogLevel.Info, format, args, null); }
             public void Warn(string format, params object[] args) { Write(LogLevel.Warn, format, args, null); }
             public void Warn(string message, Exception exception) { Write(LogLevel.Warn, message, null, exception); }
-            public void Error(string message) { Write(LogLevel.Error, message, null, null); }
+            public void Error(string format, params object[] args) { Write(LogLevel.Error, format, args, null); }
             public void Error(string message, Exception exception) { Write(LogLevel.Error, message, null, exception); }
 
             void Write(LogLevel level, string format, object[] args, Exception exception)
@@ -67,7 +72,7 @@ namespace EVTARA.FIT.Logging
                 string text = args != null && args.Length > 0
                     ? String.Format(CultureInfo.InvariantCulture, format, args) : format;
                 if (exception != null) text += " " + exception;
-                Trace.WriteLine(String.Format(CultureInfo.InvariantCulture, "{0:HH:mm:ss.fff} {1} {2}: {3}",
+                System.Diagnostics.Trace.WriteLine(String.Format(CultureInfo.InvariantCulture, "{0:HH:mm:ss.fff} {1} {2}: {3}",
                     DateTime.Now, level.ToString().ToUpperInvariant(), Name, text));
             }
         }

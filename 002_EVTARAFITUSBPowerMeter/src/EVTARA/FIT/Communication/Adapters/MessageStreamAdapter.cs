@@ -27,7 +27,6 @@ namespace EVTARA.FIT.Communication.Adapters
         {
             _innerStream = innerStream;
             _innerStream.MessageReceived += innerStream_MessageReceived;
-            _innerStream.MessageSent += innerStream_MessageSent;
             _innerStream.Disposed += innerStream_Disposed;
         }
 
@@ -75,13 +74,6 @@ namespace EVTARA.FIT.Communication.Adapters
             OnInnerMessageReceived(msg);
         }
 
-        void innerStream_MessageSent(object sender, byte[] msg)
-        {
-            var sent = MessageSent;
-            if (sent != null)
-                sent(this, msg);
-        }
-
         void innerStream_Disposed(object sender, EventArgs e)
         {
             Close(false);
@@ -96,7 +88,6 @@ namespace EVTARA.FIT.Communication.Adapters
             }
 
             _innerStream.MessageReceived -= innerStream_MessageReceived;
-            _innerStream.MessageSent -= innerStream_MessageSent;
             _innerStream.Disposed -= innerStream_Disposed;
             if (disposeInner)
                 _innerStream.Dispose();
@@ -143,11 +134,6 @@ namespace EVTARA.FIT.Communication.Adapters
         }
 
         public event EventHandler45<byte[]> MessageReceived;
-
-        /// <summary>
-        /// Raised when the inner stream raises MessageSent.
-        /// </summary>
-        public event EventHandler45<byte[]> MessageSent;
 
         public event EventHandler Disposed;
 

@@ -11,5 +11,10 @@ namespace EVTARA.FIT.DotNetCommons.Threading
         /// Queues the delegate to the marshaller's thread and returns at once.
         /// </summary>
         void InvokeAsync(Delegate method, params object[] args);
+
+        /// <summary>
+        /// Queues the delegate, which takes no arguments, to the marshaller's thread.
+        /// </summary>
+        void DispatcherBeginInvoke(Delegate method);
     }
 }

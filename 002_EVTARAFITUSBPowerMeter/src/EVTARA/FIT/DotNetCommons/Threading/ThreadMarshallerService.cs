@@ -58,6 +58,11 @@ namespace EVTARA.FIT.DotNetCommons.Threading
             {
                 LoopControl.BeginInvoke(method, args);
             }
+
+            public void DispatcherBeginInvoke(Delegate method)
+            {
+                LoopControl.BeginInvoke(method);
+            }
         }
     }
 }

@@ -1,0 +1,12 @@
+using EVTARA.FIT.Devices.Firmware;
+
+namespace EVTARA.FIT.SmartClassFiber.Firmware
+{
+    /// <summary>
+    /// A P5000i factory reset package: a P5000i firmware package whose hex is flashed before the
+    /// device is told to finalize the reset. Callers reach GetHex through IP5000iFirmwarePackage.
+    /// </summary>
+    public interface IP5000iFactoryResetPackage : IFirmwarePackage, IP5000iFirmwarePackageInfo, IFactoryResetPackageInfo
+    {
+    }
+}
