@@ -1,8 +1,10 @@
 using System;
 using System.Linq;
 using System.Threading;
+using EVTARA.FIT.Communication.Discovery;
 using EVTARA.FIT.Devices;
 using EVTARA.FIT.DotNetCommons;
+using EVTARA.FIT.SmartClassFiber;
 using EVTARA.FIT.USBPowerMeter;
 using Simulators;
 
@@ -11,12 +13,21 @@ namespace Example
     /// <summary>
     /// The library's example: the caller's part. It builds the discovery chain, waits for a power
     /// meter, creates its host, prints its identity, sets a wavelength and prints a few readings.
-    /// With --simulate-meter it first attaches a simulated meter.
+    /// With --simulate-meter it first attaches a simulated meter. With --scf (or --simulate-scf,
+    /// which first starts a simulated SCF device) it finds SCF devices instead.
     /// </summary>
     static class Program
     {
+        /// <summary>
+        /// The TCP port of this machine that SCF devices connect in to.
+        /// </summary>
+        const int ScfPort = 5002;
+
         static int Main(string[] args)
         {
+            if (args.Contains("--scf") || args.Contains("--simulate-scf"))
+                return FindScfDevices(args.Contains("--simulate-scf"));
+
             SimulatedMeter simulatedMeter = null;
             if (args.Contains("--simulate-meter"))
             {
@@ -64,6 +75,62 @@ namespace Example
 
             if (simulatedMeter != null)
                 simulatedMeter.Dispose();
+            return 0;
+        }
+
+        /// <summary>
+        /// Finds SCF devices on the USB serial ports and on a TCP port of this machine, identifies
+        /// each link, merges the links of each device and prints each device's identity.
+        /// </summary>
+        static int FindScfDevices(bool simulate)
+        {
+            var ids = HardwareIDs.Dolphin.Concat(HardwareIDs.Orca).Concat(HardwareIDs.Sturgeon).Concat(HardwareIDs.Tantor)
+                .Concat(HardwareIDs.Pacu).Concat(HardwareIDs.Sidewinder).Concat(HardwareIDs.Viper).Concat(HardwareIDs.Raven);
+            using (var usb = new COMPortStreamDiscovery(ids))
+            using (var tcp = new TCPDeviceStreamDiscovery(ScfPort, "127.0.0.1"))
+            {
+                var links = new DiscoveryHelper<SCFBinaryMsgStream, string>(s => s.ConnectionString);
+                foreach (var identified in new[] { new SCFBinaryMsgStreamDiscovery(usb), new SCFBinaryMsgStreamDiscovery(tcp) })
+                {
+                    foreach (var link in identified.GetAvailableItems())
+                        links.AddItem(link);
+                    identified.ItemArrived += (s, e) => links.AddItem(e);
+                    identified.ItemRemoved += (s, e) => links.RemoveItem(e);
+                }
+                var devices = new SCFCompositeStreamDiscovery(links);
+                var arrived = new ManualResetEvent(false);
+                devices.ItemArrived += (s, e) => arrived.Set();
+
+                SimulatedScfDevice simulatedDevice = null;
+                if (simulate)
+                {
+                    simulatedDevice = new SimulatedScfDevice("FVAi-2400", "FV24-000123", "3.1.4.15", HardwareIDs.Sturgeon.First());
+                    simulatedDevice.AttachUsb();
+                    simulatedDevice.ConnectTcp(ScfPort);
+                }
+
+                // Waits for a device, then a little longer for its other links and other devices.
+                if (!devices.GetAvailableItems().Any() && !arrived.WaitOne(10000))
+                {
+                    Console.WriteLine("No SCF device found.");
+                    return 1;
+                }
+                Thread.Sleep(2000);
+                foreach (SCFCompositeStream device in devices.GetAvailableItems())
+                {
+                    Console.WriteLine("Serial number:    {0}", device.SerialNumber);
+                    Console.WriteLine("Model:            {0} ({1}, {2} family)", device.Model, device.DeviceType, device.DeviceFamily);
+                    Console.WriteLine("Firmware:         {0}", device.FirmwareVersion);
+                    Console.WriteLine("Links:            {0}", SCFUtils.FormatConnectionType(device.ConnectionType));
+                    if (device.USBStream != null)
+                        Console.WriteLine("  USB serial port {0}", device.USBStream.ConnectionString);
+                    if (device.TCPStream != null)
+                        Console.WriteLine("  TCP             {0}", device.TCPStream.ConnectionString);
+                }
+
+                if (simulatedDevice != null)
+                    simulatedDevice.Dispose();
+            }
             return 0;
         }
     }

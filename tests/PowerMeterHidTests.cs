@@ -71,15 +71,16 @@ namespace Tests
 
                 Assert.True(disco.AddResurrectionCandidate(devInterface.ConnectionPathID));
                 session.Meter.Detach();
-                MeterSession.WaitFor(() => !session.StreamDiscovery.GetAvailableItems().Any());
-                Assert.False(devInterface.IsConnected);
+                MeterSession.WaitFor(() => !session.StreamDiscovery.GetAvailableItems().Any() && !devInterface.IsConnected);
                 Assert.Same(devInterface, disco.GetAvailableItems().Single());
 
                 session.Meter.FirmwareVersion = new Version(1, 3, 0);
                 session.Meter.Attach();
                 Assert.True(reconnected.WaitOne(5000));
                 Assert.Same(devInterface, disco.GetAvailableItems().Single());
-                Assert.Equal(new Version(1, 3, 0), session.Host.FirmwareVersion);
+                Version firmware;
+                Assert.True(session.Host.GetFirmwareVersion(WaitTimeOut.Default, out firmware));
+                Assert.Equal(new Version(1, 3, 0), firmware);
                 MeterSession.WaitFor(() => !disco.ResurrectionCandidates.Any());
 
                 // Without protection a removal drops the interface.

@@ -163,7 +163,7 @@ namespace EVTARA.FIT.SmartClassFiber
                 Logger.Debug("COM Port {0} already added", info.PortName);
         }
 
-        private void TryRemoveDevice(COMPortInfo info)
+        private void TryRemoveDevice(COMPortInfo info, COMPortStream stream = null)
         {
             UserActionsLogger.Info("Device removed: USB {0}, {1}", info.PortName, info.HardwareID);
 
@@ -171,7 +171,7 @@ namespace EVTARA.FIT.SmartClassFiber
             
             // GetStream creates and caches a stream if the port was unknown; the RemoveStream call
             // below disposes it again.
-            var stream = COMPortStreamDiscovery.GetStream(info.PortName, info.HardwareID);
+            stream = stream ?? COMPortStreamDiscovery.GetStream(info.PortName, info.HardwareID);
 
             if (stream != null && _availableCOMPorts.Remove(portName))
             {
@@ -200,10 +200,10 @@ namespace EVTARA.FIT.SmartClassFiber
             if ((sender as COMPortStream).Properties.Get("LostHeartbeat") is bool && (bool)(sender as COMPortStream).Properties.Get("LostHeartbeat"))
             {
                 var conString = (sender as COMPortStream).ConnectionString;
-                // Looked up before TryRemoveDevice, which removes the cache entry; by then
-                // _Stream_Disposed may already have removed it, giving default(HardwareID).
-                var id = COMPortStreamDiscovery.GetHardwareID(conString);
-                TryRemoveDevice(new COMPortInfo(conString, id));
+                // _Stream_Disposed (subscribed first) has already dropped the cache entry, so the
+                // id and the stream removed are the disposed stream's own.
+                var id = (sender as COMPortStream).Properties.Get("HardwareID") as HardwareID;
+                TryRemoveDevice(new COMPortInfo(conString, id), sender as COMPortStream);
             }
         }
 

@@ -27,10 +27,12 @@ namespace EVTARA.FIT.SmartClassFiber
         public SCFStringMsgSynchronizer(SCFStringMsgStream stream, EventWaitHandle abortAllWaitHandle)
         {
             _lock = new object();
-            _synchronizer = new MessageSynchronizer<SCFStringMessage, string, string>(stream, new CaseInsensitiveStringComparer());
-            _synchronizer.AbortAllWaitHandle = abortAllWaitHandle;
+            // Subscribed before the synchronizer, so a reply is gathered (or not) before it wakes
+            // the caller waiting for it, not into an accumulator the caller adds next.
             _stream = stream;
             _stream.MessageReceived += stream_MessageReceived;
+            _synchronizer = new MessageSynchronizer<SCFStringMessage, string, string>(stream, new CaseInsensitiveStringComparer());
+            _synchronizer.AbortAllWaitHandle = abortAllWaitHandle;
         }
 
         private void stream_MessageReceived(object sender, SCFStringMessage e)
