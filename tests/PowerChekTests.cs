@@ -19,16 +19,6 @@ namespace Tests
     {
         const uint Serial = 0x1A2B3C4D;
 
-        /// <summary>
-        /// The caller's list of Bluetooth streams.
-        /// </summary>
-        class BluetoothStreams : DiscoveryBase<IMessageStream<byte[]>, string>
-        {
-            public BluetoothStreams() : base(s => s.ConnectionString) { }
-            public void Add(IMessageStream<byte[]> stream) { AddItem(stream); }
-            public void Remove(IMessageStream<byte[]> stream) { RemoveItem(stream); }
-        }
-
         [Fact]
         public void U3_UsbAndBluetoothLinksOfOneMeterFormOneDevice()
         {
@@ -38,9 +28,10 @@ namespace Tests
                 meter.Attach();
                 meter.AttachBluetooth();
                 MeterSession.WaitFor(() => usb.GetAvailableItems().FirstOrDefault());
-                var bt = new BluetoothStreams();
+                // The caller's list of Bluetooth streams.
+                var bt = new DiscoveryHelper<IMessageStream<byte[]>, string>(s => s.ConnectionString);
                 var btStream = new PowerChekBTStream2(new BluetoothDeviceInfo(meter.BluetoothAddress));
-                bt.Add(btStream);
+                bt.AddItem(btStream);
                 var composites = new PowerChekCompositeStreamDiscovery(bt, usb);
                 var interfaces = new PCKDeviceInterfaceDiscovery(composites);
 
@@ -73,7 +64,7 @@ namespace Tests
                 var removed = new ManualResetEvent(false);
                 interfaces.ItemRemoved += (s, e) => removed.Set();
                 meter.Detach();
-                bt.Remove(btStream);
+                bt.RemoveItem(btStream);
                 Assert.True(removed.WaitOne(5000));
                 Assert.Empty(composites.GetAvailableItems());
                 btStream.Dispose();

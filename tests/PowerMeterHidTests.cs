@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using EVTARA.FIT.Communication;
+using EVTARA.FIT.Communication.Discovery;
 using EVTARA.FIT.Devices;
 using EVTARA.FIT.USBPowerMeter;
 using OSStubs;
@@ -21,11 +22,14 @@ namespace Tests
         {
             using (var discovery = new HIDByteStreamDiscovery(OPMHardwareIDs.Minnow))
             {
-                IDiscoveryEvents events = new IDiscoveryEvents(discovery);
+                var arrived = new List<IMessageStream<byte[]>>();
+                var removed = new List<IMessageStream<byte[]>>();
+                ((IDiscovery<IMessageStream<byte[]>>)discovery).ItemArrived += (s, e) => arrived.Add(e);
+                ((IDiscovery<IMessageStream<byte[]>>)discovery).ItemRemoved += (s, e) => removed.Add(e);
                 var other = SimulatedHidBus.Attach(0x04D8, 0x003D, 65, 65);
                 var meter = new SimulatedMeter(MeterSession.V1Serial, new Version(1, 0, 0), DeviceType.VP_60);
                 meter.Attach();
-                var stream = MeterSession.WaitFor(() => events.Arrived.FirstOrDefault());
+                var stream = MeterSession.WaitFor(() => arrived.FirstOrDefault());
                 Assert.Equal("Minnow", stream.Properties["StreamFormat"]);
                 Assert.Equal(DeviceFamily.Minnow, stream.Properties["DeviceFamily"]);
                 Assert.True(stream.IsOpen);
@@ -38,22 +42,10 @@ namespace Tests
                 Assert.Equal((byte)DeviceType.VP_60, reply[1]);
 
                 meter.Detach();
-                Assert.Same(stream, MeterSession.WaitFor(() => events.Removed.FirstOrDefault()));
+                Assert.Same(stream, MeterSession.WaitFor(() => removed.FirstOrDefault()));
                 MeterSession.WaitFor(() => stream.IsDisposed);
-                Assert.Single(events.Arrived);
+                Assert.Single(arrived);
                 SimulatedHidBus.Detach(other);
-            }
-        }
-
-        class IDiscoveryEvents
-        {
-            public List<IMessageStream<byte[]>> Arrived = new List<IMessageStream<byte[]>>();
-            public List<IMessageStream<byte[]>> Removed = new List<IMessageStream<byte[]>>();
-
-            public IDiscoveryEvents(EVTARA.FIT.Communication.Discovery.IDiscovery<IMessageStream<byte[]>> discovery)
-            {
-                discovery.ItemArrived += (s, e) => Arrived.Add(e);
-                discovery.ItemRemoved += (s, e) => Removed.Add(e);
             }
         }
 

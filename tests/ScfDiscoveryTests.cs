@@ -47,19 +47,6 @@ namespace Tests
         }
 
         /// <summary>
-        /// An in-process byte link: what one end sends, the other end receives.
-        /// </summary>
-        class PipeEnd : StreamController<byte[]>
-        {
-            public PipeEnd Other;
-
-            protected override void HandleSentMessage(byte[] msg)
-            {
-                Other.RaiseMessageReceived(msg);
-            }
-        }
-
-        /// <summary>
         /// Lets the application read settings but not write them.
         /// </summary>
         class ReadOnlyInterceptor : SCFBinaryMsgStreamInterceptor
@@ -353,8 +340,8 @@ namespace Tests
             {
                 device.ConnectTcp(port);
                 var deviceStream = MeterSession.WaitFor(() => tcp.GetAvailableItems().FirstOrDefault());
-                var application = new PipeEnd();
-                application.Other = new PipeEnd { Other = application };
+                var application = new ScfProtocolTests.Wire();
+                application.Other = new ScfProtocolTests.Wire { Other = application };
                 new ReadOnlyInterceptor(deviceStream, application.Other);
 
                 var session = new SCFGenericDevice2(SCFBinaryMsgStream.Get(application));

@@ -20,15 +20,18 @@ namespace Tests
     public class ScfProtocolTests
     {
         /// <summary>
-        /// A byte link: what is sent is kept, what is fed comes in.
+        /// A byte link: what is sent is kept (and fed to the other end, if any), what is fed comes in.
         /// </summary>
-        class Wire : StreamController<byte[]>
+        internal class Wire : StreamController<byte[]>
         {
             public readonly List<byte[]> Sent = new List<byte[]>();
+            public Wire Other;
 
             protected override void HandleSentMessage(byte[] msg)
             {
                 Sent.Add(msg);
+                if (Other != null)
+                    Other.Feed(msg);
             }
 
             public void Feed(params byte[][] chunks)
@@ -167,7 +170,8 @@ namespace Tests
             device.Script["MOD"] = new[] { "MOD = FVAi-2400" };
             device.Script["CAL"] = new[] { "CAL 0 NAME = \"SM\"", "CAL 1 NAME = \"MM\"", "VID = ON" };
             device.Script["ECH CAL_DONE"] = new[] { "ECH = CAL_DONE" };
-            var sync = new SCFStringMsgSynchronizer(new SCFStringMsgStream(device));
+            var abort = new ManualResetEvent(false);
+            var sync = new SCFStringMsgSynchronizer(new SCFStringMsgStream(device), abort);
 
             SCFCmdResponse model = sync.SendAndReceive("mod", 2000);
             Assert.False(model.TimedOut);
@@ -177,9 +181,13 @@ namespace Tests
             Assert.False(cals.TimedOut);
             Assert.Equal(new[] { "\"SM\"", "\"MM\"" }, cals.Responses.Select(r => r.Response));
 
-            SCFCmdResponse silent = sync.SendAndReceive("SNO", 200);
+            // A command without reply: the abort handle ends the wait at once, as timed out.
+            ThreadPool.QueueUserWorkItem(_ => { Thread.Sleep(200); abort.Set(); });
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            SCFCmdResponse silent = sync.SendAndReceive("SNO", 10000);
             Assert.True(silent.TimedOut);
             Assert.Null(silent.Response);
+            Assert.True(watch.ElapsedMilliseconds < 5000);
         }
 
         [Fact]

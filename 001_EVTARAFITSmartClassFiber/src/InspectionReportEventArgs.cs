@@ -1,17 +1,15 @@
-using System;
+using EVTARA.FIT.DotNetCommons;
 
 namespace EVTARA.FIT.SmartClassFiber
 {
     /// <summary>
-    /// Carries the XML report of an inspection run.
+    /// Carries the XML report of an inspection run as its Value.
     /// </summary>
-    public class InspectionReportEventArgs : EventArgs
+    public class InspectionReportEventArgs : EventArgs<string>
     {
         public InspectionReportEventArgs(string reportXml)
+            : base(reportXml)
         {
-            ReportXml = reportXml;
         }
-
-        public string ReportXml { get; private set; }
     }
 }

@@ -18,8 +18,6 @@ namespace EVTARA.FIT.USBPowerMeter.LocalInterfaceMessageParsers
         public const string AutoFocusOnInsert = "AutoFocusOnInsert";
         public const string AutoFocusOnInsertComplete = "AutoFocusOnInsertComplete";
         public const string AutoLightCalEnabled = "AutoLightCalEnabled";
-        public const string AutoOffOnBattery = "AutoOffOnBattery";
-        public const string AutoOffOnPower = "AutoOffOnPower";
         public const string AutoOff_OnBattery = "AutoOff_OnBattery";
         public const string AutoOff_OnPower = "AutoOff_OnPower";
         public const string AutoPanX = "AutoPanX";
@@ -109,7 +107,6 @@ namespace EVTARA.FIT.USBPowerMeter.LocalInterfaceMessageParsers
         public const string InspectOutsideZones = "InspectOutsideZones";
         public const string InspectionResult = "InspectionResult";
         public const string InspectionResultProgress = "InspectionResultProgress";
-        public const string IsAutoCalEnabled = "IsAutoCalEnabled";
         public const string IsAutoWavelength = "IsAutoWavelength";
         public const string IsNoAnalogBufeo = "IsNoAnalogBufeo";
         public const string IsOPMConnected = "IsOPMConnected";
@@ -164,14 +161,10 @@ namespace EVTARA.FIT.USBPowerMeter.LocalInterfaceMessageParsers
         public const string SaveStarted = "SaveStarted";
         public const string SaveStrings = "SaveStrings";
         public const string SaveUpload = "SaveUpload";
-        public const string ScreensaverOnBattery = "ScreensaverOnBattery";
-        public const string ScreensaverOnPower = "ScreensaverOnPower";
         public const string Screensaver_OnBattery = "Screensaver_OnBattery";
         public const string Screensaver_OnPower = "Screensaver_OnPower";
         public const string SelectCalibration = "SelectCalibration";
         public const string SelectedCalibrationIndex = "SelectedCalibrationIndex";
-        public const string SelectedConnectorHandle = "SelectedConnectorHandle";
-        public const string SelectedProfileHandle = "SelectedProfileHandle";
         public const string SendCalCommand = "SendCalCommand";
         public const string SendFocus = "SendFocus";
         public const string SendUpperCalCommand = "SendUpperCalCommand";
@@ -214,7 +207,6 @@ namespace EVTARA.FIT.USBPowerMeter.LocalInterfaceMessageParsers
         public const string UploadRequest = "UploadRequest";
         public const string Video = "Video";
         public const string VideoFrame = "VideoFrame";
-        public const string VideoState = "VideoState";
         public const string Wavelength = "Wavelength";
         public const string YellowThreshold = "YellowThreshold";
     }

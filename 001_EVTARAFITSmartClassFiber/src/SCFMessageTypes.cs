@@ -120,7 +120,6 @@ namespace EVTARA.FIT.SmartClassFiber
 
             // Camera and video
             { InterfaceMessageMap.Video, SCFDeviceCommands.Video },
-            { InterfaceMessageMap.VideoState, SCFDeviceCommands.Video },
             { InterfaceMessageMap.Capture, SCFDeviceCommands.Capture },
             { InterfaceMessageMap.Exposure, CalParams.LowMagExpLive },
             { InterfaceMessageMap.HighExposure, CalParams.HighMagExpLive },
@@ -170,9 +169,6 @@ namespace EVTARA.FIT.SmartClassFiber
             { InterfaceMessageMap.SelectedCalibrationIndex, SCFDeviceCommands.SelectCalibration },
             { InterfaceMessageMap.AutoLightCalEnabled, SCFDeviceCommands.AutoLightCal },
             { InterfaceMessageMap.AutoSizeAndLightCalEnabled, SCFDeviceCommands.AutoSizeAndLightCal },
-            // Reading the setting asks the lighting form; BTMDeviceHost sets it under the
-            // family's own name above.
-            { InterfaceMessageMap.IsAutoCalEnabled, SCFDeviceCommands.AutoLightCal },
 
             // Inspection
             { InterfaceMessageMap.TestFiber, SCFDeviceCommands.Test },
@@ -210,13 +206,9 @@ namespace EVTARA.FIT.SmartClassFiber
             { InterfaceMessageMap.BatteryLevelVolts, SCFDeviceCommands.BatteryVolts },
             { InterfaceMessageMap.BatteryChargeState, SCFDeviceCommands.BatteryChargeState },
             { InterfaceMessageMap.BatteryHealth, SCFDeviceCommands.BatteryHealth },
-            { InterfaceMessageMap.AutoOffOnBattery, SCFDeviceCommands.Timeout + " 0 AUTOOFF" },
             { InterfaceMessageMap.AutoOff_OnBattery, SCFDeviceCommands.Timeout + " 0 AUTOOFF" },
-            { InterfaceMessageMap.AutoOffOnPower, SCFDeviceCommands.Timeout + " 1 AUTOOFF" },
             { InterfaceMessageMap.AutoOff_OnPower, SCFDeviceCommands.Timeout + " 1 AUTOOFF" },
-            { InterfaceMessageMap.ScreensaverOnBattery, SCFDeviceCommands.Timeout + " 0 SCREENSAVER" },
             { InterfaceMessageMap.Screensaver_OnBattery, SCFDeviceCommands.Timeout + " 0 SCREENSAVER" },
-            { InterfaceMessageMap.ScreensaverOnPower, SCFDeviceCommands.Timeout + " 1 SCREENSAVER" },
             { InterfaceMessageMap.Screensaver_OnPower, SCFDeviceCommands.Timeout + " 1 SCREENSAVER" },
 
             // Stored images
@@ -235,7 +227,6 @@ namespace EVTARA.FIT.SmartClassFiber
             { InterfaceMessageMap.ProfilePut, SCFDeviceCommands.Profiles + " SAVEUPL" },
             { InterfaceMessageMap.ProfileDelete, SCFDeviceCommands.Profiles + " DEL" },
             { InterfaceMessageMap.AppliedProfile, SCFDeviceCommands.Profiles + " APPLY" },
-            { InterfaceMessageMap.SelectedProfileHandle, SCFDeviceCommands.Profiles + " APPLY" },
 
             // Connector definitions and the connector test
             { InterfaceMessageMap.ConnectorMap, SCFDeviceCommands.Connector },
@@ -244,7 +235,6 @@ namespace EVTARA.FIT.SmartClassFiber
             { InterfaceMessageMap.ConnectorPut, SCFDeviceCommands.Connector + " SAVEUPL" },
             { InterfaceMessageMap.ConnectorDelete, SCFDeviceCommands.Connector + " DEL" },
             { InterfaceMessageMap.ConnectorHandle, SCFDeviceCommands.Connector + " APPLY" },
-            { InterfaceMessageMap.SelectedConnectorHandle, SCFDeviceCommands.Connector + " APPLY" },
             { InterfaceMessageMap.GetConnectorTest, SCFDeviceCommands.ConnectorTestStatus + " GET" },
             { InterfaceMessageMap.GetConnectorImage, SCFDeviceCommands.ConnectorTestStatus + " SENDSTITCH" },
 
@@ -280,15 +270,13 @@ namespace EVTARA.FIT.SmartClassFiber
         /// The interface message name of each SmartFiberMessageTypes name: the field's own name
         /// (e.g. SmartFiberMessageTypes.Exposure is "Exposure").
         /// </summary>
-        public static readonly IDictionary<MessageType, string> LegacyNamesMap =
-            new Dictionary<MessageType, string>(SmartFiberMessageTypes.NamesMap);
+        public static readonly IDictionary<MessageType, string> LegacyNamesMap = SmartFiberMessageTypes.NamesMap;
 
         /// <summary>
         /// The reverse of <see cref="LegacyNamesMap"/>: the SmartFiberMessageTypes name of an
         /// interface message name, for the names that have one.
         /// </summary>
-        public static readonly IDictionary<string, MessageType> ReverseLegacyNamesMap =
-            new Dictionary<string, MessageType>(SmartFiberMessageTypes.ReverseNamesMap);
+        public static readonly IDictionary<string, MessageType> ReverseLegacyNamesMap = SmartFiberMessageTypes.ReverseNamesMap;
 
         #endregion
     }

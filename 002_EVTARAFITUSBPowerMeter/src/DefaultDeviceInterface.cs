@@ -97,7 +97,7 @@ namespace EVTARA.FIT.USBPowerMeter
         #endregion
 
         #region IOPMDeviceInterface Members
-        public virtual bool PerformUnlock
+        public bool PerformUnlock
         {
             get { return true; }
         }
@@ -112,7 +112,7 @@ namespace EVTARA.FIT.USBPowerMeter
             get { return false; }
         }
 
-        public virtual string SerialNumber { get; set; }
+        public string SerialNumber { get; set; }
 
         public event EventHandler Reconnected;
         public event EventHandler<ExceptionEventArgs> InputProcException;
@@ -176,7 +176,7 @@ namespace EVTARA.FIT.USBPowerMeter
         /// <summary>
         /// "HID": the host asks the device for its type to name the model.
         /// </summary>
-        public virtual string ModelInfo
+        public string ModelInfo
         {
             get { return "HID"; }
         }

@@ -36,6 +36,21 @@ namespace EVTARA.FIT.USBPowerMeter
             { 1625, 0x61 },
         };
 
+        /// <summary>
+        /// The replies whose second byte is a flag or a success, and the messages they stand for.
+        /// </summary>
+        static readonly Dictionary<byte, string> BoolReplies = new Dictionary<byte, string>
+        {
+            { DeviceMessageIDs.SetAutoWaveMode_Resp, "AutoWavelengthMode" },
+            { DeviceMessageIDs.AddWavelength_Resp, "AddStoredWavelength" },
+            { DeviceMessageIDs.DelWavelength_Resp, "DelStoredWavelength" },
+            { DeviceMessageIDs.SetPermMode_Resp, "PermPowerMode" },
+            { DeviceMessageIDs.SetDBMode, "IsRefMode" },
+            { DeviceMessageIDs.SetReference, "SetReference" },
+            { DeviceMessageIDs.Unlock_Resp, "Unlock" },
+            { DeviceMessageIDs.ClearStoredValues_Resp, "ClearStoredValues" },
+        };
+
         private CalibrationValues _calValues;
 
         public MinnowDeviceInterface(IMessageStream<byte[]> stream, MinnowDeviceInterfaceDiscovery2 discovery)
@@ -72,14 +87,12 @@ namespace EVTARA.FIT.USBPowerMeter
                     return data == null ? Message(DeviceMessageIDs.GetWavelength)
                         : Message(DeviceMessageIDs.SetWavelength, UInt16Bytes((int)data));
                 case "SetAutoWaveMode":
-                    return data == null ? Message(DeviceMessageIDs.SetAutoWaveMode, GetValueOp)
-                        : Message(DeviceMessageIDs.SetAutoWaveMode, SetValueOp, BoolByte(data));
+                    return GetOrSetBool(DeviceMessageIDs.SetAutoWaveMode, data);
                 case "Threshold":
                     return data == null ? Message(DeviceMessageIDs.GetThreshold)
                         : Message(DeviceMessageIDs.SetThreshold, FloatBytes((double)data));
                 case "SetPermMode":
-                    return data == null ? Message(DeviceMessageIDs.SetPermMode, GetValueOp)
-                        : Message(DeviceMessageIDs.SetPermMode, SetValueOp, BoolByte(data));
+                    return GetOrSetBool(DeviceMessageIDs.SetPermMode, data);
                 case "StoredWavelengths":
                     return data == null ? Message(DeviceMessageIDs.GetDeviceWavlengths) : null;
                 case "AddStoredWavelength":
@@ -93,8 +106,7 @@ namespace EVTARA.FIT.USBPowerMeter
                 case "StoredValue":
                     return Message(DeviceMessageIDs.GetStoredValue, (byte)data);
                 case "IsRefMode":
-                    return data == null ? Message(DeviceMessageIDs.SetDBMode, GetValueOp)
-                        : Message(DeviceMessageIDs.SetDBMode, SetValueOp, BoolByte(data));
+                    return GetOrSetBool(DeviceMessageIDs.SetDBMode, data);
                 case "SetReference":
                     return Message(DeviceMessageIDs.SetReference);
                 case "SendCalCommand":
@@ -152,9 +164,12 @@ namespace EVTARA.FIT.USBPowerMeter
             return BitConverter.GetBytes((float)value);
         }
 
-        static byte BoolByte(object value)
+        /// <summary>
+        /// A get (no data) or a set of a bool property whose get and set share one ID.
+        /// </summary>
+        static byte[] GetOrSetBool(byte id, object data)
         {
-            return (bool)value ? (byte)1 : (byte)0;
+            return data == null ? Message(id, GetValueOp) : Message(id, SetValueOp, (bool)data ? (byte)1 : (byte)0);
         }
         #endregion
 
@@ -164,6 +179,12 @@ namespace EVTARA.FIT.USBPowerMeter
             var result = new List<InterfaceMessage>();
             if (msg == null || msg.Length == 0)
                 return result;
+            string boolReply;
+            if (BoolReplies.TryGetValue(msg[0], out boolReply))
+            {
+                result.Add(new InterfaceMessage(boolReply, msg[1] != 0));
+                return result;
+            }
             switch (msg[0])
             {
                 case DeviceMessageIDs.GetReadingValues_Resp:
@@ -171,15 +192,6 @@ namespace EVTARA.FIT.USBPowerMeter
                     break;
                 case DeviceMessageIDs.GetWavelength_Resp:
                     result.Add(new InterfaceMessage("Wavelength", (int)BitConverter.ToUInt16(msg, 1)));
-                    break;
-                case DeviceMessageIDs.SetAutoWaveMode_Resp:
-                    result.Add(new InterfaceMessage("AutoWavelengthMode", msg[1] != 0));
-                    break;
-                case DeviceMessageIDs.AddWavelength_Resp:
-                    result.Add(new InterfaceMessage("AddStoredWavelength", msg[1] != 0));
-                    break;
-                case DeviceMessageIDs.DelWavelength_Resp:
-                    result.Add(new InterfaceMessage("DelStoredWavelength", msg[1] != 0));
                     break;
                 case DeviceMessageIDs.GetDeviceWavlengths_Resp:
                     // The count, then each wavelength.
@@ -191,9 +203,6 @@ namespace EVTARA.FIT.USBPowerMeter
                     }
                     result.Add(new InterfaceMessage("StoredWavelengths", wavelengths));
                     break;
-                case DeviceMessageIDs.SetPermMode_Resp:
-                    result.Add(new InterfaceMessage("PermPowerMode", msg[1] != 0));
-                    break;
                 case DeviceMessageIDs.ButtonRelease_Resp:
                     result.Add(new InterfaceMessage("ButtonRelease", true));
                     break;
@@ -202,12 +211,6 @@ namespace EVTARA.FIT.USBPowerMeter
                     break;
                 case DeviceMessageIDs.GetThreshold_Resp:
                     result.Add(new InterfaceMessage("Threshold", (double)BitConverter.ToSingle(msg, 1)));
-                    break;
-                case DeviceMessageIDs.SetDBMode:
-                    result.Add(new InterfaceMessage("IsRefMode", msg[1] != 0));
-                    break;
-                case DeviceMessageIDs.SetReference:
-                    result.Add(new InterfaceMessage("SetReference", msg[1] != 0));
                     break;
                 case DeviceMessageIDs.HPWavCal:
                     result.Add(new InterfaceMessage("SendUpperCalCommand", new UpperResistorCalibrationInfo((int)msg[1])));
@@ -236,14 +239,8 @@ namespace EVTARA.FIT.USBPowerMeter
                 case DeviceMessageIDs.GetUnlockChallenge_Resp:
                     result.Add(new InterfaceMessage("UnlockChallenge", Slice(msg, 1, 8)));
                     break;
-                case DeviceMessageIDs.Unlock_Resp:
-                    result.Add(new InterfaceMessage("Unlock", msg[1] != 0));
-                    break;
                 case DeviceMessageIDs.GetStoredValueCount_Resp:
                     result.Add(new InterfaceMessage("StoredValueCount", (int)BitConverter.ToUInt16(msg, 1)));
-                    break;
-                case DeviceMessageIDs.ClearStoredValues_Resp:
-                    result.Add(new InterfaceMessage("ClearStoredValues", msg[1] != 0));
                     break;
                 case DeviceMessageIDs.GetStoredValue_Resp:
                     // Byte 1 is the index of the record.

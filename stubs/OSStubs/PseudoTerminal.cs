@@ -12,8 +12,8 @@ namespace OSStubs
     /// <summary>
     /// A pseudo-terminal in raw mode (VMIN=1, VTIME=0). The host opens <see cref="SlavePath"/>; the
     /// simulated device reads and writes the master side through <see cref="Read"/>,
-    /// <see cref="Write"/>, <see cref="ReadReport"/> and <see cref="WriteReport"/>, which go to the
-    /// file descriptor unbuffered, so one thread may read while another writes.
+    /// <see cref="ReadReport"/> and <see cref="Write"/>, which go to the file descriptor
+    /// unbuffered, so one thread may read while another writes.
     /// </summary>
     public sealed class PseudoTerminal : IDisposable
     {
@@ -162,16 +162,6 @@ namespace OSStubs
         public string SlavePath { get; private set; }
 
         /// <summary>
-        /// The master side. Its handle is exposed, so Mono does not buffer it, but a read on it
-        /// blocks until data comes even when the terminal is disposed: the Read methods of this
-        /// class do not.
-        /// </summary>
-        public FileStream Master
-        {
-            get { return _master; }
-        }
-
-        /// <summary>
         /// Reads what the host wrote: waits for at least one byte and returns how many were read
         /// (at most count), or 0 once the terminal is disposed.
         /// </summary>
@@ -240,14 +230,6 @@ namespace OSStubs
                     count -= (int)n;
                 }
             }
-        }
-
-        /// <summary>
-        /// Writes the whole report in one call, so the host's read of that length gets it whole.
-        /// </summary>
-        public void WriteReport(byte[] report)
-        {
-            Write(report, 0, report.Length);
         }
 
         /// <summary>

@@ -15,6 +15,11 @@ namespace Simulators
     {
         const byte GetOp = 0;
 
+        /// <summary>
+        /// The wavelength calibration store commands, in the order the calibration values are sent.
+        /// </summary>
+        static readonly byte[] WaveCalIDs = { 0x5A, 0x5B, 0x5C, 0x60, 0x61 };
+
         readonly object _lock = new object();
         readonly Dictionary<int, double> _inputPower = new Dictionary<int, double>();
         readonly Random _random = new Random();
@@ -101,7 +106,7 @@ namespace Simulators
         protected void StartReadings()
         {
             if (_readingTimer == null)
-                _readingTimer = new Timer(o => SendReading(), null, ReadingIntervalMs, ReadingIntervalMs);
+                _readingTimer = new Timer(o => { lock (_lock) SendReading(); }, null, ReadingIntervalMs, ReadingIntervalMs);
         }
 
         public void Detach()
@@ -139,13 +144,7 @@ namespace Simulators
 
         protected void Send(byte id, params object[] parts)
         {
-            var msg = new List<byte> { id };
-            foreach (var part in parts)
-            {
-                if (part is byte[]) msg.AddRange((byte[])part);
-                else msg.Add(Convert.ToByte(part));
-            }
-            Transmit(msg.ToArray());
+            Transmit(Bytes(id, Bytes(parts)));
         }
 
         /// <summary>
@@ -172,12 +171,7 @@ namespace Simulators
         #endregion
 
         #region Messages
-        void SendReading()
-        {
-            lock (_lock) Send(DeviceMessageIDs.GetReadingValues_Resp, ReadingBytes());
-        }
-
-        protected void SendReadingNow()
+        protected void SendReading()
         {
             Send(DeviceMessageIDs.GetReadingValues_Resp, ReadingBytes());
         }
@@ -207,7 +201,7 @@ namespace Simulators
             switch (id)
             {
                 case DeviceMessageIDs.GetReadingValues:
-                    Send(DeviceMessageIDs.GetReadingValues_Resp, ReadingBytes());
+                    SendReading();
                     break;
                 case DeviceMessageIDs.GetFirmwareVer:
                     Send(DeviceMessageIDs.GetFirmwareVer_Resp, VersionBytes(FirmwareVersion));
@@ -298,11 +292,10 @@ namespace Simulators
                     for (int part = 0; part < 4; part++)
                         Send((byte)(DeviceMessageIDs.ResistorCalValuesPart1 + part),
                             Single(ResistorCalibration[2 * part]), Single(ResistorCalibration[2 * part + 1]));
-                    var waveCalIDs = new byte[] { 0x5A, 0x5B, 0x5C, 0x60, 0x61 };
-                    for (int part = 0; part < waveCalIDs.Length; part++)
+                    for (int part = 0; part < WaveCalIDs.Length; part++)
                     {
                         double value;
-                        WavelengthCalibration.TryGetValue(waveCalIDs[part], out value);
+                        WavelengthCalibration.TryGetValue(WaveCalIDs[part], out value);
                         Send((byte)(DeviceMessageIDs.WavelengthCalValuesPart1 + part), Single(value));
                     }
                     break;
@@ -319,7 +312,7 @@ namespace Simulators
                         ResistorCalibration[id - DeviceMessageIDs.StoreFirstValue] = BitConverter.ToSingle(msg, 1);
                         Send(id, msg.Skip(1).Take(4).ToArray());
                     }
-                    else if (id == 0x5A || id == 0x5B || id == 0x5C || id == 0x60 || id == 0x61)
+                    else if (WaveCalIDs.Contains(id))
                     {
                         WavelengthCalibration[id] = BitConverter.ToSingle(msg, 1);
                         Send(id, 0, msg.Skip(1).Take(4).ToArray());
@@ -434,7 +427,7 @@ namespace Simulators
 
         static byte[] Bytes(params object[] parts)
         {
-            return parts.SelectMany(p => p is byte[] ? (byte[])p : new[] { (byte)p }).ToArray();
+            return parts.SelectMany(p => p is byte[] ? (byte[])p : new[] { Convert.ToByte(p) }).ToArray();
         }
         #endregion
     }

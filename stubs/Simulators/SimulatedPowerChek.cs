@@ -42,8 +42,7 @@ namespace Simulators
         {
             _listener = new TcpListener(IPAddress.Loopback, 0);
             _listener.Start();
-            SimulatedBluetoothDevices.Register(BluetoothAddress, "PowerChek", (uint)PowerChekBTStream2.POWERCHEK_COD,
-                ((IPEndPoint)_listener.LocalEndpoint).Port);
+            SimulatedBluetoothDevices.Register(BluetoothAddress, ((IPEndPoint)_listener.LocalEndpoint).Port);
             var listener = _listener;
             new Thread(() => ServeBluetooth(listener)) { IsBackground = true, Name = "SimulatedPowerChek BT" }.Start();
             StartReadings();
@@ -134,7 +133,7 @@ namespace Simulators
                     Send(msg[0], 0, BitConverter.GetBytes(PcbaSerialNumber));
                     break;
                 case PowerChekMessageIDs.GetReadingValues:
-                    SendReadingNow();
+                    SendReading();
                     break;
                 case PowerChekMessageIDs.GetSelectedTip:
                     Send(msg[0], (byte)SelectedTip);

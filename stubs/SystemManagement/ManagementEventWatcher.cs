@@ -49,9 +49,7 @@ namespace System.Management
             var target = new ManagementBaseObject(
                 new PropertyData("Antecedent", @"\\.\" + _scope.Path + @":Win32_USBController.DeviceID=""PCI\\VEN_8086&DEV_1E2D\\3&11583659&0&D0"""),
                 new PropertyData("Dependent", @"\\.\" + _scope.Path + @":Win32_PnPEntity.DeviceID=""" + deviceInstanceId.Replace(@"\", @"\\") + @""""));
-            var newEvent = new ManagementBaseObject(
-                new PropertyData("TargetInstance", target),
-                new PropertyData("TIME_CREATED", (ulong)DateTime.UtcNow.ToFileTimeUtc()));
+            var newEvent = new ManagementBaseObject(new PropertyData("TargetInstance", target));
             // WMI raises its events on a thread of its own.
             ThreadPool.QueueUserWorkItem(o =>
             {

@@ -101,7 +101,7 @@ namespace OSStubs
             Array.Copy(report, whole, report.Length);
             try
             {
-                terminal.WriteReport(whole);
+                terminal.Write(whole, 0, whole.Length);
                 return true;
             }
             catch (ObjectDisposedException)

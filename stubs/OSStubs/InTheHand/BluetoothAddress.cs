@@ -17,11 +17,6 @@ namespace InTheHand.Net
             _address = address & 0xFFFFFFFFFFFFL;
         }
 
-        public long ToInt64()
-        {
-            return _address;
-        }
-
         public bool Equals(BluetoothAddress other)
         {
             return other != null && other._address == _address;

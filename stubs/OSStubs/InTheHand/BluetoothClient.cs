@@ -22,11 +22,11 @@ namespace InTheHand.Net.Sockets
         /// </summary>
         public void Connect(BluetoothAddress address, Guid service)
         {
-            SimulatedBluetoothDevices.Entry entry;
-            if (!SimulatedBluetoothDevices.TryGet(address, out entry))
+            int port;
+            if (!SimulatedBluetoothDevices.TryGetPort(address, out port))
                 throw new SocketException((int)SocketError.HostUnreachable);
             _tcpClient.NoDelay = true;
-            _tcpClient.Connect(IPAddress.Loopback, entry.Port);
+            _tcpClient.Connect(IPAddress.Loopback, port);
         }
 
         public NetworkStream GetStream()

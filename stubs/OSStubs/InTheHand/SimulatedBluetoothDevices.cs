@@ -11,24 +11,17 @@ namespace OSStubs
     /// </summary>
     public static class SimulatedBluetoothDevices
     {
-        internal sealed class Entry
-        {
-            public string Name;
-            public uint ClassOfDevice;
-            public int Port;
-        }
-
-        private static readonly Dictionary<BluetoothAddress, Entry> _Devices = new Dictionary<BluetoothAddress, Entry>();
+        private static readonly Dictionary<BluetoothAddress, int> _Devices = new Dictionary<BluetoothAddress, int>();
 
         /// <summary>
         /// Puts a device in range (or replaces the one of that address). Connections to it go to
         /// 127.0.0.1:tcpPort.
         /// </summary>
-        public static void Register(BluetoothAddress address, string name, uint classOfDevice, int tcpPort)
+        public static void Register(BluetoothAddress address, int tcpPort)
         {
             lock (_Devices)
             {
-                _Devices[address] = new Entry { Name = name, ClassOfDevice = classOfDevice, Port = tcpPort };
+                _Devices[address] = tcpPort;
             }
         }
 
@@ -43,11 +36,11 @@ namespace OSStubs
             }
         }
 
-        internal static bool TryGet(BluetoothAddress address, out Entry entry)
+        internal static bool TryGetPort(BluetoothAddress address, out int tcpPort)
         {
             lock (_Devices)
             {
-                return _Devices.TryGetValue(address, out entry);
+                return _Devices.TryGetValue(address, out tcpPort);
             }
         }
     }

@@ -1,8 +1,8 @@
 // Stand-in for the operating system's Wi-Fi service (on Windows, the Native Wifi API of the wireless
 // interface: the networks a scan finds, connecting to one, the current connection and the connect and
 // disconnect notices). The access points are simulated: a test or a simulated device puts them in
-// range and takes them out again. Connecting succeeds when the access point is in range and the
-// password matches (null for an open network).
+// range and takes them out again. They are open networks: connecting succeeds when the access point
+// is in range and no password is given.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,7 +16,7 @@ namespace OSStubs
     public static class WlanService
     {
         private static readonly object _Lock = new object();
-        private static readonly Dictionary<string, string> _AccessPoints = new Dictionary<string, string>();
+        private static readonly HashSet<string> _AccessPoints = new HashSet<string>();
         private static string _CurrentConnection;
 
         /// <summary>
@@ -32,14 +32,13 @@ namespace OSStubs
         #region Simulated access points
 
         /// <summary>
-        /// Puts an access point in range (or replaces the one of that SSID).
+        /// Puts an open access point in range.
         /// </summary>
-        /// <param name="password">The network key, or null for an open network.</param>
-        public static void AddAccessPoint(string ssid, string password = null)
+        public static void AddAccessPoint(string ssid)
         {
             lock (_Lock)
             {
-                _AccessPoints[ssid] = password;
+                _AccessPoints.Add(ssid);
             }
         }
 
@@ -71,7 +70,7 @@ namespace OSStubs
         {
             lock (_Lock)
             {
-                return _AccessPoints.Keys.ToArray();
+                return _AccessPoints.ToArray();
             }
         }
 
@@ -85,15 +84,14 @@ namespace OSStubs
 
         /// <summary>
         /// Joins the network, leaving the one joined before. Returns false, changing nothing, when
-        /// the network is not in range or the password does not match.
+        /// the network is not in range or a password is given for it.
         /// </summary>
         public static bool Connect(string ssid, string password)
         {
             string left;
             lock (_Lock)
             {
-                string key;
-                if (ssid == null || !_AccessPoints.TryGetValue(ssid, out key) || key != password)
+                if (ssid == null || password != null || !_AccessPoints.Contains(ssid))
                     return false;
                 if (_CurrentConnection == ssid)
                     return true;

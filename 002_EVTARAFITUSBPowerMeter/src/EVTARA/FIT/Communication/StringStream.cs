@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using EVTARA.FIT.Communication.Adapters;
 
 namespace EVTARA.FIT.Communication
 {
@@ -10,21 +11,17 @@ namespace EVTARA.FIT.Communication
     /// string a line. Disposing it disposes the byte stream; when the byte stream is disposed, so
     /// is this one.
     /// </summary>
-    public class StringStream : IMessageStream<string>
+    public class StringStream : StreamAdapter<string, byte[]>
     {
         private static readonly char[] LineBreaks = { '\r', '\n' };
 
         private readonly object _lock = new object();
-        private readonly IMessageStream<byte[]> _innerStream;
         private readonly StringBuilder _partialLine = new StringBuilder();
-        private bool _isDisposed;
 
         public StringStream(IMessageStream<byte[]> innerStream)
         {
-            _innerStream = innerStream;
             EndingTxChars = String.Empty;
-            _innerStream.MessageReceived += innerStream_MessageReceived;
-            _innerStream.Disposed += innerStream_Disposed;
+            AdaptProtected(innerStream);
         }
 
         #region Settings
@@ -43,14 +40,12 @@ namespace EVTARA.FIT.Communication
 
         #endregion
 
-        #region Receiving
-
-        void innerStream_MessageReceived(object sender, byte[] bytes)
+        protected override void OnInnerMessageReceived(byte[] bytes)
         {
             var text = Encoding.ASCII.GetString(bytes);
             if (!SplitRxOnLineBreaks)
             {
-                RaiseMessageReceived(text);
+                RaiseOuterMessageReceived(text);
                 return;
             }
 
@@ -68,97 +63,18 @@ namespace EVTARA.FIT.Communication
                 }
             }
             foreach (var line in lines)
-                RaiseMessageReceived(line);
-        }
-
-        void RaiseMessageReceived(string msg)
-        {
-            var received = MessageReceived;
-            if (received != null)
-                received(this, msg);
-        }
-
-        void innerStream_Disposed(object sender, EventArgs e)
-        {
-            Close(false);
-        }
-
-        void Close(bool disposeInner)
-        {
-            lock (_lock)
-            {
-                if (_isDisposed) return;
-                _isDisposed = true;
-            }
-
-            _innerStream.MessageReceived -= innerStream_MessageReceived;
-            _innerStream.Disposed -= innerStream_Disposed;
-            if (disposeInner)
-                _innerStream.Dispose();
-
-            var disposed = Disposed;
-            if (disposed != null)
-                disposed(this, EventArgs.Empty);
-        }
-
-        #endregion
-
-        #region IMessageStream<string> Members
-
-        public string ConnectionString
-        {
-            get { return _innerStream.ConnectionString; }
-        }
-
-        public ConnectionType ConnectionType
-        {
-            get { return _innerStream.ConnectionType; }
-        }
-
-        public bool Open()
-        {
-            return _innerStream.Open();
-        }
-
-        public bool IsOpen
-        {
-            get { return _innerStream.IsOpen; }
-        }
-
-        public bool IsDisposed
-        {
-            get { return _isDisposed || _innerStream.IsDisposed; }
+                RaiseOuterMessageReceived(line);
         }
 
         /// <summary>
-        /// Sends the string with EndingTxChars appended, as ASCII, then raises MessageSent with
-        /// the string as given.
+        /// Sends the string with EndingTxChars appended, as ASCII; without a byte stream it is
+        /// dropped.
         /// </summary>
-        public void Send(string msg)
+        public override void Send(string msg)
         {
-            _innerStream.Send(Encoding.ASCII.GetBytes(msg + EndingTxChars));
-
-            var sent = MessageSent;
-            if (sent != null)
-                sent(this, msg);
+            var inner = InnerStream;
+            if (inner != null)
+                inner.Send(Encoding.ASCII.GetBytes(msg + EndingTxChars));
         }
-
-        public event EventHandler45<string> MessageReceived;
-
-        public event EventHandler45<string> MessageSent;
-
-        public event EventHandler Disposed;
-
-        public IDictionary<string, object> Properties
-        {
-            get { return _innerStream.Properties; }
-        }
-
-        public void Dispose()
-        {
-            Close(true);
-        }
-
-        #endregion
     }
 }

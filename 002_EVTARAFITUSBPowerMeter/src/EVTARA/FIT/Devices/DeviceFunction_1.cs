@@ -40,10 +40,7 @@ namespace EVTARA.FIT.Devices
         /// </summary>
         public bool ExecuteAndWait(WaitTimeOut timeOut, out TResult result)
         {
-            object reply;
-            bool success = SendAndWait(MessageType, null, timeOut, out reply);
-            result = success && reply != null ? (TResult)reply : default(TResult);
-            return success;
+            return ExecuteAndWait(timeOut, null, out result);
         }
 
         /// <summary>
@@ -66,5 +63,16 @@ namespace EVTARA.FIT.Devices
         }
 
         #endregion
+
+        /// <summary>
+        /// Sends the message with <paramref name="arg"/> as its data and waits for the result.
+        /// </summary>
+        protected bool ExecuteAndWait(WaitTimeOut timeOut, object arg, out TResult result)
+        {
+            object reply;
+            bool success = SendAndWait(MessageType, arg, timeOut, out reply);
+            result = success && reply != null ? (TResult)reply : default(TResult);
+            return success;
+        }
     }
 }

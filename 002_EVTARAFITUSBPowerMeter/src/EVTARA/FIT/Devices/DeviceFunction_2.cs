@@ -6,12 +6,12 @@ namespace EVTARA.FIT.Devices
     /// A device operation with an argument: it sends its message with the argument as data, and
     /// the device answers with a message of the same name whose data is the result.
     /// </summary>
-    public class DeviceFunction<TResult, TArg> : DeviceMember
+    public class DeviceFunction<TResult, TArg> : DeviceFunction<TResult>
     {
         #region - Constructors -
 
         public DeviceFunction(string name, ISendInterfaceMessage msgSender)
-            : base(name, msgSender, null)
+            : base(name, msgSender)
         {
         }
 
@@ -40,10 +40,7 @@ namespace EVTARA.FIT.Devices
         /// </summary>
         public bool ExecuteAndWait(WaitTimeOut timeOut, out TResult result, TArg arg)
         {
-            object reply;
-            bool success = SendAndWait(MessageType, arg, timeOut, out reply);
-            result = success && reply != null ? (TResult)reply : default(TResult);
-            return success;
+            return ExecuteAndWait(timeOut, arg, out result);
         }
 
         /// <summary>
@@ -52,17 +49,6 @@ namespace EVTARA.FIT.Devices
         public bool ExecuteAndWait(int milliseconds, out TResult result, TArg arg)
         {
             return ExecuteAndWait((WaitTimeOut)milliseconds, out result, arg);
-        }
-
-        /// <summary>
-        /// Ends a waiting call with the message's data: a good answer of type TResult succeeds,
-        /// anything else fails.
-        /// </summary>
-        public override void OnInputMessage(InterfaceMessage msg)
-        {
-            TResult result;
-            bool ok = !msg.HasError && TryGetData(msg.Data, out result);
-            CompleteWait(ok, ok ? msg.Data : null);
         }
 
         #endregion

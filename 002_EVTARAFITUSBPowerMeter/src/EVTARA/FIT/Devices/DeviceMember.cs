@@ -26,7 +26,7 @@ namespace EVTARA.FIT.Devices
         /// <summary>
         /// The wait used for <see cref="WaitTimeOut.Default"/>, in milliseconds.
         /// </summary>
-        public const int DefaultWaitMilliseconds = 2000;
+        private const int DefaultWaitMilliseconds = 2000;
 
         private readonly ISendInterfaceMessage _sender;
         private readonly WaitHandle _abortHandle;

@@ -97,7 +97,7 @@ namespace EVTARA.FIT.Devices
         /// </summary>
         public void RequestValue()
         {
-            Send(RequestMessageType, null);
+            Send(MessageType, null);
         }
 
         /// <summary>
@@ -108,7 +108,7 @@ namespace EVTARA.FIT.Devices
         public bool GetValue(WaitTimeOut timeOut, out T value)
         {
             object reply;
-            bool success = SendAndWait(RequestMessageType, null, timeOut, out reply);
+            bool success = SendAndWait(MessageType, null, timeOut, out reply);
             value = success && timeOut != WaitTimeOut.Never ? (T)reply : _returnedValue;
             return success;
         }
@@ -170,14 +170,6 @@ namespace EVTARA.FIT.Devices
         #endregion
 
         #region - Subclass Support -
-
-        /// <summary>
-        /// The message that asks for the value.
-        /// </summary>
-        internal virtual object RequestMessageType
-        {
-            get { return MessageType; }
-        }
 
         /// <summary>
         /// The handlers now subscribed to PropertyChanged, for subclasses that raise it themselves.

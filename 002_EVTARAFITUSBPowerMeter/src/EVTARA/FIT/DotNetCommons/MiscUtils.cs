@@ -23,17 +23,9 @@ namespace EVTARA.FIT.DotNetCommons
         }
 
         /// <summary>
-        /// Two hex digits a byte, with no separator.
-        /// </summary>
-        public static string ToHexString(byte[] bytes)
-        {
-            return ToHexString(bytes, null);
-        }
-
-        /// <summary>
         /// Two hex digits a byte, joined by the separator (none when null).
         /// </summary>
-        public static string ToHexString(byte[] bytes, string separator)
+        public static string ToHexString(byte[] bytes, string separator = null)
         {
             if (bytes == null) return String.Empty;
             var sb = new StringBuilder(bytes.Length * 3);
@@ -107,17 +99,10 @@ namespace EVTARA.FIT.DotNetCommons
         }
 
         /// <summary>
-        /// The version the text holds ("major.minor[.build[.revision]]"), or null.
+        /// The version the text holds ("major.minor[.build[.revision]]"), or
+        /// <paramref name="defaultValue"/>.
         /// </summary>
-        public static Version TryParseVersion(this string text)
-        {
-            return TryParseVersion(text, null);
-        }
-
-        /// <summary>
-        /// The version the text holds, or <paramref name="defaultValue"/>.
-        /// </summary>
-        public static Version TryParseVersion(this string text, Version defaultValue)
+        public static Version TryParseVersion(this string text, Version defaultValue = null)
         {
             Version value;
             return text != null && Version.TryParse(text.Trim(), out value) ? value : defaultValue;
@@ -170,11 +155,6 @@ namespace EVTARA.FIT.DotNetCommons
         public static readonly DateTime EpochTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Unspecified);
 
         #endregion
-
-        public static string ToInvariantString(this int value)
-        {
-            return value.ToString(CultureInfo.InvariantCulture);
-        }
 
         public static string ToInvariantString(this object value)
         {

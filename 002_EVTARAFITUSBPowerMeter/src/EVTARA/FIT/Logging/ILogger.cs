@@ -7,7 +7,6 @@ namespace EVTARA.FIT.Logging
     /// </summary>
     public interface ILogger
     {
-        string Name { get; }
         void Trace(string format, params object[] args);
         void Debug(string format, params object[] args);
         void Info(string format, params object[] args);

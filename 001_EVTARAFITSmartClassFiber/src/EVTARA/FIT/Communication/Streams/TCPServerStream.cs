@@ -29,6 +29,8 @@ namespace EVTARA.FIT.Communication.Streams
         {
             _ipAddress = ipAddress;
             _port = port;
+            // A device on the local network that connects in by TCP, over Wi-Fi or wired.
+            ConnectionType = ConnectionType.WifiOrTCP;
         }
 
         #region Settings
@@ -50,14 +52,6 @@ namespace EVTARA.FIT.Communication.Streams
         /// then.
         /// </summary>
         public event EventHandler Connected;
-
-        /// <summary>
-        /// A device on the local network that connects in by TCP, over Wi-Fi or wired.
-        /// </summary>
-        public override ConnectionType ConnectionType
-        {
-            get { return ConnectionType.WifiOrTCP; }
-        }
 
         /// <summary>
         /// Starts listening. When the address cannot be listened on, the stream disposes itself.

@@ -9,9 +9,6 @@ namespace EVTARA.FIT.Devices.Firmware
     /// </summary>
     public abstract class FirmwarePackageInfoBase : IFirmwarePackageInfo
     {
-        internal const string SchemaVersionKey = "SchemaVersion";
-        internal const string FamilyKey = "Family";
-
         protected IPropertyMap _packageInfoJson;
 
         /// <summary>
@@ -32,7 +29,7 @@ namespace EVTARA.FIT.Devices.Firmware
 
         protected virtual void PopulateFrom(IPropertyMap packageInfoJson)
         {
-            SchemaVersion = packageInfoJson.GetInt(SchemaVersionKey);
+            SchemaVersion = packageInfoJson.GetInt("SchemaVersion");
             Family = ReadFamily(packageInfoJson);
         }
 
@@ -42,7 +39,7 @@ namespace EVTARA.FIT.Devices.Firmware
         internal static FirmwareFamily ReadFamily(IPropertyMap packageInfoJson)
         {
             FirmwareFamily family;
-            string name = packageInfoJson.GetString(FamilyKey);
+            string name = packageInfoJson.GetString("Family");
             if (name != null && Enum.TryParse(name, true, out family) && Enum.IsDefined(typeof(FirmwareFamily), family))
                 return family;
             return FirmwareFamily.Unknown;

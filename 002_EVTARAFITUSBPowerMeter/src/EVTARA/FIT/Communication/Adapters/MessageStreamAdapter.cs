@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using EVTARA.FIT.Devices;
 
 namespace EVTARA.FIT.Communication.Adapters
@@ -8,26 +7,18 @@ namespace EVTARA.FIT.Communication.Adapters
     /// Base of the byte stream adapters. It hands everything on to the inner stream given to
     /// <see cref="Adapt"/>, and offers that stream both as a message stream and as a device I/O
     /// stream: each received message is raised as MessageReceived and as DataRead.
-    /// Disposing the adapter disposes the inner stream; when the inner stream is disposed, the
-    /// adapter counts as disposed too and raises its own Disposed.
+    /// Disposing the adapter disposes the inner stream; when the inner stream is disposed, so is
+    /// the adapter.
     /// </summary>
-    public abstract class MessageStreamAdapter : IMessageStream<byte[]>, IDeviceIOStream
+    public abstract class MessageStreamAdapter : StreamAdapter<byte[], byte[]>, IDeviceIOStream
     {
-        private readonly object _lock = new object();
-        private IMessageStream<byte[]> _innerStream;
-        private bool _isDisposed;
-
-        #region Adapting
-
         /// <summary>
         /// Sets the stream that this adapter hands on to. Called once, by the derived class's
         /// constructor.
         /// </summary>
         protected void Adapt(IMessageStream<byte[]> innerStream)
         {
-            _innerStream = innerStream;
-            _innerStream.MessageReceived += innerStream_MessageReceived;
-            _innerStream.Disposed += innerStream_Disposed;
+            AdaptProtected(innerStream);
         }
 
         /// <summary>
@@ -36,26 +27,16 @@ namespace EVTARA.FIT.Communication.Adapters
         /// </summary>
         public virtual object ConnectionPathID
         {
-            get { return _innerStream.ConnectionString; }
+            get { return ConnectionString; }
         }
 
         /// <summary>
         /// Called for each message the inner stream receives, on the inner stream's thread. The
-        /// default raises it at once through <see cref="RaiseMessageReceived"/>.
+        /// default raises MessageReceived and then DataRead for it, with this adapter as sender.
         /// </summary>
-        protected virtual void OnInnerMessageReceived(byte[] msg)
+        protected override void OnInnerMessageReceived(byte[] msg)
         {
-            RaiseMessageReceived(msg);
-        }
-
-        /// <summary>
-        /// Raises MessageReceived and then DataRead for the message, with this adapter as sender.
-        /// </summary>
-        protected void RaiseMessageReceived(byte[] msg)
-        {
-            var received = MessageReceived;
-            if (received != null)
-                received(this, msg);
+            RaiseOuterMessageReceived(msg);
 
             var dataRead = DataRead;
             if (dataRead != null)
@@ -63,91 +44,14 @@ namespace EVTARA.FIT.Communication.Adapters
         }
 
         /// <summary>
-        /// Called once when the adapter becomes disposed, before Disposed is raised.
+        /// Sends the message on the inner stream; without one it is dropped.
         /// </summary>
-        protected virtual void OnDispose()
+        public override void Send(byte[] msg)
         {
+            var inner = InnerStream;
+            if (inner != null)
+                inner.Send(msg);
         }
-
-        void innerStream_MessageReceived(object sender, byte[] msg)
-        {
-            OnInnerMessageReceived(msg);
-        }
-
-        void innerStream_Disposed(object sender, EventArgs e)
-        {
-            Close(false);
-        }
-
-        void Close(bool disposeInner)
-        {
-            lock (_lock)
-            {
-                if (_isDisposed) return;
-                _isDisposed = true;
-            }
-
-            _innerStream.MessageReceived -= innerStream_MessageReceived;
-            _innerStream.Disposed -= innerStream_Disposed;
-            if (disposeInner)
-                _innerStream.Dispose();
-
-            OnDispose();
-
-            var disposed = Disposed;
-            if (disposed != null)
-                disposed(this, EventArgs.Empty);
-        }
-
-        #endregion
-
-        #region IMessageStream<byte[]> Members
-
-        public string ConnectionString
-        {
-            get { return _innerStream.ConnectionString; }
-        }
-
-        public ConnectionType ConnectionType
-        {
-            get { return _innerStream.ConnectionType; }
-        }
-
-        public bool Open()
-        {
-            return _innerStream.Open();
-        }
-
-        public bool IsOpen
-        {
-            get { return _innerStream.IsOpen; }
-        }
-
-        public bool IsDisposed
-        {
-            get { return _isDisposed || _innerStream.IsDisposed; }
-        }
-
-        public virtual void Send(byte[] msg)
-        {
-            _innerStream.Send(msg);
-        }
-
-        public event EventHandler45<byte[]> MessageReceived;
-
-        public event EventHandler Disposed;
-
-        public IDictionary<string, object> Properties
-        {
-            get { return _innerStream.Properties; }
-        }
-
-        public void Dispose()
-        {
-            Close(true);
-        }
-
-        #endregion
 
         #region IDeviceIOStream Members
 

@@ -200,8 +200,8 @@ namespace EVTARA.FIT.Communication.Adapters
         }
 
         /// <summary>
-        /// Sends the message on the output stream and raises MessageSent. Without an output
-        /// stream the message is dropped with a warning.
+        /// Sends the message on the output stream. Without an output stream the message is
+        /// dropped with a warning.
         /// </summary>
         public void Send(T msg)
         {
@@ -212,15 +212,9 @@ namespace EVTARA.FIT.Communication.Adapters
                 return;
             }
             output.Send(msg);
-
-            var sent = MessageSent;
-            if (sent != null)
-                sent(this, msg);
         }
 
         public event EventHandler45<T> MessageReceived;
-
-        public event EventHandler45<T> MessageSent;
 
         public event EventHandler Disposed;
 

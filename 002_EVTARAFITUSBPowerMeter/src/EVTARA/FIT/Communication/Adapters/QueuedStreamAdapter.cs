@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Threading;
 using EVTARA.FIT.DotNetCommons;
 using EVTARA.FIT.Logging;
@@ -16,24 +15,17 @@ namespace EVTARA.FIT.Communication.Adapters
     /// disposes the inner stream; when the inner stream is disposed, so is the adapter. Messages
     /// still queued then are dropped.
     /// </summary>
-    public class QueuedStreamAdapter<T> : IMessageStream<T>, IDetachable
+    public class QueuedStreamAdapter<T> : StreamAdapter<T, T>
     {
         private static readonly ILogger Logger = LoggingService.GetLogger(typeof(QueuedStreamAdapter<T>));
 
-        private readonly object _lock = new object();
         private readonly BlockingCollection<T> _receiveQueue = new BlockingCollection<T>();
         private readonly BlockingCollection<T> _sendQueue = new BlockingCollection<T>();
-        private readonly IDictionary<string, object> _properties;
-        private IMessageStream<T> _innerStream;
         private volatile bool _isStopped;
-        private bool _isDisposed;
 
         public QueuedStreamAdapter(IMessageStream<T> innerStream)
         {
-            _innerStream = innerStream;
-            _properties = innerStream.Properties;
-            _innerStream.MessageReceived += innerStream_MessageReceived;
-            _innerStream.Disposed += innerStream_Disposed;
+            AdaptProtected(innerStream);
 
             StartThread(ReceiveThreadProc, "QueuedStreamAdapter RX " + innerStream.ConnectionString);
             StartThread(SendThreadProc, "QueuedStreamAdapter TX " + innerStream.ConnectionString);
@@ -73,9 +65,7 @@ namespace EVTARA.FIT.Communication.Adapters
                     break;
                 try
                 {
-                    var received = MessageReceived;
-                    if (received != null)
-                        received(this, msg);
+                    RaiseOuterMessageReceived(msg);
                 }
                 catch (Exception ex)
                 {
@@ -111,7 +101,7 @@ namespace EVTARA.FIT.Communication.Adapters
 
         void SendNow(T msg)
         {
-            var inner = _innerStream;
+            var inner = InnerStream;
             if (inner == null)
             {
                 Logger.Warn("{0}: no inner stream; message not sent", ConnectionString);
@@ -120,7 +110,10 @@ namespace EVTARA.FIT.Communication.Adapters
             inner.Send(msg);
         }
 
-        void innerStream_MessageReceived(object sender, T msg)
+        /// <summary>
+        /// Queues the message for the receive thread.
+        /// </summary>
+        protected override void OnInnerMessageReceived(T msg)
         {
             Enqueue(_receiveQueue, msg);
         }
@@ -137,143 +130,41 @@ namespace EVTARA.FIT.Communication.Adapters
             }
         }
 
-        void innerStream_Disposed(object sender, EventArgs e)
-        {
-            Close(false);
-        }
-
         /// <summary>
-        /// Ends both threads and stops listening to the inner stream; returns the inner stream
-        /// (null when already done).
+        /// Ends both threads.
         /// </summary>
-        IMessageStream<T> Stop()
+        void Stop()
         {
-            IMessageStream<T> inner;
-            lock (_lock)
-            {
-                inner = _innerStream;
-                _innerStream = null;
-            }
             _isStopped = true;
             _receiveQueue.CompleteAdding();
             _sendQueue.CompleteAdding();
-            if (inner != null)
-            {
-                inner.MessageReceived -= innerStream_MessageReceived;
-                inner.Disposed -= innerStream_Disposed;
-            }
-            return inner;
         }
 
-        void Close(bool disposeInner)
+        protected override void OnDispose()
         {
-            lock (_lock)
-            {
-                if (_isDisposed) return;
-                _isDisposed = true;
-            }
-
-            var inner = Stop();
-            if (disposeInner && inner != null)
-                inner.Dispose();
-
-            var disposed = Disposed;
-            if (disposed != null)
-                disposed(this, EventArgs.Empty);
+            Stop();
         }
 
         #endregion
-
-        #region IDetachable Members
 
         /// <summary>
         /// Ends both threads and lets go of the inner stream without disposing it.
         /// </summary>
-        /// <param name="recursive">When true, the inner stream is detached in turn (if it can
-        /// be).</param>
-        public void Detach(bool recursive = true)
+        public override void Detach(bool recursive = true)
         {
-            var detachable = Stop() as IDetachable;
-            if (recursive && detachable != null)
-                detachable.Detach(true);
-        }
-
-        #endregion
-
-        #region IMessageStream<T> Members
-
-        /// <summary>
-        /// The inner stream's; null once let go of.
-        /// </summary>
-        public string ConnectionString
-        {
-            get
-            {
-                var inner = _innerStream;
-                return inner == null ? null : inner.ConnectionString;
-            }
-        }
-
-        public ConnectionType ConnectionType
-        {
-            get
-            {
-                var inner = _innerStream;
-                return inner == null ? ConnectionType.None : inner.ConnectionType;
-            }
-        }
-
-        public bool Open()
-        {
-            var inner = _innerStream;
-            return inner != null && inner.Open();
-        }
-
-        public bool IsOpen
-        {
-            get
-            {
-                var inner = _innerStream;
-                return inner != null && inner.IsOpen;
-            }
-        }
-
-        public bool IsDisposed
-        {
-            get { return _isDisposed; }
+            Stop();
+            base.Detach(recursive);
         }
 
         /// <summary>
         /// Sends the message, or queues it for the send thread when QueueSentMessages is set.
         /// </summary>
-        public void Send(T msg)
+        public override void Send(T msg)
         {
             if (QueueSentMessages)
                 Enqueue(_sendQueue, msg);
             else
                 SendNow(msg);
         }
-
-        /// <summary>
-        /// Raised on the receive thread, once for each message of the inner stream.
-        /// </summary>
-        public event EventHandler45<T> MessageReceived;
-
-        public event EventHandler Disposed;
-
-        /// <summary>
-        /// The inner stream's properties.
-        /// </summary>
-        public IDictionary<string, object> Properties
-        {
-            get { return _properties; }
-        }
-
-        public void Dispose()
-        {
-            Close(true);
-        }
-
-        #endregion
     }
 }

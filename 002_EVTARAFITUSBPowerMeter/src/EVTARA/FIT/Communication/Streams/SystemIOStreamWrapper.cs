@@ -8,9 +8,11 @@ namespace EVTARA.FIT.Communication.Streams
 {
     /// <summary>
     /// A message stream over a System.IO.Stream that a derived class supplies through
-    /// <see cref="Attach"/> once it has one. Each chunk a read returns is one received message;
-    /// each message sent is written as it is. When the stream ends or fails, the wrapper disposes
-    /// itself.
+    /// <see cref="Attach"/> once it has one (from its Open, or when its link comes up). Each
+    /// chunk a read returns is one received message; each message sent is written as it is.
+    /// Derived classes may read in their own way (<see cref="Read"/>) and shape the received
+    /// messages (<see cref="PreprocessReadBuffer"/>). When the stream ends or fails, the wrapper
+    /// disposes itself.
     /// </summary>
     public abstract class SystemIOStreamWrapper : IMessageStream<byte[]>
     {
@@ -87,7 +89,7 @@ namespace EVTARA.FIT.Communication.Streams
                 int read;
                 try
                 {
-                    read = stream.Read(buffer, 0, buffer.Length);
+                    read = Read(stream, buffer);
                 }
                 catch (Exception ex)
                 {
@@ -144,10 +146,10 @@ namespace EVTARA.FIT.Communication.Streams
                 return false;
             }
 
-            var message = UseByteArrayPool ? ByteArrayPool.Next(read) : new byte[read];
-            Array.Copy(buffer, message, read);
             try
             {
+                var message = PreprocessReadBuffer(buffer, read);
+                OnDataRead(message);
                 var received = MessageReceived;
                 if (received != null)
                     received(this, message);
@@ -169,6 +171,34 @@ namespace EVTARA.FIT.Communication.Streams
         }
 
         /// <summary>
+        /// Reads the bytes of the next message into the buffer (on the dedicated read thread);
+        /// returns their count, 0 at the end of the stream. The default is one Read.
+        /// </summary>
+        protected virtual int Read(Stream stream, byte[] buffer)
+        {
+            return stream.Read(buffer, 0, buffer.Length);
+        }
+
+        /// <summary>
+        /// Turns the bytes read into the message raised. The default returns a copy of the first
+        /// bytesRead bytes (an array of ByteArrayPool with UseByteArrayPool). The buffer is reused
+        /// for the next read.
+        /// </summary>
+        protected virtual byte[] PreprocessReadBuffer(byte[] buffer, int bytesRead)
+        {
+            var message = UseByteArrayPool ? ByteArrayPool.Next(bytesRead) : new byte[bytesRead];
+            Array.Copy(buffer, message, bytesRead);
+            return message;
+        }
+
+        /// <summary>
+        /// Called with each message, before MessageReceived is raised.
+        /// </summary>
+        protected virtual void OnDataRead(byte[] data)
+        {
+        }
+
+        /// <summary>
         /// Called once when the wrapper becomes disposed, after the stream is closed and before
         /// Disposed is raised.
         /// </summary>
@@ -185,12 +215,15 @@ namespace EVTARA.FIT.Communication.Streams
             get { return _connectionString; }
         }
 
-        public abstract ConnectionType ConnectionType { get; }
+        /// <summary>
+        /// The kind of link, set by the derived class's constructor.
+        /// </summary>
+        public ConnectionType ConnectionType { get; set; }
 
         /// <summary>
         /// Nothing to open here: tells whether a stream is attached and the wrapper not disposed.
         /// </summary>
-        public bool Open()
+        public virtual bool Open()
         {
             return IsOpen;
         }
