@@ -27,7 +27,7 @@ namespace Simulators
     /// "??CMD??" before. Each link (serial port, TCP connection) has its own framing server and
     /// reader thread; a command is answered on the link it came in on.
     /// </summary>
-    public class SimulatedScfDevice : IDisposable
+    public partial class SimulatedScfDevice : IDisposable
     {
         #region Device link
 
@@ -69,11 +69,13 @@ namespace Simulators
 
         readonly object _lock = new object();
         readonly Dictionary<string, string> _settings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        readonly Dictionary<string, Func<string, string>> _commands = new Dictionary<string, Func<string, string>>(StringComparer.OrdinalIgnoreCase);
         readonly Stopwatch _poweredOn = Stopwatch.StartNew();
         readonly Random _random = new Random();
         PseudoTerminal _terminal;
         TcpClient _tcpClient;
         string _ssid;
+        SCFByteStreamServer _link;
 
         /// <param name="hardwareID">The USB id its serial port enumerates with (one of
         /// HardwareIDs).</param>
@@ -84,7 +86,19 @@ namespace Simulators
             FirmwareVersion = firmwareVersion;
             HardwareID = hardwareID;
             IsResponding = true;
+            AddMicroscopeCommands();
+            AddImagingCommands();
+            AddInspectionCommands();
+            AddHandsetCommands();
+            AddFirmwareCommands();
         }
+
+        // Each group of commands is kept in a file of its own and adds its answers to _commands.
+        partial void AddMicroscopeCommands();
+        partial void AddImagingCommands();
+        partial void AddInspectionCommands();
+        partial void AddHandsetCommands();
+        partial void AddFirmwareCommands();
 
         #region State
 
@@ -230,14 +244,33 @@ namespace Simulators
 
         void Answer(SCFByteStreamServer server, string line)
         {
-            string reply;
             lock (_lock)
             {
                 if (!IsResponding) return;
-                reply = Reply(line);
+                _link = server;
+                string reply = Reply(line);
+                if (reply != null)
+                    SendText(reply);
             }
-            if (reply != null)
-                server.Send(new SCFBinaryMessage((byte)'T', Encoding.UTF8.GetBytes(reply)));
+        }
+
+        /// <summary>
+        /// Sends a text message on the link of the command being answered (or the last one
+        /// answered), as a command's answer or unasked.
+        /// </summary>
+        void SendText(string text)
+        {
+            SendFrame((byte)'T', Encoding.UTF8.GetBytes(text));
+        }
+
+        /// <summary>
+        /// Sends a frame of the given type (a video, still, file frame ...) on that link.
+        /// </summary>
+        void SendFrame(object header, byte[] payload)
+        {
+            var link = _link;
+            if (link != null)
+                link.Send(new SCFBinaryMessage(header, payload));
         }
 
         /// <summary>
@@ -264,10 +297,16 @@ namespace Simulators
                 case "ECH":
                     return "ECH = " + argument;
                 case "ULK":
-                    return IsUnlocked ? "ULK = UNLOCKED" : "CHG = " + _random.Next(1, int.MaxValue).ToString("X8");
+                    if (IsUnlocked) return "ULK = UNLOCKED";
+                    SendText("ULK = LOCKED");
+                    return "CHG = " + _random.Next(1, int.MaxValue).ToString("X8");
                 case "RSP":
                     return "RSP = " + (IsUnlocked ? "1" : "0");
             }
+
+            Func<string, string> answer;
+            if (_commands.TryGetValue(command, out answer))
+                return answer(argument);
 
             string value;
             if (argument != null)
