@@ -4,6 +4,7 @@ using System.Threading;
 using EVTARA.FIT.Communication.Discovery;
 using EVTARA.FIT.Devices;
 using EVTARA.FIT.DotNetCommons;
+using EVTARA.FIT.FiberChek.Microscopes;
 using EVTARA.FIT.SmartClassFiber;
 using EVTARA.FIT.USBPowerMeter;
 using Simulators;
@@ -104,7 +105,9 @@ namespace Example
                 SimulatedScfDevice simulatedDevice = null;
                 if (simulate)
                 {
-                    simulatedDevice = new SimulatedScfDevice("FVAi-2400", "FV24-000123", "3.1.4.15", HardwareIDs.Sturgeon.First());
+                    simulatedDevice = new SimulatedScfDevice("FVAi-2400", "FV24000123", "3.1.4.15", HardwareIDs.Sturgeon.First());
+                    simulatedDevice["LABEL"] = "C1507-FV24-0123";
+                    simulatedDevice["HW_VER"] = "B2";
                     simulatedDevice.AttachUsb();
                     simulatedDevice.ConnectTcp(ScfPort);
                 }
@@ -126,6 +129,23 @@ namespace Example
                         Console.WriteLine("  USB serial port {0}", device.USBStream.ConnectionString);
                     if (device.TCPStream != null)
                         Console.WriteLine("  TCP             {0}", device.TCPStream.ConnectionString);
+                }
+
+                // The host of each microscope found: a BTMDeviceHost on a BTM interface, else a
+                // DolphinDeviceHost.
+                var microscopes = new DolphinDevInterfaceDiscovery(devices).GetAvailableItems()
+                    .Concat(((IDiscovery<IMicroscopeDevInterface>)new OrcaDevInterfaceDiscovery(devices)).GetAvailableItems());
+                foreach (var microscope in microscopes)
+                {
+                    var host = microscope is OrcaBTMDevInterface ? new BTMDeviceHost((OrcaBTMDevInterface)microscope)
+                        : new DolphinDeviceHost((SCFDeviceInterfaceBase)microscope);
+                    int time;
+                    host.GetDeviceTime(out time);
+                    Console.WriteLine("{0} ({1}):", host.GetType().Name, host.Model);
+                    Console.WriteLine("  Label           {0}", host.Label);
+                    Console.WriteLine("  Hardware        {0}", host.GetHardwareVersion());
+                    Console.WriteLine("  Device time     {0} s", time);
+                    host.Dispose();
                 }
 
                 if (simulatedDevice != null)

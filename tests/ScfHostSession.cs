@@ -28,12 +28,14 @@ namespace Tests
         public DolphinDeviceHost Host;
         public OrcaHandsetDevHost Handset;
 
-        public ScfHostSession(string model, HardwareID hardwareID, bool overUsb = false, string serialNumber = "SN00C0FFEE", string firmwareVersion = "3.1.4.15")
-            : this(new SimulatedScfDevice(model, serialNumber, firmwareVersion, hardwareID), overUsb)
+        public ScfHostSession(string model, HardwareID hardwareID, bool overUsb = false, string serialNumber = "SN00C0FFEE", string firmwareVersion = "3.1.4.15", bool merged = false)
+            : this(new SimulatedScfDevice(model, serialNumber, firmwareVersion, hardwareID), overUsb, merged)
         {
         }
 
-        public ScfHostSession(SimulatedScfDevice device, bool overUsb = false)
+        /// <param name="merged">The links of each device are merged into one composite stream
+        /// (SCFCompositeStreamDiscovery), which also runs the heartbeat on them.</param>
+        public ScfHostSession(SimulatedScfDevice device, bool overUsb = false, bool merged = false)
         {
             Device = device;
             int port = ScfChain.FreePort();
@@ -42,11 +44,14 @@ namespace Tests
             else
                 Links = new TCPDeviceStreamDiscovery(port, "127.0.0.1");
             Streams = new SCFBinaryMsgStreamDiscovery(Links);
+            IDiscovery<ISCFBinaryMsgStream> identified = Streams;
+            if (merged)
+                identified = new SCFCompositeStreamDiscovery(Streams);
             IDiscovery<IMicroscopeDevInterface> microscopes;
             if (HardwareIDs.Dolphin.Contains(device.HardwareID))
-                microscopes = Dolphins = new DolphinDevInterfaceDiscovery(Streams);
+                microscopes = Dolphins = new DolphinDevInterfaceDiscovery(identified);
             else
-                microscopes = Orcas = new OrcaDevInterfaceDiscovery(Streams);
+                microscopes = Orcas = new OrcaDevInterfaceDiscovery(identified);
             if (overUsb)
                 device.AttachUsb();
             else

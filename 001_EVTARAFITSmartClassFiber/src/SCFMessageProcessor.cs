@@ -562,7 +562,6 @@ namespace EVTARA.FIT.SmartClassFiber
                 case "ADVANCEDFOCUS":
                     return new InterfaceMessage(InterfaceMessageMap.AdvancedFocus, ParseBoolOnOff(response));
                 case "TIM":
-                    Console.WriteLine("time = {0}", response);
                     return new InterfaceMessage(InterfaceMessageMap.DeviceTime, MiscUtils.TryParseInt(response, 0));
                 case "UPDATEINPROGRESS":
                     return new InterfaceMessage(InterfaceMessageMap.UpdateInProgress, MiscUtils.TryParseBool(response, false));
