@@ -52,11 +52,11 @@ namespace Tests
             else
                 device.ConnectTcp(port);
 
-            // A handset arrives with the interfaces of its parts; one without a microscope has none.
+            // A handset arrives before the interfaces of its parts; one without a microscope has none.
             if (Orcas != null)
                 Handset = MeterSession.WaitFor(() => ((IDiscovery<OrcaHandsetDevHost>)Orcas).GetAvailableItems().FirstOrDefault(), 15000);
-            Interface = Orcas != null ? microscopes.GetAvailableItems().FirstOrDefault()
-                : MeterSession.WaitFor(() => microscopes.GetAvailableItems().FirstOrDefault(), 15000);
+            if (Handset == null || (Handset.DeviceType != SCFDeviceType.HD4i && Handset.DeviceType != SCFDeviceType.OLP_82))
+                Interface = MeterSession.WaitFor(() => microscopes.GetAvailableItems().FirstOrDefault(), 15000);
             if (Interface is OrcaBTMDevInterface)
                 Host = new BTMDeviceHost((OrcaBTMDevInterface)Interface);
             else if (Interface != null)

@@ -731,18 +731,12 @@ namespace EVTARA.FIT.SmartClassFiber
         }
 
         /// <summary>
-        /// Always false outside HD and Dolphin. The value is read once and the cached value is used
-        /// after that.
+        /// The value is read once and the cached value is used after that.
         /// </summary>
         public bool IsOPMConnected
         {
             get
             {
-                if (_deviceFamily != DeviceFamily.HD && _deviceFamily != DeviceFamily.Dolphin)
-                {
-                    return false;
-                }
-
                 bool ret;
                 if(!_isOPMConnected.ValueInitialized)
                 {

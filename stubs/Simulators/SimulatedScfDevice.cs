@@ -100,6 +100,9 @@ namespace Simulators
         partial void AddHandsetCommands();
         partial void AddFirmwareCommands();
 
+        // What a link reads while a command has set it to take raw bytes (an upload's payload).
+        partial void ReceivePayload(SCFByteStreamServer server, byte[] bytes);
+
         #region State
 
         public string Model { get; private set; }
@@ -220,7 +223,13 @@ namespace Simulators
         {
             var link = new DeviceLink(write);
             var server = new SCFByteStreamServer(link);
-            server.MessageReceived += (s, msg) => Answer(server, Encoding.UTF8.GetString(msg.Payload));
+            server.MessageReceived += (s, msg) =>
+            {
+                if (server.ReceiveAsBinary)
+                    ReceivePayload(server, msg.Payload);
+                else
+                    Answer(server, Encoding.UTF8.GetString(msg.Payload));
+            };
             new Thread(() =>
             {
                 var buffer = new byte[4096];
