@@ -175,12 +175,12 @@ namespace Simulators
             _commands["BMP"] = argument =>
             {
                 // "PARSE language": the bitmaps uploaded are parsed into the language's BITMAPS.DAT.
-                string language = Path(argument.Substring("PARSE".Length));
-                return "BMP PARSE " + language + " = " + (Save("LANGUAGE/" + language + "/BITMAPS.DAT") ? "1" : "0");
+                string language = CardPath(argument.Substring("PARSE".Length));
+                return "BMP PARSE " + language + " = " + (SaveUpload("LANGUAGE/" + language + "/BITMAPS.DAT") ? "1" : "0");
             };
             _commands["FILE"] = argument =>
             {
-                string path = Path(argument.Substring("GET".Length));
+                string path = CardPath(argument.Substring("GET".Length));
                 byte[] data;
                 if (!_files.TryGetValue(path, out data))
                     return "FILE GET = -2";
@@ -259,9 +259,9 @@ namespace Simulators
         /// Stores what the upload brought as the file at the path (its directory must exist), and
         /// ends the upload. False when nothing was uploaded or there is no such directory.
         /// </summary>
-        bool Save(string path)
+        bool SaveUpload(string path)
         {
-            if (_uploaded.Length == 0 || !_directories.Contains(Parent(path)))
+            if (_uploaded.Length == 0 || !_directories.Contains(CardParent(path)))
                 return false;
             _files[path] = _uploaded;
             _uploaded = new byte[0];
@@ -272,12 +272,12 @@ namespace Simulators
 
         #region File store
 
-        static string Path(string text)
+        static string CardPath(string text)
         {
             return (text ?? "").Trim().Trim('"').Replace('\\', '/').Trim('/');
         }
 
-        static string Parent(string path)
+        static string CardParent(string path)
         {
             int slash = path.LastIndexOf('/');
             return slash < 0 ? "" : path.Substring(0, slash);
@@ -289,20 +289,20 @@ namespace Simulators
         string Card(string argument)
         {
             var words = (argument ?? "").Split(Space, 2, StringSplitOptions.RemoveEmptyEntries);
-            string path = Path(words.Length > 1 ? words[1] : "");
+            string path = CardPath(words.Length > 1 ? words[1] : "");
             switch (words[0].ToUpperInvariant())
             {
                 case "DIR":
                     // The listing: START, one text line per entry ("0:path", files with their
                     // size), END.
                     SendText("SDC DIR = START");
-                    foreach (string dir in _directories.Where(d => d != "" && Parent(d).Equals(path, StringComparison.OrdinalIgnoreCase)))
+                    foreach (string dir in _directories.Where(d => d != "" && CardParent(d).Equals(path, StringComparison.OrdinalIgnoreCase)))
                         SendText("0:" + dir);
-                    foreach (var file in _files.Where(f => Parent(f.Key).Equals(path, StringComparison.OrdinalIgnoreCase)))
+                    foreach (var file in _files.Where(f => CardParent(f.Key).Equals(path, StringComparison.OrdinalIgnoreCase)))
                         SendText("0:" + file.Key + " " + file.Value.Length);
                     return "SDC DIR = END";
                 case "MKDIR":
-                    bool made = !_directories.Contains(path) && !_files.ContainsKey(path) && _directories.Contains(Parent(path));
+                    bool made = !_directories.Contains(path) && !_files.ContainsKey(path) && _directories.Contains(CardParent(path));
                     if (made) _directories.Add(path);
                     return "SDC MKDIR = " + (made ? "1" : "0");
                 case "DEL":
@@ -314,7 +314,7 @@ namespace Simulators
                     _directories.RemoveWhere(d => d.StartsWith(under, StringComparison.OrdinalIgnoreCase));
                     return "SDC DEL = " + (found ? "1" : "0");
                 case "SAVEUPL":
-                    return "SDC SAVEUPL " + path + " = " + (Save(path) ? "SUCCESS" : "FAIL");
+                    return "SDC SAVEUPL " + path + " = " + (SaveUpload(path) ? "SUCCESS" : "FAIL");
             }
             return "??SDC??";
         }
@@ -342,7 +342,7 @@ namespace Simulators
         string StoredFile(string command, string dir, byte fileType, string nameKey, ref string applied, string argument)
         {
             var words = (argument ?? "").Split(Space, StringSplitOptions.RemoveEmptyEntries);
-            var handles = _files.Keys.Where(f => Parent(f) == dir).Select(f => f.Substring(dir.Length + 1)).ToList();
+            var handles = _files.Keys.Where(f => CardParent(f) == dir).Select(f => f.Substring(dir.Length + 1)).ToList();
             string handle = words.Length > 1 ? words[1] : null;
             byte[] data = null;
             if (handle != null) _files.TryGetValue(dir + "/" + handle, out data);
@@ -362,7 +362,7 @@ namespace Simulators
                     if (FileName(_uploaded, nameKey) == null)
                         return command + " SAVEUPL = " + (_uploaded.Length == 0 ? "-1" : "-2");
                     handle = handle ?? (handles.Select(h => int.Parse(h)).DefaultIfEmpty(0).Max() + 1).ToString(CultureInfo.InvariantCulture);
-                    Save(dir + "/" + handle);
+                    SaveUpload(dir + "/" + handle);
                     return command + " SAVEUPL = 0, HANDLE = " + handle;
                 case "DEL":
                     if (data == null) return command + " DEL = -2";
@@ -408,10 +408,10 @@ namespace Simulators
         /// A still in the frame form the host decodes (raw, one byte a pixel): a lit fiber whose
         /// radius follows the magnification, on a background that follows the seed.
         /// </summary>
-        static byte[] Still(int nmPerPixel, int seed)
+        static byte[] StoredStill(int nmPerPixel, int seed)
         {
             const int side = 32;
-            var frame = Frame(side, nmPerPixel);
+            var frame = ImageFrame(side, nmPerPixel);
             double radius = 62500.0 / nmPerPixel;
             for (int y = 0; y < side; y++)
                 for (int x = 0; x < side; x++)
@@ -425,15 +425,15 @@ namespace Simulators
         /// <summary>
         /// A feature map of the same form: one marked pixel per defect found.
         /// </summary>
-        static byte[] FeatureMap(int nmPerPixel, int defects)
+        static byte[] StoredFeatureMap(int nmPerPixel, int defects)
         {
-            var frame = Frame(32, nmPerPixel);
+            var frame = ImageFrame(32, nmPerPixel);
             for (int i = 0; i < defects; i++)
                 frame[14 + 33 * i] = 1;
             return frame;
         }
 
-        static byte[] Frame(int side, int nmPerPixel)
+        static byte[] ImageFrame(int side, int nmPerPixel)
         {
             var frame = new byte[14 + side * side];
             frame[1] = 1;
@@ -444,7 +444,7 @@ namespace Simulators
             return frame;
         }
 
-        static string Report(string name, int defects)
+        static string StoredReport(string name, int defects)
         {
             return string.Format("<Inspection Name=\"{0}\" Result=\"{1}\" Defects=\"{2}\"/>", name, defects == 0 ? "Pass" : "Fail", defects);
         }
@@ -477,15 +477,15 @@ namespace Simulators
                     int seed = int.Parse(image.Handle.Substring(1));
                     if (image.Defects == null)
                     {
-                        SendFrame(SCFMessageTypes.StillImageFrame, Still(250, seed));
+                        SendFrame(SCFMessageTypes.StillImageFrame, StoredStill(250, seed));
                         return "IMGSTORE GET = 1";
                     }
                     // Low magnification has more nanometres a pixel; its defects are too small to show.
-                    SendFrame(SCFMessageTypes.StillImageFrame, Still(500, seed));
-                    SendFrame(SCFMessageTypes.StillImageFrame, Still(250, seed));
-                    SendFrame(SCFMessageTypes.FeatureMap, FeatureMap(500, 0));
-                    SendFrame(SCFMessageTypes.FeatureMap, FeatureMap(250, image.Defects.Value));
-                    SendFrame(SCFMessageTypes.InspectionReport, Encoding.UTF8.GetBytes(Report(image.Name, image.Defects.Value)));
+                    SendFrame(SCFMessageTypes.StillImageFrame, StoredStill(500, seed));
+                    SendFrame(SCFMessageTypes.StillImageFrame, StoredStill(250, seed));
+                    SendFrame(SCFMessageTypes.FeatureMap, StoredFeatureMap(500, 0));
+                    SendFrame(SCFMessageTypes.FeatureMap, StoredFeatureMap(250, image.Defects.Value));
+                    SendFrame(SCFMessageTypes.InspectionReport, Encoding.UTF8.GetBytes(StoredReport(image.Name, image.Defects.Value)));
                     return "IMGSTORE GET = 1";
                 case "DEL":
                     // A group goes with its images; ALL empties the store.
@@ -518,8 +518,8 @@ namespace Simulators
                 if (_connectorTest == null || index >= _connectorTest.Length || _connectorTest[index] == "IGNORED")
                     return "CONNTST GET = 0";
                 int defects = _connectorTest[index] == "FAIL" ? 3 : 0;
-                SendFrame(SCFMessageTypes.StillImageFrame, Still(250, index));
-                SendFrame(SCFMessageTypes.FeatureMap, FeatureMap(250, defects));
+                SendFrame(SCFMessageTypes.StillImageFrame, StoredStill(250, index));
+                SendFrame(SCFMessageTypes.FeatureMap, StoredFeatureMap(250, defects));
                 return "CONNTST GET = 1";
             }
             if (_connectorTest == null)
