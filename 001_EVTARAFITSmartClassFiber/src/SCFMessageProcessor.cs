@@ -1400,7 +1400,8 @@ namespace EVTARA.FIT.SmartClassFiber
                     }
 
                     // We should never reach here because of the rowRemaining == 0 chk inside the loop above, but keep this just in case
-                    if (num > 24 && rowRemaining > 0)
+                    // (and for data that ends inside a code)
+                    if ((num > 24 || i0 >= srcLen) && rowRemaining > 0)
                     {
                         return -3;
                     }
@@ -1507,7 +1508,8 @@ namespace EVTARA.FIT.SmartClassFiber
                     }
 
                     // We should never reach here because of the rowRemaining == 0 chk inside the loop above, but keep this just in case
-                    if (num > 24 && rowRemaining > 0)
+                    // (and for data that ends inside a code)
+                    if ((num > 24 || i0 >= srcLen) && rowRemaining > 0)
                     {
                         return -3;
                     }
