@@ -172,17 +172,17 @@ namespace Tests
                 LEDNormalizeResult result;
                 Assert.True(host.NormalizeLED(out result));
                 Assert.True(result.Pass);
-                Assert.Equal(500, result.LowShutter);
-                Assert.Equal(2000, result.HighShutter);
+                Assert.Equal(24, result.LowShutter);
+                Assert.Equal(1024, result.HighShutter);
                 Assert.Equal(0.5, result.ColorOffest);
-                Assert.Equal(500, host.Exp0Shutter);
-                Assert.Equal(2000, host.Exp1000Shutter);
+                Assert.Equal(24, host.Exp0Shutter);
+                Assert.Equal(1024, host.Exp1000Shutter);
 
                 // Too dim: normalisation fails with the shutter it reached.
                 session.Device.LedBrightness = 0.1;
                 Assert.True(host.NormalizeLED(out result));
                 Assert.False(result.Pass);
-                Assert.Equal(2500, result.LowShutter);
+                Assert.Equal(120, result.LowShutter);
             }
         }
 
@@ -228,14 +228,16 @@ namespace Tests
                 device.ConnectTcp(port);
                 var host = new LampHost(MeterSession.WaitFor(() => streams.GetAvailableItems().FirstOrDefault()));
                 var changed = new System.Collections.Generic.List<string>();
-                host.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+                host.PropertyChanged += (s, e) => { lock (changed) changed.Add(e.PropertyName); };
 
                 int level;
                 Assert.False(host.Level.GetValue((WaitTimeOut)1000, out level));
                 Assert.True(host.Level.SetValue((WaitTimeOut)1000, 7));
                 Assert.Equal("7", device["LAMP"]);
                 Assert.Equal(7, host.Level.Value);
-                Assert.Equal(new[] { "Level" }, changed);
+                // The change is told on the receiving thread, after the waiting caller goes on.
+                MeterSession.WaitFor(() => { lock (changed) return changed.Count == 1; });
+                lock (changed) Assert.Equal(new[] { "Level" }, changed);
                 Assert.Equal("FVAi-2400", host.Model.Value);
                 string echoed;
                 Assert.True(host.EchoText.Execute("hello", (WaitTimeOut)1000, out echoed));

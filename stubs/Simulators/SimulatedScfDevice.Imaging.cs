@@ -259,9 +259,12 @@ namespace Simulators
             return string.Format(CultureInfo.InvariantCulture, "CENTER = {0:f2},{1:f2}", _centreX, _centreY);
         }
 
-        static int Shutter(double exposure)
+        /// <summary>
+        /// The shutter rows of an exposure, as LED normalisation last fitted them to the LED.
+        /// </summary>
+        int Shutter(double exposure)
         {
-            return ShutterRows + (int)(exposure * ShutterRowsPerExposure);
+            return (int)Math.Round((ShutterRows + exposure * ShutterRowsPerExposure) / _normalisedBrightness);
         }
 
         string Setting(string command)

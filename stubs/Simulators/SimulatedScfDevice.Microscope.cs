@@ -11,6 +11,7 @@ namespace Simulators
     {
         readonly HashSet<string> _enabledFeatures = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         int _usbResets;
+        double _normalisedBrightness = 1;
 
         #region Microscope state
 
@@ -45,8 +46,8 @@ namespace Simulators
         public bool HighSpeedFailure { get; set; }
 
         /// <summary>
-        /// The brightness of its LED, 1 as made; LED normalisation fits the shutters to it and
-        /// fails below 0.2.
+        /// The brightness of its LED, 1 as made; LED normalisation fits the shutter rows of each
+        /// exposure to it, and fails below 0.2.
         /// </summary>
         public double LedBrightness { get; set; }
 
@@ -114,17 +115,15 @@ namespace Simulators
                 // A code sent is refused: the feature stays as it is.
                 _commands[name] = argument => name + " = " + (_enabledFeatures.Contains(name) ? "Enabled" : "Disabled");
             }
-            // LED normalisation: the shutter times that give full exposure at its brightness, and
-            // the colour offset that is left.
+            // LED normalisation: the shutters are fitted to its brightness (answered with those of
+            // exposure 0 and 1000 and the colour offset left); too dim, it fails with the shutter
+            // of exposure 0 it would need.
             _commands["MFG"] = argument =>
             {
-                int lowShutter = (int)Math.Round(250 / LedBrightness);
                 if (LedBrightness < 0.2)
-                    return "MFG = " + lowShutter;
-                int highShutter = lowShutter * 4;
-                _settings["EXP0SHUTTER"] = lowShutter.ToString();
-                _settings["EXP1000SHUTTER"] = highShutter.ToString();
-                return string.Format(System.Globalization.CultureInfo.InvariantCulture, "MFG = {0} {1} {2:0.00}", lowShutter, highShutter, 1 - LedBrightness);
+                    return "MFG = " + (int)Math.Round(ShutterRows / LedBrightness);
+                _normalisedBrightness = LedBrightness;
+                return string.Format(System.Globalization.CultureInfo.InvariantCulture, "MFG = {0} {1} {2:0.00}", Shutter(0), Shutter(1000), 1 - LedBrightness);
             };
             _commands["MEM"] = argument =>
             {
