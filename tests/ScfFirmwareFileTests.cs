@@ -28,7 +28,7 @@ namespace Tests
         /// <summary>
         /// A package zip: the info JSON (single quotes for readability) and text components.
         /// </summary>
-        static string MakePackage(string infoJson, params string[] nameTextPairs)
+        internal static string MakePackage(string infoJson, params string[] nameTextPairs)
         {
             var path = TempPath(".zip");
             using (var zip = new ZipArchive(File.Create(path), ZipArchiveMode.Create))

@@ -92,7 +92,7 @@ namespace Simulators
             get { return _device != null; }
         }
 
-        public void Attach()
+        public virtual void Attach()
         {
             var device = SimulatedHidBus.Attach(VendorId, ProductId, 65, 65);
             _device = device;

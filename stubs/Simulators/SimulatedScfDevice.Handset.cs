@@ -3,8 +3,8 @@
 // file store (directories and files; stored profiles and connectors are files whose name is their
 // handle), an image store of groups and singles with their stills, feature maps and reports, a
 // battery, the auto-off and screensaver times, a real-time clock, the application mode, the user
-// info fields and whether a power meter is plugged in, and takes payload uploads. Every answer is
-// computed from this state.
+// info fields and whether a power meter is plugged in, and stores what payload uploads brought
+// (.Firmware.cs). Every answer is computed from this state.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -49,11 +49,6 @@ namespace Simulators
         string[] _connectorTest;
         bool _imageStoreLocked, _opmConnected;
         int _nextImage = 1;
-
-        // The payload upload under way: the bytes uploads have brought (from offset 0), the block
-        // being received, and what of it is still to come.
-        byte[] _uploaded = new byte[0];
-        int _blockOffset, _blockSize, _blockReceived, _blockSum;
 
         /// <summary>
         /// Its battery charge in percent, or null when no battery is fitted.
@@ -152,8 +147,7 @@ namespace Simulators
 
         partial void AddHandsetCommands()
         {
-            // Every device takes uploads; the rest is the handset board's.
-            _commands["UPL"] = Upload;
+            // The rest is the handset board's (every device takes uploads: .Firmware.cs).
             if (SCFUtils.GetDeviceType(Model).GetDeviceFamily() == DeviceFamily.Dolphin)
                 return;
 
@@ -212,48 +206,6 @@ namespace Simulators
         }
 
         #region Payload upload
-
-        /// <summary>
-        /// "UPL size offset" announces a block of an upload: the link then takes the next size
-        /// bytes as the block, which lands at that offset of what the upload brings.
-        /// </summary>
-        string Upload(string argument)
-        {
-            var words = (argument ?? "").Split(Space, StringSplitOptions.RemoveEmptyEntries);
-            int size, offset;
-            if (words.Length < 2 || !int.TryParse(words[0], out size) || !int.TryParse(words[1], out offset)
-                || size <= 0 || offset < 0 || offset > _uploaded.Length)
-                return "UPL = 0";
-            _blockOffset = offset;
-            _blockSize = size;
-            _blockReceived = _blockSum = 0;
-            Array.Resize(ref _uploaded, offset + size);
-            _link.ReceiveAsBinary = true;
-            return "UPL = 1";
-        }
-
-        /// <summary>
-        /// Bytes of the block announced: once all are in, the link takes commands again and the
-        /// block's size and byte sum are reported. What came after the block is taken as commands.
-        /// </summary>
-        partial void ReceivePayload(SCFByteStreamServer server, byte[] bytes)
-        {
-            lock (_lock)
-            {
-                int n = Math.Min(bytes.Length, _blockSize - _blockReceived);
-                Array.Copy(bytes, 0, _uploaded, _blockOffset + _blockReceived, n);
-                for (int i = 0; i < n; i++)
-                    _blockSum += bytes[i];
-                _blockReceived += n;
-                if (_blockReceived < _blockSize)
-                    return;
-                server.ReceiveAsBinary = false;
-                _link = server;
-                SendText(string.Format("UPL = 1 : {0} {1:X}", _blockSize, _blockSum));
-                foreach (string line in Encoding.UTF8.GetString(bytes, n, bytes.Length - n).Split('\r'))
-                    Answer(server, line);
-            }
-        }
 
         /// <summary>
         /// Stores what the upload brought as the file at the path (its directory must exist), and
