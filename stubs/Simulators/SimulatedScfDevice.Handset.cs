@@ -147,7 +147,7 @@ namespace Simulators
 
         partial void AddHandsetCommands()
         {
-            // The rest is the handset board's (every device takes uploads: .Firmware.cs).
+            // A Dolphin probe has no handset board (every device takes uploads: .Firmware.cs).
             if (SCFUtils.GetDeviceType(Model).GetDeviceFamily() == DeviceFamily.Dolphin)
                 return;
 
