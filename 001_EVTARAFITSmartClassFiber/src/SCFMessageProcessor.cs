@@ -2086,7 +2086,7 @@ namespace EVTARA.FIT.SmartClassFiber
                 switch (cmdParts[1])
                 {
                     case "AUTOWAVE":
-                        return new InterfaceMessage(InterfaceMessageMap.IsAutoWavelength, ParseBoolOnOff(response));
+                        return new InterfaceMessage(InterfaceMessageMap.SetAutoWaveMode, ParseBoolOnOff(response));
                     case "THRESHOLD":
                         return new InterfaceMessage(InterfaceMessageMap.Threshold, MiscUtils.TryParseDouble(response, default(double)));
                     case "WAVESEL":

@@ -90,6 +90,7 @@ namespace Simulators
             AddImagingCommands();
             AddInspectionCommands();
             AddHandsetCommands();
+            AddPowerMeterCommands();
             AddFirmwareCommands();
         }
 
@@ -98,6 +99,7 @@ namespace Simulators
         partial void AddImagingCommands();
         partial void AddInspectionCommands();
         partial void AddHandsetCommands();
+        partial void AddPowerMeterCommands();
         partial void AddFirmwareCommands();
 
         // What a link reads while a command has set it to take raw bytes (an upload's payload).
