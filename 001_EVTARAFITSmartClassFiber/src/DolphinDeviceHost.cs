@@ -1963,9 +1963,10 @@ namespace EVTARA.FIT.SmartClassFiber
             {
                 if (tempCal.Active == false)
                 {
-                    // This assumes a prior LoadCalibrations filled DeviceCalibrations and that the
-                    // dictionary holds calIndex.
-                    DeviceCalibrations[calIndex].Active = false;
+                    // The local copy exists once a LoadCalibrations filled it, and is assumed then
+                    // to hold calIndex.
+                    if (DeviceCalibrations != null)
+                        DeviceCalibrations[calIndex].Active = false;
                     status = true;
                 }
             }

@@ -388,11 +388,15 @@ namespace Simulators
                     double sy = viewY + (y + 0.5 - height / 2.0) / scale - _fiberY;
                     double r = Math.Sqrt(sx * sx + sy * sy) * SensorNmPerPixel / 1000;
                     double level = (0.1 + 0.3 * Edge(cladding - r, blur) + 0.4 * Edge(core - r, blur)) * 255 * gain;
+                    DrawParticles(sx, sy, ref level);
                     if (enhance) level = 2 * level - 32;
                     pixels[y * width + x] = (byte)Math.Max(0, Math.Min(255, Math.Round(level)));
                 }
             return pixels;
         }
+
+        // What lies on the face (the inspection's particles) changes the level at a point.
+        partial void DrawParticles(double x, double y, ref double level);
 
         /// <summary>
         /// 1 well inside an edge, 0 well outside, a ramp of the blur's width across it.
