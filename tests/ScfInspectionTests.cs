@@ -280,7 +280,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S29_ACalibrationIsMarkedInactiveBeforeAnyLoadButTheOneInUseIsRefused()
+        public void S29_ADolphinMarksCalibrationsInactiveBeforeAnyLoadButNotTheOneInUseAndReselectsAfterAManualExposure()
         {
             using (var session = new ScfHostSession("P5000i", HardwareIDs.Dolphin.First()))
             {
@@ -293,6 +293,13 @@ namespace Tests
                 Dictionary<int, StoredCalibration> calibrations;
                 Assert.True(host.LoadCalibrations(out calibrations));
                 Assert.True(calibrations[0].Active);
+
+                // Selected again after a manual exposure, the calibration's exposure is back.
+                host.SelectCalibration(0);
+                host.Exposure = 30;
+                Assert.Equal("30", session.Device["LOWMAGEXPLIVE"]);
+                host.SelectCalibration(0);
+                MeterSession.WaitFor(() => session.Device["LOWMAGEXPLIVE"] == "20");
             }
         }
     }

@@ -1305,6 +1305,7 @@ namespace EVTARA.FIT.SmartClassFiber
             {
                 // Live exposure sets use the longer unlock timeout, while other setters use the
                 // default wait.
+                _lastSentCalIndex = -1;
                 _Exposure.SetValue(DEFAULT_UNLOCK_TIMEOUT, value);
             }
         }
