@@ -1305,6 +1305,7 @@ namespace EVTARA.FIT.SmartClassFiber
             {
                 // Live exposure sets use the longer unlock timeout, while other setters use the
                 // default wait.
+                _lastSentCalIndex = -1;
                 _Exposure.SetValue(DEFAULT_UNLOCK_TIMEOUT, value);
             }
         }
@@ -1963,9 +1964,10 @@ namespace EVTARA.FIT.SmartClassFiber
             {
                 if (tempCal.Active == false)
                 {
-                    // This assumes a prior LoadCalibrations filled DeviceCalibrations and that the
-                    // dictionary holds calIndex.
-                    DeviceCalibrations[calIndex].Active = false;
+                    // The local copy exists once a LoadCalibrations filled it, and is assumed then
+                    // to hold calIndex.
+                    if (DeviceCalibrations != null)
+                        DeviceCalibrations[calIndex].Active = false;
                     status = true;
                 }
             }
