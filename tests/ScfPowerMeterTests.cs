@@ -76,6 +76,26 @@ namespace Tests
                 Assert.True(host.GetAutoWavelengthMode(out auto));
                 Assert.True(auto);
                 Assert.Equal(1550, host.Wavelength);
+
+                // Factory calibration through the handset: each step is answered with what the
+                // meter kept.
+                ResistorCalibrationInfo resistor;
+                Assert.True(host.SendCalibrationCommand(3, 1.25, out resistor));
+                Assert.Equal(3, resistor.Resistor);
+                Assert.Equal(1.25, resistor.Value, 4);
+                WavelengthCalibrationInfo wavelength;
+                Assert.True(host.SendCalibrationCommand(1550, -10.5, out wavelength));
+                Assert.Equal(1550, wavelength.Wavelength);
+                Assert.Equal(-10.5, wavelength.Value, 4);
+                UpperResistorCalibrationInfo upper;
+                Assert.True(host.SendCalibrationCommand(2.5, out upper));
+                Assert.True(host.SendCalibrationCommand(3.5, out upper));
+                Assert.Equal(1, upper.Index);
+                string finished;
+                Assert.True(host.CompleteUpperCalibration(out finished));
+                Assert.Equal("2", finished);
+                Assert.True(host.CompleteWavelengthCalibration(out finished));
+                Assert.Equal("1", finished);
             }
         }
 

@@ -841,6 +841,16 @@ namespace EVTARA.FIT.SmartClassFiber
                         DateTime.TryParse(response, CultureInfo.InvariantCulture, DateTimeStyles.None, out calDate);
                         return new InterfaceMessage(InterfaceMessageMap.OPMCalExpDate, calDate);
                     }
+                    // The factory calibration steps: "OPMCAL RESISTOR = r value", "OPMCAL UPPER = index",
+                    // "OPMCAL WAVELENGTH = nm value" and "OPMCAL UPPER|WAVELENGTH FINISH = result".
+                    if (cmdParts.Length == 3 && cmdParts[2] == "FINISH")
+                        return new InterfaceMessage(cmdParts[1] == "UPPER" ? InterfaceMessageMap.SendUpperCalComplete : InterfaceMessageMap.SendWaveCalComplete, response);
+                    if (cmdParts.Length == 2 && cmdParts[1] == "UPPER")
+                        return new InterfaceMessage(InterfaceMessageMap.SendUpperCalCommand, new UpperResistorCalibrationInfo(MiscUtils.TryParseInt(response, 0)));
+                    if (cmdParts.Length == 2 && responseParts.Length == 2 && cmdParts[1] == "RESISTOR")
+                        return new InterfaceMessage(InterfaceMessageMap.SendCalCommand, new ResistorCalibrationInfo(MiscUtils.TryParseInt(responseParts[0], 0), MiscUtils.TryParseDouble(responseParts[1], 0)));
+                    if (cmdParts.Length == 2 && responseParts.Length == 2 && cmdParts[1] == "WAVELENGTH")
+                        return new InterfaceMessage(InterfaceMessageMap.SendWaveCalCommand, new WavelengthCalibrationInfo(MiscUtils.TryParseInt(responseParts[0], 0), MiscUtils.TryParseDouble(responseParts[1], 0)));
                     break;
                 case "CONNECTOR":
                     return ParseConnectorCommands(msg.OriginalString);

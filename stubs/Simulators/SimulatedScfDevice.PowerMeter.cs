@@ -9,6 +9,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using EVTARA.FIT.Devices;
+using EVTARA.FIT.DotNetCommons;
 using EVTARA.FIT.SmartClassFiber;
 
 namespace Simulators
@@ -39,6 +40,9 @@ namespace Simulators
         const double NoiseFloor = -70;
         readonly SortedDictionary<int, OpmWavelength> _opmWavelengths = new SortedDictionary<int, OpmWavelength>();
         readonly List<string> _opmRecords = new List<string>();
+        readonly Dictionary<int, double> _opmResistorCalibration = new Dictionary<int, double>();
+        readonly Dictionary<int, double> _opmWavelengthCalibration = new Dictionary<int, double>();
+        readonly List<double> _opmUpperCalibration = new List<double>();
         int? _lightWavelength;
         double _lightPower;
         int _lightFrequency, _opmWavelength = 1310;
@@ -107,10 +111,41 @@ namespace Simulators
                     return "??OPMTYPE??";
                 return "OPMTYPE = " + (_opmType = value);
             };
-            _commands["OPMCAL"] = argument => (argument ?? "").ToUpperInvariant() == "EXP_DATE" && _opmConnected
-                ? "OPMCAL EXP_DATE = " + OpmCalibrationDue.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : "??OPMCAL??";
+            _commands["OPMCAL"] = argument => _opmConnected ? OpmCalibration(argument) : "??OPMCAL??";
             _commands["OPMSTORE"] = OpmStore;
         }
+
+        #region Calibration
+
+        /// <summary>
+        /// OPMCAL: its calibration expiry date, and the factory calibration steps: a resistor's or
+        /// a wavelength's value is kept and answered back, each point of the upper range is
+        /// numbered, and FINISH ends a calibration with the count of values it holds.
+        /// </summary>
+        string OpmCalibration(string argument)
+        {
+            var words = (argument ?? "").ToUpperInvariant().Split(Space, StringSplitOptions.RemoveEmptyEntries);
+            string step = words.Length > 0 ? words[0] : "";
+            if (step == "EXP_DATE")
+                return "OPMCAL EXP_DATE = " + OpmCalibrationDue.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            if (words.Length == 2 && words[1] == "FINISH" && (step == "UPPER" || step == "WAVELENGTH"))
+                return "OPMCAL " + step + " FINISH = " + (step == "UPPER" ? _opmUpperCalibration.Count : _opmWavelengthCalibration.Count);
+            if (words.Length == 2 && step == "UPPER")
+            {
+                _opmUpperCalibration.Add(MiscUtils.TryParseDouble(words[1], 0));
+                return "OPMCAL UPPER = " + (_opmUpperCalibration.Count - 1);
+            }
+            if (words.Length == 3 && (step == "RESISTOR" || step == "WAVELENGTH"))
+            {
+                int index = MiscUtils.TryParseInt(words[1], 0);
+                double value = MiscUtils.TryParseDouble(words[2], 0);
+                (step == "RESISTOR" ? _opmResistorCalibration : _opmWavelengthCalibration)[index] = value;
+                return string.Format(CultureInfo.InvariantCulture, "OPMCAL {0} = {1} {2:f4}", step, index, value);
+            }
+            return "??OPMCAL??";
+        }
+
+        #endregion
 
         #region Readings
 
