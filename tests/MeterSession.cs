@@ -22,9 +22,11 @@ namespace Tests
         public MinnowDeviceInterfaceDiscovery2 InterfaceDiscovery;
         public OPMDeviceHost Host;
 
-        public MeterSession(byte[] serial = null, DeviceType type = DeviceType.MP_60)
+        public MeterSession(byte[] serial = null, DeviceType type = DeviceType.MP_60, bool readingsUnasked = true)
         {
             Meter = new SimulatedMeter(serial ?? V1Serial, new Version(1, 2, 3), type);
+            if (!readingsUnasked)
+                Meter.ReadingIntervalMs = Timeout.Infinite;
             Meter.SetInputPower(1310, -10.0);
             Meter.Attach();
             StreamDiscovery = new HIDByteStreamDiscovery(OPMHardwareIDs.Minnow);

@@ -50,6 +50,29 @@ namespace Tests
         }
 
         [Fact]
+        public void U1_RemovalFoundWhileAnotherDiscoveryPollsStillReachesTheStreamDiscovery()
+        {
+            using (var discovery = new HIDByteStreamDiscovery(OPMHardwareIDs.Minnow))
+            using (var other = new HIDHardwareDiscovery(new[] { new HardwareID(0x04D8, 0x003D) }))
+            using (var meter = new SimulatedMeter(MeterSession.V1Serial, new Version(1, 0, 0), DeviceType.VP_60))
+            {
+                var removed = new ManualResetEvent(false);
+                discovery.ItemRemoved += (s, e) => removed.Set();
+                meter.Attach();
+                MeterSession.WaitFor(() => discovery.GetAvailableItems().FirstOrDefault());
+                // The other discovery polls all along, so it is the one that finds the removal.
+                new Thread(() =>
+                {
+                    for (var end = DateTime.Now.AddSeconds(5); DateTime.Now < end && !removed.WaitOne(0); )
+                        other.GetAvailableItems();
+                }).Start();
+
+                meter.Detach();
+                Assert.True(removed.WaitOne(5000));
+            }
+        }
+
+        [Fact]
         public void U2_ResurrectionCandidateKeepsItsInterfaceAcrossReEnumeration()
         {
             using (var session = new MeterSession())
@@ -123,7 +146,8 @@ namespace Tests
         [Fact]
         public void U7_ReadingsCarryTheLowLimitCheck()
         {
-            using (var session = new MeterSession())
+            // A meter that sends no reading unasked: each reading is the one a request brings.
+            using (var session = new MeterSession(readingsUnasked: false))
             {
                 var host = session.Host;
                 IList<StoredWavelength> stored;
@@ -132,6 +156,7 @@ namespace Tests
 
                 var readings = new List<IReadingValues>();
                 host.ReadingReceived += r => { lock (readings) readings.Add(r); };
+                host.RequestReadingValues();
                 var first = MeterSession.WaitFor(() => { lock (readings) return readings.FirstOrDefault(); });
                 Assert.Equal(-10.0, first.Reading, 3);
                 Assert.Equal(1310, first.Wavelength);
@@ -140,12 +165,10 @@ namespace Tests
                 Assert.Equal(-12.0, first.AuxInfo.Get("LowLimit"));
 
                 session.Meter.SetInputPower(1310, -13.0);
+                host.RequestReadingValues();
                 var low = MeterSession.WaitFor(() => { lock (readings) return readings.LastOrDefault(r => r.Reading < -12.5); });
                 Assert.Equal(false, low.AuxInfo.Get("Passes"));
                 Assert.Equal(-13.0, host.ReadingValues.Reading, 3);
-
-                host.RequestReadingValues();
-                Assert.True(readings.Count > 1);
             }
         }
 

@@ -241,6 +241,26 @@ namespace Tests
         }
 
         [Fact]
+        public void S6_LinkThatLeavesWhileBeingIdentifiedIsDroppedAndTheNextIsIdentified()
+        {
+            int port = ScfChain.FreePort();
+            using (var device = Sturgeon("SN-S6"))
+            using (var tcp = new TCPDeviceStreamDiscovery(port, "127.0.0.1"))
+            {
+                var streams = new SCFBinaryMsgStreamDiscovery(tcp);
+                // Connects, does not answer, and leaves while it is being identified.
+                using (var silent = new TcpClient("127.0.0.1", port))
+                {
+                    silent.GetStream().Read(new byte[64], 0, 64);
+                    Thread.Sleep(300);
+                }
+
+                Connect(device, port);
+                Assert.Equal("SN-S6", MeterSession.WaitFor(() => streams.GetAvailableItems().SingleOrDefault()).SerialNumber);
+            }
+        }
+
+        [Fact]
         public void S7_LinksOfOneDeviceFormOneCompositeThatFollowsTheLinksLeft()
         {
             using (var chain = new ScfChain())

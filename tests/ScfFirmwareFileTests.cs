@@ -83,9 +83,10 @@ namespace Tests
 
             // A chunked factory reset package: checksum token and offset come from the image name.
             ISCFFactoryResetPackage reset = new SCFFactoryResetPackage(MakePackage(
-                "{'SchemaVersion':2,'Family':'Sturgeon','HWCompatVersion':3,'HexFiles':[]," +
+                "{'SchemaVersion':2,'Family':'Sturgeon','Version':'4.0.1.22','HWCompatVersion':3,'HexFiles':[]," +
                 "'Images':[{'Path':'5000i_AA_6194754_img.bin','EncryptionScheme':0,'MD5Hash':'00'}]}",
                 "5000i_AA_6194754_img.bin", "IMG"));
+            Assert.Equal(new Version(4, 0, 1, 22), reset.Version);
             Assert.Equal(3, reset.HWCompatVersion);
             Assert.Equal("AA", reset.ImageInfos[0].Checksum);
             Assert.Equal(6194754, reset.ImageInfos[0].Offset);

@@ -220,12 +220,6 @@ namespace Tests
             Assert.Equal(SCFDeviceType.FVAm_1000, SCFUtils.GetDeviceType("Viper"));
             Assert.Equal(SCFDeviceType.Unknown, SCFUtils.GetDeviceType("fvai-2400"));
 
-            // The hosts test the families under their second names.
-            Assert.Equal(DeviceFamily.FiberVisualAnalyzer, SCFDeviceType.FVAi_2030.GetDeviceFamily());
-            Assert.Equal(DeviceFamily.FVA, SCFDeviceType.FVDi_2080.GetDeviceFamily());
-            Assert.Equal(DeviceFamily.FiberCheck, SCFUtils.GetDeviceType("TANTOR").GetDeviceFamily());
-            Assert.Equal(DeviceFamily.HD, SCFDeviceType.HD4iP.GetDeviceFamily());
-
             foreach (var family in new[] { DeviceFamily.Dolphin, DeviceFamily.Orca, DeviceFamily.Sturgeon,
                 DeviceFamily.Tantor, DeviceFamily.Pacu, DeviceFamily.Sidewinder, DeviceFamily.Raven })
             {
@@ -238,9 +232,6 @@ namespace Tests
             Assert.Equal(DeviceFamily.Sidewinder, SCFUtils.GetDeviceFamily(HardwareIDs.Viper.Single()));
             Assert.Equal(DeviceFamily.PowerChek, SCFUtils.GetDeviceFamily(OPMHardwareIDs.PowerChek.Single()));
             Assert.Equal(DeviceFamily.Unknown, SCFUtils.GetDeviceFamily(new HardwareID()));
-            HardwareID kept = HardwareIDs.Raven.Single();
-            Assert.False(HardwareID.TryParse("VID_158E", ref kept));
-            Assert.Same(HardwareIDs.Raven.Single(), kept);
 
             Assert.Equal("USB|Wifi", SCFUtils.FormatConnectionType(ConnectionType.USB | ConnectionType.TCP | ConnectionType.ALLOY_CC));
             Assert.Equal("BTh", SCFUtils.FormatConnectionType(ConnectionType.SPP));

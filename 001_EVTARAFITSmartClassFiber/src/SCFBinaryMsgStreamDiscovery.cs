@@ -83,7 +83,7 @@ namespace EVTARA.FIT.SmartClassFiber
 				UnresponsiveDeviceConnected(this, scfByteStream);
 
 				if(scfByteStream.DeviceFamily != DeviceFamily.SmartClass || 
-					!(scfByteStream.ConnectionType.HasFlag(ConnectionType.USB) || scfByteStream.ConnectionType.HasFlag(ConnectionType.Bluetooth)))
+					!scfByteStream.ConnectionType.HasFlag(ConnectionType.USB | ConnectionType.Bluetooth))
 				{
 					scfByteStream.Dispose();
 					return;

@@ -219,12 +219,6 @@ namespace EVTARA.FIT.SmartClassFiber
 				{
 					RemoveItem(compositeStream);
 				}
-				else if (compositeStream.USBStream == null && compositeStream.BTStream != null)
-				{
-					// Without USB, the BT link that remains takes over.
-					compositeStream.SetInput("BT");
-					compositeStream.SetOutput("BT");
-				}
 			}
 		}
 
@@ -266,12 +260,6 @@ namespace EVTARA.FIT.SmartClassFiber
 				if (compositeStream.StreamCount == 0)
 				{
 					RemoveItem(compositeStream);
-				}
-				else if (compositeStream.USBStream == null && compositeStream.TCPStream != null)
-				{
-					// Without USB, the TCP link that remains takes over.
-					compositeStream.SetInput("TCP");
-					compositeStream.SetOutput("TCP");
 				}
 			}
 		}

@@ -276,18 +276,8 @@ namespace EVTARA.FIT.SmartClassFiber
             if (IsOpen)
             {
                 _msgProcessor.Send(msg);
-
-                if (MessageSent != null)
-                {
-                    MessageSent(this, msg);
-                }
             }
         }
-
-        /// <summary>
-        /// Occurs after a message has been handed to the device (not when the interface is closed).
-        /// </summary>
-        public event EventHandler45<InterfaceMessage> MessageSent;
         #endregion
 
         #region IReceiveMessage<InterfaceMessage> Members

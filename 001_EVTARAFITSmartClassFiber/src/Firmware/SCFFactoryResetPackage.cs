@@ -18,6 +18,9 @@ namespace EVTARA.FIT.SmartClassFiber.Firmware
 	{	
 		public SCFFactoryResetPackage(string zipFilePath) : base(zipFilePath)
 		{
+			// The info written for a factory reset package, which also reads its top-level Version
+			_info = new SCFFactoryResetPackageInfo(_packageInfoJson);
+
 			var imagesArray = _packageInfoJson.GetPropertyList("Images");
 
 			var imageList = new List<FactoryResetImageInfo>();

@@ -120,8 +120,18 @@ namespace EVTARA.FIT.Communication.Streams
             Attach(client.GetStream());
 
             var connected = Connected;
-            if (connected != null)
-                connected(this, EventArgs.Empty);
+            try
+            {
+                if (connected != null)
+                    connected(this, EventArgs.Empty);
+            }
+            catch (Exception ex)
+            {
+                // The handlers take the device up (identify it) on this thread; when they fail, as
+                // when the device leaves meanwhile, the connection is dropped as a device that left.
+                Logger.Warn("Taking up the device on " + ConnectionString + " failed", ex);
+                Dispose();
+            }
         }
 
         /// <summary>

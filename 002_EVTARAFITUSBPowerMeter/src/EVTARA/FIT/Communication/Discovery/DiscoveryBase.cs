@@ -31,7 +31,7 @@ namespace EVTARA.FIT.Communication.Discovery
         }
 
         /// <summary>
-        /// While true, adding and removing items raises no events.
+        /// While true, adding items raises no ItemArrived; removals are still raised.
         /// </summary>
         protected bool SuppressEvents { get; set; }
 
@@ -74,7 +74,7 @@ namespace EVTARA.FIT.Communication.Discovery
             {
                 removed = _items.Remove(_keyFunc(item));
             }
-            if (removed && !SuppressEvents)
+            if (removed)
                 OnItemRemoved(item);
         }
 
