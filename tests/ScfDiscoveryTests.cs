@@ -248,15 +248,19 @@ namespace Tests
             using (var tcp = new TCPDeviceStreamDiscovery(port, "127.0.0.1"))
             {
                 var streams = new SCFBinaryMsgStreamDiscovery(tcp);
-                // Connects, does not answer, and leaves while it is being identified.
-                using (var silent = new TcpClient("127.0.0.1", port))
-                {
-                    silent.GetStream().Read(new byte[64], 0, 64);
-                    Thread.Sleep(300);
-                }
+                // Connects, does not answer, and leaves while it is being identified: once as the
+                // first command reaches it, once 300 ms after it connected.
+                foreach (var readFirst in new[] { true, false })
+                    using (var silent = MeterSession.WaitFor(() => { try { return new TcpClient("127.0.0.1", port); } catch (SocketException) { return null; } }))
+                    {
+                        if (readFirst) silent.GetStream().Read(new byte[64], 0, 64);
+                        Thread.Sleep(300);
+                    }
 
                 Connect(device, port);
                 Assert.Equal("SN-S6", MeterSession.WaitFor(() => streams.GetAvailableItems().SingleOrDefault()).SerialNumber);
+                Thread.Sleep(2500);
+                Assert.Equal("SN-S6", streams.GetAvailableItems().Single().SerialNumber);
             }
         }
 
