@@ -434,10 +434,12 @@ namespace EVTARA.FIT.SmartClassFiber
 		{
 			if (_diagWindow != null)
 			{
+				// Shown and hidden on the marshaller's thread, which made the window and pumps it.
+				var tm = ThreadMarshallerService.GetThreadMarshaller();
 				if(show)
-					_diagWindow.Show();
+					tm.InvokeAsync(new Action(_diagWindow.Show));
 				else
-					_diagWindow.Hide();
+					tm.InvokeAsync(new Action(_diagWindow.Hide));
 			}
 		}
 
