@@ -166,6 +166,9 @@ namespace Tests
 
                 Assert.Equal("FiberChek-S3", MeterSession.WaitFor(() => manager.CurrentConnection));
                 Assert.Equal(new[] { "FiberChek-S3" }, manager.GetAvailableSSIDs());
+                // The manager stops scanning just after it says it is connected; the access point
+                // leaves once it has.
+                Thread.Sleep(500);
 
                 device.DetachWifi();
                 Assert.Null(manager.CurrentConnection);
