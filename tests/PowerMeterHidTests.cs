@@ -237,11 +237,10 @@ namespace Tests
                 session.Meter.SetInputPower(1310, -13.5);
                 var readings = new List<IReadingValues>();
                 host.ReadingReceived += r => { lock (readings) readings.Add(r); };
-                // Readings are handed on from a thread pool, so one taken before may still come in.
-                var relative = MeterSession.WaitFor(() => { lock (readings) return readings.LastOrDefault(r => r.IsRefMode && r.Reading < -3); });
+                // Readings are handed on from a thread pool, so one that came before the reference
+                // was taken may still come in: each tells the reference it was taken against.
+                var relative = MeterSession.WaitFor(() => { lock (readings) return readings.LastOrDefault(r => r.IsRefMode && r.Reading < -3 && Equals(r.AuxInfo.Get("Reference"), -10.0)); });
                 Assert.Equal(-3.5, relative.Reading, 3);
-                Assert.True(relative.IsRefMode);
-                Assert.Equal(-10.0, (double)relative.AuxInfo.Get("Reference"), 3);
 
                 host.SetRefMode(false);
                 var absolute = MeterSession.WaitFor(() => { lock (readings) return readings.LastOrDefault(r => !r.IsRefMode && r.Reading < -13); });
