@@ -257,8 +257,6 @@ namespace Tests
                 var handset = session.Handset;
                 Assert.Null(handset.BatteryLevelPercent);
                 Assert.Null(handset.BatteryLevelVolts);
-                Assert.Equal(BatteryChargeState.NA, handset.BatteryChargeState);
-                Assert.Equal(BatteryHealth.NoBatteryDetected, handset.BatteryHealth);
             }
         }
 

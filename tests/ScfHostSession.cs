@@ -21,7 +21,6 @@ namespace Tests
     {
         public SimulatedScfDevice Device;
         public IDiscovery<IMessageStream<byte[]>> Links;
-        public SCFBinaryMsgStreamDiscovery Streams;
         public DolphinDevInterfaceDiscovery Dolphins;
         public OrcaDevInterfaceDiscovery Orcas;
         public IMicroscopeDevInterface Interface;
@@ -43,10 +42,10 @@ namespace Tests
                 Links = new COMPortStreamDiscovery(new[] { device.HardwareID });
             else
                 Links = new TCPDeviceStreamDiscovery(port, "127.0.0.1");
-            Streams = new SCFBinaryMsgStreamDiscovery(Links);
-            IDiscovery<ISCFBinaryMsgStream> identified = Streams;
+            var streams = new SCFBinaryMsgStreamDiscovery(Links);
+            IDiscovery<ISCFBinaryMsgStream> identified = streams;
             if (merged)
-                identified = new SCFCompositeStreamDiscovery(Streams);
+                identified = new SCFCompositeStreamDiscovery(streams);
             IDiscovery<IMicroscopeDevInterface> microscopes;
             if (HardwareIDs.Dolphin.Contains(device.HardwareID))
                 microscopes = Dolphins = new DolphinDevInterfaceDiscovery(identified);

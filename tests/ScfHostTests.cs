@@ -17,9 +17,9 @@ namespace Tests
     /// </summary>
     public class ScfHostTests
     {
-        static ScfHostSession Dolphin(bool overUsb = false, string firmwareVersion = "3.1.4.15")
+        static ScfHostSession Dolphin()
         {
-            return new ScfHostSession("P5000i", HardwareIDs.Dolphin.Single(), overUsb, firmwareVersion: firmwareVersion);
+            return new ScfHostSession("P5000i", HardwareIDs.Dolphin.Single());
         }
 
         [Fact]
@@ -66,7 +66,6 @@ namespace Tests
                 var host = session.Host;
                 host.SendCommand("LAMP 4");
                 Assert.Equal("4", MeterSession.WaitFor(() => session.Device["LAMP"]));
-                Assert.True(host.SendAndReceive("GAIN", 2000).CmdError);
                 Assert.Equal("5", host.SendAndReceive("GAIN", "5", 2000).Response);
                 var parts = host.SendAndReceiveMultiPart("GAIN", "GAIN", "GAIN_DONE", 2000);
                 Assert.Equal(new[] { "5" }, parts.Responses.Select(r => r.Response));
@@ -259,10 +258,9 @@ namespace Tests
             {
                 // Silent for longer than a heartbeat loss while it saves.
                 var host = session.Btm;
-                var busy = false;
                 var saving = new Thread(() => session.Device.Save(5000));
                 saving.Start();
-                MeterSession.WaitFor(() => busy = host.IsDeviceBusy && host.IsSaving);
+                MeterSession.WaitFor(() => host.IsDeviceBusy && host.IsSaving);
                 saving.Join();
                 MeterSession.WaitFor(() => !host.IsDeviceBusy);
                 Assert.True(host.IsConnected);

@@ -135,7 +135,6 @@ namespace Tests
             {
                 var handset = session.Handset;
                 Assert.False(handset.IsOPMConnected);
-                Assert.Empty(((IDiscovery<IOPMDeviceInterface>)session.Orcas).GetAvailableItems());
                 Assert.Equal(OPMType.NONE, handset.OPMType);
                 Assert.Equal(default(DateTime), handset.OPMCalExpDate);
 

@@ -92,7 +92,6 @@ namespace Simulators
 
         partial void AddFirmwareCommands()
         {
-            _isHandsetBoard = SCFUtils.GetDeviceType(Model).GetDeviceFamily() != DeviceFamily.Dolphin;
             if (Model.StartsWith("OLP-82", StringComparison.OrdinalIgnoreCase))
                 V2Opm = new TwiPowerMeter();
 

@@ -148,7 +148,7 @@ namespace Simulators
         partial void AddHandsetCommands()
         {
             // A Dolphin probe has no handset board (every device takes uploads: .Firmware.cs).
-            if (SCFUtils.GetDeviceType(Model).GetDeviceFamily() == DeviceFamily.Dolphin)
+            if (!_isHandsetBoard)
                 return;
 
             BatteryPercent = 80;
@@ -390,8 +390,7 @@ namespace Simulators
             var frame = new byte[14 + side * side];
             frame[1] = 1;
             frame[2] = frame[4] = (byte)side;
-            frame[8] = (byte)nmPerPixel;
-            frame[9] = (byte)(nmPerPixel >> 8);
+            PutShort(frame, 8, nmPerPixel);
             frame[10] = frame[12] = (byte)(side / 2);
             return frame;
         }

@@ -100,6 +100,7 @@ namespace Simulators
             _settings["CENTERTRACKING"] = "0";
             _settings["STILLIMAGEMAG"] = "BOTH";
             _settings["CAPTUREBUTTONMODE"] = "CAPTURE";
+            _settings["SUPPORTSREPEATEDCAPTURE"] = "1";
 
             _commands["VID"] = argument =>
             {
@@ -150,7 +151,6 @@ namespace Simulators
             };
             _commands["EXP0SHUTTER"] = argument => "EXP0SHUTTER = " + Shutter(0);
             _commands["EXP1000SHUTTER"] = argument => "EXP1000SHUTTER = " + Shutter(1000);
-            _commands["SUPPORTSREPEATEDCAPTURE"] = argument => "SUPPORTSREPEATEDCAPTURE = 1";
             _commands["CAP"] = argument =>
             {
                 SendText("CAP = STARTED");
@@ -172,11 +172,7 @@ namespace Simulators
                 byte[] still;
                 if (!_cameraBuffers.TryGetValue(high, out still))
                     _cameraBuffers[high] = still = Frame(true, high);
-                var file = new byte[14 + still.Length];
-                file[0] = CameraBufferFile;
-                System.Text.Encoding.ASCII.GetBytes(high ? "CAMBUF_H.RAW" : "CAMBUF_L.RAW", 0, 12, file, 1);
-                Array.Copy(still, 0, file, 14, still.Length);
-                SendFrame(SCFMessageTypes.FileInfo, file);
+                SendFile(CameraBufferFile, high ? "CAMBUF_H.RAW" : "CAMBUF_L.RAW", still);
                 return null;
             };
             _commands["LCD"] = argument =>

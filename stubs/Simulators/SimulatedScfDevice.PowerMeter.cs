@@ -50,10 +50,8 @@ namespace Simulators
         double _opmThreshold = -50;
         string _opmType;
 
-        /// <summary>
-        /// The date its power meter's calibration runs out.
-        /// </summary>
-        public DateTime OpmCalibrationDue { get; set; }
+        // The date its power meter's calibration runs out.
+        readonly DateTime _opmCalibrationDue = new DateTime(2027, 6, 30);
 
         /// <summary>
         /// Puts light of the given power (dBm), wavelength and modulation (0 for none) on the
@@ -90,13 +88,12 @@ namespace Simulators
 
         partial void AddPowerMeterCommands()
         {
-            if (SCFUtils.GetDeviceType(Model).GetDeviceFamily() == DeviceFamily.Dolphin)
+            if (!_isHandsetBoard)
                 return;
             var type = SCFUtils.GetDeviceType(Model);
             // The OLP models carry their meter inside.
             _opmConnected = type == SCFDeviceType.OLP_82 || type == SCFDeviceType.OLP_82P;
             _opmType = _opmConnected ? "STD" : "NONE";
-            OpmCalibrationDue = new DateTime(2027, 6, 30);
             foreach (int wavelength in new[] { 850, 1300, 1310, 1550 })
                 _opmWavelengths[wavelength] = new OpmWavelength();
 
@@ -127,7 +124,7 @@ namespace Simulators
             var words = (argument ?? "").ToUpperInvariant().Split(Space, StringSplitOptions.RemoveEmptyEntries);
             string step = words.Length > 0 ? words[0] : "";
             if (step == "EXP_DATE")
-                return "OPMCAL EXP_DATE = " + OpmCalibrationDue.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                return "OPMCAL EXP_DATE = " + _opmCalibrationDue.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             if (words.Length == 2 && words[1] == "FINISH" && (step == "UPPER" || step == "WAVELENGTH"))
                 return "OPMCAL " + step + " FINISH = " + (step == "UPPER" ? _opmUpperCalibration.Count : _opmWavelengthCalibration.Count);
             if (words.Length == 2 && step == "UPPER")

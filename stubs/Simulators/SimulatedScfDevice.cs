@@ -86,6 +86,7 @@ namespace Simulators
             FirmwareVersion = firmwareVersion;
             HardwareID = hardwareID;
             IsResponding = true;
+            _isHandsetBoard = SCFUtils.GetDeviceType(model).GetDeviceFamily() != DeviceFamily.Dolphin;
             AddMicroscopeCommands();
             AddImagingCommands();
             AddInspectionCommands();
