@@ -20,7 +20,7 @@ namespace EVTARA.FIT.SmartClassFiber
         /// A token of a directory line: a run of characters that are neither quotes nor
         /// whitespace, or a quoted text (which may be empty or hold spaces).
         /// </summary>
-        internal static readonly Regex TokenRegex = new Regex("(?<token>[^\"\\s]+)|\"(?<token>[^\"]*)\"");
+        private static readonly Regex TokenRegex = new Regex("(?<token>[^\"\\s]+)|\"(?<token>[^\"]*)\"");
 
         public StoredGroupInfo(string handle, string name)
         {

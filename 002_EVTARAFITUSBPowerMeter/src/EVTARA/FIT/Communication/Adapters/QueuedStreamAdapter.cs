@@ -27,8 +27,8 @@ namespace EVTARA.FIT.Communication.Adapters
         {
             AdaptProtected(innerStream);
 
-            StartThread(ReceiveThreadProc, "QueuedStreamAdapter RX " + innerStream.ConnectionString);
-            StartThread(SendThreadProc, "QueuedStreamAdapter TX " + innerStream.ConnectionString);
+            StartThread(() => DrainQueue(_receiveQueue, RaiseOuterMessageReceived, () => ReceiveQueueException), "QueuedStreamAdapter RX " + innerStream.ConnectionString);
+            StartThread(() => DrainQueue(_sendQueue, SendNow, () => SendQueueException), "QueuedStreamAdapter TX " + innerStream.ConnectionString);
         }
 
         #region Queues
@@ -57,36 +57,23 @@ namespace EVTARA.FIT.Communication.Adapters
             thread.Start();
         }
 
-        void ReceiveThreadProc()
+        /// <summary>
+        /// Hands each message of a queue on until the adapter stops; an exception is reported
+        /// with the event given.
+        /// </summary>
+        void DrainQueue(BlockingCollection<T> queue, Action<T> handle, Func<EventHandler<ExceptionEventArgs>> report)
         {
-            foreach (var msg in _receiveQueue.GetConsumingEnumerable())
+            foreach (var msg in queue.GetConsumingEnumerable())
             {
                 if (_isStopped)
                     break;
                 try
                 {
-                    RaiseOuterMessageReceived(msg);
+                    handle(msg);
                 }
                 catch (Exception ex)
                 {
-                    Report(ReceiveQueueException, ex);
-                }
-            }
-        }
-
-        void SendThreadProc()
-        {
-            foreach (var msg in _sendQueue.GetConsumingEnumerable())
-            {
-                if (_isStopped)
-                    break;
-                try
-                {
-                    SendNow(msg);
-                }
-                catch (Exception ex)
-                {
-                    Report(SendQueueException, ex);
+                    Report(report(), ex);
                 }
             }
         }
