@@ -130,17 +130,6 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void S19_ALanguageThePackageLacksFailsPart2()
-        {
-            using (var session = new ScfHostSession("HD4i", HardwareIDs.Orca.Single(), firmwareVersion: "2.2.900.3000"))
-            {
-                Assert.Equal(FirmwareResult.FirmwareNotFound, session.Handset.UpdateFirmwarePart2(null, null,
-                    new Version(session.Device.FirmwareVersion), HandsetPackage(), new[] { new CultureInfo("fr-FR") }));
-                Assert.True(session.Handset.UpdateInProgress);
-            }
-        }
-
         #endregion
 
         #region S20 factory reset

@@ -81,6 +81,9 @@ namespace Tests
                 var saved = handset.SaveProfile(new SmartFiberFile("MMAPC", data));
                 Assert.Equal(SmartFiberFileStatus.Success, saved.Status);
                 Assert.Equal("2", saved.Handle);
+                // The count read before is kept; the device tells the host the new one.
+                Assert.True(handset.GetProfileCount(out count));
+                Assert.Equal(2, count);
                 var map = handset.LoadProfileMap();
                 Assert.Equal(new[] { "MM APC", "SM UPC" }, map.Keys.OrderBy(k => k));
                 Assert.Equal("2", map["MM APC"]);
@@ -92,6 +95,9 @@ namespace Tests
                 MeterSession.WaitFor(() => session.Btm.SelectedProfileHandle == "2" ? "applied" : null);
 
                 Assert.Equal(SmartFiberFileStatus.Success, handset.DeleteProfile("2"));
+                Assert.True(handset.GetProfileCount(out count));
+                Assert.Equal(1, count);
+                Assert.Equal("-1", session.Btm.SelectedProfileHandle);
                 // A handle the device does not hold.
                 Assert.Equal(SmartFiberFileStatus.FileNotFound, handset.DeleteProfile("2"));
                 Assert.Equal(SmartFiberFileStatus.FileNotFound, handset.LoadProfile("2").Status);
@@ -142,6 +148,8 @@ namespace Tests
                 Assert.Equal(-1375f, image.Centers[0, 0]);
 
                 Assert.Equal(SmartFiberFileStatus.Success, btm.DeleteConnector(saved.Handle));
+                Assert.True(btm.GetConnectorCount(out count));
+                Assert.Equal(0, count);
                 // A handle the device does not hold.
                 Assert.Equal(SmartFiberFileStatus.FileNotFound, btm.DeleteConnector(saved.Handle));
             }
@@ -293,6 +301,10 @@ namespace Tests
                 int seconds;
                 Assert.True(handset.GetDeviceTime(out seconds));
                 Assert.InRange(seconds, 0, 120);
+
+                // A read that fails gives DateTime.MinValue, not the last time read.
+                session.Device.IsResponding = false;
+                Assert.Equal(DateTime.MinValue, handset.GetCurrentDateTime());
             }
         }
 
@@ -341,9 +353,14 @@ namespace Tests
             {
                 var handset = session.Handset;
                 handset.SetUserInfoFieldValue(UserInfoFieldID.Company, "Acme Fiber");
+                handset.SetUserInfoFieldValue(UserInfoFieldID.JobID, "JOB-0815");
+                // A write's reply is not waited for and can answer the next read, so each field is
+                // read until the value written comes back.
+                MeterSession.WaitFor(() => handset.GetUserInfoFieldValue(UserInfoFieldID.Company) == "Acme Fiber");
+                MeterSession.WaitFor(() => handset.GetUserInfoFieldValue(UserInfoFieldID.JobID) == "JOB-0815");
+                // An empty value clears the field.
                 handset.SetUserInfoFieldValue(UserInfoFieldID.JobID, "");
-                Assert.Equal("Acme Fiber", handset.GetUserInfoFieldValue(UserInfoFieldID.Company));
-                Assert.Equal("", handset.GetUserInfoFieldValue(UserInfoFieldID.JobID));
+                MeterSession.WaitFor(() => handset.GetUserInfoFieldValue(UserInfoFieldID.JobID) == "");
             }
         }
     }

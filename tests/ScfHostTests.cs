@@ -280,11 +280,12 @@ namespace Tests
         /// <summary>
         /// A Dolphin unit whose firmware knows high speed, plugged in over USB, its connect mode AUTO.
         /// </summary>
-        static ScfHostSession DolphinOverUsb(bool unlocked)
+        static ScfHostSession DolphinOverUsb(bool unlocked, bool highSpeedFailure = false)
         {
             Environment.SetEnvironmentVariable("p5kForceFS", null);
             var device = new SimulatedScfDevice("P5000i", "SN00C0FFEE", "1.6.1128.2147", HardwareIDs.Dolphin.Single());
             device.IsUnlocked = unlocked;
+            device.HighSpeedFailure = highSpeedFailure;
             return new ScfHostSession(device, overUsb: true);
         }
 
@@ -311,6 +312,22 @@ namespace Tests
                 USBSpeed speed;
                 Assert.True(session.Host.GetSpeed(out speed));
                 Assert.Equal(USBSpeed.FS, speed);
+            }
+
+            // One that recorded a failure to come up at high speed keeps its speed, with no USB reset.
+            using (var session = DolphinOverUsb(true, highSpeedFailure: true))
+            {
+                Assert.Equal("FS", session.Device.UsbSpeed);
+                int resets;
+                Assert.True(session.Host.GetResetCount(out resets));
+                Assert.Equal(0, resets);
+            }
+
+            // Disposing the discovery disposes the interface it holds on a TCP link, and empties it.
+            using (var session = Dolphin())
+            {
+                session.Dolphins.Dispose();
+                Assert.Empty(session.Dolphins.GetAvailableItems());
             }
 
             // The same over the serial ports themselves (the constructor that takes byte streams);

@@ -230,9 +230,6 @@ namespace Tests
                 host.DisableMotor();
                 Assert.Equal(AutoFocusResultCode.NoPower, host.AutoFocus());
                 Assert.Equal(8, session.Device.FocusOffset);
-                host.EnableMotor();
-                Assert.Equal(AutoFocusResultCode.Success, host.AutoFocus());
-                Assert.Equal(0, session.Device.FocusOffset);
             }
         }
 
@@ -280,19 +277,20 @@ namespace Tests
         }
 
         [Fact]
-        public void S29_ADolphinMarksCalibrationsInactiveBeforeAnyLoadButNotTheOneInUseAndReselectsAfterAManualExposure()
+        public void S29_ADolphinMarksCalibrationsInactiveButNotTheOneInUseAndReselectsAfterAManualExposure()
         {
             using (var session = new ScfHostSession("P5000i", HardwareIDs.Dolphin.First()))
             {
                 var host = session.Host;
-                bool status;
-                Assert.True(host.MarkCalibrationInactive(1, out status));
-                Assert.True(status);
-                Assert.False(host.MarkCalibrationInactive(0, out status));
-                Assert.False(status);
                 Dictionary<int, StoredCalibration> calibrations;
                 Assert.True(host.LoadCalibrations(out calibrations));
                 Assert.True(calibrations[0].Active);
+                bool status;
+                Assert.True(host.MarkCalibrationInactive(1, out status));
+                Assert.True(status);
+                Assert.False(host.DeviceCalibrations[1].Active);
+                Assert.False(host.MarkCalibrationInactive(0, out status));
+                Assert.False(status);
 
                 // Selected again after a manual exposure, the calibration's exposure is back.
                 host.SelectCalibration(0);

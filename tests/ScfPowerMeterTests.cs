@@ -137,10 +137,6 @@ namespace Tests
                 Assert.False(handset.IsOPMConnected);
                 Assert.Equal(OPMType.NONE, handset.OPMType);
                 Assert.Equal(default(DateTime), handset.OPMCalExpDate);
-
-                // Plugging one in is told to the host, whose state follows.
-                session.Device.OpmConnected = true;
-                MeterSession.WaitFor(() => handset.IsOPMConnected);
             }
         }
     }

@@ -391,7 +391,7 @@ namespace EVTARA.FIT.SmartClassFiber
             // in general assumes that the owner is taking care of disposing the msg stream.
             // In this class, however, the byte and msg streams aren't held onto by the 
             // parent, so to prevent a leak, we must dispose the msg streams here.
-            foreach (IDisposable devInt in Items.Values.OfType<IDisposable>())
+            foreach (IDisposable devInt in Items.Values.OfType<IDisposable>().ToList())
             {
                 devInt.Dispose();
             }

@@ -1303,9 +1303,9 @@ namespace EVTARA.FIT.SmartClassFiber
 
             set
             {
+                _lastSentCalIndex = -1;
                 // Live exposure sets use the longer unlock timeout, while other setters use the
                 // default wait.
-                _lastSentCalIndex = -1;
                 _Exposure.SetValue(DEFAULT_UNLOCK_TIMEOUT, value);
             }
         }
@@ -1964,10 +1964,9 @@ namespace EVTARA.FIT.SmartClassFiber
             {
                 if (tempCal.Active == false)
                 {
-                    // The local copy exists once a LoadCalibrations filled it, and is assumed then
-                    // to hold calIndex.
-                    if (DeviceCalibrations != null)
-                        DeviceCalibrations[calIndex].Active = false;
+                    // This assumes a prior LoadCalibrations filled DeviceCalibrations and that the
+                    // dictionary holds calIndex.
+                    DeviceCalibrations[calIndex].Active = false;
                     status = true;
                 }
             }

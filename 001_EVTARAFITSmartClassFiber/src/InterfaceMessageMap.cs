@@ -107,7 +107,6 @@ namespace EVTARA.FIT.USBPowerMeter.LocalInterfaceMessageParsers
         public const string InspectOutsideZones = "InspectOutsideZones";
         public const string InspectionResult = "InspectionResult";
         public const string InspectionResultProgress = "InspectionResultProgress";
-        public const string IsAutoWavelength = "IsAutoWavelength";
         public const string IsNoAnalogBufeo = "IsNoAnalogBufeo";
         public const string IsOPMConnected = "IsOPMConnected";
         public const string LCDCommandExecute = "LCDCommandExecute";

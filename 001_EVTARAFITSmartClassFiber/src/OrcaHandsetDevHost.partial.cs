@@ -1101,8 +1101,6 @@ namespace EVTARA.FIT.SmartClassFiber
         /// </summary>
         private FirmwareResult CommitLocalizationFiles(LanguagePackData langPack)
         {
-            if (langPack == null)
-                return FirmwareResult.FirmwareNotFound;
             var result = FirmwareResult.FirmwareSuccess;
             bool pr = true;
             bool savedFonts = true;

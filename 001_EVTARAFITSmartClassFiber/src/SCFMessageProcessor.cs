@@ -562,6 +562,7 @@ namespace EVTARA.FIT.SmartClassFiber
                 case "ADVANCEDFOCUS":
                     return new InterfaceMessage(InterfaceMessageMap.AdvancedFocus, ParseBoolOnOff(response));
                 case "TIM":
+                    Console.WriteLine("time = {0}", response);
                     return new InterfaceMessage(InterfaceMessageMap.DeviceTime, MiscUtils.TryParseInt(response, 0));
                 case "UPDATEINPROGRESS":
                     return new InterfaceMessage(InterfaceMessageMap.UpdateInProgress, MiscUtils.TryParseBool(response, false));
@@ -1409,8 +1410,7 @@ namespace EVTARA.FIT.SmartClassFiber
                     }
 
                     // We should never reach here because of the rowRemaining == 0 chk inside the loop above, but keep this just in case
-                    // (and for data that ends inside a code)
-                    if ((num > 24 || i0 >= srcLen) && rowRemaining > 0)
+                    if (num > 24 && rowRemaining > 0)
                     {
                         return -3;
                     }
@@ -1517,8 +1517,7 @@ namespace EVTARA.FIT.SmartClassFiber
                     }
 
                     // We should never reach here because of the rowRemaining == 0 chk inside the loop above, but keep this just in case
-                    // (and for data that ends inside a code)
-                    if ((num > 24 || i0 >= srcLen) && rowRemaining > 0)
+                    if (num > 24 && rowRemaining > 0)
                     {
                         return -3;
                     }

@@ -315,11 +315,18 @@ namespace Simulators
                         return command + " SAVEUPL = " + (_uploaded.Length == 0 ? "-1" : "-2");
                     handle = handle ?? (handles.Select(h => int.Parse(h)).DefaultIfEmpty(0).Max() + 1).ToString(CultureInfo.InvariantCulture);
                     SaveUpload(dir + "/" + handle);
+                    // The host keeps the count once read, so the device tells it of each change.
+                    if (!handles.Contains(handle)) SendText(command + " COUNT = " + (handles.Count + 1));
                     return command + " SAVEUPL = 0, HANDLE = " + handle;
                 case "DEL":
                     if (data == null) return command + " DEL = -2";
                     _files.Remove(dir + "/" + handle);
-                    if (applied == handle) applied = "-1";
+                    SendText(command + " COUNT = " + (handles.Count - 1));
+                    if (applied == handle)
+                    {
+                        applied = "-1";
+                        SendText(command + " APPLY = " + applied);
+                    }
                     return command + " DEL = 0";
                 case "APPLY":
                     if (data != null) applied = handle;

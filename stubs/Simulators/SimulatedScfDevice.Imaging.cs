@@ -1,10 +1,10 @@
-// Stand-in, part of the simulated SCF device (SimulatedScfDevice.cs): its camera and screen. It answers
-// the imaging commands (video, exposures and shutters, contrast, frame size, magnification, pan, fiber
-// tracking and centre, pan motor, still capture, camera buffer, LCD frames and touch screen) from the
-// camera's state, reports button presses a test makes, and while video or LCD frames are on sends 'V'
-// and 'X' frames drawn from that state (stills are 'S' frames, the camera buffer a file frame):
-// a fiber end face whose brightness follows the exposure, whose size follows the magnification, whose
-// place follows the pan and the fiber centre and whose edges blur with the focus offset.
+// Stand-in for an SCF device, continued: its camera and screen. It answers the imaging commands
+// (video, exposures and shutters, contrast, frame size, magnification, pan, fiber tracking and
+// centre, pan motor, still capture, camera buffer, LCD frames and touch screen) from the camera's
+// state, reports button presses a test makes, and while video or LCD frames are on sends 'V' and
+// 'X' frames drawn from that state (stills are 'S' frames, the camera buffer a file frame): a fiber
+// end face whose brightness follows the exposure, whose size follows the magnification, whose place
+// follows the pan and the fiber centre and whose edges blur with the focus offset.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

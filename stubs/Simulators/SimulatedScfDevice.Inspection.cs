@@ -1,9 +1,9 @@
-// Stand-in, part of the simulated SCF device (SimulatedScfDevice.cs): its inspection. It keeps the
-// profile parameters and zones it is sent and runs a test on TST or on its own test button: stills of
-// the camera, a feature map of each in run-length form, an XML report that grades the particles a test
-// has put on the fiber's end face by the zones it holds, then the result code. It runs auto-focus,
-// focus motor moves and the motor's calibration on the camera's focus offset, its motor position and
-// its step count, and keeps tip calibration tables that it lists, updates and selects.
+// Stand-in for an SCF device, continued: its inspection. It keeps the profile parameters and zones
+// it is sent and runs a test on TST or on its own test button: stills of the camera, a feature map
+// of each in run-length form, an XML report that grades the particles a test has put on the fiber's
+// end face by the zones it holds, then the result code. It runs auto-focus, focus motor moves and
+// the motor's calibration on the camera's focus offset, its motor position and its step count, and
+// keeps tip calibration tables that it lists, updates and selects.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

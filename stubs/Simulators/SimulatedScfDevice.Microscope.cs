@@ -89,7 +89,8 @@ namespace Simulators
             _commands["USP"] = argument => "USP = " + UsbSpeed;
             _commands["USBENUM"] = argument => argument == null ? null
                 : argument.ToUpperInvariant() == "COUNT" ? "USBENUM COUNT = " + _usbResets
-                : "USBENUM " + argument.ToUpperInvariant() + " = " + (HighSpeedFailure ? "1" : "0");
+                : argument.ToUpperInvariant() == "HSFAILURE" ? "USBENUM HSFAILURE = " + (HighSpeedFailure ? "1" : "0")
+                : "??USBENUM??";
             // The link goes and comes back at the speed asked for.
             _commands["RSU"] = argument =>
             {

@@ -281,8 +281,15 @@ namespace Simulators
         void SendFrame(object header, byte[] payload)
         {
             var link = _link;
-            if (link != null)
-                link.Send(new SCFBinaryMessage(header, payload));
+            try
+            {
+                if (link != null)
+                    link.Send(new SCFBinaryMessage(header, payload));
+            }
+            catch (Exception ex)
+            {
+                Logger.Debug("A frame was lost with its link: {0}", ex.Message);
+            }
         }
 
         /// <summary>
@@ -318,7 +325,18 @@ namespace Simulators
 
             Func<string, string> answer;
             if (_commands.TryGetValue(command, out answer))
-                return answer(argument);
+            {
+                // A command it cannot carry out is answered as an unknown one.
+                try
+                {
+                    return answer(argument);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Debug("{0} cannot be carried out: {1}", line, ex.Message);
+                    return "??" + command + "??";
+                }
+            }
 
             string value;
             if (argument != null)

@@ -102,14 +102,15 @@ namespace EVTARA.FIT.Devices
 
         /// <summary>
         /// Asks the device for the value and waits for it. On success <paramref name="value"/> is
-        /// the value received; otherwise (timeout, error answer, a value of another type, or
-        /// <see cref="WaitTimeOut.Never"/>) it is the current Value.
+        /// the value received (with <see cref="WaitTimeOut.Never"/>, which does not wait, the
+        /// current Value); on failure (timeout, error answer, a value of another type) it is
+        /// default(T).
         /// </summary>
         public bool GetValue(WaitTimeOut timeOut, out T value)
         {
             object reply;
             bool success = SendAndWait(MessageType, null, timeOut, out reply);
-            value = success && timeOut != WaitTimeOut.Never ? (T)reply : _returnedValue;
+            value = !success ? default(T) : timeOut != WaitTimeOut.Never ? (T)reply : _returnedValue;
             return success;
         }
 

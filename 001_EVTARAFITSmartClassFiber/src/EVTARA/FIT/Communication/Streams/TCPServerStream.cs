@@ -41,7 +41,8 @@ namespace EVTARA.FIT.Communication.Streams
         public int SendBufferSize { get; set; }
 
         /// <summary>
-        /// The socket's receive buffer size in bytes, set on the connection when above 0.
+        /// The socket's receive buffer size in bytes, set on the connection only where it is larger
+        /// than the receive buffer the connection already has (a smaller window stalls a fast link).
         /// </summary>
         public int ReceiveBufferSize { get; set; }
 
@@ -113,7 +114,7 @@ namespace EVTARA.FIT.Communication.Streams
             }
             if (SendBufferSize > 0)
                 client.SendBufferSize = SendBufferSize;
-            if (ReceiveBufferSize > 0)
+            if (ReceiveBufferSize > client.ReceiveBufferSize)
                 client.ReceiveBufferSize = ReceiveBufferSize;
 
             Logger.Debug("{0}: connected from {1}", ConnectionString, client.Client.RemoteEndPoint);
