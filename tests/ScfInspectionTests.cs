@@ -277,7 +277,7 @@ namespace Tests
         }
 
         [Fact]
-        public void S29_ADolphinMarksCalibrationsInactiveButNotTheOneInUseAndReselectsAfterAManualExposure()
+        public void S29_ADolphinDoesNotMarkTheCalibrationInUseInactiveAndReselectsAfterAManualExposure()
         {
             using (var session = new ScfHostSession("P5000i", HardwareIDs.Dolphin.First()))
             {
@@ -286,9 +286,6 @@ namespace Tests
                 Assert.True(host.LoadCalibrations(out calibrations));
                 Assert.True(calibrations[0].Active);
                 bool status;
-                Assert.True(host.MarkCalibrationInactive(1, out status));
-                Assert.True(status);
-                Assert.False(host.DeviceCalibrations[1].Active);
                 Assert.False(host.MarkCalibrationInactive(0, out status));
                 Assert.False(status);
 

@@ -548,6 +548,7 @@ namespace Simulators
                 return "??RTC??";
             int[] fields = { now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second };
             int n;
+            int old = fields[at];
             if (words.Length > 1 && int.TryParse(words[1], out n))
             {
                 fields[at] = n;
@@ -558,7 +559,7 @@ namespace Simulators
                 }
                 catch (ArgumentException)
                 {
-                    fields[at] = new[] { now.Year, now.Month, now.Day, now.Hour, now.Minute, now.Second }[at];
+                    fields[at] = old;
                 }
             }
             return "RTC " + field + " = " + fields[at];

@@ -367,12 +367,10 @@ namespace Simulators
         byte[] Draw(bool still, bool high, int width, int height, out double viewX, out double viewY)
         {
             double scale = Scale(width, high);
+            View(still, out viewX, out viewY);
             double gain = Number((high ? "HIGHMAGEXP" : "LOWMAGEXP") + (still ? "STILL" : "LIVE"), 0) / FullScaleExposure;
             string contrast = Setting("ENHANCEUSBCONTRAST");
             bool enhance = contrast == "BOTH" || contrast == (still ? "STILL" : "LIVE");
-            bool follow = Setting("FIBERTRACKING") == (still ? "CAPTURE" : "LIVE");
-            viewX = follow ? _centreX : SensorWidth / 2.0 + _panX;
-            viewY = follow ? _centreY : SensorHeight / 2.0 + _panY;
             double cladding = Number("CLADDINGDIAM", 125) / 2;
             double core = Number("COREDIAM", 9) / 2;
             double blur = 4 + 2 * Math.Abs(FocusOffset);
@@ -389,6 +387,17 @@ namespace Simulators
                     pixels[y * width + x] = (byte)Math.Max(0, Math.Min(255, Math.Round(level)));
                 }
             return pixels;
+        }
+
+        /// <summary>
+        /// The centre of the view on the sensor: the pan offset, or the fiber centre while
+        /// tracking follows it.
+        /// </summary>
+        void View(bool still, out double viewX, out double viewY)
+        {
+            bool follow = Setting("FIBERTRACKING") == (still ? "CAPTURE" : "LIVE");
+            viewX = follow ? _centreX : SensorWidth / 2.0 + _panX;
+            viewY = follow ? _centreY : SensorHeight / 2.0 + _panY;
         }
 
         // What lies on the face (the inspection's particles) changes the level at a point.

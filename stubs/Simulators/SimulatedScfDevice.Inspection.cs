@@ -307,7 +307,7 @@ namespace Simulators
         byte[] FeatureMap(bool high, List<Finding> findings)
         {
             double viewX, viewY, scale = Scale(SensorWidth, high);
-            Draw(true, high, SensorWidth, SensorHeight, out viewX, out viewY);
+            View(true, out viewX, out viewY);
             double umPerPixel = SensorNmPerPixel / 1000.0 / scale;
             var header = new byte[14];
             header[1] = RunLengthForm;

@@ -40,7 +40,6 @@ namespace Simulators
         const double NoiseFloor = -70;
         readonly SortedDictionary<int, OpmWavelength> _opmWavelengths = new SortedDictionary<int, OpmWavelength>();
         readonly List<string> _opmRecords = new List<string>();
-        readonly Dictionary<int, double> _opmResistorCalibration = new Dictionary<int, double>();
         readonly Dictionary<int, double> _opmWavelengthCalibration = new Dictionary<int, double>();
         readonly List<double> _opmUpperCalibration = new List<double>();
         int? _lightWavelength;
@@ -115,9 +114,9 @@ namespace Simulators
         #region Calibration
 
         /// <summary>
-        /// OPMCAL: its calibration expiry date, and the factory calibration steps: a resistor's or
-        /// a wavelength's value is kept and answered back, each point of the upper range is
-        /// numbered, and FINISH ends a calibration with the count of values it holds.
+        /// OPMCAL: its calibration expiry date, and the factory calibration steps: a resistor's
+        /// value is answered back, a wavelength's is kept and answered back, each point of the
+        /// upper range is numbered, and FINISH ends a calibration with the count of values it holds.
         /// </summary>
         string OpmCalibration(string argument)
         {
@@ -136,7 +135,7 @@ namespace Simulators
             {
                 int index = MiscUtils.TryParseInt(words[1], 0);
                 double value = MiscUtils.TryParseDouble(words[2], 0);
-                (step == "RESISTOR" ? _opmResistorCalibration : _opmWavelengthCalibration)[index] = value;
+                if (step == "WAVELENGTH") _opmWavelengthCalibration[index] = value;
                 return string.Format(CultureInfo.InvariantCulture, "OPMCAL {0} = {1} {2:f4}", step, index, value);
             }
             return "??OPMCAL??";
