@@ -48,11 +48,17 @@ namespace Tests
                 MeterSession.WaitFor(() => window.IsLoaded);
                 Assert.Equal("P5000i 127.0.0.1:" + port, (string)window.Invoke(new Func<string>(() => window.Text)));
 
-                // Traffic in and out is listed, whoever sends; a reply is listed before it is
-                // handed on, and replies come in order, so nothing earlier is still to come.
+                // Traffic in and out is listed, whoever sends. The host asks for its thresholds
+                // without waiting, so their replies are awaited first; a command is listed from
+                // the sending thread and its reply from the reading thread, in either order.
+                MeterSession.WaitFor(() => OnWindow(window, () => { }).Any(line => line.StartsWith("YELLOWTHRESHOLD =")));
                 Assert.Equal("12", host.SendAndReceive("EXP", "12", 2000).Response);
-                var lines = OnWindow(window, () => { });
-                Assert.Equal(new[] { "EXP 12", "EXP = 12" }, lines.Skip(lines.Length - 2));
+                var lines = MeterSession.WaitFor(() =>
+                {
+                    var listed = OnWindow(window, () => { });
+                    return listed.Contains("EXP 12") && listed.Contains("EXP = 12") ? listed : null;
+                });
+                Assert.Equal(new[] { "EXP 12", "EXP = 12" }, lines.Skip(lines.Length - 2).OrderBy(line => line, StringComparer.Ordinal));
 
                 // Clear List empties the list; Send sends the typed command and its reply is listed.
                 Assert.Empty(OnWindow(window, () => clear.PerformClick()));

@@ -57,9 +57,11 @@ namespace EVTARA.FIT.SmartClassFiber
             _binaryMsgStream.MessageReceived += binaryMsgStream_MessageReceived;
 
             _stringMsgStream = new SCFStringMsgStream(_binaryMsgStream);
-            _stringMsgStream.MessageReceived += stringMsgStream_MessageReceived;
-
+            // The synchronizer subscribes first, so a reply has passed it before the processor
+            // hands it to a waiting member: the caller woken cannot take it as the answer to the
+            // next request it sends.
             _stringMsgSynchronizer = new SCFStringMsgSynchronizer(_stringMsgStream);
+            _stringMsgStream.MessageReceived += stringMsgStream_MessageReceived;
         }
 
         #region IDetachable Members
