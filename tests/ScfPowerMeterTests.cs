@@ -32,7 +32,8 @@ namespace Tests
             using (var session = Olp82())
             {
                 session.Device.SetOpmInput(1310, -10.0);
-                var opm = ((IDiscovery<IOPMDeviceInterface>)session.Orcas).GetAvailableItems().Single();
+                // The handset is published before its OPM interface.
+                var opm = MeterSession.WaitFor(() => ((IDiscovery<IOPMDeviceInterface>)session.Orcas).GetAvailableItems().SingleOrDefault());
                 var host = new OPMDeviceHost(opm);
                 Assert.Equal(DeviceType.ORCA, host.DeviceType);
                 Assert.Equal("OLP-82", host.ModelInfo);
@@ -67,6 +68,13 @@ namespace Tests
                 reading = next();
                 Assert.Equal(-3.5, reading.Reading, 3);
                 Assert.Equal(-10.0, reading.AuxInfo.GetDouble("Reference"), 3);
+                // The meter takes its reference from light the host has not read yet; the host
+                // keeps the reference it stored from its last reading.
+                session.Device.SetOpmInput(1310, -20.0);
+                Assert.True(host.SetReference());
+                reading = next();
+                Assert.Equal(-6.5, reading.Reading, 3);
+                Assert.Equal(-13.5, reading.AuxInfo.GetDouble("Reference"), 3);
 
                 // Auto-wavelength follows the light.
                 host.AutoWavelengthMode = true;

@@ -300,12 +300,6 @@ namespace EVTARA.FIT.USBPowerMeter
                                     ReadingValues newReading = new ReadingValues();
                                     double refValue = _storedWavelengths[wl].Reference;
 
-                                    // Minnow always sends the device's power reference when sending readings,
-                                    // so we will want to override that value with the one from the _storedWavelengths struct.
-                                    // This is because the user may have requested a new reference without the intercom messages getting updated.
-                                    if (reading.AuxInfo.HasProperty("Reference"))
-                                        refValue = reading.AuxInfo.GetDouble("Reference");
-                                    
                                     // Reading minus reference. For example, -10.0 dBm raw with a
                                     // reference of -3.5 gives -6.5 dB.
                                     newReading.Reading = reading.Reading - refValue;
@@ -320,6 +314,10 @@ namespace EVTARA.FIT.USBPowerMeter
 
                                     if (newReading.AuxInfo is PropertyBag)
                                         ((PropertyBag)newReading.AuxInfo).CopyFrom(reading.AuxInfo);
+                                    // Minnow always sends the device's power reference when sending readings,
+                                    // so we will want to override that value with the one from the _storedWavelengths struct.
+                                    // This is because the user may have requested a new reference without the intercom messages getting updated.
+                                    newReading.AuxInfo.Set("Reference", refValue);
 
                                     reading = newReading;
                                 }
