@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Xml;
@@ -48,6 +49,13 @@ namespace Tests
             Assert.Equal("AB-123", copy.DeviceId);
             Assert.Null(copy.Notes);
             Assert.Equal(mem.Length, mem.Position);
+
+            // Aux info of any other type is refused before it is built.
+            var other = new MemoryStream();
+            other.Write(mem.ToArray(), 0, 40);
+            new BinaryFormatter().Serialize(other, new Version(1, 0));
+            other.Position = 0;
+            Assert.Throws<SerializationException>(() => new OPMRecord(new BinaryReaderEx(other)));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 namespace EVTARA.FIT.USBPowerMeter
 {
 	using System;
+    using System.Collections.Generic;
     using System.Xml;
     using System.Xml.Schema;
     using System.Text;
@@ -165,7 +166,7 @@ namespace EVTARA.FIT.USBPowerMeter
             Temperature = reader.ReadDouble();            
             if(!reader.ReadBoolean())
             {
-                AuxInfo = (PropertyBag)new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Deserialize(reader.BaseStream);
+                AuxInfo = (PropertyBag)new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter() { Binder = new AuxInfoBinder() }.Deserialize(reader.BaseStream);
             }
             else
             {
@@ -204,6 +205,28 @@ namespace EVTARA.FIT.USBPowerMeter
             writer.Write(Model);
             writer.Write(DeviceId);
             writer.Write(Notes);            
+        }
+
+        /// <summary>
+        /// Lets the aux info read back only as the property bag and the framework types its
+        /// dictionary is made of; any other type named in the stream is refused.
+        /// </summary>
+        private sealed class AuxInfoBinder : SerializationBinder
+        {
+            private static readonly Type[] AllowedTypes =
+            {
+                typeof(PropertyBag), typeof(Dictionary<string, object>), typeof(KeyValuePair<string, object>),
+                EqualityComparer<string>.Default.GetType()
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                foreach (var type in AllowedTypes)
+                {
+                    if (type.FullName == typeName) return type;
+                }
+                throw new SerializationException("A stored record's aux info may not hold " + typeName);
+            }
         }
         #endregion VERSION110_FASTSERIALIZE
     }
