@@ -523,56 +523,47 @@ namespace EVTARA.FIT.USBPowerMeter
 
         private static bool RunDFUProgrammer(string arguments, string workingDirectory)
         {
-            var dfuProgrammer = Process.Start(new ProcessStartInfo("dfu-programmer.exe", arguments)
+            using (var dfuProgrammer = Process.Start(new ProcessStartInfo("dfu-programmer.exe", arguments)
             {
                 WorkingDirectory = workingDirectory,
                 CreateNoWindow = true,
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
-            });
-
-            // Waits up to about 1000 × 100 ms, drains stderr as it goes, and kills the process if
-            // it is still running after that.
-            for (var i = 0; i < 1000; i++)
+            }))
             {
-                try
+                // Both streams are read as their lines come, apart from this thread, so neither a
+                // full pipe nor a stream left open holds up the tool or the wait below. Standard
+                // output is read and dropped.
+                dfuProgrammer.ErrorDataReceived += (s, e) =>
                 {
-                    string output;
-                    // Read to end of stream, so this loop usually ends only when the process
-                    // closes stderr.
-                    while ((output = dfuProgrammer.StandardError.ReadLine()) != null)
+                    if (e.Data != null)
                     {
-                        Logger.Warn("Result dfu-programmer [{0}]", output);
+                        Logger.Warn("Result dfu-programmer [{0}]", e.Data);
+                    }
+                };
+                dfuProgrammer.BeginOutputReadLine();
+                dfuProgrammer.BeginErrorReadLine();
+
+                // Waits up to about 1000 × 100 ms, and kills the process if it is still running
+                // after that.
+                for (var i = 0; i < 1000; i++)
+                {
+                    if (dfuProgrammer.WaitForExit(100))
+                    {
+                        break;
                     }
                 }
-                catch (Exception x)
+
+                if (!dfuProgrammer.HasExited)
                 {
-                    Logger.Error("Unable to read standard error", x);
+                    dfuProgrammer.Kill();
                 }
 
-                if (dfuProgrammer.WaitForExit(100))
-                {
-                    break;
-                }
+                // A killed process fails, whether or not it is gone yet; once gone, its exit code
+                // is usually non-zero.
+                return dfuProgrammer.HasExited && dfuProgrammer.ExitCode == 0;
             }
-
-            try
-            {
-                Logger.Warn("Result flash [{0}]", dfuProgrammer.StandardError.ReadToEnd());
-            }
-            catch (Exception x)
-            {
-                Logger.Error("Unable to read standard error", x);
-            }
-
-            if (!dfuProgrammer.HasExited)
-            {
-                dfuProgrammer.Kill();
-            }
-
-            // A killed process still reports an exit code, which is usually non-zero.
-            return dfuProgrammer.ExitCode == 0;
         }
 
         /// <summary>
