@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using EVTARA.FIT.USBPowerMeter;
 using Xunit;
@@ -85,6 +86,13 @@ namespace Tests
                 MeterSession.WaitFor(() => usb.GetAvailableItems().FirstOrDefault());
                 var interfaces = new PCKDeviceInterfaceDiscovery(new PowerChekCompositeStreamDiscovery(usb));
                 var host = new PowerChekDeviceHost(interfaces.GetAvailableItems().Single());
+                DeviceType type;
+                Assert.True(host.GetDeviceType(EVTARA.FIT.Devices.WaitTimeOut.Default, out type));
+                // An update through the host flashes with the same tool and leaves no image behind.
+                var files = Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp");
+                Assert.Equal(OPMFirmwareResult.Success, OPMFirmwareUpdater.UpdateFirmware(host));
+                Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp").Except(files),
+                    f => File.ReadAllText(f).StartsWith(":"));
                 host.BootDevice();
                 MeterSession.WaitFor(() => !meter.IsAttached);
                 System.Threading.Thread.Sleep(300);

@@ -216,6 +216,8 @@ namespace EVTARA.FIT.USBPowerMeter
                 
                 //To listen for device arrival
                 ManagementEventWatcher watcher = null;
+                //The temporary image file, deleted once the flash is over whatever its outcome
+                string fileName = null;
 
                 var connectionPathID = powerMeter.ConnectionPathID;
                 var resurrector = powerMeter.DeviceInterface.Discoverer as ISupportResurrection;
@@ -360,7 +362,7 @@ namespace EVTARA.FIT.USBPowerMeter
                         if (initializePassed && !CancelUpdate)
                         {
                             //0.) Create Hex War File.
-                            string fileName = Path.GetTempFileName();
+                            fileName = Path.GetTempFileName();
                             CreateHexFile(fileName, thisDevice, flags); //Create Hex or Binary File
                             if (File.Exists(fileName))
                             {
@@ -439,6 +441,10 @@ namespace EVTARA.FIT.USBPowerMeter
                         if (watcher != null)
                         {
                             watcher.Stop();
+                        }
+                        if (fileName != null)
+                        {
+                            File.Delete(fileName);
                         }
                     }
                 }
