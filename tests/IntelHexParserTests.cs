@@ -58,6 +58,9 @@ namespace Tests
 
             received[4] ^= 0xFF;
             Assert.Null(V2OpmFwUpdStream.UnwrapPayload(received));
+
+            // A byte to escape that meets the last slot is cut off with its escape.
+            Assert.Equal(65, V2OpmFwUpdStream.WrapPayload(Enumerable.Repeat((byte)0x55, 62).Concat(new byte[] { 0x10 }).ToArray()).Length);
         }
     }
 }

@@ -116,14 +116,17 @@ namespace EVTARA.FIT.USBPowerMeter
             wrappedPayload[wrappedIter++] = LIB; //Report ID
             wrappedPayload[wrappedIter++] = START; 
 
-            // A payload that is too long is cut off without an error. An escape pair can overrun
-            // the last slot: an ESCAPE written at index 64 is followed by a write to index 65,
-            // which throws.
+            // A payload that is too long is cut off without an error. An escape pair that finds
+            // only the last slot free is cut off with it.
             while (escapedIter < payloadWithCRC.Length && wrappedIter < TX_BUFFER_SIZE)
             {
                 byte currentByte = payloadWithCRC[escapedIter++];
                 if (currentByte == START || currentByte == END || currentByte == ESCAPE)
                 {
+                    if (wrappedIter == TX_BUFFER_SIZE - 1)
+                    {
+                        break;
+                    }
                     wrappedPayload[wrappedIter++] = ESCAPE;
                 }
                 wrappedPayload[wrappedIter++] = currentByte;
