@@ -21,25 +21,27 @@ namespace Tests
                 ":02002000AABB79",       // data at 0x00010020
                 ":020000021000EC",       // extended segment address 0x1000 -> 0x10000
                 ":02000300CCDD52",       // data at 0x10003
-                ":0400000300003800C1",   // start segment address resets both
-                ":02000400EEFF0D",       // data at 0x0004
+                ":0400000300003800C1",   // start segment address, the base stays
+                ":02000400EEFF0D",       // data at 0x10004
                 ":02000400EEFF0E",       // bad checksum
                 ":00000001FF",
+                "",                      // a blank line
             });
             var records = new IntelHexParser().ParseFile(path);
             File.Delete(path);
 
-            Assert.Equal(9, records.Count);
+            Assert.Equal(10, records.Count);
             Assert.Equal(0x10u, records[0].Address);
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, records[0].Data);
             Assert.Equal(RecordType.EXTENDED_LINEAR_ADDRESS, records[1].Type);
             Assert.Equal(0x10020u, records[2].Address);
             Assert.Equal(0x10003u, records[4].Address);
             Assert.Equal(RecordType.START_SEGMENT_ADDRESS, records[5].Type);
-            Assert.Equal(0x4u, records[6].Address);
+            Assert.Equal(0x10004u, records[6].Address);
             Assert.All(records.Take(7), r => Assert.True(r.IsCrcCorrect));
             Assert.False(records[7].IsCrcCorrect);
             Assert.Equal(RecordType.END_OF_FILE, records[8].Type);
+            Assert.False(records[9].IsCrcCorrect);
         }
 
         [Fact]

@@ -81,13 +81,19 @@ namespace EVTARA.FIT.USBPowerMeter
         }
 
         /// <summary>
-        /// The array layout is length, address high, address low, type, data, checksum. An array
-        /// shorter than length + 5 throws.
+        /// The array layout is length, address high, address low, type, data, checksum. An empty
+        /// array (a blank line) gives an empty record that is not counted as correct; any other
+        /// array shorter than length + 5 throws.
         /// </summary>
         public IntelHexRecord ParseRecord(byte[] record)
         {
             IntelHexRecord curRecord = new IntelHexRecord();
             curRecord.BinaryRecord = record;
+            if (record.Length == 0)
+            {
+                curRecord.Data = new byte[0];
+                return curRecord;
+            }
             curRecord.Length = record[0];
             curRecord.Type = (RecordType)record[3];
             curRecord.Data = new byte[curRecord.Length];
@@ -133,9 +139,11 @@ namespace EVTARA.FIT.USBPowerMeter
                     break;
                 case RecordType.START_LINEAR_ADDRESS:
                 case RecordType.START_SEGMENT_ADDRESS:
+                    // A start address says where execution begins; the data records that follow
+                    // keep the extended address in effect.
+                    break;
                 default:
-                    // Start-address records and unknown types also reset both extended addresses
-                    // to zero.
+                    // End-of-file records and unknown types reset both extended addresses to zero.
                     extendedSegmentAddress = 0;
                     extendedLinearAddress = 0;
                     break;
