@@ -217,6 +217,9 @@ namespace Tests
                 Assert.Equal(3, wavelengths.Count);
                 Assert.False(host.UpdateWavelengthInfo(new StoredWavelength(1310)));
                 Assert.Equal(10, host.MaxAllowableStoredWavelengths);
+
+                var copy = new StoredWavelength(1310) { IsEnabled = true, HighLimit = -2, WarningLimit = -8, LowLimitUnit = "dBm" }.Clone();
+                Assert.Equal(new object[] { true, -2.0, -8.0, "dBm" }, new object[] { copy.IsEnabled, copy.HighLimit, copy.WarningLimit, copy.LowLimitUnit });
             }
         }
 

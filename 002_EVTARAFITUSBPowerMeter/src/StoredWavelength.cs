@@ -170,7 +170,11 @@ namespace EVTARA.FIT.USBPowerMeter
             {
                 Wavelength = this.Wavelength,
                 Reference = this.Reference,
-                LowLimit = this.LowLimit
+                LowLimit = this.LowLimit,
+                LowLimitUnit = this.LowLimitUnit,
+                IsEnabled = this.IsEnabled,
+                HighLimit = this.HighLimit,
+                WarningLimit = this.WarningLimit
             };
             return clone;
         }
