@@ -45,7 +45,17 @@ namespace Tests
                 Assert.Same(stream, MeterSession.WaitFor(() => removed.FirstOrDefault()));
                 MeterSession.WaitFor(() => stream.IsDisposed);
                 Assert.Single(arrived);
+                var sent = false;
+                ((HIDByteStream)stream).MessageSent += (s, m) => sent = true;
+                stream.Send(new byte[] { 0x72 });
+                Assert.False(sent);
                 SimulatedHidBus.Detach(other);
+
+                // A device with no output report opens no stream and is left closed.
+                var inputOnly = SimulatedHidBus.Attach(0x04D8, 0x003E, 65, 0);
+                Assert.False(new HIDByteStream(inputOnly.DevicePath).Open());
+                Assert.False(inputOnly.WriteReport(new byte[] { 0 }));
+                SimulatedHidBus.Detach(inputOnly);
             }
         }
 

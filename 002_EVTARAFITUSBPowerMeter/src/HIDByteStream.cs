@@ -111,6 +111,14 @@ namespace EVTARA.FIT.USBPowerMeter
                     var errorCode = Marshal.GetLastWin32Error();
                     Logger.Warn(String.Format("Failed to open HID stream. Win32 error code: 0x{0:X8}", errorCode));
                 }
+
+                // A handle that did not become an open stream is closed, so a later Open starts
+                // afresh.
+                if (!_isOpen)
+                {
+                    Win32Usb.CloseHandle(_nativeHandle);
+                    _nativeHandle = IntPtr.Zero;
+                }
             }
             else
             {
@@ -139,23 +147,25 @@ namespace EVTARA.FIT.USBPowerMeter
             // report is 65. A longer msg throws here, outside the try.
             var buffer = new byte[_outputBufferLength];
             Array.Copy(msg, 0, buffer, _sendBufferOffset, msg.Length);
+            var sent = false;
             try
             {
                 if (_fileStream != null && !_disposing)
                 {
                     _fileStream.Write(buffer, 0, buffer.Length);
+                    sent = true;
                 }
             }
             catch (Exception ex)
             {
-                // A failed write marks the stream closed and disposes it. MessageSent is still
-                // raised below.
+                // A failed write marks the stream closed and disposes it. MessageSent is raised
+                // below only for a message written.
                 Logger.Debug(ex.Message);
                 _isOpen = false;
                 this.Dispose();
             }
 
-            if (MessageSent != null)
+            if (sent && MessageSent != null)
             {
                 MessageSent(this, msg);
             }
