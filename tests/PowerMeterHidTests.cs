@@ -56,6 +56,13 @@ namespace Tests
                 Assert.False(new HIDByteStream(inputOnly.DevicePath).Open());
                 Assert.False(inputOnly.WriteReport(new byte[] { 0 }));
                 SimulatedHidBus.Detach(inputOnly);
+
+                // Disposing the discovery closes the streams it opened.
+                meter.Attach();
+                var again = MeterSession.WaitFor(() => arrived.Skip(1).FirstOrDefault());
+                discovery.Dispose();
+                Assert.True(again.IsDisposed);
+                meter.Dispose();
             }
         }
 
@@ -68,14 +75,15 @@ namespace Tests
             {
                 var removed = new ManualResetEvent(false);
                 discovery.ItemRemoved += (s, e) => removed.Set();
-                meter.Attach();
-                MeterSession.WaitFor(() => discovery.GetAvailableItems().FirstOrDefault());
-                // The other discovery polls all along, so it is the one that finds the removal.
+                // The other discovery polls all along, so it is the one that finds the arrival and
+                // the removal.
                 new Thread(() =>
                 {
-                    for (var end = DateTime.Now.AddSeconds(5); DateTime.Now < end && !removed.WaitOne(0); )
+                    for (var end = DateTime.Now.AddSeconds(10); DateTime.Now < end && !removed.WaitOne(0); )
                         other.GetAvailableItems();
                 }).Start();
+                meter.Attach();
+                MeterSession.WaitFor(() => discovery.GetAvailableItems().FirstOrDefault());
 
                 meter.Detach();
                 Assert.True(removed.WaitOne(5000));

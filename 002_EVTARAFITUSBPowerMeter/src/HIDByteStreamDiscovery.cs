@@ -142,6 +142,12 @@ namespace EVTARA.FIT.USBPowerMeter
                 _hardwareDisco.ItemRemoved -= hardwareDisco_ItemRemoved;
                 _hardwareDisco.Dispose();
                 _hardwareDisco = null;
+
+                // The streams opened for the devices are closed with the discovery.
+                foreach (var stream in Items.Values.ToArray())
+                {
+                    stream.Dispose();
+                }
             }
         }
 
@@ -298,11 +304,10 @@ namespace EVTARA.FIT.USBPowerMeter
 
             protected override void PreviewGetAvailableItems()
             {
-                // Polls once with events suppressed, so GetAvailableItems returns the current set
-                // without raising arrival events.
-                SuppressEvents = true;
+                // Polls once, so GetAvailableItems returns the current set. A path found here is
+                // announced as by any poll: every HIDHardwareDiscovery shares this one, and the
+                // others learn of a device only from its arrival event.
                 PollForDevices(null, null);
-                SuppressEvents = false;
             }
 
             protected override void OnItemArrived(HIDConnectionInfo item)
@@ -342,8 +347,9 @@ namespace EVTARA.FIT.USBPowerMeter
                         Win32Usb.SetupDiEnumDeviceInterfaces(hInfoSet, 0, ref guidHID, (uint)i, ref oInterface);
                         ++i)
                     {
+                        // A device whose path can't be read (one leaving meanwhile) is skipped.
                         var devPath = GetDevicePath(hInfoSet, ref oInterface);
-                        var match = _HIDRegex.Match(devPath);
+                        var match = _HIDRegex.Match(devPath ?? string.Empty);
                         if (match.Success)
                         {
                             int vendorID = 0, productID = 0;
