@@ -68,6 +68,29 @@ namespace Tests
                 Assert.True(removed.WaitOne(5000));
                 Assert.Empty(composites.GetAvailableItems());
                 btStream.Dispose();
+
+                // A caller's link that is USB HID alone counts as the USB link.
+                meter.Attach();
+                var link = new HidLink(MeterSession.WaitFor(() => usb.GetAvailableItems().FirstOrDefault()));
+                var links = new DiscoveryHelper<IMessageStream<byte[]>, string>(s => s.ConnectionString);
+                links.AddItem(link);
+                var single = new PowerChekCompositeStreamDiscovery(links);
+                Assert.Same(link, single.GetAvailableItems().Single().USBStream);
+                links.RemoveItem(link);
+                Assert.Empty(single.GetAvailableItems());
+            }
+        }
+
+        class HidLink : EVTARA.FIT.Communication.Adapters.MessageStreamAdapter
+        {
+            public HidLink(IMessageStream<byte[]> stream)
+            {
+                Adapt(stream);
+            }
+
+            public override ConnectionType ConnectionType
+            {
+                get { return ConnectionType.USBHid; }
             }
         }
 

@@ -118,7 +118,7 @@ namespace EVTARA.FIT.USBPowerMeter
 			{
 				OnUSBStreamArrived(stream);
 			}
-			else if (stream.ConnectionType.HasFlag(ConnectionType.USBHid | ConnectionType.USBLibUsb))
+			else if ((stream.ConnectionType & (ConnectionType.USBHid | ConnectionType.USBLibUsb)) != 0)
 			{
 				OnUSBStreamArrived(stream);
 			}
@@ -137,7 +137,7 @@ namespace EVTARA.FIT.USBPowerMeter
 			{
 				OnUSBStreamRemoved(stream);
 			}
-			else if (stream.ConnectionType.HasFlag(ConnectionType.USBHid | ConnectionType.USBLibUsb))
+			else if ((stream.ConnectionType & (ConnectionType.USBHid | ConnectionType.USBLibUsb)) != 0)
 			{
 				OnUSBStreamRemoved(stream);
 			}
@@ -188,6 +188,7 @@ namespace EVTARA.FIT.USBPowerMeter
             else
             {
                 Logger.Warn("Failed to retrieve serial number from newly arrived BT stream. Ignoring stream.");
+                btStream.Dispose();
             }
         }
 
@@ -242,6 +243,7 @@ namespace EVTARA.FIT.USBPowerMeter
             else
             {
                 Logger.Warn("Failed to retrieve serial number from newly arrived USB stream. Ignoring stream.");
+                usbStream.Dispose();
             }
         }
 
@@ -251,6 +253,7 @@ namespace EVTARA.FIT.USBPowerMeter
                 return;
 
             uint serNo = _hidPathToSerNoMap[usbStream.ConnectionString];
+            _hidPathToSerNoMap.Remove(usbStream.ConnectionString);
 
             if (!Items.ContainsKey(serNo))
                 return;
@@ -297,6 +300,7 @@ namespace EVTARA.FIT.USBPowerMeter
 
 			// Once the handler is detached, replies that arrive later no longer change the result.
 			stream.DataRead -= dataHandler;
+			readWait.Close();
 
 			return serialNo;
 		}
@@ -322,6 +326,7 @@ namespace EVTARA.FIT.USBPowerMeter
             readWait.WaitOne(1000);
 
             stream.MessageReceived -= dataHandler;
+            readWait.Close();
 
             return serialNo;
         }
