@@ -45,7 +45,24 @@ namespace Tests
                 Assert.Same(stream, MeterSession.WaitFor(() => removed.FirstOrDefault()));
                 MeterSession.WaitFor(() => stream.IsDisposed);
                 Assert.Single(arrived);
+                var sent = false;
+                ((HIDByteStream)stream).MessageSent += (s, m) => sent = true;
+                stream.Send(new byte[] { 0x72 });
+                Assert.False(sent);
                 SimulatedHidBus.Detach(other);
+
+                // A device with no output report opens no stream and is left closed.
+                var inputOnly = SimulatedHidBus.Attach(0x04D8, 0x003E, 65, 0);
+                Assert.False(new HIDByteStream(inputOnly.DevicePath).Open());
+                Assert.False(inputOnly.WriteReport(new byte[] { 0 }));
+                SimulatedHidBus.Detach(inputOnly);
+
+                // Disposing the discovery closes the streams it opened.
+                meter.Attach();
+                var again = MeterSession.WaitFor(() => arrived.Skip(1).FirstOrDefault());
+                discovery.Dispose();
+                Assert.True(again.IsDisposed);
+                meter.Dispose();
             }
         }
 
@@ -58,14 +75,15 @@ namespace Tests
             {
                 var removed = new ManualResetEvent(false);
                 discovery.ItemRemoved += (s, e) => removed.Set();
-                meter.Attach();
-                MeterSession.WaitFor(() => discovery.GetAvailableItems().FirstOrDefault());
-                // The other discovery polls all along, so it is the one that finds the removal.
+                // The other discovery polls all along, so it is the one that finds the arrival and
+                // the removal.
                 new Thread(() =>
                 {
-                    for (var end = DateTime.Now.AddSeconds(5); DateTime.Now < end && !removed.WaitOne(0); )
+                    for (var end = DateTime.Now.AddSeconds(10); DateTime.Now < end && !removed.WaitOne(0); )
                         other.GetAvailableItems();
                 }).Start();
+                meter.Attach();
+                MeterSession.WaitFor(() => discovery.GetAvailableItems().FirstOrDefault());
 
                 meter.Detach();
                 Assert.True(removed.WaitOne(5000));
@@ -217,6 +235,9 @@ namespace Tests
                 Assert.Equal(3, wavelengths.Count);
                 Assert.False(host.UpdateWavelengthInfo(new StoredWavelength(1310)));
                 Assert.Equal(10, host.MaxAllowableStoredWavelengths);
+
+                var copy = new StoredWavelength(1310) { IsEnabled = true, HighLimit = -2, WarningLimit = -8, LowLimitUnit = "dBm" }.Clone();
+                Assert.Equal(new object[] { true, -2.0, -8.0, "dBm" }, new object[] { copy.IsEnabled, copy.HighLimit, copy.WarningLimit, copy.LowLimitUnit });
             }
         }
 
