@@ -240,6 +240,19 @@ namespace Tests
                 Assert.True(silent.IsNotResponding);
                 Assert.Null(silent.Model);
                 Assert.Empty(streams.GetAvailableItems());
+
+                // A silent SmartClass on USB is reported, not listed, and left open for the handler.
+                device.AttachUsb();
+                using (var ports = new COMPortStreamDiscovery(HardwareIDs.Tantor))
+                {
+                    var usb = ports.GetAvailableItems().Single();
+                    usb.Properties["DeviceFamily"] = DeviceFamily.SmartClass;
+                    var smartClass = new SCFBinaryMsgStreamDiscovery(ports, (s, e) => unresponsive.Add(e));
+                    Assert.Equal(usb.ConnectionString, unresponsive.Last().ConnectionString);
+                    Assert.Empty(smartClass.GetAvailableItems());
+                    Assert.False(usb.IsDisposed);
+                    device.DetachUsb();
+                }
             }
         }
 

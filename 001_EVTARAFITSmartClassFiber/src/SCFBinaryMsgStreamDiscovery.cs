@@ -83,7 +83,7 @@ namespace EVTARA.FIT.SmartClassFiber
 				UnresponsiveDeviceConnected(this, scfByteStream);
 
 				if(scfByteStream.DeviceFamily != DeviceFamily.SmartClass || 
-					!scfByteStream.ConnectionType.HasFlag(ConnectionType.USB | ConnectionType.Bluetooth))
+					(scfByteStream.ConnectionType & (ConnectionType.USB | ConnectionType.Bluetooth)) == 0)
 				{
 					scfByteStream.Dispose();
 					return;
