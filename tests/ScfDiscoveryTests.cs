@@ -77,6 +77,17 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// A link without properties, which a message stream allows.
+        /// </summary>
+        class BareWire : ScfProtocolTests.Wire, IMessageStream
+        {
+            IDictionary<string, object> IMessageStream.Properties
+            {
+                get { return null; }
+            }
+        }
+
         [Fact]
         public void S1_SerialPortOfAPluggedDeviceIsFoundTaggedAndLost()
         {
@@ -209,6 +220,18 @@ namespace Tests
                 lock (log.Lines) Assert.Equal(new[] { "> SNO", "< SNO = SN-S5" }, log.Lines.Take(2));
                 stream.Dispose();
                 Assert.True(byteStream.IsDisposed);
+
+                // A link without properties: no pulse while paused, even at a shorter interval; a
+                // silent one is closed once resumed; disabling the heartbeat then does nothing.
+                var wire = new BareWire();
+                var bare = SCFBinaryMsgStream.Get(wire);
+                bare.IsHeartbeatEnabled = true;
+                bare.IsHeartbeatPaused = true;
+                bare.HeartbeatIntervalMS = 200;
+                Assert.Single(wire.Sent);
+                bare.IsHeartbeatPaused = false;
+                MeterSession.WaitFor(() => wire.IsDisposed);
+                bare.IsHeartbeatEnabled = false;
             }
         }
 

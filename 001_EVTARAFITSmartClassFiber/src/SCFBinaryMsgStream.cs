@@ -592,8 +592,10 @@ namespace EVTARA.FIT.SmartClassFiber
 					else
 					{
 						// A pulse that is already running can still restart the timer;
-						// pulseTimer_Elapsed returns early once _heartbeatEnabled is false.
-						_pulseTimer.Stop();
+						// pulseTimer_Elapsed returns early once _heartbeatEnabled is false. The timer is
+						// gone once the stream is disposed.
+						if (_pulseTimer != null)
+							_pulseTimer.Stop();
 					}
 				}
 			}
@@ -665,7 +667,8 @@ namespace EVTARA.FIT.SmartClassFiber
 						// not occur until the timer interval expires after
 						// the last occurring heartbeat.  This will create
 						// loss of heartbeat warnings, but NOT a disconnection.
-						if (_heartbeatIntervalMS < oldValue)
+						// No pulse goes out while the heartbeat is disabled or paused.
+						if (_heartbeatIntervalMS < oldValue && _heartbeatEnabled && !_heartbeatPaused)
 						{
 							SendPulse();
 						}
@@ -765,8 +768,10 @@ namespace EVTARA.FIT.SmartClassFiber
 					{
 						Logger.Debug("{0} - Lost heartbeat", ConnectionString);
 						// The flag is set on the byte stream before Dispose so code handling the
-						// disposal can tell a heartbeat loss apart from a normal close.
-						this._innerByteStream.Properties["LostHeartbeat"] = true;
+						// disposal can tell a heartbeat loss apart from a normal close; a byte stream
+						// without properties is closed all the same.
+						if (this._innerByteStream.Properties != null)
+							this._innerByteStream.Properties["LostHeartbeat"] = true;
 						this.Dispose();
 					}
 				}
