@@ -362,11 +362,20 @@ namespace Tests
                 chain.Devices.ItemRemoved += (s, e) => removed.Set();
                 COMPortStream removedPort = null;
                 chain.Usb.ItemRemoved += (s, e) => removedPort = e;
+                // A discovery of the same port, disposed before, reports nothing.
+                var gone = new COMPortStreamDiscovery(HardwareIDs.Tantor);
+                var removedByGone = 0;
+                gone.ItemRemoved += (s, e) => removedByGone++;
+                gone.Dispose();
+                var portClosed = new ManualResetEvent(false);
+                port.Disposed += (s, e) => portClosed.Set();
 
                 device.IsResponding = false;
                 Assert.True(removed.WaitOne(10000));
                 Assert.Equal(2, lost);
                 Assert.Same(port, removedPort);
+                Assert.True(portClosed.WaitOne(5000));
+                Assert.Equal(0, removedByGone);
             }
         }
 

@@ -231,6 +231,15 @@ namespace EVTARA.FIT.SmartClassFiber
             _usbComPortDisco.ItemArrived -= new EventHandler45<COMPortInfo>(usbComPortDisco_ItemArrived);
             _usbComPortDisco.ItemRemoved -= usbComPortDisco_ItemRemoved;
 
+            // The shared streams this instance announced outlive it; their disposal no longer
+            // concerns it.
+            lock (_SLock)
+            {
+                foreach (var portName in _availableCOMPorts)
+                    if (_Items.ContainsKey(portName))
+                        _Items[portName].Item1.Disposed -= stream_Disposed;
+            }
+
             // Ownership of the inner discovery passes to this object, including one created by the
             // HardwareID constructor.
             if (_usbComPortDisco is IDisposable)
