@@ -23,6 +23,7 @@ namespace EVTARA.FIT.SmartClassFiber
 		private int _port;
 		private TCPDeviceStream _tcpServer;
 		private bool _isDisposed;
+		private object _lock = new object();
 		private WifiIPAddressWatcher _ipAddressWatcher;
 		private EventHandler45<IMessageStream<byte[]>> _arrivedHandlers;
 		private EventHandler45<IMessageStream<byte[]>> _removedHandlers;
@@ -140,26 +141,30 @@ namespace EVTARA.FIT.SmartClassFiber
 		/// </summary>
 		private void StartServer()
 		{
-			if ( _ipAddress != null && _tcpServer == null && !_isDisposed )
+			// A delayed restart and an address change may both get here; one server starts.
+			lock (_lock)
 			{
-				Logger.Debug("Starting TCP server on port {0}...", _port);
-
-				_tcpServer = new TCPDeviceStream(_ipAddress, _port);
-				_tcpServer.UseByteArrayPool = UseByteArrayPool;
-				_tcpServer.SendBufferSize = SendBufferSize;
-				_tcpServer.ReceiveBufferSize = ReceiveBufferSize;
-				_tcpServer.UseDedicatedReadThread = UseDedicatedReadThread;
-				_tcpServer.Connected += new EventHandler(tcpServer_Connected);
-				_tcpServer.Disposed += new EventHandler(tcpServer_Disposed);
-
-				_tcpServer.DeviceFamily = DeviceFamily;
-
-				if ( StreamFormat != null )
+				if ( _ipAddress != null && _tcpServer == null && !_isDisposed )
 				{
-					_tcpServer.StreamFormat = StreamFormat;
-				}
+					Logger.Debug("Starting TCP server on port {0}...", _port);
 
-				_tcpServer.Start();
+					_tcpServer = new TCPDeviceStream(_ipAddress, _port);
+					_tcpServer.UseByteArrayPool = UseByteArrayPool;
+					_tcpServer.SendBufferSize = SendBufferSize;
+					_tcpServer.ReceiveBufferSize = ReceiveBufferSize;
+					_tcpServer.UseDedicatedReadThread = UseDedicatedReadThread;
+					_tcpServer.Connected += new EventHandler(tcpServer_Connected);
+					_tcpServer.Disposed += new EventHandler(tcpServer_Disposed);
+
+					_tcpServer.DeviceFamily = DeviceFamily;
+
+					if ( StreamFormat != null )
+					{
+						_tcpServer.StreamFormat = StreamFormat;
+					}
+
+					_tcpServer.Start();
+				}
 			}
 		}
 

@@ -140,11 +140,15 @@ namespace EVTARA.FIT.SmartClassFiber
 		{
 			NetworkChange.NetworkAddressChanged -= networkChange_NetworkAddressChanged;
 
-			if (_streamDisco != null)
+			// Cleared under the lock, so a Refresh under way does not find it gone after its check.
+			lock (_lock)
 			{
-				_streamDisco.ItemArrived -= streamDisco_ItemArrivedRemoved;
-				_streamDisco.ItemRemoved -= streamDisco_ItemArrivedRemoved;
-				_streamDisco = null;
+				if (_streamDisco != null)
+				{
+					_streamDisco.ItemArrived -= streamDisco_ItemArrivedRemoved;
+					_streamDisco.ItemRemoved -= streamDisco_ItemArrivedRemoved;
+					_streamDisco = null;
+				}
 			}
 
 			if (_pollTimer != null)

@@ -16,6 +16,7 @@ namespace EVTARA.FIT.SmartClassFiber
 		private TCPServerStream _tcpServer;
 		public static bool UseByteArrayPool { get; set; }
 		private bool _isDisposed;
+		private object _lock = new object();
 		private ILogger Logger = LoggingService.GetLogger(typeof(TantorTCPStreamDiscovery));
 		
 		/// <summary>
@@ -70,17 +71,21 @@ namespace EVTARA.FIT.SmartClassFiber
 		private void StartServer()
 		{
 			// Does nothing without an address, with a server already present, or after disposal.
-			if (_ipAddress != null && _tcpServer == null && !_isDisposed)
+			// A delayed restart and an address change may both get here; one server starts.
+			lock (_lock)
 			{
-				Logger.Debug(@"Starting server...");
+				if (_ipAddress != null && _tcpServer == null && !_isDisposed)
+				{
+					Logger.Debug(@"Starting server...");
 
-				_tcpServer = new TCPServerStream(_ipAddress, _port);
-				_tcpServer.UseByteArrayPool = UseByteArrayPool;
-				// Tantor devices speak SCF; SCFBinaryMsgStreamDiscovery takes only streams so tagged.
-				_tcpServer.Properties["StreamFormat"] = "SCF";
-				_tcpServer.Connected += tcpServer_Connected;
-				_tcpServer.Disposed += tcpServer_Disposed;
-				_tcpServer.Start();
+					_tcpServer = new TCPServerStream(_ipAddress, _port);
+					_tcpServer.UseByteArrayPool = UseByteArrayPool;
+					// Tantor devices speak SCF; SCFBinaryMsgStreamDiscovery takes only streams so tagged.
+					_tcpServer.Properties["StreamFormat"] = "SCF";
+					_tcpServer.Connected += tcpServer_Connected;
+					_tcpServer.Disposed += tcpServer_Disposed;
+					_tcpServer.Start();
+				}
 			}
 		}
 
