@@ -185,6 +185,13 @@ namespace Tests
                 Assert.Null(manager.CurrentConnection);
                 MeterSession.WaitFor(() => !manager.GetAvailableSSIDs().Any());
                 manager.ForceStop();
+
+                // Every instrument in range when a manager is made is listed.
+                WlanService.AddAccessPoint("FiberChek-S3a");
+                WlanService.AddAccessPoint("FiberChek-S3b");
+                Assert.Equal(2, new SCFWAPManager().GetAvailableSSIDs().Count());
+                WlanService.RemoveAccessPoint("FiberChek-S3a");
+                WlanService.RemoveAccessPoint("FiberChek-S3b");
                 WlanService.RemoveAccessPoint("HomeNetwork");
             }
         }

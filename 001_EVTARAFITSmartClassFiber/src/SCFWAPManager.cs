@@ -68,10 +68,8 @@ namespace EVTARA.FIT.SmartClassFiber
 			{
 				if (SSIDMatches(item.SSID))
 				{
+					// Every instrument in range is recorded, as the scans record them
 					AddAvailableSSID(item.SSID);
-
-					// There should only be a single SSID per WiFi connection, so no need to continue scanning WAPs for matches
-					break;
 				}
 			}
 
@@ -229,8 +227,13 @@ namespace EVTARA.FIT.SmartClassFiber
 			{
 				var ssid = e.NewItems.OfType<string>().FirstOrDefault();
 
-				// Read without the lock, unlike GetAvailableSSIDs.
-				if (ssid != null && _availableSSIDs.Contains(ssid))
+				// Read under the lock, as discovery events change the set on another thread.
+				bool isAvailable;
+				lock (_lock)
+				{
+					isAvailable = ssid != null && _availableSSIDs.Contains(ssid);
+				}
+				if (isAvailable)
 				{
 					Logger.Debug(@"Connecting to SSID ""{0}""...", ssid);
 
