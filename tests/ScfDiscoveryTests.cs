@@ -77,6 +77,17 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// A link without properties, which a message stream allows.
+        /// </summary>
+        class BareWire : ScfProtocolTests.Wire, IMessageStream
+        {
+            IDictionary<string, object> IMessageStream.Properties
+            {
+                get { return null; }
+            }
+        }
+
         [Fact]
         public void S1_SerialPortOfAPluggedDeviceIsFoundTaggedAndLost()
         {
@@ -174,6 +185,13 @@ namespace Tests
                 Assert.Null(manager.CurrentConnection);
                 MeterSession.WaitFor(() => !manager.GetAvailableSSIDs().Any());
                 manager.ForceStop();
+
+                // Every instrument in range when a manager is made is listed.
+                WlanService.AddAccessPoint("FiberChek-S3a");
+                WlanService.AddAccessPoint("FiberChek-S3b");
+                Assert.Equal(2, new SCFWAPManager().GetAvailableSSIDs().Count());
+                WlanService.RemoveAccessPoint("FiberChek-S3a");
+                WlanService.RemoveAccessPoint("FiberChek-S3b");
                 WlanService.RemoveAccessPoint("HomeNetwork");
             }
         }
@@ -209,6 +227,18 @@ namespace Tests
                 lock (log.Lines) Assert.Equal(new[] { "> SNO", "< SNO = SN-S5" }, log.Lines.Take(2));
                 stream.Dispose();
                 Assert.True(byteStream.IsDisposed);
+
+                // A link without properties: no pulse while paused, even at a shorter interval; a
+                // silent one is closed once resumed; disabling the heartbeat then does nothing.
+                var wire = new BareWire();
+                var bare = SCFBinaryMsgStream.Get(wire);
+                bare.IsHeartbeatEnabled = true;
+                bare.IsHeartbeatPaused = true;
+                bare.HeartbeatIntervalMS = 200;
+                Assert.Single(wire.Sent);
+                bare.IsHeartbeatPaused = false;
+                MeterSession.WaitFor(() => wire.IsDisposed);
+                bare.IsHeartbeatEnabled = false;
             }
         }
 
@@ -240,6 +270,19 @@ namespace Tests
                 Assert.True(silent.IsNotResponding);
                 Assert.Null(silent.Model);
                 Assert.Empty(streams.GetAvailableItems());
+
+                // A silent SmartClass on USB is reported, not listed, and left open for the handler.
+                device.AttachUsb();
+                using (var ports = new COMPortStreamDiscovery(HardwareIDs.Tantor))
+                {
+                    var usb = ports.GetAvailableItems().Single();
+                    usb.Properties["DeviceFamily"] = DeviceFamily.SmartClass;
+                    var smartClass = new SCFBinaryMsgStreamDiscovery(ports, (s, e) => unresponsive.Add(e));
+                    Assert.Equal(usb.ConnectionString, unresponsive.Last().ConnectionString);
+                    Assert.Empty(smartClass.GetAvailableItems());
+                    Assert.False(usb.IsDisposed);
+                    device.DetachUsb();
+                }
             }
         }
 
@@ -326,11 +369,20 @@ namespace Tests
                 chain.Devices.ItemRemoved += (s, e) => removed.Set();
                 COMPortStream removedPort = null;
                 chain.Usb.ItemRemoved += (s, e) => removedPort = e;
+                // A discovery of the same port, disposed before, reports nothing.
+                var gone = new COMPortStreamDiscovery(HardwareIDs.Tantor);
+                var removedByGone = 0;
+                gone.ItemRemoved += (s, e) => removedByGone++;
+                gone.Dispose();
+                var portClosed = new ManualResetEvent(false);
+                port.Disposed += (s, e) => portClosed.Set();
 
                 device.IsResponding = false;
                 Assert.True(removed.WaitOne(10000));
                 Assert.Equal(2, lost);
                 Assert.Same(port, removedPort);
+                Assert.True(portClosed.WaitOne(5000));
+                Assert.Equal(0, removedByGone);
             }
         }
 
