@@ -83,7 +83,7 @@ namespace Tests
                 "{'SchemaVersion':2,'Family':'Orca','HexFiles':[{'Model':'HD4i','Version':'2.3.1000.3500','Path':'hd4i.hex','EncryptionScheme':0}]," +
                 "'LanguagePacks':['de-DE']}",
                 "hd4i.hex", Image("2.3.1000.3500"), "Config/ATT.TXT", "att", "Config/EVTARA.TXT", "evtara", "Config_ATT.txt", "config att",
-                "de-DE/bitmaps.dat", "B", "de-DE/fonts.dat", "F", "de-DE/Strings.txt", "S"));
+                "de-DE/bitmaps.dat", "B", "de-DE/fonts.dat", "F", "de-DE/Strings.txt", "S", "boot.bin", "boot"));
         }
 
         [Fact]
@@ -127,6 +127,29 @@ namespace Tests
                 Assert.Equal("config att", Encoding.UTF8.GetString(device.Files["CONFIG.TXT"]));
                 Assert.Equal(FirmwareResult.FirmwareSuccess, handset.SetDefaultConfig());
                 Assert.False(device.Files.ContainsKey("CONFIG.TXT"));
+            }
+
+            // A build below 870 gets BOOT.BIN before the image; a card that refuses it fails the update
+            // unflashed, and one that refuses a language fails part 2 with the device's log on again.
+            using (var session = new ScfHostSession("HD4i", HardwareIDs.Orca.Single()))
+            {
+                var device = session.Device;
+                var handset = session.Handset;
+                var current = new Version(device.FirmwareVersion);
+                device.IsUnlocked = true;
+                device.RefusedFile = "BOOT.BIN";
+                Assert.Equal(FirmwareResult.BootFileFailure, handset.UpdateFirmware(current, HandsetPackage()));
+                Assert.Equal("3.1.4.15", device.FirmwareVersion);
+                device.RefusedFile = "LANGUAGE/de-DE/FONTS.DAT";
+                Assert.Equal(FirmwareResult.FontFailure, handset.UpdateFirmwarePart2(null, null, current, HandsetPackage(), new[] { new CultureInfo("de-DE") }));
+                MeterSession.WaitFor(() => device["LOG"] == "ACTIVE ON");
+
+                // Enabled languages whose query went unanswered are asked for again.
+                IList<CultureInfo> languages;
+                Assert.True(handset.GetAvailableLanguages(out languages));
+                device.IsResponding = false;
+                Assert.False(handset.GetEnabledLanguages(out languages));
+                Assert.False(handset.GetEnabledLanguages(out languages));
             }
         }
 

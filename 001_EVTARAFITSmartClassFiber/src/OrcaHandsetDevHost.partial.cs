@@ -538,8 +538,8 @@ namespace EVTARA.FIT.SmartClassFiber
             }
 
             // Cached before it is filled. The list object is shared, so entries added below still
-            // show up in the cache. A timeout leaves an empty cached list, and later calls report
-            // success with it.
+            // show up in the cache. A timeout clears the cache again, so the next call asks the
+            // device.
             _enabledLangs = enabledLangs;
 
             // Older firmware has no LANGUAGEPACK query, so every installed language counts as
@@ -579,6 +579,7 @@ namespace EVTARA.FIT.SmartClassFiber
                 }
                 return true;
             }
+            _enabledLangs = null;
             return false;
         }
 
@@ -877,14 +878,13 @@ namespace EVTARA.FIT.SmartClassFiber
                 SmartFiberFile bootbin = new SmartFiberFile("BOOT.BIN", firmwarePackage.GetComponent("boot.bin"));
                 if (!SaveBootBin(bootbin))
                 {
-                     // A hex upload below still overwrites this result. A boot file failure only
-                     // survives when the package has no hex.
+                     // The hex is then not sent, so the boot file failure is what is returned.
                      firmwareResult = FirmwareResult.BootFileFailure;
                 }
             }
 
             byte[] hex = firmwarePackage.GetHex();
-            if (hex != null)
+            if (hex != null && firmwareResult != FirmwareResult.BootFileFailure)
             {
                 firmwareResult = UpdateFirmware(hex);
             }
@@ -1003,8 +1003,8 @@ namespace EVTARA.FIT.SmartClassFiber
                 Logger.Debug("Uploading languages...");
                 int progress = 1;
                 LanguagePackData langPack = null;
-                // Device logging is paused during the bulk language upload. An early return on
-                // failure skips the ON command below.
+                // Device logging is paused during the bulk language upload, and switched on again
+                // when a pack fails.
                 SendCommand("LOG ACTIVE OFF");
                 foreach (var language in selectedLanguages)
                 {
@@ -1014,6 +1014,7 @@ namespace EVTARA.FIT.SmartClassFiber
                     firmwareResult = CommitLocalizationFiles(langPack);
                     if (firmwareResult != FirmwareResult.FirmwareSuccess)
                     {
+                        SendCommand("LOG ACTIVE ON");
                         _isUpdatingFirmware = false;
                         return firmwareResult;
                     }

@@ -61,6 +61,11 @@ namespace Simulators
         public bool OnExternalPower { get; set; }
 
         /// <summary>
+        /// Set by a test: a file its card refuses to save, as a full card would.
+        /// </summary>
+        public string RefusedFile { get; set; }
+
+        /// <summary>
         /// Its real-time clock, which runs from the time it was last set.
         /// </summary>
         public DateTime Clock
@@ -209,11 +214,12 @@ namespace Simulators
 
         /// <summary>
         /// Stores what the upload brought as the file at the path (its directory must exist), and
-        /// ends the upload. False when nothing was uploaded or there is no such directory.
+        /// ends the upload. False when nothing was uploaded, there is no such directory or a test has
+        /// the card refuse the file.
         /// </summary>
         bool SaveUpload(string path)
         {
-            if (_uploaded.Length == 0 || !_directories.Contains(CardParent(path)))
+            if (_uploaded.Length == 0 || !_directories.Contains(CardParent(path)) || path.Equals(RefusedFile, StringComparison.OrdinalIgnoreCase))
                 return false;
             _files[path] = _uploaded;
             _uploaded = new byte[0];
