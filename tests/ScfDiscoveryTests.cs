@@ -30,7 +30,7 @@ namespace Tests
         /// Connects the device to the port once something listens there (a discovery listens
         /// again a while after a connection ends).
         /// </summary>
-        static void Connect(SimulatedScfDevice device, int port)
+        internal static void Connect(SimulatedScfDevice device, int port)
         {
             MeterSession.WaitFor(() =>
             {

@@ -21,6 +21,7 @@ namespace Tests
     {
         public SimulatedScfDevice Device;
         public IDiscovery<IMessageStream<byte[]>> Links;
+        public IDiscovery<ISCFBinaryMsgStream> Streams;
         public DolphinDevInterfaceDiscovery Dolphins;
         public OrcaDevInterfaceDiscovery Orcas;
         public IMicroscopeDevInterface Interface;
@@ -46,6 +47,7 @@ namespace Tests
             IDiscovery<ISCFBinaryMsgStream> identified = streams;
             if (merged)
                 identified = new SCFCompositeStreamDiscovery(streams);
+            Streams = identified;
             IDiscovery<IMicroscopeDevInterface> microscopes;
             if (HardwareIDs.Dolphin.Contains(device.HardwareID))
                 microscopes = Dolphins = new DolphinDevInterfaceDiscovery(identified);

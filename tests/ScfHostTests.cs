@@ -280,10 +280,10 @@ namespace Tests
         /// <summary>
         /// A Dolphin unit whose firmware knows high speed, plugged in over USB, its connect mode AUTO.
         /// </summary>
-        static ScfHostSession DolphinOverUsb(bool unlocked, bool highSpeedFailure = false)
+        static ScfHostSession DolphinOverUsb(bool unlocked, bool highSpeedFailure = false, string firmwareVersion = "1.6.1128.2147")
         {
             Environment.SetEnvironmentVariable("p5kForceFS", null);
-            var device = new SimulatedScfDevice("P5000i", "SN00C0FFEE", "1.6.1128.2147", HardwareIDs.Dolphin.Single());
+            var device = new SimulatedScfDevice("P5000i", "SN00C0FFEE", firmwareVersion, HardwareIDs.Dolphin.Single());
             device.IsUnlocked = unlocked;
             device.HighSpeedFailure = highSpeedFailure;
             return new ScfHostSession(device, overUsb: true);
@@ -301,6 +301,10 @@ namespace Tests
                 Assert.True(session.Host.GetResetCount(out resets));
                 Assert.Equal(1, resets);
             }
+
+            // So is a later firmware whose revision number is lower.
+            using (var session = DolphinOverUsb(true, firmwareVersion: "1.6.1200.900"))
+                Assert.Equal("HS", session.Device.UsbSpeed);
 
             // One that stays locked is reset to full speed and published when it comes back.
             using (var session = DolphinOverUsb(false))
@@ -327,6 +331,12 @@ namespace Tests
             using (var session = Dolphin())
             {
                 session.Dolphins.Dispose();
+                Assert.Empty(session.Dolphins.GetAvailableItems());
+                // A link that comes after is left alone.
+                var linked = new ManualResetEvent(false);
+                session.Streams.ItemArrived += (s, e) => linked.Set();
+                ScfDiscoveryTests.Connect(session.Device, ((TCPDeviceStreamDiscovery)session.Links).Port);
+                Assert.True(linked.WaitOne(10000));
                 Assert.Empty(session.Dolphins.GetAvailableItems());
             }
 

@@ -252,11 +252,10 @@ namespace EVTARA.FIT.SmartClassFiber
             bool forceFSpeed = (string.Compare(Environment.GetEnvironmentVariable(SCFUseHSEnvVar), "true", true) == 0);
 
             //QDevice does this version of firmware understand high speed?
-            if (firmwareVersion.MinorRevision >= DolphinDeviceHost.MinRSUVersion.MinorRevision)
+            if (firmwareVersion >= DolphinDeviceHost.MinRSUVersion)
             {
-                // This point is reached only when the firmware's MinorRevision (the low 16 bits of
-                // Revision) is at least that of MinRSUVersion. Major, minor and build are not
-                // compared. Older firmware falls through and returns true with no change.
+                // This point is reached only when the firmware is at least MinRSUVersion. Older
+                // firmware falls through and returns true with no change.
                 deviceHost.GetSpeed(out curSpeed);
 
                 if (forceFSpeed)
@@ -383,10 +382,23 @@ namespace EVTARA.FIT.SmartClassFiber
         }
 
         /// <summary>
-        /// Disposes every interface still held and then empties the collection.
+        /// Stops following the stream discovery, disposes every interface still held and then
+        /// empties the collection.
         /// </summary>
         public void Dispose()
         {
+            if (_streamDisco != null)
+            {
+                _streamDisco.ItemArrived -= new EventHandler45<IMessageStream<byte[]>>(streamDisco_ItemArrived);
+                _streamDisco.ItemRemoved -= new EventHandler45<IMessageStream<byte[]>>(streamDisco_ItemRemoved);
+            }
+
+            if (_streamDisco2 != null)
+            {
+                _streamDisco2.ItemArrived -= new EventHandler45<ISCFBinaryMsgStream>(streamDisco2_ItemArrived);
+                _streamDisco2.ItemRemoved -= new EventHandler45<ISCFBinaryMsgStream>(streamDisco2_ItemRemoved);
+            }
+
             // A DolphinDevInterface monitors the underlying msg stream when it is arrived and
             // in general assumes that the owner is taking care of disposing the msg stream.
             // In this class, however, the byte and msg streams aren't held onto by the 
