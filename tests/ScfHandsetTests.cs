@@ -64,6 +64,14 @@ namespace Tests
                 session.Device.DisconnectTcp();
                 MeterSession.WaitFor(() => !handsets.GetAvailableItems().Any(), 10000);
                 Assert.Empty(((IDiscovery<IMicroscopeDevInterface>)session.Orcas).GetAvailableItems());
+
+                // Once the discovery is disposed, a link that comes after gets no host.
+                session.Orcas.Dispose();
+                var linked = new ManualResetEvent(false);
+                session.Streams.ItemArrived += (s, e) => linked.Set();
+                ScfDiscoveryTests.Connect(session.Device, ((TCPDeviceStreamDiscovery)session.Links).Port);
+                Assert.True(linked.WaitOne(10000));
+                Assert.Empty(handsets.GetAvailableItems());
             }
         }
 

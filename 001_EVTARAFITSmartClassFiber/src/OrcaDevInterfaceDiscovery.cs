@@ -284,7 +284,10 @@ namespace EVTARA.FIT.SmartClassFiber
                 }
 
                 _orcaDevHostMap.Remove(portName);
-                devHost.Dispose();
+                if (devHost != null)
+                {
+                    devHost.Dispose();
+                }
 
                 _portNameToDeviceMap.Remove(portName);
             }
@@ -410,11 +413,14 @@ namespace EVTARA.FIT.SmartClassFiber
         #region IDisposable Members
 
         /// <summary>
-        /// Disposes everything listed under each port, hosts included, and then empties the lists
-        /// and the map.
+        /// Stops following the message stream discovery, disposes everything listed under each
+        /// port, hosts included, and then empties the lists and the map.
         /// </summary>
         public void Dispose()
         {
+            _msgStreamDisco.ItemArrived -= new EventHandler45<ISCFBinaryMsgStream>(msgStreamDisco_ItemArrived);
+            _msgStreamDisco.ItemRemoved -= new EventHandler45<ISCFBinaryMsgStream>(msgStreamDisco_ItemRemoved);
+
             if (_comPortStreamDisco != null)
             {
                 _comPortStreamDisco.Dispose();
