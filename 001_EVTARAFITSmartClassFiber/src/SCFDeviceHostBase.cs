@@ -584,9 +584,12 @@ namespace EVTARA.FIT.SmartClassFiber
                 }
 
                 // A fresh handle per attempt is signalled by the next UnlockState message, which
-                // is the device's answer to the Unlock command.
+                // is the device's answer to the Unlock command, and by the UnlockResponse message
+                // that answers the challenge response.
                 var handle = new ManualResetEvent(false);
                 _UnlockStateEvent.RegisterWaitHandle(handle);
+                _UnlockResponseEvent.RegisterWaitHandle(handle);
+                _UnlockChallengeWaitHandle.Reset();
 
                 _UnlockRequest.Execute();
 
@@ -597,11 +600,14 @@ namespace EVTARA.FIT.SmartClassFiber
                     // that challenge, then for the resulting state change.
                     if (!IsUnlocked)
                     {
+                        handle.Reset();
                         _UnlockChallengeWaitHandle.WaitOne(10000);
                         handle.WaitOne(DEFAULT_UNLOCK_TIMEOUT);
-                        _UnlockStateEvent.UnregisterWaitHandle(handle);
                     }
                 }
+                _UnlockStateEvent.UnregisterWaitHandle(handle);
+                _UnlockResponseEvent.UnregisterWaitHandle(handle);
+                handle.Close();
 
                 // Sometimes we get responses even when we aren't waiting
                 // use this flag to determine it was locked which will be right in the challenge case
