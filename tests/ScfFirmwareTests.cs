@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using EVTARA.FIT.SmartClassFiber;
 using EVTARA.FIT.SmartClassFiber.Firmware;
 using EVTARA.FIT.USBPowerMeter;
@@ -56,6 +57,18 @@ namespace Tests
                 Assert.Equal(FirmwareResult.FirmwareSuccess, session.Host.UpdateFirmware(image));
                 Assert.Equal("1.6.2.950", session.Device.FirmwareVersion);
                 Assert.Equal(FirmwareResult.InvalidFirmware, session.Host.UpdateFirmware(Encoding.ASCII.GetBytes("no image")));
+
+                // The device falls silent once the image is in, then leaves: the flash gets no status.
+                var stream = (SCFBinaryMsgStream)((SCFDeviceInterfaceBase)session.Interface).MsgStream;
+                stream.MessageReceived += (s, m) =>
+                {
+                    if (session.Device.IsResponding && Encoding.UTF8.GetString(m.Payload).Contains("UPL = 1 :"))
+                    {
+                        session.Device.IsResponding = false;
+                        ThreadPool.QueueUserWorkItem(o => { Thread.Sleep(500); session.Device.DisconnectTcp(); });
+                    }
+                };
+                Assert.Equal(FirmwareResult.UploadFailed, session.Host.UpdateFirmware(Encoding.ASCII.GetBytes(Image("1.6.2.951"))));
             }
         }
 
@@ -152,6 +165,7 @@ namespace Tests
                 Assert.Equal(new[] { "chunk one", "chunk two" }, session.Device.ReimagedChunks.Values.Select(Encoding.UTF8.GetString));
                 Assert.Equal(new[] { 0, 4096 }, session.Device.ReimagedChunks.Keys);
                 Assert.Equal(1, session.Device.FactoryResetCount);
+                Assert.False(((SCFBinaryMsgStream)((SCFDeviceInterfaceBase)session.Interface).MsgStream).IsHeartbeatPaused);
             }
         }
 

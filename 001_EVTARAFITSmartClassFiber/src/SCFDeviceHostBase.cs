@@ -678,8 +678,8 @@ namespace EVTARA.FIT.SmartClassFiber
         /// <summary>
         /// The device must be unlocked first. The image is then uploaded with three attempts and
         /// flashed with a 60 s wait. A FlashStatus of -1, 0 or 1 maps to CorruptFlash,
-        /// InvalidFirmware or FirmwareSuccess. Any other value leaves UploadFailed, and any
-        /// exception reports FirmwareNotFound.
+        /// InvalidFirmware or FirmwareSuccess. Any other value, or no status at all, leaves
+        /// UploadFailed, and any exception reports FirmwareNotFound.
         /// </summary>
         protected FirmwareResult UpdateFirmware(byte[] firmware)
         {
@@ -712,21 +712,22 @@ namespace EVTARA.FIT.SmartClassFiber
                         var flashsuccess = _FlashFirmware.ExecuteAndWait(60 * 1000, out info);
                         ResumeHeartbeat();
 
-                        switch (info.FlashStatus)
-                        {
-                            case -1:
-                                result = FirmwareResult.CorruptFlash;
-                                Logger.Error("Firmware update failed during flashing. Flash corrupted! Reflash ASAP!");
-                                break;
-                            case 0:
-                                result = FirmwareResult.InvalidFirmware;
-                                Logger.Error("Firmware update failed during Intel Hexfile Parsing.");
-                                break;
-                            case 1:
-                                result = FirmwareResult.FirmwareSuccess;
-                                Logger.Debug("Firmware update successful!");
-                                break;
-                        }
+                        if (info != null)
+                            switch (info.FlashStatus)
+                            {
+                                case -1:
+                                    result = FirmwareResult.CorruptFlash;
+                                    Logger.Error("Firmware update failed during flashing. Flash corrupted! Reflash ASAP!");
+                                    break;
+                                case 0:
+                                    result = FirmwareResult.InvalidFirmware;
+                                    Logger.Error("Firmware update failed during Intel Hexfile Parsing.");
+                                    break;
+                                case 1:
+                                    result = FirmwareResult.FirmwareSuccess;
+                                    Logger.Debug("Firmware update successful!");
+                                    break;
+                            }
                     }
                 }
             }
@@ -997,14 +998,15 @@ namespace EVTARA.FIT.SmartClassFiber
                 // reimage. Three chunks therefore report 1 through 6.
                 progressCallBack(++progress);
 
-                // The heartbeat stays paused through the reimage wait. The next chunk's
-                // UploadPayload resumes it in its finally block.
+                // The heartbeat is paused through the reimage wait, as it is through the finalize
+                // wait below.
                 PauseHeartbeat();
 
                 Logger.Debug("Reimaging chunk {0} of {1}...", i + 1, package.ImageInfos.Count);
                 // The reimage wait is 180,000 ms (3 min). The chunk offset is sent in invariant
                 // culture so the device always gets the same number format.
                 response = _stringMsgSynchronizer.SendAndReceive("FR REIMAGE", info.Offset.ToInvariantString(), DEFAULT_UNLOCK_TIMEOUT * 180);
+                ResumeHeartbeat();
                 
                 if (response.Response != "0")
                     return FactoryResetResult.Error;
@@ -1012,7 +1014,9 @@ namespace EVTARA.FIT.SmartClassFiber
                 progressCallBack(++progress);
             }
 
+            PauseHeartbeat();
             response = _stringMsgSynchronizer.SendAndReceive("FR FINALIZE", DEFAULT_UNLOCK_TIMEOUT * 180);
+            ResumeHeartbeat();
             if (response.Response != "0")
                 return FactoryResetResult.Error;
 
