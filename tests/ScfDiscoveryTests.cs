@@ -396,6 +396,7 @@ namespace Tests
                 Assert.Equal("SN-S42", probe.SerialNumber);
                 Assert.Equal("3.1.4.15", probe.FirmwareVersion);
                 Assert.False(probe.Unlock(2000));
+                Assert.Equal(3, probe.Upload(new byte[] { 1, 2, 3 }));
                 probe.Dispose();
             }
         }

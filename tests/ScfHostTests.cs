@@ -93,6 +93,7 @@ namespace Tests
                 var probe = new SCFGenericDevice2((SCFBinaryMsgStream)((SCFDeviceInterfaceBase)session.Interface).MsgStream);
                 Assert.True(probe.Unlock(2000));
                 probe.Detach(false);
+                probe.Dispose();
             }
         }
 

@@ -156,13 +156,31 @@ namespace EVTARA.FIT.SmartClassFiber
 
         /// <summary>
         /// Setting the abort handle first wakes any thread blocked in Receive or SendAndReceive
-        /// before the streams go away.
+        /// before the streams go away. Streams already let go by Detach are left alone, and the
+        /// wait handles are closed last, so a second call does nothing.
         /// </summary>
         public void Dispose()
         {
+            if (this._abortAllWaitHandle.SafeWaitHandle.IsClosed)
+            {
+                return;
+            }
             this._abortAllWaitHandle.Set();
-            this._binaryMsgStream.Dispose();
-            this._stringMsgStream.Dispose();
+            if (this._binaryMsgStream != null)
+            {
+                this._binaryMsgStream.Dispose();
+            }
+            if (this._stringMsgStream != null)
+            {
+                this._stringMsgStream.Dispose();
+            }
+            if (this._stringMsgSynchronizer != null)
+            {
+                this._stringMsgSynchronizer.Dispose();
+            }
+            this._chgResponseWait.Close();
+            this._uploadWaitHandle.Close();
+            this._abortAllWaitHandle.Close();
         }
 
         private void msgStream_DeviceMessageReceived(object sender, SCFBinaryMessage e)
@@ -346,7 +364,7 @@ namespace EVTARA.FIT.SmartClassFiber
                                 {
                                     // Accepts the checksum with or without a 0x prefix, e.g.
                                     // "0x1A2B" and "1A2B" both parse to 6699.
-                                    string str5 = strArray[3].Substring(0, 2).Equals("0x") ? strArray[3].Substring(2) : strArray[3];
+                                    string str5 = strArray[3].StartsWith("0x") ? strArray[3].Substring(2) : strArray[3];
                                     this._lastUploadChecksum += int.Parse(str5, NumberStyles.HexNumber);
                                 }
                             }
