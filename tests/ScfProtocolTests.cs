@@ -211,6 +211,14 @@ namespace Tests
             Assert.Equal(BatteryHealth.UnderTemp, got.Single(m => m.Header == "BatteryHealth").Payload);
             Assert.Equal(AutoOffTime.FiveMin, got.Single(m => m.Header == "Screensaver_OnPower").Payload);
             Assert.Equal(new[] { "LOWMAGEXPLIVE 12.5", "BATTERY HEALTH", "TIMEOUT 1 SCREENSAVER 5MIN" }, device.Received);
+
+            // The interface over these layers reads as gone once disconnected, and disposes again.
+            IDeviceInterface link = new DolphinDevInterface2(new Wire());
+            link.Disconnect();
+            Assert.False(link.IsConnected);
+            Assert.True(link.IsDisposed);
+            Assert.Null(link.ConnectionPathID);
+            link.Dispose();
         }
 
         [Fact]

@@ -208,7 +208,7 @@ namespace EVTARA.FIT.SmartClassFiber
         /// <value><c>true</c> if this instance is open; otherwise, <c>false</c>.</value>
         public bool IsOpen
         {
-            get { return _binaryMsgStream.IsOpen; }
+            get { return _binaryMsgStream != null && _binaryMsgStream.IsOpen; }
         }
         /// <summary>
         /// Gets a value indicating whether this instance is disposed.
@@ -216,7 +216,7 @@ namespace EVTARA.FIT.SmartClassFiber
         /// <value><c>true</c> if this instance is disposed; otherwise, <c>false</c>.</value>
         public bool IsDisposed
         {
-            get { return _binaryMsgStream.IsDisposed; }
+            get { return _binaryMsgStream == null || _binaryMsgStream.IsDisposed; }
         }
         /// <summary>
         /// Gets the connection string.
@@ -224,7 +224,7 @@ namespace EVTARA.FIT.SmartClassFiber
         /// <value>The connection string.</value>
         public string ConnectionString
         {
-            get { return _binaryMsgStream.ConnectionString; }
+            get { return _binaryMsgStream == null ? null : _binaryMsgStream.ConnectionString; }
         }
         /// <summary>
         /// Gets the type of the connection.
@@ -312,7 +312,7 @@ namespace EVTARA.FIT.SmartClassFiber
             _msgProcessor.MessageReceived -= msgProcessor_InterfaceMessageReady;
             _msgProcessor.Detach(recursive);
 
-            if (recursive)
+            if (recursive && _binaryMsgStream != null)
             {
                 _binaryMsgStream.Detach(true);
             }
