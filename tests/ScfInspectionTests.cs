@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using EVTARA.FIT.Devices;
 using EVTARA.FIT.SmartClassFiber;
@@ -107,6 +108,10 @@ namespace Tests
                 // The device's own button starts one as well, no TestFiber sent; its report ends it.
                 session.Device.PressTestButton();
                 Assert.Equal("Fail", (string)XElement.Parse(Take(finished).TestResultXML).Attribute("Result"));
+
+                // A profile the device leaves unanswered is sent once more, then given up.
+                session.Device.IsResponding = false;
+                Assert.True(Task.Run(() => host.SetProfile(Profile(SmartFiberFile.ParseProfileData(Encoding.UTF8.GetBytes(ProfileText))))).Wait(15000));
             }
         }
 

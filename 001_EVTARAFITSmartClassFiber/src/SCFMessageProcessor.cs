@@ -454,6 +454,19 @@ namespace EVTARA.FIT.SmartClassFiber
             string[] cmdParts = msg.CmdParts;
             string[] responseParts = msg.ResponseParts;
 
+            // A profile parameter the device refuses is answered as well.
+            lock (_profileCmdsLock)
+            {
+                if (_profileCmds != null && _profileCmds.Count > 0)
+                {
+                    _profileCmds.Remove(header);
+                    if (_profileCmds.Count == 0)
+                    {
+                        _profileCmdsEvent.Set();
+                    }
+                }
+            }
+
             if (msg.CmdError)
             {
                 switch (cmdParts[0])
@@ -464,18 +477,6 @@ namespace EVTARA.FIT.SmartClassFiber
                         return new InterfaceMessage(InterfaceMessageMap.IsNoAnalogBufeo, false /*default to Analog support if in doubt*/);
                     default:
                         return null;
-                }
-            }
-
-            lock (_profileCmdsLock)
-            {
-                if (_profileCmds != null && _profileCmds.Count > 0)
-                {
-                    _profileCmds.Remove(header);
-                    if (_profileCmds.Count == 0)
-                    {
-                        _profileCmdsEvent.Set();
-                    }
                 }
             }
 
@@ -2609,7 +2610,7 @@ namespace EVTARA.FIT.SmartClassFiber
                 return d.ToString("f2", CultureInfo.InvariantCulture);
         }
 
-        private void SendCommands(IDictionary<String, String> cmds)
+        private void SendCommands(IDictionary<String, String> cmds, bool resend = true)
         {
             lock (_profileCmdsLock)
             {
@@ -2662,9 +2663,9 @@ namespace EVTARA.FIT.SmartClassFiber
                 }
             }
 
-            if (timedOut)
+            if (timedOut && resend)
             {
-                SendCommands(_profileCmds);  // resend
+                SendCommands(_profileCmds, false);  // resend once
             }
         }
         #region Parse ConnTest
