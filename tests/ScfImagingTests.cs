@@ -126,6 +126,20 @@ namespace Tests
             header[2] = 0xD0;
             header[3] = 0x07;
             Assert.Null(SCFMessageProcessor.CreateVideoFrame(header.Concat(new byte[2000 * 8]).ToArray()));
+
+            // Fibonacci-coded frames whose code is corrupt (a code longer than any) or cut short.
+            foreach (byte form in new byte[] { 0x81, 0xC1 })
+            {
+                var coded = new byte[] { 7, form, 8, 0, 8, 0, 200, 200, 0xA0, 0x0F, 4, 0, 4, 0, 0x80 };
+                Assert.Null(SCFMessageProcessor.CreateVideoFrame(coded.Concat(new byte[] { 0, 1 }).Concat(new byte[64]).ToArray()));
+                Assert.Null(SCFMessageProcessor.CreateVideoFrame(coded));
+            }
+
+            // Chunks of two-byte pixels follow one another.
+            var image = new VideoImage(2, 1, 2);
+            image.AddPixels(new byte[] { 1, 2 });
+            image.AddPixels(new byte[] { 3, 4 });
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, image.Image.Take(4));
         }
 
         [Fact]

@@ -1412,8 +1412,8 @@ namespace EVTARA.FIT.SmartClassFiber
                         }
                     }
 
-                    // We should never reach here because of the rowRemaining == 0 chk inside the loop above, but keep this just in case
-                    if (num > 24 && rowRemaining > 0)
+                    // Reached with the row unfinished when no code ends in the bits held: corrupt, or cut short with no bytes left to read
+                    if ((num > 24 || i0 >= srcLen) && rowRemaining > 0)
                     {
                         return -3;
                     }
@@ -1519,8 +1519,8 @@ namespace EVTARA.FIT.SmartClassFiber
                         }
                     }
 
-                    // We should never reach here because of the rowRemaining == 0 chk inside the loop above, but keep this just in case
-                    if (num > 24 && rowRemaining > 0)
+                    // Reached with the row unfinished when no code ends in the bits held: corrupt, or cut short with no bytes left to read
+                    if ((num > 24 || i0 >= srcLen) && rowRemaining > 0)
                     {
                         return -3;
                     }
@@ -1634,12 +1634,14 @@ namespace EVTARA.FIT.SmartClassFiber
                     else if (compressionType == CompressionType.Fib_Lossless)
                     {
                         int offset = 14;
-                        Fibonacci_Decode_Lossless(frame.Image, msg, offset, msg.Length, colWidth, rowHeight);
+                        if (Fibonacci_Decode_Lossless(frame.Image, msg, offset, msg.Length, colWidth, rowHeight) != 0)
+                            return null;
                     }
                     else if (compressionType == CompressionType.Fib_Lossy)
                     {
                         int offset = 14;
-                        Fibonacci_Decode(frame.Image, msg, offset, msg.Length, colWidth, rowHeight);
+                        if (Fibonacci_Decode(frame.Image, msg, offset, msg.Length, colWidth, rowHeight) != 0)
+                            return null;
                     }
 
                     frame.GoodPixels += pxCount;

@@ -53,7 +53,7 @@ namespace EVTARA.FIT.SmartClassFiber
 			int remaining = Width * Height - GoodPixels;
 			if ( pixelsToAdd <= remaining )
 			{
-				newPixels.CopyTo(Image, GoodPixels);
+				newPixels.CopyTo(Image, GoodPixels * BytesPerPixel);
 				GoodPixels += pixelsToAdd;
 			}
 		}
