@@ -117,6 +117,13 @@ namespace Tests
                 CultureInfo selected;
                 Assert.True(handset.GetSelectedLanguage(out selected));
                 Assert.Equal(german, selected);
+                // A language whose name is no culture's reads as none.
+                bool made;
+                Assert.True(handset.CreateDirectory(out made, "LANGUAGE/8/"));
+                Assert.True(handset.SaveStrings(new SmartFiberFile("pack", Encoding.UTF8.GetBytes("S")), "8"));
+                handset.SendCommand("LANGUAGE 8");
+                Assert.True(handset.GetSelectedLanguage(out selected));
+                Assert.Null(selected);
 
                 int wifi;
                 Assert.True(handset.UpdateWifi(out wifi));

@@ -302,6 +302,12 @@ namespace Tests
                 Assert.True(handset.GetDeviceTime(out seconds));
                 Assert.InRange(seconds, 0, 120);
 
+                // Its clock passes from 31 January into February; the month set then is answered.
+                foreach (var field in new[] { "MONTH 1", "DAY 31", "HOUR 23", "MIN 59", "SEC 59" })
+                    Assert.False(handset.SendAndReceive("RTC " + field.Split(' ')[0], field.Split(' ')[1], 2000).TimedOut);
+                Thread.Sleep(1500);
+                Assert.Equal("2", handset.SendAndReceive("RTC MONTH", "2", 2000).Response);
+
                 // A read that fails gives DateTime.MinValue, not the last time read.
                 session.Device.IsResponding = false;
                 Assert.Equal(DateTime.MinValue, handset.GetCurrentDateTime());

@@ -595,7 +595,7 @@ namespace EVTARA.FIT.SmartClassFiber
                     {
                         culture = new CultureInfo(response.ToUpper());
                     }
-                    catch (FormatException)
+                    catch (CultureNotFoundException)
                     {
                         // Because we are trusting the device to provide us the language
                         // we could receive "8" which is not a valid culture name.  This
@@ -1253,11 +1253,14 @@ namespace EVTARA.FIT.SmartClassFiber
                     case "HOUR":
                             syncDateTime = new DateTime(syncDateTime.Year, syncDateTime.Month, syncDateTime.Day, MiscUtils.TryParseInt(splitString[3], 0), syncDateTime.Minute, syncDateTime.Second);
                         break;
+                    // The day comes last, so the one held until then is kept within the new month.
                     case "YEAR":
-                            syncDateTime = new DateTime(MiscUtils.TryParseInt(splitString[3], 0), syncDateTime.Month, syncDateTime.Day, syncDateTime.Hour, syncDateTime.Minute, syncDateTime.Second);
+                            int year = MiscUtils.TryParseInt(splitString[3], 0);
+                            syncDateTime = new DateTime(year, syncDateTime.Month, Math.Min(syncDateTime.Day, DateTime.DaysInMonth(year, syncDateTime.Month)), syncDateTime.Hour, syncDateTime.Minute, syncDateTime.Second);
                         break;
                     case "MONTH":
-                            syncDateTime = new DateTime(syncDateTime.Year, MiscUtils.TryParseInt(splitString[3], 0), syncDateTime.Day, syncDateTime.Hour, syncDateTime.Minute, syncDateTime.Second);
+                            int month = MiscUtils.TryParseInt(splitString[3], 0);
+                            syncDateTime = new DateTime(syncDateTime.Year, month, Math.Min(syncDateTime.Day, DateTime.DaysInMonth(syncDateTime.Year, month)), syncDateTime.Hour, syncDateTime.Minute, syncDateTime.Second);
                         break;                        
                 }
             }
@@ -1278,12 +1281,15 @@ namespace EVTARA.FIT.SmartClassFiber
                 case SCFDeviceType.Bufeo:
                 case SCFDeviceType.Boto:
                 case SCFDeviceType.Chum:
-                    PopulateImportPackageWithImages();
-                    _curImportPackage.TestErrorCode = TestErrorCode.Success;
+                    if (_curImportPackage != null)
+                    {
+                        PopulateImportPackageWithImages();
+                        _curImportPackage.TestErrorCode = TestErrorCode.Success;
 
-                    var msg = new InterfaceMessage(InterfaceMessageMap.TestFinished, _curImportPackage);
-                    DisposeImportPackage();
-                    RaiseInterfaceMessageReceived(msg);
+                        var msg = new InterfaceMessage(InterfaceMessageMap.TestFinished, _curImportPackage);
+                        DisposeImportPackage();
+                        RaiseInterfaceMessageReceived(msg);
+                    }
                     break;
             }
         }
