@@ -192,6 +192,10 @@ namespace Tests
             Assert.Equal(3, zones[0]["maxnumdirt"]);
             Assert.Equal(Color.FromArgb(255, 0, 128).ToArgb(), ((Color)zones[0]["color"]).ToArgb());
             Assert.Equal("off", zones[3]["active"]);
+
+            // A named zone turned off, its active line before its name as the parser reads it, stays off.
+            var off = SmartFiberFile.ParseProfileData(Encoding.UTF8.GetBytes("zon 0 active off\r\nzon 0 name \"Core\"\r\n"));
+            Assert.Equal("off", ((Dictionary<int, Dictionary<string, object>>)SmartFiberFile.ParseProfileData(SmartFiberFile.UnparseProfileData(off))["Zones"])[0]["active"]);
         }
 
         [Fact]
@@ -213,6 +217,18 @@ namespace Tests
             expected.AddRange(Enumerable.Range(4, 32).Select(i => "FIBER " + i + " ACTIVE OFF"));
             expected.AddRange(new[] { "ferrule APC", "#stop", "uid u1", "version 3", "" });
             Assert.Equal(string.Join("\r\n", expected), Encoding.UTF8.GetString(SmartFiberFile.UnparseConnectorData(connector)));
+            // A fraction of a nanometre is written with '.' whatever the machine's locale.
+            connector.RowSpacingUM = 0.0625;
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Contains("rowspacingnm 62.5\r\n", Encoding.UTF8.GetString(SmartFiberFile.UnparseConnectorData(connector)));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             var image = new SCFConnectorImage(3, 2, 1) { NMPerPixel = 700 };
             image.Centers[0, 0] = 1.5f;

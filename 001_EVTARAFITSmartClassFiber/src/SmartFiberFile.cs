@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Globalization;
@@ -49,7 +50,7 @@ namespace EVTARA.FIT.SmartClassFiber
         public static Byte[] UnparseConnectorData(SCFConnectorDefinition connector)
         {
             Byte[] data = null;
-            using (StringWriter sw = new StringWriter())
+            using (StringWriter sw = new StringWriter(CultureInfo.InvariantCulture))
             {
                 // CR LF on every platform, as in the device's other text files (see
                 // UnparseProfileData).
@@ -80,8 +81,8 @@ namespace EVTARA.FIT.SmartClassFiber
                 sw.WriteLine("numconnectorcolumns {0}", connector.ColumnCount);
                 sw.WriteLine("numconnectorrows {0}", connector.RowCount);
                 // Spacing is stored in micrometres but written in nanometres, so 250.0 um is
-                // written as 250000. The StringWriter here uses the current culture, so the
-                // decimal separator follows that culture.
+                // written as 250000. The StringWriter uses the invariant culture, so a fraction is
+                // written with '.' on any machine locale.
                 sw.WriteLine("columnspacingnm {0}", connector.ColumnSpacingUM*1000.0);
                 sw.WriteLine("rowspacingnm {0}", connector.RowSpacingUM*1000.0);
                 for (int i = 0; i < connector.Fibers.Count; i++)
@@ -192,11 +193,11 @@ namespace EVTARA.FIT.SmartClassFiber
                                     {
                                         case "name":
                                             // Writing a zone name also marks that zone active, so
-                                            // every named zone is written with "active on". If the
-                                            // zone also has an "active" key, a second active line
-                                            // is written as well.
+                                            // a named zone is written with "active on", unless the
+                                            // zone has an "active" key, whose own line is written.
                                             sw.WriteLine("zon {0} {1} \"{2}\"", zoneNum, prop, zoneProps[prop]);
-                                            sw.WriteLine("zon {0} {1} {2}", zoneNum, "active", "on");
+                                            if (!zoneProps.Keys.Any(k => k.ToLower() == "active"))
+                                                sw.WriteLine("zon {0} {1} {2}", zoneNum, "active", "on");
                                             break;
                                         case "active":
                                         case "id":
