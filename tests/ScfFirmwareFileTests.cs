@@ -139,6 +139,9 @@ namespace Tests
                 Convert.ToBase64String(Encoding.UTF8.GetBytes("ECH Y")) + "']}");
             write("manual.json", "{'Schema':1,'Usage':'OnDemand','CmdFormat':0,'Cmds':['ECH Z']}");
             write("old.json", "{'Schema':0,'Usage':'OnInit','CmdFormat':0,'Cmds':['ECH Z']}");
+            // Unreadable scripts do not hide the others.
+            write("bad.json", "{'Schema':1,'Usage':'OnInit','CmdFormat':1,'Cmds':['not base64']}");
+            write("torn.json", "{'Schema':1,");
 
             var manager = new SCFScriptletManager { ScriptletFolder = dir };
             Assert.Equal(new[] { "any", "orca" }, manager.GetInitScriptlets().Select(s => s.Name).OrderBy(n => n));

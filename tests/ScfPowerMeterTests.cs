@@ -123,6 +123,11 @@ namespace Tests
                 Assert.Equal(270, record.Frequency);
                 Assert.Equal(session.Device.Clock.Date, record.TimeStamp.Date);
 
+                // A blank line, as at the end of a data file, is passed over.
+                var blank = new StoredOPMData { Version = 2 };
+                blank.ParseRecords(new List<string> { "Date,Time,Power", "" });
+                Assert.Equal(3, blank.Fields.Count);
+
                 Assert.True(handset.DeleteOPMData());
                 Assert.Empty(handset.LoadOPMData().Records);
 

@@ -27,8 +27,7 @@ namespace EVTARA.FIT.SmartClassFiber
         {
             List<SCFScriptlet> scriptlets = new List<SCFScriptlet>();
 
-            // One unreadable file throws out of the loop, so scripts read before it are still
-            // returned but later files are skipped.
+            // An unreadable file is skipped; the scripts before and after it are still returned.
             try
             {
                 if (Directory.Exists(ScriptletFolder))
@@ -36,9 +35,16 @@ namespace EVTARA.FIT.SmartClassFiber
                     string[] files = Directory.GetFiles(ScriptletFolder, "*.json");
                     foreach (string filePath in files)
                     {
-                        SCFScriptlet scriptlet = new SCFScriptlet(filePath);
-                        if (scriptlet.Schema > 0 && scriptlet.Usage.HasFlag(SCFScriptletUsage.OnInit))
-                            scriptlets.Add(scriptlet);
+                        try
+                        {
+                            SCFScriptlet scriptlet = new SCFScriptlet(filePath);
+                            if (scriptlet.Schema > 0 && scriptlet.Usage.HasFlag(SCFScriptletUsage.OnInit))
+                                scriptlets.Add(scriptlet);
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Error("Exception getting init scriptlets", ex);
+                        }
                     }
                 }
             }

@@ -306,7 +306,7 @@ namespace EVTARA.FIT.SmartClassFiber
         /// any noticeable amount of time to appear when "dissappeared"
         /// after being closed.
         /// 
-        /// In this case, that's why we cancel the shutdown and hide
+        /// In this case, that's why we cancel a user's close and hide
         /// the form instead of really closing it.
         /// </summary>
         /// <param name="sender"></param>
@@ -314,9 +314,13 @@ namespace EVTARA.FIT.SmartClassFiber
         private void Diagnostics_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Cancelling then hiding keeps the form and its log alive, so IsLoaded stays true and
-            // later Show calls reuse this instance instead of building a new one.
-            e.Cancel = true;
-            Hide();
+            // later Show calls reuse this instance instead of building a new one. Only a user's
+            // close is turned into a hide; an application exit or shutdown closes it.
+            if (e.CloseReason == CloseReason.UserClosing)
+            {
+                e.Cancel = true;
+                Hide();
+            }
         }
 
         /// <summary>

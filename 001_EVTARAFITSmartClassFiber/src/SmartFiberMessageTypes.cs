@@ -349,7 +349,7 @@ namespace EVTARA.FIT.SmartClassFiber
                             Fields.Add(token, i++);
                         }
                     }
-                    else if (char.IsDigit(records[c][0]))
+                    else if (records[c].Length > 0 && char.IsDigit(records[c][0]))
                     {
                         // ParseCSVData returns null when the column count does not match the
                         // header, and that null is still added to Records.
