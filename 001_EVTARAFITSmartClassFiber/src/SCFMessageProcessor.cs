@@ -454,6 +454,19 @@ namespace EVTARA.FIT.SmartClassFiber
             string[] cmdParts = msg.CmdParts;
             string[] responseParts = msg.ResponseParts;
 
+            // A profile parameter the device refuses is answered as well.
+            lock (_profileCmdsLock)
+            {
+                if (_profileCmds != null && _profileCmds.Count > 0)
+                {
+                    _profileCmds.Remove(header);
+                    if (_profileCmds.Count == 0)
+                    {
+                        _profileCmdsEvent.Set();
+                    }
+                }
+            }
+
             if (msg.CmdError)
             {
                 switch (cmdParts[0])
@@ -464,18 +477,6 @@ namespace EVTARA.FIT.SmartClassFiber
                         return new InterfaceMessage(InterfaceMessageMap.IsNoAnalogBufeo, false /*default to Analog support if in doubt*/);
                     default:
                         return null;
-                }
-            }
-
-            lock (_profileCmdsLock)
-            {
-                if (_profileCmds != null && _profileCmds.Count > 0)
-                {
-                    _profileCmds.Remove(header);
-                    if (_profileCmds.Count == 0)
-                    {
-                        _profileCmdsEvent.Set();
-                    }
                 }
             }
 
@@ -594,7 +595,7 @@ namespace EVTARA.FIT.SmartClassFiber
                     {
                         culture = new CultureInfo(response.ToUpper());
                     }
-                    catch (FormatException)
+                    catch (CultureNotFoundException)
                     {
                         // Because we are trusting the device to provide us the language
                         // we could receive "8" which is not a valid culture name.  This
@@ -1252,11 +1253,14 @@ namespace EVTARA.FIT.SmartClassFiber
                     case "HOUR":
                             syncDateTime = new DateTime(syncDateTime.Year, syncDateTime.Month, syncDateTime.Day, MiscUtils.TryParseInt(splitString[3], 0), syncDateTime.Minute, syncDateTime.Second);
                         break;
+                    // The day comes last, so the one held until then is kept within the new month.
                     case "YEAR":
-                            syncDateTime = new DateTime(MiscUtils.TryParseInt(splitString[3], 0), syncDateTime.Month, syncDateTime.Day, syncDateTime.Hour, syncDateTime.Minute, syncDateTime.Second);
+                            int year = MiscUtils.TryParseInt(splitString[3], 0);
+                            syncDateTime = new DateTime(year, syncDateTime.Month, Math.Min(syncDateTime.Day, DateTime.DaysInMonth(year, syncDateTime.Month)), syncDateTime.Hour, syncDateTime.Minute, syncDateTime.Second);
                         break;
                     case "MONTH":
-                            syncDateTime = new DateTime(syncDateTime.Year, MiscUtils.TryParseInt(splitString[3], 0), syncDateTime.Day, syncDateTime.Hour, syncDateTime.Minute, syncDateTime.Second);
+                            int month = MiscUtils.TryParseInt(splitString[3], 0);
+                            syncDateTime = new DateTime(syncDateTime.Year, month, Math.Min(syncDateTime.Day, DateTime.DaysInMonth(syncDateTime.Year, month)), syncDateTime.Hour, syncDateTime.Minute, syncDateTime.Second);
                         break;                        
                 }
             }
@@ -1277,12 +1281,15 @@ namespace EVTARA.FIT.SmartClassFiber
                 case SCFDeviceType.Bufeo:
                 case SCFDeviceType.Boto:
                 case SCFDeviceType.Chum:
-                    PopulateImportPackageWithImages();
-                    _curImportPackage.TestErrorCode = TestErrorCode.Success;
+                    if (_curImportPackage != null)
+                    {
+                        PopulateImportPackageWithImages();
+                        _curImportPackage.TestErrorCode = TestErrorCode.Success;
 
-                    var msg = new InterfaceMessage(InterfaceMessageMap.TestFinished, _curImportPackage);
-                    DisposeImportPackage();
-                    RaiseInterfaceMessageReceived(msg);
+                        var msg = new InterfaceMessage(InterfaceMessageMap.TestFinished, _curImportPackage);
+                        DisposeImportPackage();
+                        RaiseInterfaceMessageReceived(msg);
+                    }
                     break;
             }
         }
@@ -1411,8 +1418,8 @@ namespace EVTARA.FIT.SmartClassFiber
                         }
                     }
 
-                    // We should never reach here because of the rowRemaining == 0 chk inside the loop above, but keep this just in case
-                    if (num > 24 && rowRemaining > 0)
+                    // Reached with the row unfinished when no code ends in the bits held: corrupt, or cut short with no bytes left to read
+                    if ((num > 24 || i0 >= srcLen) && rowRemaining > 0)
                     {
                         return -3;
                     }
@@ -1518,8 +1525,8 @@ namespace EVTARA.FIT.SmartClassFiber
                         }
                     }
 
-                    // We should never reach here because of the rowRemaining == 0 chk inside the loop above, but keep this just in case
-                    if (num > 24 && rowRemaining > 0)
+                    // Reached with the row unfinished when no code ends in the bits held: corrupt, or cut short with no bytes left to read
+                    if ((num > 24 || i0 >= srcLen) && rowRemaining > 0)
                     {
                         return -3;
                     }
@@ -1633,12 +1640,14 @@ namespace EVTARA.FIT.SmartClassFiber
                     else if (compressionType == CompressionType.Fib_Lossless)
                     {
                         int offset = 14;
-                        Fibonacci_Decode_Lossless(frame.Image, msg, offset, msg.Length, colWidth, rowHeight);
+                        if (Fibonacci_Decode_Lossless(frame.Image, msg, offset, msg.Length, colWidth, rowHeight) != 0)
+                            return null;
                     }
                     else if (compressionType == CompressionType.Fib_Lossy)
                     {
                         int offset = 14;
-                        Fibonacci_Decode(frame.Image, msg, offset, msg.Length, colWidth, rowHeight);
+                        if (Fibonacci_Decode(frame.Image, msg, offset, msg.Length, colWidth, rowHeight) != 0)
+                            return null;
                     }
 
                     frame.GoodPixels += pxCount;
@@ -2609,7 +2618,7 @@ namespace EVTARA.FIT.SmartClassFiber
                 return d.ToString("f2", CultureInfo.InvariantCulture);
         }
 
-        private void SendCommands(IDictionary<String, String> cmds)
+        private void SendCommands(IDictionary<String, String> cmds, bool resend = true)
         {
             lock (_profileCmdsLock)
             {
@@ -2662,9 +2671,9 @@ namespace EVTARA.FIT.SmartClassFiber
                 }
             }
 
-            if (timedOut)
+            if (timedOut && resend)
             {
-                SendCommands(_profileCmds);  // resend
+                SendCommands(_profileCmds, false);  // resend once
             }
         }
         #region Parse ConnTest
