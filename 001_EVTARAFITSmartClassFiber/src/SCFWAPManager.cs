@@ -227,13 +227,8 @@ namespace EVTARA.FIT.SmartClassFiber
 			{
 				var ssid = e.NewItems.OfType<string>().FirstOrDefault();
 
-				// Read under the lock, as discovery events change the set on another thread.
-				bool isAvailable;
-				lock (_lock)
-				{
-					isAvailable = ssid != null && _availableSSIDs.Contains(ssid);
-				}
-				if (isAvailable)
+				// Read from the locked copy, as discovery events change the set on another thread.
+				if (ssid != null && GetAvailableSSIDs().Contains(ssid))
 				{
 					Logger.Debug(@"Connecting to SSID ""{0}""...", ssid);
 
