@@ -190,7 +190,15 @@ namespace Tests
                 WlanService.AddAccessPoint("FiberChek-S3a");
                 WlanService.AddAccessPoint("FiberChek-S3b");
                 Assert.Equal(2, new SCFWAPManager().GetAvailableSSIDs().Count());
+                // One of them on the auto-connect list is joined at once, and is no longer listed
+                // once it leaves.
+                var joining = new SCFWAPManager(new[] { "FiberChek-S3a" });
+                Assert.Equal("FiberChek-S3a", joining.CurrentConnection);
                 WlanService.RemoveAccessPoint("FiberChek-S3a");
+                Assert.Null(joining.CurrentConnection);
+                MeterSession.WaitFor(() => joining.GetAvailableSSIDs().SequenceEqual(new[] { "FiberChek-S3b" }));
+                joining.ForceStop();
+                manager.ForceStop();
                 WlanService.RemoveAccessPoint("FiberChek-S3b");
                 WlanService.RemoveAccessPoint("HomeNetwork");
             }

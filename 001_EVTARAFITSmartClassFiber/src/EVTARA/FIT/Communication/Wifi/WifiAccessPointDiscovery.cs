@@ -13,7 +13,7 @@ namespace EVTARA.FIT.Communication.Wifi
     /// time. Between Start and Stop the interface is scanned every ScanIntervalMS, and
     /// ItemArrived and ItemRemoved are raised, on a pool thread, as networks come into range and
     /// leave it. The first scan after each Start reports every network in range as arrived (and
-    /// those reported before and gone since as removed).
+    /// those reported or given by GetAvailableItems before and gone since as removed).
     /// </summary>
     public class WifiAccessPointDiscovery : IDiscovery<WifiAccessPoint>
     {
@@ -33,11 +33,17 @@ namespace EVTARA.FIT.Communication.Wifi
         public event EventHandler45<WifiAccessPoint> ItemRemoved;
 
         /// <summary>
-        /// The networks in range now.
+        /// The networks in range now. They count as reported, so a scan reports their leaving.
         /// </summary>
         public IEnumerable<WifiAccessPoint> GetAvailableItems()
         {
-            return WlanService.GetAvailableNetworks().Select(ssid => new WifiAccessPoint(ssid)).ToArray();
+            lock (_lock)
+            {
+                var accessPoints = WlanService.GetAvailableNetworks().Select(ssid => new WifiAccessPoint(ssid)).ToArray();
+                foreach (var accessPoint in accessPoints)
+                    _reported[accessPoint.SSID] = accessPoint;
+                return accessPoints;
+            }
         }
 
         /// <summary>
