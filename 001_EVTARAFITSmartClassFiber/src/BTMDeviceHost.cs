@@ -61,7 +61,7 @@ namespace EVTARA.FIT.SmartClassFiber
         public event EventHandler AutoFocusedOnFiberInserted;
         public event EventHandler TestStarted;
         public event EventHandler AutoFocusStarted;
-        public event EventHandler45<AutoFocusResultCode> AutoFocusFinished;
+        public event EventHandler<AutoFocusResultCode> AutoFocusFinished;
         public event EventHandler SaveButtonPressed;
         public event Action<int> TestAutoFocusButtonPressed;
 

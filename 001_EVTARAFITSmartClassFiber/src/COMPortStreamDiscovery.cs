@@ -116,7 +116,7 @@ namespace EVTARA.FIT.SmartClassFiber
             // arrivals, before the handlers are attached.
             foreach (var info in _usbComPortDisco.GetAvailableItems())
                 TryAddDevice(info);
-            _usbComPortDisco.ItemArrived += new EventHandler45<COMPortInfo>(usbComPortDisco_ItemArrived);
+            _usbComPortDisco.ItemArrived += new EventHandler<COMPortInfo>(usbComPortDisco_ItemArrived);
             _usbComPortDisco.ItemRemoved += usbComPortDisco_ItemRemoved;
         }
 
@@ -223,12 +223,12 @@ namespace EVTARA.FIT.SmartClassFiber
             return arr;
         }
 
-        public event EventHandler45<COMPortStream> ItemArrived;
-        public event EventHandler45<COMPortStream> ItemRemoved;
+        public event EventHandler<COMPortStream> ItemArrived;
+        public event EventHandler<COMPortStream> ItemRemoved;
 
         public void Dispose()
         {
-            _usbComPortDisco.ItemArrived -= new EventHandler45<COMPortInfo>(usbComPortDisco_ItemArrived);
+            _usbComPortDisco.ItemArrived -= new EventHandler<COMPortInfo>(usbComPortDisco_ItemArrived);
             _usbComPortDisco.ItemRemoved -= usbComPortDisco_ItemRemoved;
 
             // The shared streams this instance announced outlive it; their disposal no longer
@@ -255,15 +255,15 @@ namespace EVTARA.FIT.SmartClassFiber
             return GetAvailableItems();
         }
 
-        event EventHandler45<IMessageStream<byte[]>> _itemArrived;
-        event EventHandler45<IMessageStream<byte[]>> IDiscovery<IMessageStream<byte[]>>.ItemArrived
+        event EventHandler<IMessageStream<byte[]>> _itemArrived;
+        event EventHandler<IMessageStream<byte[]>> IDiscovery<IMessageStream<byte[]>>.ItemArrived
         {
             add { _itemArrived += value; }
             remove { _itemArrived -= value; }
         }
 
-        event EventHandler45<IMessageStream<byte[]>> _itemRemoved;
-        event EventHandler45<IMessageStream<byte[]>> IDiscovery<IMessageStream<byte[]>>.ItemRemoved
+        event EventHandler<IMessageStream<byte[]>> _itemRemoved;
+        event EventHandler<IMessageStream<byte[]>> IDiscovery<IMessageStream<byte[]>>.ItemRemoved
         {
             add { _itemRemoved += value; }
             remove { _itemRemoved -= value; }

@@ -49,7 +49,7 @@ namespace EVTARA.FIT.SmartClassFiber
             _binaryMsgStream = msgStream;
 
             _msgProcessor2 = new SCFMessageProcessor(_binaryMsgStream);
-            _msgProcessor2.MessageReceived += new System.EventHandler45<InterfaceMessage>(msgProcessor2_InterfaceMessageReady);
+            _msgProcessor2.MessageReceived += new EventHandler<InterfaceMessage>(msgProcessor2_InterfaceMessageReady);
 
             // Read once at construction from the connection string and never refreshed.
             _hardwareID = COMPortStreamDiscovery.GetHardwareID(_binaryMsgStream.ConnectionString);
@@ -274,7 +274,7 @@ namespace EVTARA.FIT.SmartClassFiber
         {
             if (_msgProcessor2 != null)
             {
-                _msgProcessor2.MessageReceived -= new EventHandler45<InterfaceMessage>(msgProcessor2_InterfaceMessageReady);
+                _msgProcessor2.MessageReceived -= new EventHandler<InterfaceMessage>(msgProcessor2_InterfaceMessageReady);
                 _msgProcessor2.Detach(recursive);
             }
 
@@ -306,7 +306,7 @@ namespace EVTARA.FIT.SmartClassFiber
         /// Handlers added here get raw processor messages on the processor's thread and bypass
         /// DispatchMessageReceived.
         /// </summary>
-        event EventHandler45<InterfaceMessage> IReceiveMessage<InterfaceMessage>.MessageReceived
+        event EventHandler<InterfaceMessage> IReceiveMessage<InterfaceMessage>.MessageReceived
         {
             add { _msgProcessor2.MessageReceived += value; }
             remove { _msgProcessor2.MessageReceived -= value; }

@@ -37,8 +37,8 @@ namespace EVTARA.FIT.SmartClassFiber
                 AddDeviceImpl(bms);
             }
 
-            _streamDisco2.ItemArrived += new EventHandler45<ISCFBinaryMsgStream>(streamDisco2_ItemArrived);
-            _streamDisco2.ItemRemoved += new EventHandler45<ISCFBinaryMsgStream>(streamDisco2_ItemRemoved);
+            _streamDisco2.ItemArrived += new EventHandler<ISCFBinaryMsgStream>(streamDisco2_ItemArrived);
+            _streamDisco2.ItemRemoved += new EventHandler<ISCFBinaryMsgStream>(streamDisco2_ItemRemoved);
         }
 
         public DolphinDevInterfaceDiscovery(IDiscovery<IMessageStream<byte[]>> streamDisco, EventHandler unresponsiveDeviceHandler = null)
@@ -58,8 +58,8 @@ namespace EVTARA.FIT.SmartClassFiber
                 AddDeviceImpl(stream);
             }
 
-            streamDisco.ItemArrived += new EventHandler45<IMessageStream<byte[]>>(streamDisco_ItemArrived);
-            streamDisco.ItemRemoved += new EventHandler45<IMessageStream<byte[]>>(streamDisco_ItemRemoved);
+            streamDisco.ItemArrived += new EventHandler<IMessageStream<byte[]>>(streamDisco_ItemArrived);
+            streamDisco.ItemRemoved += new EventHandler<IMessageStream<byte[]>>(streamDisco_ItemRemoved);
         }
         
         private void streamDisco_ItemArrived(object sender, IMessageStream<byte[]> e)
@@ -389,14 +389,14 @@ namespace EVTARA.FIT.SmartClassFiber
         {
             if (_streamDisco != null)
             {
-                _streamDisco.ItemArrived -= new EventHandler45<IMessageStream<byte[]>>(streamDisco_ItemArrived);
-                _streamDisco.ItemRemoved -= new EventHandler45<IMessageStream<byte[]>>(streamDisco_ItemRemoved);
+                _streamDisco.ItemArrived -= new EventHandler<IMessageStream<byte[]>>(streamDisco_ItemArrived);
+                _streamDisco.ItemRemoved -= new EventHandler<IMessageStream<byte[]>>(streamDisco_ItemRemoved);
             }
 
             if (_streamDisco2 != null)
             {
-                _streamDisco2.ItemArrived -= new EventHandler45<ISCFBinaryMsgStream>(streamDisco2_ItemArrived);
-                _streamDisco2.ItemRemoved -= new EventHandler45<ISCFBinaryMsgStream>(streamDisco2_ItemRemoved);
+                _streamDisco2.ItemArrived -= new EventHandler<ISCFBinaryMsgStream>(streamDisco2_ItemArrived);
+                _streamDisco2.ItemRemoved -= new EventHandler<ISCFBinaryMsgStream>(streamDisco2_ItemRemoved);
             }
 
             // A DolphinDevInterface monitors the underlying msg stream when it is arrived and

@@ -145,7 +145,7 @@ namespace EVTARA.FIT.SmartClassFiber
         public event Action CaptureButtonPressed;
         public event Action MagnificationButtonPressed;
         public event Action LiveVideoModeChanged;
-        public event EventHandler45<ImportedImagePackage> TestFinished;
+        public event EventHandler<ImportedImagePackage> TestFinished;
         public event EventHandler<ProgressEventArgs> StillImageProgress;
         public event EventHandler<ProgressEventArgs> FeatureMapProgress;
         public event EventHandler<ProgressEventArgs> InspectionXmlProgress;

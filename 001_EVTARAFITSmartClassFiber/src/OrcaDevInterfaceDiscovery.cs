@@ -36,8 +36,8 @@ namespace EVTARA.FIT.SmartClassFiber
         /// <summary>
         /// Both start with an empty handler, so Invoke works even with no subscribers.
         /// </summary>
-        private EventHandler45<OrcaHandsetDevHost> _orcaArrivedEvent = new EventHandler45<OrcaHandsetDevHost>((c, d) => { });
-        private EventHandler45<OrcaHandsetDevHost> _orcaRemovedEvent = new EventHandler45<OrcaHandsetDevHost>((c, d) => { });
+        private EventHandler<OrcaHandsetDevHost> _orcaArrivedEvent = new EventHandler<OrcaHandsetDevHost>((c, d) => { });
+        private EventHandler<OrcaHandsetDevHost> _orcaRemovedEvent = new EventHandler<OrcaHandsetDevHost>((c, d) => { });
         private Dictionary<string, OrcaHandsetDevHost> _orcaDevHostMap;
         private IThreadMarshaller _threadMarshaller;
 
@@ -60,8 +60,8 @@ namespace EVTARA.FIT.SmartClassFiber
                 AddMsgStream(stream);
             }
 
-            msgStreamDisco.ItemArrived += new EventHandler45<ISCFBinaryMsgStream>(msgStreamDisco_ItemArrived);
-            msgStreamDisco.ItemRemoved += new EventHandler45<ISCFBinaryMsgStream>(msgStreamDisco_ItemRemoved);
+            msgStreamDisco.ItemArrived += new EventHandler<ISCFBinaryMsgStream>(msgStreamDisco_ItemArrived);
+            msgStreamDisco.ItemRemoved += new EventHandler<ISCFBinaryMsgStream>(msgStreamDisco_ItemRemoved);
 
             _threadMarshaller = ThreadMarshallerService.GetThreadMarshaller();
         }
@@ -396,13 +396,13 @@ namespace EVTARA.FIT.SmartClassFiber
             return _opmHelper.GetAvailableItems();
         }
 
-        event EventHandler45<IOPMDeviceInterface> IDiscovery<IOPMDeviceInterface>.ItemArrived
+        event EventHandler<IOPMDeviceInterface> IDiscovery<IOPMDeviceInterface>.ItemArrived
         {
             add { _opmHelper.ItemArrived += value; }
             remove { _opmHelper.ItemArrived -= value; }
         }
 
-        event EventHandler45<IOPMDeviceInterface> IDiscovery<IOPMDeviceInterface>.ItemRemoved
+        event EventHandler<IOPMDeviceInterface> IDiscovery<IOPMDeviceInterface>.ItemRemoved
         {
             add { _opmHelper.ItemRemoved += value; }
             remove { _opmHelper.ItemRemoved -= value; }
@@ -418,8 +418,8 @@ namespace EVTARA.FIT.SmartClassFiber
         /// </summary>
         public void Dispose()
         {
-            _msgStreamDisco.ItemArrived -= new EventHandler45<ISCFBinaryMsgStream>(msgStreamDisco_ItemArrived);
-            _msgStreamDisco.ItemRemoved -= new EventHandler45<ISCFBinaryMsgStream>(msgStreamDisco_ItemRemoved);
+            _msgStreamDisco.ItemArrived -= new EventHandler<ISCFBinaryMsgStream>(msgStreamDisco_ItemArrived);
+            _msgStreamDisco.ItemRemoved -= new EventHandler<ISCFBinaryMsgStream>(msgStreamDisco_ItemRemoved);
 
             if (_comPortStreamDisco != null)
             {
@@ -452,13 +452,13 @@ namespace EVTARA.FIT.SmartClassFiber
             return _micHelper.GetAvailableItems();
         }
 
-        event EventHandler45<IMicroscopeDevInterface> IDiscovery<IMicroscopeDevInterface>.ItemArrived
+        event EventHandler<IMicroscopeDevInterface> IDiscovery<IMicroscopeDevInterface>.ItemArrived
         {
             add { _micHelper.ItemArrived += value; }
             remove { _micHelper.ItemArrived -= value; }
         }
 
-        event EventHandler45<IMicroscopeDevInterface> IDiscovery<IMicroscopeDevInterface>.ItemRemoved
+        event EventHandler<IMicroscopeDevInterface> IDiscovery<IMicroscopeDevInterface>.ItemRemoved
         {
             add { _micHelper.ItemRemoved += value; }
             remove { _micHelper.ItemRemoved -= value; }
@@ -474,13 +474,13 @@ namespace EVTARA.FIT.SmartClassFiber
             return _orcaDevHostMap.Values.ToArray();
         }
 
-        event EventHandler45<OrcaHandsetDevHost> IDiscovery<OrcaHandsetDevHost>.ItemArrived
+        event EventHandler<OrcaHandsetDevHost> IDiscovery<OrcaHandsetDevHost>.ItemArrived
         {
             add { _orcaArrivedEvent += value; }
             remove { _orcaArrivedEvent -= value; }
         }
 
-        event EventHandler45<OrcaHandsetDevHost> IDiscovery<OrcaHandsetDevHost>.ItemRemoved
+        event EventHandler<OrcaHandsetDevHost> IDiscovery<OrcaHandsetDevHost>.ItemRemoved
         {
             add { _orcaRemovedEvent += value; }
             remove { _orcaRemovedEvent -= value; }

@@ -21,12 +21,12 @@ namespace EVTARA.FIT.SmartClassFiber
 
 		#region public event members
 
-		public event EventHandler45<SCFBinaryMsgStream> UnresponsiveDeviceConnected;
+		public event EventHandler<SCFBinaryMsgStream> UnresponsiveDeviceConnected;
 		#endregion
 
 		public SCFBinaryMsgStreamDiscovery(
 			IDiscovery<IMessageStream<byte[]>> byteStreamDisco,
-			EventHandler45<SCFBinaryMsgStream> unresponsiveDeviceHandler = null,
+			EventHandler<SCFBinaryMsgStream> unresponsiveDeviceHandler = null,
 			bool populateDeviceInfo = true
 			)
 			: base(s => s.ConnectionString)
@@ -129,8 +129,8 @@ namespace EVTARA.FIT.SmartClassFiber
 			set;
 		}
 
-		EventHandler45<ISCFBinaryMsgStream> _itemArrivedEvent;
-		EventHandler45<ISCFBinaryMsgStream> _itemRemovedEvent;
+		EventHandler<ISCFBinaryMsgStream> _itemArrivedEvent;
+		EventHandler<ISCFBinaryMsgStream> _itemRemovedEvent;
 
 		protected override void OnItemArrived(SCFBinaryMsgStream item)
 		{
@@ -159,13 +159,13 @@ namespace EVTARA.FIT.SmartClassFiber
 		/// Interface events are stored separately and raised after the base events in OnItemArrived
 		/// and OnItemRemoved.
 		/// </summary>
-		event EventHandler45<ISCFBinaryMsgStream> IDiscovery<ISCFBinaryMsgStream>.ItemArrived
+		event EventHandler<ISCFBinaryMsgStream> IDiscovery<ISCFBinaryMsgStream>.ItemArrived
 		{
 			add { _itemArrivedEvent += value; }
 			remove { _itemArrivedEvent -= value; }
 		}
 
-		event EventHandler45<ISCFBinaryMsgStream> IDiscovery<ISCFBinaryMsgStream>.ItemRemoved
+		event EventHandler<ISCFBinaryMsgStream> IDiscovery<ISCFBinaryMsgStream>.ItemRemoved
 		{
 			add { _itemRemovedEvent += value; }
 			remove { _itemRemovedEvent -= value; }

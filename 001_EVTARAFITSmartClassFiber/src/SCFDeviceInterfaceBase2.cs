@@ -285,7 +285,7 @@ namespace EVTARA.FIT.SmartClassFiber
         /// <summary>
         /// Occurs when a message has been received.
         /// </summary>
-        public event EventHandler45<InterfaceMessage> MessageReceived;
+        public event EventHandler<InterfaceMessage> MessageReceived;
         #endregion
 
 		#region IDisposable Members

@@ -28,11 +28,11 @@ namespace EVTARA.FIT.SmartClassFiber
         private ManualResetEvent _abortAllWaitHandle;
         private static ILogger Logger = LoggingService.GetLogger(typeof(SCFGenericDevice2));
 
-        public event EventHandler45<SmartFiberFile> FileMessage;
+        public event EventHandler<SmartFiberFile> FileMessage;
 
         public event EventHandler<VideoImageEventArgs> NewFeatureMap;
 
-        public event EventHandler45<string> NewInspectionXml;
+        public event EventHandler<string> NewInspectionXml;
 
         public event EventHandler<VideoImageEventArgs> NewLCDFrame;
 
@@ -71,9 +71,9 @@ namespace EVTARA.FIT.SmartClassFiber
             this._uploadWaitHandle = new ManualResetEvent(false);
             this._abortAllWaitHandle = new ManualResetEvent(false);
             this._binaryMsgStream = msgStream;
-            this._binaryMsgStream.MessageReceived += new EventHandler45<SCFBinaryMessage>(this.msgStream_DeviceMessageReceived);
+            this._binaryMsgStream.MessageReceived += new EventHandler<SCFBinaryMessage>(this.msgStream_DeviceMessageReceived);
             this._stringMsgStream = new SCFStringMsgStream(this._binaryMsgStream);
-            this._stringMsgStream.MessageReceived += new EventHandler45<SCFStringMessage>(this.OnStringMsgReceived);
+            this._stringMsgStream.MessageReceived += new EventHandler<SCFStringMessage>(this.OnStringMsgReceived);
             this._stringMsgSynchronizer = new SCFStringMsgSynchronizer(this._stringMsgStream, this._abortAllWaitHandle);
         }
 
@@ -131,11 +131,11 @@ namespace EVTARA.FIT.SmartClassFiber
         {
             if (this._binaryMsgStream != null)
             {
-                this._binaryMsgStream.MessageReceived -= new EventHandler45<SCFBinaryMessage>(this.msgStream_DeviceMessageReceived);
+                this._binaryMsgStream.MessageReceived -= new EventHandler<SCFBinaryMessage>(this.msgStream_DeviceMessageReceived);
             }
             if (this._stringMsgStream != null)
             {
-                this._stringMsgStream.MessageReceived -= new EventHandler45<SCFStringMessage>(this.OnStringMsgReceived);
+                this._stringMsgStream.MessageReceived -= new EventHandler<SCFStringMessage>(this.OnStringMsgReceived);
             }
             if ((this._binaryMsgStream != null) && recursive)
             {

@@ -384,7 +384,7 @@ namespace EVTARA.FIT.SmartClassFiber
 
         #region IReceiveMessage<InterfaceMessage> Members
 
-        public event EventHandler45<InterfaceMessage> MessageReceived;
+        public event EventHandler<InterfaceMessage> MessageReceived;
 
         #endregion
 
@@ -2377,7 +2377,7 @@ namespace EVTARA.FIT.SmartClassFiber
         {
             if (MessageReceived != null)
             {
-                foreach (EventHandler45<InterfaceMessage> method in MessageReceived.GetInvocationList())
+                foreach (EventHandler<InterfaceMessage> method in MessageReceived.GetInvocationList())
                     method(this, msg);
             }
         }

@@ -128,13 +128,13 @@ namespace EVTARA.FIT.SmartClassFiber
 		/// This event is raised on a background thread. Raised when an
 		/// SSID appears. Is only raised for SSIDs on which we can connect.
 		/// </summary>
-		public event EventHandler45<string> SSIDArrived;
+		public event EventHandler<string> SSIDArrived;
 
 		/// <summary>
 		/// This event is raised on a background thread. Raised when an
 		/// SSID disappears. Is only raised for SSIDs on which we can connect.
 		/// </summary>
-		public event EventHandler45<string> SSIDRemoved;
+		public event EventHandler<string> SSIDRemoved;
 
 		public ObservableCollection<string> AutoConnectSSIDs { get; private set; }
 

@@ -25,8 +25,8 @@ namespace EVTARA.FIT.SmartClassFiber
 		private bool _isDisposed;
 		private object _lock = new object();
 		private WifiIPAddressWatcher _ipAddressWatcher;
-		private EventHandler45<IMessageStream<byte[]>> _arrivedHandlers;
-		private EventHandler45<IMessageStream<byte[]>> _removedHandlers;
+		private EventHandler<IMessageStream<byte[]>> _arrivedHandlers;
+		private EventHandler<IMessageStream<byte[]>> _removedHandlers;
 
 		static TCPDeviceStreamDiscovery()
 		{
@@ -257,7 +257,7 @@ namespace EVTARA.FIT.SmartClassFiber
 			return base.GetAvailableItems();
 		}
 
-		event EventHandler45<IMessageStream<byte[]>> IDiscovery<IMessageStream<byte[]>>.ItemArrived
+		event EventHandler<IMessageStream<byte[]>> IDiscovery<IMessageStream<byte[]>>.ItemArrived
 		{
 			add
 			{
@@ -269,7 +269,7 @@ namespace EVTARA.FIT.SmartClassFiber
 			}
 		}
 
-		event EventHandler45<IMessageStream<byte[]>> IDiscovery<IMessageStream<byte[]>>.ItemRemoved
+		event EventHandler<IMessageStream<byte[]>> IDiscovery<IMessageStream<byte[]>>.ItemRemoved
 		{
 			add
 			{

@@ -171,7 +171,7 @@ namespace EVTARA.FIT.USBPowerMeter
             }
         }
 
-        new public event EventHandler45<byte[]> MessageReceived;
+        new public event EventHandler<byte[]> MessageReceived;
 
         #endregion
 
@@ -276,7 +276,7 @@ namespace EVTARA.FIT.USBPowerMeter
         }
 
         [EditorBrowsable(EditorBrowsableState.Never)]
-        new public event EventHandler45<byte[]> MessageSent;
+        new public event EventHandler<byte[]> MessageSent;
         #endregion
 
     }

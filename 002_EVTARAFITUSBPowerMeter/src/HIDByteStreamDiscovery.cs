@@ -24,8 +24,8 @@ namespace EVTARA.FIT.USBPowerMeter
         private static ILogger UserActionsLogger = LoggingService.GetLogger("UserAction");
         private ILogger Logger = LoggingService.GetLogger(typeof(HIDByteStreamDiscovery));
         private HIDHardwareDiscovery _hardwareDisco;
-        private event EventHandler45<IMessageStream<byte[]>> _itemArrivedEvent;
-        private event EventHandler45<IMessageStream<byte[]>> _itemRemovedEvent;
+        private event EventHandler<IMessageStream<byte[]>> _itemArrivedEvent;
+        private event EventHandler<IMessageStream<byte[]>> _itemRemovedEvent;
         private Func<HIDConnectionInfo, HIDByteStream> _streamFactoryFunc;
 
         /// <summary>
@@ -186,7 +186,7 @@ namespace EVTARA.FIT.USBPowerMeter
         /// Kept separate from the base ItemArrived event, so subscribers through this interface
         /// receive IMessageStream items.
         /// </summary>
-        event EventHandler45<IMessageStream<byte[]>> IDiscovery<IMessageStream<byte[]>>.ItemArrived
+        event EventHandler<IMessageStream<byte[]>> IDiscovery<IMessageStream<byte[]>>.ItemArrived
         {
             add
             {
@@ -198,7 +198,7 @@ namespace EVTARA.FIT.USBPowerMeter
             }
         }
 
-        event EventHandler45<IMessageStream<byte[]>> IDiscovery<IMessageStream<byte[]>>.ItemRemoved
+        event EventHandler<IMessageStream<byte[]>> IDiscovery<IMessageStream<byte[]>>.ItemRemoved
         {
             add
             {
@@ -472,8 +472,8 @@ namespace EVTARA.FIT.USBPowerMeter
 
         #region IDiscovery<HIDConnectionInfo> Members
 
-        public event EventHandler45<HIDConnectionInfo> ItemArrived;
-        public event EventHandler45<HIDConnectionInfo> ItemRemoved;
+        public event EventHandler<HIDConnectionInfo> ItemArrived;
+        public event EventHandler<HIDConnectionInfo> ItemRemoved;
 
         public IEnumerable<HIDConnectionInfo> GetAvailableItems()
         {

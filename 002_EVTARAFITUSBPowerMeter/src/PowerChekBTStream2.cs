@@ -167,7 +167,7 @@ namespace EVTARA.FIT.USBPowerMeter
         }
 
         [EditorBrowsable(EditorBrowsableState.Never)]
-        new public event EventHandler45<byte[]> MessageSent;
+        new public event EventHandler<byte[]> MessageSent;
         #endregion ---------------------------------------------
     }
 }

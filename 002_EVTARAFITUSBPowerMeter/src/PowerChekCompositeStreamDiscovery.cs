@@ -311,7 +311,7 @@ namespace EVTARA.FIT.USBPowerMeter
             ManualResetEvent readWait = new ManualResetEvent(false);
             // The handler runs on whatever thread raises MessageReceived. serialNo is assigned
             // before Set, so the waiting thread sees the value once the wait ends.
-            EventHandler45<byte[]> dataHandler = (o, bytes) =>
+            EventHandler<byte[]> dataHandler = (o, bytes) =>
             {
                 if (bytes.Length >= 6 && bytes[0] == 0x78)
                 {

@@ -7,6 +7,6 @@ namespace EVTARA.FIT.Communication
     /// </summary>
     public interface IReceiveMessage<T>
     {
-        event EventHandler45<T> MessageReceived;
+        event EventHandler<T> MessageReceived;
     }
 }

@@ -91,7 +91,7 @@ namespace EVTARA.FIT.Communication.Streams
             HandleSentMessage(msg);
         }
 
-        public event EventHandler45<T> MessageReceived;
+        public event EventHandler<T> MessageReceived;
 
         public event EventHandler Disposed;
 

@@ -29,8 +29,8 @@ namespace EVTARA.FIT.Communication.Wifi
         private Timer _scanTimer;
         private bool _firstScan;
 
-        public event EventHandler45<WifiAccessPoint> ItemArrived;
-        public event EventHandler45<WifiAccessPoint> ItemRemoved;
+        public event EventHandler<WifiAccessPoint> ItemArrived;
+        public event EventHandler<WifiAccessPoint> ItemRemoved;
 
         /// <summary>
         /// The networks in range now. They count as reported, so a scan reports their leaving.
@@ -110,7 +110,7 @@ namespace EVTARA.FIT.Communication.Wifi
                 Raise(ItemArrived, accessPoint);
         }
 
-        void Raise(EventHandler45<WifiAccessPoint> handler, WifiAccessPoint accessPoint)
+        void Raise(EventHandler<WifiAccessPoint> handler, WifiAccessPoint accessPoint)
         {
             if (handler == null)
                 return;

@@ -193,7 +193,7 @@ namespace EVTARA.FIT.Communication.Adapters
         /// </summary>
         public abstract void Send(TOuter msg);
 
-        public event EventHandler45<TOuter> MessageReceived;
+        public event EventHandler<TOuter> MessageReceived;
 
         public event EventHandler Disposed;
 

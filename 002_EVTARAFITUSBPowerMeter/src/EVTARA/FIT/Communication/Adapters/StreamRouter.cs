@@ -17,7 +17,7 @@ namespace EVTARA.FIT.Communication.Adapters
 
         private readonly object _lock = new object();
         private readonly Dictionary<string, IMessageStream<T>> _streamMap = new Dictionary<string, IMessageStream<T>>();
-        private readonly Dictionary<string, EventHandler45<T>> _handlers = new Dictionary<string, EventHandler45<T>>();
+        private readonly Dictionary<string, EventHandler<T>> _handlers = new Dictionary<string, EventHandler<T>>();
         private readonly Dictionary<string, object> _properties = new Dictionary<string, object>();
         private string _inputName;
         private string _outputName;
@@ -65,7 +65,7 @@ namespace EVTARA.FIT.Communication.Adapters
             lock (_lock)
             {
                 Unhook(name);
-                EventHandler45<T> handler = (sender, msg) => stream_MessageReceived(stream, msg);
+                EventHandler<T> handler = (sender, msg) => stream_MessageReceived(stream, msg);
                 stream.MessageReceived += handler;
                 _handlers[name] = handler;
                 _streamMap[name] = stream;
@@ -116,7 +116,7 @@ namespace EVTARA.FIT.Communication.Adapters
 
         void Unhook(string name)
         {
-            EventHandler45<T> handler;
+            EventHandler<T> handler;
             if (_handlers.TryGetValue(name, out handler))
             {
                 _streamMap[name].MessageReceived -= handler;
@@ -214,7 +214,7 @@ namespace EVTARA.FIT.Communication.Adapters
             output.Send(msg);
         }
 
-        public event EventHandler45<T> MessageReceived;
+        public event EventHandler<T> MessageReceived;
 
         public event EventHandler Disposed;
 

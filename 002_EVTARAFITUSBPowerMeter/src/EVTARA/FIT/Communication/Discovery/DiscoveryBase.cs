@@ -19,8 +19,8 @@ namespace EVTARA.FIT.Communication.Discovery
             _keyFunc = keyFunc;
         }
 
-        public event EventHandler45<T> ItemArrived;
-        public event EventHandler45<T> ItemRemoved;
+        public event EventHandler<T> ItemArrived;
+        public event EventHandler<T> ItemRemoved;
 
         /// <summary>
         /// The items held, by key.

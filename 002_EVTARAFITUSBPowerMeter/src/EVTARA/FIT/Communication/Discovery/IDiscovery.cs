@@ -9,7 +9,7 @@ namespace EVTARA.FIT.Communication.Discovery
     public interface IDiscovery<T>
     {
         IEnumerable<T> GetAvailableItems();
-        event EventHandler45<T> ItemArrived;
-        event EventHandler45<T> ItemRemoved;
+        event EventHandler<T> ItemArrived;
+        event EventHandler<T> ItemRemoved;
     }
 }

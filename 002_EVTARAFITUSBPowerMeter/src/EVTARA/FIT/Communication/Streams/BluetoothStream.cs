@@ -37,7 +37,7 @@ namespace EVTARA.FIT.Communication.Streams
         /// <summary>
         /// Raised after a message was written, with the message as given to Send.
         /// </summary>
-        public event EventHandler45<byte[]> MessageSent;
+        public event EventHandler<byte[]> MessageSent;
 
         /// <summary>
         /// Connects to the device's serial-port service and starts reading frames. Returns true when

@@ -264,7 +264,7 @@ namespace EVTARA.FIT.Communication.Streams
             }
         }
 
-        public event EventHandler45<byte[]> MessageReceived;
+        public event EventHandler<byte[]> MessageReceived;
 
         public event EventHandler Disposed;
 
