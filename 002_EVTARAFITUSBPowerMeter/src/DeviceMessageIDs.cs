@@ -102,8 +102,8 @@ namespace EVTARA.FIT.USBPowerMeter
         public const byte HPWavCal = 0x5D;
         public const byte EndCalibration = 0x5E;
         public const byte CalSavedToEEProm = 0x5F;
-        private const byte Store1490WaveValue = 0x60;
-        private const byte Store1625WaveValue = 0x61;
+        public const byte Store1490WaveValue = 0x60;
+        public const byte Store1625WaveValue = 0x61;
         private const byte GetAttenuatorResult_Resp = 0x62;
 
         /// <summary>

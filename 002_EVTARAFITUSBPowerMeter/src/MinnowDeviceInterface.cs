@@ -32,8 +32,8 @@ namespace EVTARA.FIT.USBPowerMeter
             { 850, DeviceMessageIDs.StoreFirstWavValue },
             { 1310, DeviceMessageIDs.StoreSecondWavValue },
             { 1550, DeviceMessageIDs.StoreThirdWavValue },
-            { 1490, 0x60 },
-            { 1625, 0x61 },
+            { 1490, DeviceMessageIDs.Store1490WaveValue },
+            { 1625, DeviceMessageIDs.Store1625WaveValue },
         };
 
         /// <summary>

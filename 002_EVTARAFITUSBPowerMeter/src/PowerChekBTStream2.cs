@@ -45,8 +45,8 @@ namespace EVTARA.FIT.USBPowerMeter
         int _skippedHeartbeatCount;
         const int MaxSkippedHeartbeats = 2;
 
-        static byte[] DEFAULT_HEADER = new byte[]{ (byte)0x0,
-                (byte)0x91, (byte)0x01, (byte)0x00};
+        static byte[] DEFAULT_HEADER = new byte[]{ 0x0,
+                0x91, 0x01, 0x00};
         #endregion Fields ---------------------------------
 
         #region Overrides ------------------------------------
@@ -118,7 +118,7 @@ namespace EVTARA.FIT.USBPowerMeter
 
             _random.NextBytes(_echoData);
             var echoCmd = new byte[7];
-            echoCmd[0] = 179;
+            echoCmd[0] = PowerChekMessageIDs.BluetoothHeartbeat;
             Array.Copy(_echoData, 0, echoCmd, 1, 6);
 
             _echoWait.Reset();

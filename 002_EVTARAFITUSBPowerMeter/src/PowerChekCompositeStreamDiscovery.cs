@@ -283,7 +283,7 @@ namespace EVTARA.FIT.USBPowerMeter
 				{
 					// A reply must be at least 6 bytes long and start with the query byte 0x78.
 					// Bytes 2 to 5 hold the serial, and byte 1 is not read.
-					if (e.Bytes.Length >= 6 && e.Bytes[0] == 0x78)
+					if (e.Bytes.Length >= 6 && e.Bytes[0] == PowerChekMessageIDs.GetPCBASerialNumber_Resp)
 					{
 						// BitConverter reads the four bytes in the machine's byte order. On
 						// little-endian hardware, bytes 01 00 00 00 give serial 1.
@@ -293,7 +293,7 @@ namespace EVTARA.FIT.USBPowerMeter
 				};
 
 			stream.DataRead += dataHandler;
-			stream.Write(new byte[] { 0x78 }, 0, 1);
+			stream.Write(new byte[] { PowerChekMessageIDs.GetPCBASerialNumber }, 0, 1);
 
 			// The wait result is not checked. A timeout simply leaves serialNo as null.
 			readWait.WaitOne(1000);
@@ -313,7 +313,7 @@ namespace EVTARA.FIT.USBPowerMeter
             // before Set, so the waiting thread sees the value once the wait ends.
             EventHandler<byte[]> dataHandler = (o, bytes) =>
             {
-                if (bytes.Length >= 6 && bytes[0] == 0x78)
+                if (bytes.Length >= 6 && bytes[0] == PowerChekMessageIDs.GetPCBASerialNumber_Resp)
                 {
                     serialNo = BitConverter.ToUInt32(bytes, 2);
                     readWait.Set();
@@ -321,7 +321,7 @@ namespace EVTARA.FIT.USBPowerMeter
             };
 
             stream.MessageReceived += dataHandler;
-            stream.Send(new byte[] { 0x78 });
+            stream.Send(new byte[] { PowerChekMessageIDs.GetPCBASerialNumber });
 
             readWait.WaitOne(1000);
 
