@@ -39,17 +39,17 @@ namespace EVTARA.FIT.USBPowerMeter
                 OnItemArrived(stream);
             }
 
-            _pckStreamDisco.ItemArrived += hidStreamDisco_ItemArrived;
-            _pckStreamDisco.ItemRemoved += hidStreamDisco_ItemRemoved;
+            _pckStreamDisco.ItemArrived += pckStreamDisco_ItemArrived;
+            _pckStreamDisco.ItemRemoved += pckStreamDisco_ItemRemoved;
         }
 
         #region Event Handlers --------------------------------------------
-        void hidStreamDisco_ItemArrived(object sender, PowerChekCompositeStream e)
+        void pckStreamDisco_ItemArrived(object sender, PowerChekCompositeStream e)
         {
             OnItemArrived(e);
         }
 
-        void hidStreamDisco_ItemRemoved(object sender, PowerChekCompositeStream e)
+        void pckStreamDisco_ItemRemoved(object sender, PowerChekCompositeStream e)
         {
             OnItemRemoved(e);
         }
