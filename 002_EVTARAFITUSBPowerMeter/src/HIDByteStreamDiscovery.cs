@@ -42,8 +42,7 @@ namespace EVTARA.FIT.USBPowerMeter
 
             // Devices already attached are opened before subscribing, so they don't depend on an
             // arrival event.
-            var availableDevices = _hardwareDisco.GetAvailableItems();
-            foreach (var hi in availableDevices)
+            foreach (var hi in _hardwareDisco.GetAvailableItems())
             {
                 AddDevice(hi);
             }

@@ -76,8 +76,7 @@ namespace EVTARA.FIT.USBPowerMeter
             }
 
             //Now we can actually parse part.
-            var dataArray = dataList.ToArray();
-            return ParseRecord(dataArray);
+            return ParseRecord(dataList.ToArray());
         }
 
         /// <summary>

@@ -508,7 +508,7 @@ namespace EVTARA.FIT.USBPowerMeter
                 {
                     if (deviceInterface.SerialNumber != null)
                     {
-                        string strSerNo = ((IOPMDeviceInterface)_deviceInterface).SerialNumber.Replace("0x", "");
+                        string strSerNo = deviceInterface.SerialNumber.Replace("0x", "");
                         if (deviceInterface.IsORCA)
                         {
                             // The ORCA serial is a hex string with any "0x" removed. For example,
@@ -688,9 +688,8 @@ namespace EVTARA.FIT.USBPowerMeter
                 // enumeration order. An empty map leaves the selection unchanged.
                 if (savedSelection == wavelength)
                 {
-                    int oldSelectedWave = savedSelection;
                     _storedWavelengths.Remove(wavelength);
-                    int newWave = _storedWavelengths.Keys.FirstOrDefault(e => e > oldSelectedWave);
+                    int newWave = _storedWavelengths.Keys.FirstOrDefault(e => e > savedSelection);
                     if (newWave == 0 && _storedWavelengths.Count > 0)
                         newWave = _storedWavelengths.Keys.First();
                     if (_storedWavelengths.Count > 0)
@@ -1112,7 +1111,7 @@ namespace EVTARA.FIT.USBPowerMeter
                 return false;
 
             // byte 1 must be 0x1E
-            if ((byte)serNo[1] != 0x1E)
+            if (serNo[1] != 0x1E)
                 return false;
 
             // bytes 2 and 3 must be in the range 1 to 9

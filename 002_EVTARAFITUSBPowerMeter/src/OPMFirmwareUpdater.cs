@@ -626,8 +626,7 @@ namespace EVTARA.FIT.USBPowerMeter
         {
             // Byte 1 is a year offset from 2000, byte 2 is the month and byte 3 is the day. For
             // example, 24, 3, 15 gives 2024-03-15. Values out of range throw.
-            DateTime retVal = new DateTime(serialNumber[1] + 2000, (int)serialNumber[2], (int)serialNumber[3]);
-            return retVal;
+            return new DateTime(serialNumber[1] + 2000, serialNumber[2], serialNumber[3]);
         }
 
     }

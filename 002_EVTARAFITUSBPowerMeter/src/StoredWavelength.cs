@@ -166,7 +166,7 @@ namespace EVTARA.FIT.USBPowerMeter
 
         public StoredWavelength Clone()
         {
-            StoredWavelength clone = new StoredWavelength()
+            return new StoredWavelength()
             {
                 Wavelength = this.Wavelength,
                 Reference = this.Reference,
@@ -176,7 +176,6 @@ namespace EVTARA.FIT.USBPowerMeter
                 HighLimit = this.HighLimit,
                 WarningLimit = this.WarningLimit
             };
-            return clone;
         }
     }
 }
