@@ -300,10 +300,10 @@ namespace EVTARA.FIT.SmartClassFiber
                         cmd += " " + msg.Payload.ToString();
                         break;
                     case InterfaceMessageMap.UploadRequest:
-                        UploadRequestInfo info2 = msg.Payload as UploadRequestInfo;
-                        if (info2 != null)
+                        UploadRequestInfo requestInfo = msg.Payload as UploadRequestInfo;
+                        if (requestInfo != null)
                         {
-                            cmd += String.Format(" {0} {1}", info2.Size, info2.Offset);
+                            cmd += String.Format(" {0} {1}", requestInfo.Size, requestInfo.Offset);
                         }
                         break;
                     case InterfaceMessageMap.UploadPayload:
@@ -485,10 +485,10 @@ namespace EVTARA.FIT.SmartClassFiber
                 case "LCD":
                     return new InterfaceMessage(InterfaceMessageMap.LCDStreamState, response == "1" && cmdParts[1] == MiscUtils.ToInvariantString(LCDStreamState.SENDFRAMES) ? LCDStreamState.SENDFRAMES : LCDStreamState.STOPFRAMES);
                 case "RTC":
-                    int milliseconds;
-                    if ((cmdParts.Length > 1) && (cmdParts[1] == "EPOCH") && Int32.TryParse(response, out milliseconds))
+                    int seconds;
+                    if ((cmdParts.Length > 1) && (cmdParts[1] == "EPOCH") && Int32.TryParse(response, out seconds))
                     {
-                        DateTime dateTime = MiscUtils.EpochTime.AddSeconds(milliseconds);
+                        DateTime dateTime = MiscUtils.EpochTime.AddSeconds(seconds);
                         return new InterfaceMessage(InterfaceMessageMap.DateTime, dateTime);
                     }
                     break;
@@ -800,28 +800,28 @@ namespace EVTARA.FIT.SmartClassFiber
                     }
                     break;
                 case "FBI":
-                    UploadInfo info1 = new UploadInfo();
-                    info1.FlashStatus = MiscUtils.TryParseInt(response, 0);
-                    return new InterfaceMessage(InterfaceMessageMap.FlashFirmware, info1);
+                    UploadInfo flashInfo = new UploadInfo();
+                    flashInfo.FlashStatus = MiscUtils.TryParseInt(response, 0);
+                    return new InterfaceMessage(InterfaceMessageMap.FlashFirmware, flashInfo);
                 case "UPL":
-                    UploadInfo info2 = new UploadInfo();
-                    info2.UploadStatus = MiscUtils.TryParseInt(responseParts[0], 0);
+                    UploadInfo uploadInfo = new UploadInfo();
+                    uploadInfo.UploadStatus = MiscUtils.TryParseInt(responseParts[0], 0);
 
                     if (responseParts.Length > 2)
                     {
-                        info2.UploadSize = MiscUtils.TryParseInt(responseParts[2], 0);
+                        uploadInfo.UploadSize = MiscUtils.TryParseInt(responseParts[2], 0);
                         if (responseParts[1] == ":" && responseParts.Length >= 4)
                         {
                             // This would happen if the boot.bin is really big.  Eg 10+megs, which overflows int32
                             // and comes back as "bytes"                                 
                             if (responseParts[3].EqualsIgnoreCase("bytes"))
-                                info2.UploadChecksum = -1;
+                                uploadInfo.UploadChecksum = -1;
                             else
-                                info2.UploadChecksum = MiscUtils.TryParseHexInt(responseParts[3], 0);
+                                uploadInfo.UploadChecksum = MiscUtils.TryParseHexInt(responseParts[3], 0);
                         }
-                        return new InterfaceMessage(InterfaceMessageMap.UploadPayload, info2);
+                        return new InterfaceMessage(InterfaceMessageMap.UploadPayload, uploadInfo);
                     }
-                    return new InterfaceMessage(InterfaceMessageMap.UploadRequest, info2);
+                    return new InterfaceMessage(InterfaceMessageMap.UploadRequest, uploadInfo);
 
                 case "OPMSTORE":
                     return new InterfaceMessage(InterfaceMessageMap.DeleteOPMData, ParseBoolOnOff(response));
@@ -875,9 +875,9 @@ namespace EVTARA.FIT.SmartClassFiber
                         PopulateImportPackageWithImages();
                         _curImportPackage.TestErrorCode = (TestErrorCode)MiscUtils.TryParseInt(response, 0);
 
-                        var msg1 = new InterfaceMessage(InterfaceMessageMap.TestFinished, _curImportPackage);
+                        var testFinished = new InterfaceMessage(InterfaceMessageMap.TestFinished, _curImportPackage);
                         DisposeImportPackage();
-                        return msg1;
+                        return testFinished;
                     }
                     break;
                 case "MINCENTRATIONUM":
@@ -1275,7 +1275,7 @@ namespace EVTARA.FIT.SmartClassFiber
 
             InterfaceMessage iMessage = new InterfaceMessage(InterfaceMessageMap.InspectionResult, inspectionText);
             RaiseInterfaceMessageReceived(iMessage);
-            switch (((ISCFDeviceInfo)_binaryMsgStream).DeviceType)
+            switch (_binaryMsgStream.DeviceType)
             {
                 case SCFDeviceType.Dolphin:
                 case SCFDeviceType.Bufeo:
@@ -1334,15 +1334,15 @@ namespace EVTARA.FIT.SmartClassFiber
             int dp = 0;
             int pv = 0;
             uint bits = 0;
-            int num = 0;
+            int bitCount = 0;
 
             while (num_pixels != 0)
             {
-                while (num <= 24 && i0 < srcLen) // srcLen is originally xbytes after reading from the xbytes variable in pipeline method
+                while (bitCount <= 24 && i0 < srcLen) // srcLen is originally xbytes after reading from the xbytes variable in pipeline method
                 {
                     uint nextByte = src[i0++];
-                    bits |= nextByte << (24 - num);
-                    num += 8;
+                    bits |= nextByte << (24 - bitCount);
+                    bitCount += 8;
                 }
 
                 if (rowRemaining == 0)
@@ -1350,7 +1350,7 @@ namespace EVTARA.FIT.SmartClassFiber
                     pv = 2 * (int)((bits >> 25) & 0xFF);
                     dst[dp++] = (byte)pv;
                     bits <<= 7;
-                    num -= 7;
+                    bitCount -= 7;
                     num_pixels -= 1;
                     rowRemaining = num_pel_row - 1;
                 }
@@ -1359,11 +1359,11 @@ namespace EVTARA.FIT.SmartClassFiber
                     uint bit;
                     uint bts = 0;
                     int len_a = 0;
-                    int len_b;
+                    int nextPv;
                     int n = 0;
                     int m, flip;
 
-                    while (n < num)
+                    while (n < bitCount)
                     {
                         n++;
                         bit = bits & (0x80000000 >> (n - 1));
@@ -1382,20 +1382,20 @@ namespace EVTARA.FIT.SmartClassFiber
                                 }
 
                                 m = pv + flip;
-                                len_b = m;
+                                nextPv = m;
 
                                 if (Math.Abs(flip) == 2)
                                 {
                                     m = (pv + m) / 2;
                                 }
 
-                                pv = len_b;
+                                pv = nextPv;
                                 dst[dp++] = (byte)m;
 
                                 bits <<= n;
 
                                 num_pixels--;
-                                num -= n;
+                                bitCount -= n;
                                 rowRemaining--;
                                 if (rowRemaining == 0)
                                     break;
@@ -1419,7 +1419,7 @@ namespace EVTARA.FIT.SmartClassFiber
                     }
 
                     // Reached with the row unfinished when no code ends in the bits held: corrupt, or cut short with no bytes left to read
-                    if ((num > 24 || i0 >= srcLen) && rowRemaining > 0)
+                    if ((bitCount > 24 || i0 >= srcLen) && rowRemaining > 0)
                     {
                         return -3;
                     }
@@ -1436,7 +1436,7 @@ namespace EVTARA.FIT.SmartClassFiber
         {
             // returns -1 if src is null
             // returns -2 if width and/or height <= 0
-            uint[] fiDecLs = { 1, 2, 3, 5, 8, 13, 21, 34, 55, 89, 144, 233, 377, 610 };
+            uint[] fibonacci = { 1, 2, 3, 5, 8, 13, 21, 34, 55, 89, 144, 233, 377, 610 };
             if ((dst == null) || (src == null))
                 return -1;
             if ((width <= 0) || (height <= 0))
@@ -1450,15 +1450,15 @@ namespace EVTARA.FIT.SmartClassFiber
             int dp = 0;
             int pv = 0;
             uint bits = 0;
-            int num = 0;
+            int bitCount = 0;
 
             while (num_pixels != 0)
             {
-                while (num <= 24 && i0 < srcLen) // srcLen is originally xbytes after reading from the xbytes variable in pipeline method
+                while (bitCount <= 24 && i0 < srcLen) // srcLen is originally xbytes after reading from the xbytes variable in pipeline method
                 {
                     uint nextByte = src[i0++];
-                    bits |= nextByte << (24 - num);
-                    num += 8;
+                    bits |= nextByte << (24 - bitCount);
+                    bitCount += 8;
                 }
 
                 if (rowRemaining == 0)
@@ -1466,7 +1466,7 @@ namespace EVTARA.FIT.SmartClassFiber
                     pv = (int)((bits >> 24) & 0xFF);
                     dst[dp++] = (byte)pv;
                     bits <<= 8;
-                    num -= 8;
+                    bitCount -= 8;
                     num_pixels -= 1;
                     rowRemaining = num_pel_row - 1;
                 }
@@ -1478,7 +1478,7 @@ namespace EVTARA.FIT.SmartClassFiber
                     int n = 0;
                     int m, flip;
 
-                    while (n < num)
+                    while (n < bitCount)
                     {
                         n++;
                         bit = bits & (0x80000000 >> (n - 1));
@@ -1502,7 +1502,7 @@ namespace EVTARA.FIT.SmartClassFiber
                                 bits <<= n;
 
                                 num_pixels--;
-                                num -= n;
+                                bitCount -= n;
                                 rowRemaining--;
                                 if (rowRemaining == 0)
                                     break;
@@ -1519,14 +1519,14 @@ namespace EVTARA.FIT.SmartClassFiber
                                 }
                                 else
                                 {
-                                    len_a = len_a + (int)fiDecLs[n - 1];
+                                    len_a = len_a + (int)fibonacci[n - 1];
                                 }
                             }
                         }
                     }
 
                     // Reached with the row unfinished when no code ends in the bits held: corrupt, or cut short with no bytes left to read
-                    if ((num > 24 || i0 >= srcLen) && rowRemaining > 0)
+                    if ((bitCount > 24 || i0 >= srcLen) && rowRemaining > 0)
                     {
                         return -3;
                     }
@@ -1585,11 +1585,9 @@ namespace EVTARA.FIT.SmartClassFiber
         {
             try
             {
-                byte[] msg = message;
+                byte sequenceID = message[0];
 
-                byte sequenceID = msg[0];
-
-                int pxSize = msg[1];
+                int pxSize = message[1];
                 CompressionType compressionType = CompressionType.None;
 
                 if (pxSize == (int)CompressionType.Fib_Lossy)
@@ -1606,17 +1604,17 @@ namespace EVTARA.FIT.SmartClassFiber
                     pxSize &= 0xF;
                 }
 
-                int colWidth = msg[2 + 0] + (msg[2 + 1] << 8);
-                int rowHeight = msg[4 + 0] + (msg[4 + 1] << 8);
+                int colWidth = message[2 + 0] + (message[2 + 1] << 8);
+                int rowHeight = message[4 + 0] + (message[4 + 1] << 8);
                 int pxCount = colWidth * rowHeight;
 
                 if (pxCount > 0 && colWidth <= 1280 && rowHeight <= 1280)
                 {
-                    uint focusQuality = msg[6];
-                    uint focusHighWaterMark = msg[7];
-                    uint nmPx = (uint)(msg[8] + (msg[9] << 8));
-                    uint fcX = (uint)(msg[10] + (msg[11] << 8));
-                    uint fcY = (uint)(msg[12] + (msg[13] << 8));
+                    uint focusQuality = message[6];
+                    uint focusHighWaterMark = message[7];
+                    uint nmPx = (uint)(message[8] + (message[9] << 8));
+                    uint fcX = (uint)(message[10] + (message[11] << 8));
+                    uint fcY = (uint)(message[12] + (message[13] << 8));
 
                     // Process data
 
@@ -1627,26 +1625,26 @@ namespace EVTARA.FIT.SmartClassFiber
                     frame.NMPerPixel = nmPx;
                     frame.FiberCenterX = fcX;
                     frame.FiberCenterY = fcY;
-                    frame.OriginalMessageLength = msg.Length;
+                    frame.OriginalMessageLength = message.Length;
                     if (compressionType == CompressionType.None)
                     {
                         int rowWidth = ((colWidth % 4) == 0) ? colWidth : colWidth + (4 - (colWidth % 4));
 
                         for (int i = 0; i < rowHeight; i++)
                         {
-                            Array.Copy(msg, 14 + (i * colWidth) * pxSize, frame.Image, i * rowWidth * pxSize, colWidth * pxSize);
+                            Array.Copy(message, 14 + (i * colWidth) * pxSize, frame.Image, i * rowWidth * pxSize, colWidth * pxSize);
                         }
                     }
                     else if (compressionType == CompressionType.Fib_Lossless)
                     {
                         int offset = 14;
-                        if (Fibonacci_Decode_Lossless(frame.Image, msg, offset, msg.Length, colWidth, rowHeight) != 0)
+                        if (Fibonacci_Decode_Lossless(frame.Image, message, offset, message.Length, colWidth, rowHeight) != 0)
                             return null;
                     }
                     else if (compressionType == CompressionType.Fib_Lossy)
                     {
                         int offset = 14;
-                        if (Fibonacci_Decode(frame.Image, msg, offset, msg.Length, colWidth, rowHeight) != 0)
+                        if (Fibonacci_Decode(frame.Image, message, offset, message.Length, colWidth, rowHeight) != 0)
                             return null;
                     }
 
@@ -1753,19 +1751,16 @@ namespace EVTARA.FIT.SmartClassFiber
             if ((src == null) || (dst == null))
                 return -1;
             byte rx1, gb1;
-            uint convert_rx1, convert_gb1;
             uint count;
             int i0 = srcOffset;  // as in, offset -all- the pixels by 14 first to skip over the header
             int pos_dst = 0;
                 while (i0  < (src.Length-3)) 
                     {
-                        convert_rx1 = (uint)src[i0 + 0];  
-                        convert_gb1 = (uint)src[i0 + 1];
+                        rx1 = src[i0 + 0];  
+                        gb1 = src[i0 + 1];
                         count = (uint)src[i0 + 2] & 0xFF;  //cast as uint to perform bitwise ops
                         count += ((uint)src[i0 + 3] << 8) & 0xFF00;  //cast as uint to perform bitwise ops
                         i0 = i0 + 4;
-                        rx1 = (byte)convert_rx1;
-                        gb1 = (byte)convert_gb1;
                         while (count-- > 0 && pos_dst < dst.Length)
                             {
                                 dst[pos_dst++] = rx1;
@@ -1796,58 +1791,56 @@ namespace EVTARA.FIT.SmartClassFiber
                 cal = _deviceCalibrations[mem];
                 cal.MemorySlot = mem;
 
-                string param = response;
                 switch (cmdParts[2])
                 {
                     case "ACTIVE":
-                        cal.Active = (param == "ON");
+                        cal.Active = (response == "ON");
                         break;
                     case "UMPERPIXEL":
-                        cal.UMPP = MiscUtils.TryParseDouble(param, 0);
+                        cal.UMPP = MiscUtils.TryParseDouble(response, 0);
                         break;
                     case "LOWMAGEXPLIVE":
-                        cal.LowMagExpLive = MiscUtils.TryParseDouble(param, 0);
+                        cal.LowMagExpLive = MiscUtils.TryParseDouble(response, 0);
                         break;
                     case "LOWMAGEXPSTILL":
-                        cal.LowMagExpStill = MiscUtils.TryParseDouble(param, 0);
+                        cal.LowMagExpStill = MiscUtils.TryParseDouble(response, 0);
                         break;
                     case "HIGHMAGEXPLIVE":
-                        cal.HighMagExpLive = MiscUtils.TryParseDouble(param, 0);
+                        cal.HighMagExpLive = MiscUtils.TryParseDouble(response, 0);
                         break;
                     case "HIGHMAGEXPSTILL":
-                        cal.HighMagExpStill = MiscUtils.TryParseDouble(param, 0);
+                        cal.HighMagExpStill = MiscUtils.TryParseDouble(response, 0);
                         break;
                     case "GAIN":
-                        cal.Gain = MiscUtils.TryParseInt(param, 0);
+                        cal.Gain = MiscUtils.TryParseInt(response, 0);
                         break;
                     case "NAME":
-                        string inData = param;
                         char[] splitchar = { '|' };
-                        string[] nameTemp = inData.Split(splitchar);
+                        string[] nameTemp = response.Split(splitchar);
                         if (nameTemp.Length == 2)
                             cal.Name = nameTemp[1].Replace("\"", String.Empty);
                         else
-                            cal.Name = inData.Replace("\"", String.Empty);
+                            cal.Name = response.Replace("\"", String.Empty);
                         break;
                     case "SORTINDEX":
-                        cal.SortIndex = MiscUtils.TryParseInt(param, 0);
+                        cal.SortIndex = MiscUtils.TryParseInt(response, 0);
                         break;
                     case "FIBERKINDS":
                     case "FIBERKIND":  // (typo)
                     case "SUPPORTEDFIBERS":
-                        cal.SupportedFibers = MiscUtils.TryParseInt(param, 0);
+                        cal.SupportedFibers = MiscUtils.TryParseInt(response, 0);
                         break;
                     case "MINFOCUS":
-                        cal.MinFocus = MiscUtils.TryParseDouble(param, 0);
+                        cal.MinFocus = MiscUtils.TryParseDouble(response, 0);
                         break;
                     case "NOMINALFOCUS":
-                        cal.NominalFocus = MiscUtils.TryParseDouble(param, 0);
+                        cal.NominalFocus = MiscUtils.TryParseDouble(response, 0);
                         break;
                     case "AUTOSIZECAL":
-                        cal.DynamicMPP = ParseBoolOnOff(param);
+                        cal.DynamicMPP = ParseBoolOnOff(response);
                         break;
                     case "TIPAFOFFSET":
-                        cal.AutoFocusOffset = MiscUtils.TryParseInt(param, 0);
+                        cal.AutoFocusOffset = MiscUtils.TryParseInt(response, 0);
                         break;
                 }
             }
@@ -2141,23 +2134,22 @@ namespace EVTARA.FIT.SmartClassFiber
                 StoredWavelength setWave = _deviceWavelengths[wave];
                 setWave.Wavelength = wave;
 
-                string param = response;
                 switch (cmdParts[2])
                 {
                     case "ENABLE":
-                        setWave.IsEnabled = ParseBoolOnOff(param);
+                        setWave.IsEnabled = ParseBoolOnOff(response);
                         break;
                     case "REFERENCE":
-                        setWave.Reference = ParseDouble(param);
+                        setWave.Reference = ParseDouble(response);
                         break;
                     case "LOW":
-                        setWave.LowLimit = ParseDouble(param);
+                        setWave.LowLimit = ParseDouble(response);
                         break;
                     case "HIGH":
-                        setWave.HighLimit = ParseDouble(param);
+                        setWave.HighLimit = ParseDouble(response);
                         break;
                     case "WARNING":
-                        setWave.WarningLimit = ParseDouble(param);
+                        setWave.WarningLimit = ParseDouble(response);
                         break;
                 }
             }
@@ -2177,9 +2169,9 @@ namespace EVTARA.FIT.SmartClassFiber
                 case "GET":
                     if (matches[3].Value != "0")
                     {
-                        SmartFiberFile temp = new SmartFiberFile();
-                        temp.Status = ParseFileStatus(matches[3].Value, false); // Not Profile Put, it can fail =-1
-                        return new InterfaceMessage(InterfaceMessageMap.ConnectorGet, temp);
+                        SmartFiberFile file = new SmartFiberFile();
+                        file.Status = ParseFileStatus(matches[3].Value, false); // Not Profile Put, it can fail =-1
+                        return new InterfaceMessage(InterfaceMessageMap.ConnectorGet, file);
                     }
                     break;
                 case "SAVEUPL":
@@ -2223,9 +2215,9 @@ namespace EVTARA.FIT.SmartClassFiber
                 case "GET":
                     if (matches[3].Value != "0")
                     {
-                        SmartFiberFile temp = new SmartFiberFile();
-                        temp.Status = ParseFileStatus(matches[3].Value, false); // Not Profile Put, it can fail =-1
-                        return new InterfaceMessage(InterfaceMessageMap.ProfileGet, temp);
+                        SmartFiberFile file = new SmartFiberFile();
+                        file.Status = ParseFileStatus(matches[3].Value, false); // Not Profile Put, it can fail =-1
+                        return new InterfaceMessage(InterfaceMessageMap.ProfileGet, file);
                     }
                     break;
                 case "SAVEUPL":
@@ -2300,9 +2292,9 @@ namespace EVTARA.FIT.SmartClassFiber
                         switch (response)
                         {
                             case "0":
-                                SmartFiberFile fileTemp = new SmartFiberFile();
-                                fileTemp.Status = SmartFiberFileStatus.InternalError;
-                                return new InterfaceMessage(InterfaceMessageMap.ImportDirectory, fileTemp);
+                                SmartFiberFile file = new SmartFiberFile();
+                                file.Status = SmartFiberFileStatus.InternalError;
+                                return new InterfaceMessage(InterfaceMessageMap.ImportDirectory, file);
                         }
                         break;
                     case "GET":
@@ -2330,28 +2322,28 @@ namespace EVTARA.FIT.SmartClassFiber
 
         private void ProcessProgressMessage(byte msgType, byte[] progressMsg)
         {
-            String msg = null;
+            String header = null;
             switch (msgType)
             {
                 case SCFMessageTypes.StillImageFrame:
-                    msg = InterfaceMessageMap.StillImageCaptureProgress;
+                    header = InterfaceMessageMap.StillImageCaptureProgress;
                     break;
                 case SCFMessageTypes.InspectionReport:
-                    msg = InterfaceMessageMap.InspectionResultProgress;
+                    header = InterfaceMessageMap.InspectionResultProgress;
                     break;
                 case SCFMessageTypes.FeatureMap:
-                    msg = InterfaceMessageMap.FeatureMapProgress;
+                    header = InterfaceMessageMap.FeatureMapProgress;
                     break;
                 case SCFMessageTypes.FileInfo:
-                    msg = InterfaceMessageMap.FileGetProgress;
+                    header = InterfaceMessageMap.FileGetProgress;
                     break;
             }
 
-            if (msg != null)
+            if (header != null)
             {
                 int pos = BitConverter.ToInt32(progressMsg, 0);
                 int len = BitConverter.ToInt32(progressMsg, 4);
-                RaiseInterfaceMessageReceived(new InterfaceMessage(msg, new Tuple<int, int>(pos, len)));
+                RaiseInterfaceMessageReceived(new InterfaceMessage(header, new Tuple<int, int>(pos, len)));
             }
         }
 
@@ -2650,8 +2642,8 @@ namespace EVTARA.FIT.SmartClassFiber
                 ((SCFBinaryMsgStream)_binaryMsgStream).QueueSentMessages = true;
             }
 
-            double timeout = Math.Max(750, _profileCmds.Count * 2);
-            bool timedOut = !_profileCmdsEvent.WaitOne((int)timeout);
+            int timeout = Math.Max(750, _profileCmds.Count * 2);
+            bool timedOut = !_profileCmdsEvent.WaitOne(timeout);
             
             lock (_profileCmdsLock)
             {

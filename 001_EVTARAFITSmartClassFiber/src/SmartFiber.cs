@@ -339,18 +339,18 @@ namespace EVTARA.FIT.SmartClassFiber
         /// </summary>
         private void btnFirmwareUpgrade_Click(object sender, EventArgs e)
         {
-            OpenFileDialog o = new OpenFileDialog();
-            o.Filter = "hex files (*.hex)|*.hex|All files (*.*)|*.*";
-            if (o.ShowDialog() == DialogResult.OK)
+            OpenFileDialog ofd = new OpenFileDialog();
+            ofd.Filter = "hex files (*.hex)|*.hex|All files (*.*)|*.*";
+            if (ofd.ShowDialog() == DialogResult.OK)
             {
                 byte[] fileData = null;
-                using (BinaryReader br = new BinaryReader(o.OpenFile()))
+                using (BinaryReader br = new BinaryReader(ofd.OpenFile()))
                 {
                     // The length is cast to int, so this relies on the file being smaller than 2
                     // GB. The bytes are read and then dropped when the method ends.
-                    int y = (int)br.BaseStream.Length;
-                    fileData = new byte[y];
-                    br.Read(fileData, 0, y);
+                    int length = (int)br.BaseStream.Length;
+                    fileData = new byte[length];
+                    br.Read(fileData, 0, length);
                 }
             }
         }

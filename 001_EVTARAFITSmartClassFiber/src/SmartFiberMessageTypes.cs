@@ -453,11 +453,9 @@ namespace EVTARA.FIT.SmartClassFiber
                 string model = GetField(tokens, fieldInfo, "Model");
                 string deviceID = GetField(tokens, fieldInfo, "DevID");
 
-                EVTARA.FIT.USBPowerMeter.OPMRecord rec = new EVTARA.FIT.USBPowerMeter.OPMRecord(readingTime, power, units,
+                return new EVTARA.FIT.USBPowerMeter.OPMRecord(readingTime, power, units,
                     refOffset, limit, waveLength, freq, frequencyAutoDetect, model, deviceID,
                     EVTARA.FIT.USBPowerMeter.ReadingValueType.Unknown);
-
-                return rec;
             }
             return null;
         }
