@@ -24,7 +24,7 @@ namespace EVTARA.FIT.SmartClassFiber
         IMessageStream<byte[]> _byteStream;
         ISCFBinaryMsgStream _binaryMsgStream;
 
-        SCFMessageProcessor _msgProcessor2;
+        SCFMessageProcessor _msgProcessor;
 
         HardwareID _hardwareID;
         InterfaceMessageSynchronizer _synchronizer;
@@ -48,13 +48,13 @@ namespace EVTARA.FIT.SmartClassFiber
         {
             _binaryMsgStream = msgStream;
 
-            _msgProcessor2 = new SCFMessageProcessor(_binaryMsgStream);
-            _msgProcessor2.MessageReceived += new EventHandler<InterfaceMessage>(msgProcessor2_InterfaceMessageReady);
+            _msgProcessor = new SCFMessageProcessor(_binaryMsgStream);
+            _msgProcessor.MessageReceived += new EventHandler<InterfaceMessage>(msgProcessor_InterfaceMessageReady);
 
             // Read once at construction from the connection string and never refreshed.
             _hardwareID = COMPortStreamDiscovery.GetHardwareID(_binaryMsgStream.ConnectionString);
 
-            // This object is both the sender and the receiver. Both routes lead to _msgProcessor2,
+            // This object is both the sender and the receiver. Both routes lead to _msgProcessor,
             // so it must exist before this line.
             _synchronizer = new InterfaceMessageSynchronizer(this, this);
 
@@ -102,7 +102,7 @@ namespace EVTARA.FIT.SmartClassFiber
             throw new ThreadException(e);
         }
 
-        void msgProcessor2_InterfaceMessageReady(object sender, InterfaceMessage msg)
+        void msgProcessor_InterfaceMessageReady(object sender, InterfaceMessage msg)
         {
             Devices.InterfaceMessage interfaceMessage = null;
             
@@ -166,8 +166,8 @@ namespace EVTARA.FIT.SmartClassFiber
 
         internal bool ProcessVideoFrames
         {
-            get { return _msgProcessor2.ProcessVideoFrames; }
-            set { _msgProcessor2.ProcessVideoFrames = value; }
+            get { return _msgProcessor.ProcessVideoFrames; }
+            set { _msgProcessor.ProcessVideoFrames = value; }
         }
 
         #endregion
@@ -235,8 +235,7 @@ namespace EVTARA.FIT.SmartClassFiber
                 
             if (smartFiberMsg != null)
             {
-                var msg2 = new InterfaceMessage(smartFiberMsg, msg.Data);
-                _msgProcessor2.Send(msg2);
+                _msgProcessor.Send(new InterfaceMessage(smartFiberMsg, msg.Data));
             }
             
             return true;
@@ -272,10 +271,10 @@ namespace EVTARA.FIT.SmartClassFiber
         /// </summary>
         public void Detach(bool recursive = true)
         {
-            if (_msgProcessor2 != null)
+            if (_msgProcessor != null)
             {
-                _msgProcessor2.MessageReceived -= new EventHandler<InterfaceMessage>(msgProcessor2_InterfaceMessageReady);
-                _msgProcessor2.Detach(recursive);
+                _msgProcessor.MessageReceived -= new EventHandler<InterfaceMessage>(msgProcessor_InterfaceMessageReady);
+                _msgProcessor.Detach(recursive);
             }
 
             // The stream is detached only when recursive is true, but the field is cleared either
@@ -296,7 +295,7 @@ namespace EVTARA.FIT.SmartClassFiber
         /// </summary>
         void ISendMessage<InterfaceMessage>.Send(InterfaceMessage msg)
         {
-            _msgProcessor2.Send(msg);
+            _msgProcessor.Send(msg);
         }
 
         #endregion
@@ -308,8 +307,8 @@ namespace EVTARA.FIT.SmartClassFiber
         /// </summary>
         event EventHandler<InterfaceMessage> IReceiveMessage<InterfaceMessage>.MessageReceived
         {
-            add { _msgProcessor2.MessageReceived += value; }
-            remove { _msgProcessor2.MessageReceived -= value; }
+            add { _msgProcessor.MessageReceived += value; }
+            remove { _msgProcessor.MessageReceived -= value; }
         }
 
         #endregion
@@ -323,12 +322,12 @@ namespace EVTARA.FIT.SmartClassFiber
 
         public SCFStringMsgSynchronizer StringMsgSynchronizer
         {
-            get { return _msgProcessor2.StringMsgSynchronizer; }
+            get { return _msgProcessor.StringMsgSynchronizer; }
         }
 
         public SCFStringMsgStream StringMsgStream
         {
-            get { return _msgProcessor2.StringMsgStream; }
+            get { return _msgProcessor.StringMsgStream; }
         }
 
         public ConnectionType ConnectionType

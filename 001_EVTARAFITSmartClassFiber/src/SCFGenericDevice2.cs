@@ -187,58 +187,57 @@ namespace EVTARA.FIT.SmartClassFiber
         {
             if ((e != null) && (e.Payload != null))
             {
-                byte num = 0;
+                byte frameType = 0;
                 if (e.Header is byte)
                 {
-                    num = (byte)e.Header;
+                    frameType = (byte)e.Header;
                 }
-                string str = null;
-                switch (num)
+                string text = null;
+                switch (frameType)
                 {
-                    case 0x4c:
+                    case SCFMessageTypes.FileInfo:
                         if (this.FileMessage != null)
                         {
                             byte[] payload = e.Payload;
                             // File layout: 1 type byte, then a 13-byte NUL-padded UTF-8 name, then
                             // data from offset 14. Shorter payloads are dropped without raising
                             // the event.
-                            int num2 = 14;
-                            int num3 = 13;
-                            if (payload.Length < num2)
+                            int dataOffset = 14;
+                            int nameLength = 13;
+                            if (payload.Length < dataOffset)
                             {
                                 break;
                             }
-                            SmartFiberFile file2 = new SmartFiberFile();
-                            file2.Status = SmartFiberFileStatus.Success;
-                            SmartFiberFile file = file2;
+                            SmartFiberFile file = new SmartFiberFile();
+                            file.Status = SmartFiberFileStatus.Success;
                             file.Type = payload[0];
-                            string str2 = Encoding.UTF8.GetString(payload, 1, num3);
-                            int nameEnd = str2.IndexOf('\0');
+                            string nameField = Encoding.UTF8.GetString(payload, 1, nameLength);
+                            int nameEnd = nameField.IndexOf('\0');
                             // If no NUL appears within the 13 bytes, the whole field is used as
                             // the name.
-                            file.Name = (nameEnd >= 0) ? str2.Substring(0, nameEnd) : str2;
-                            file.Data = new byte[payload.Length - num2];
+                            file.Name = (nameEnd >= 0) ? nameField.Substring(0, nameEnd) : nameField;
+                            file.Data = new byte[payload.Length - dataOffset];
                             int index = 0;
-                            int num5 = num2;
+                            int payloadIndex = dataOffset;
                             while (index < file.Data.Length)
                             {
-                                file.Data[index] = payload[num5];
+                                file.Data[index] = payload[payloadIndex];
                                 index++;
-                                num5++;
+                                payloadIndex++;
                             }
                             this.FileMessage(this, file);
                         }
                         break;
 
                     case 0x4e:
-                        str = Encoding.UTF8.GetString(e.Payload);
+                        text = Encoding.UTF8.GetString(e.Payload);
                         if (this.Notification != null)
                         {
-                            this.Notification(this, new NotificationEventArgs(str));
+                            this.Notification(this, new NotificationEventArgs(text));
                         }
                         break;
 
-                    case 80:
+                    case SCFMessageTypes.PowerMeterData:
                         break;
 
                     case 0x51:
@@ -247,56 +246,56 @@ namespace EVTARA.FIT.SmartClassFiber
                     case 0x52:
                         break;
 
-                    case 0x53:
+                    case SCFMessageTypes.StillImageFrame:
                         if (this.NewStillImage != null)
                         {
                             // Still images and feature maps also carry a copy of the raw payload;
                             // video and LCD frames do not.
-                            VideoImageEventArgs args2 = new VideoImageEventArgs(SCFMessageProcessor.CreateVideoFrame(e.Payload), e.Payload.ToArray<byte>());
-                            this.NewStillImage(this, args2);
+                            VideoImageEventArgs args = new VideoImageEventArgs(SCFMessageProcessor.CreateVideoFrame(e.Payload), e.Payload.ToArray<byte>());
+                            this.NewStillImage(this, args);
                         }
                         break;
 
-                    case 0x54:
-                        str = Encoding.UTF8.GetString(e.Payload);
+                    case SCFMessageTypes.TextFrame:
+                        text = Encoding.UTF8.GetString(e.Payload);
                         if (this.TextMessage != null)
                         {
-                            this.TextMessage(this, new NotificationEventArgs(str));
+                            this.TextMessage(this, new NotificationEventArgs(text));
                         }
                         break;
 
                     case 0x55:
                         break;
 
-                    case 0x56:
+                    case SCFMessageTypes.VideoFrame:
                         if (this.NewVideoFrame != null)
                         {
-                            VideoImageEventArgs args3 = new VideoImageEventArgs(SCFMessageProcessor.CreateVideoFrame(e.Payload));
-                            this.NewVideoFrame(this, args3);
+                            VideoImageEventArgs args = new VideoImageEventArgs(SCFMessageProcessor.CreateVideoFrame(e.Payload));
+                            this.NewVideoFrame(this, args);
                         }
                         break;
 
-                    case 0x58:
+                    case SCFMessageTypes.LCDFrame:
                         if (this.NewLCDFrame != null)
                         {
-                            VideoImageEventArgs args4 = new VideoImageEventArgs(SCFMessageProcessor.CreateLCDFrame(e.Payload));
-                            this.NewLCDFrame(this, args4);
+                            VideoImageEventArgs args = new VideoImageEventArgs(SCFMessageProcessor.CreateLCDFrame(e.Payload));
+                            this.NewLCDFrame(this, args);
                         }
                         break;
 
-                    case 70:
+                    case SCFMessageTypes.FeatureMap:
                         if (this.NewFeatureMap != null)
                         {
-                            VideoImageEventArgs args5 = new VideoImageEventArgs(SCFMessageProcessor.CreateFeatureMap(e.Payload), e.Payload.ToArray<byte>());
-                            this.NewFeatureMap(this, args5);
+                            VideoImageEventArgs args = new VideoImageEventArgs(SCFMessageProcessor.CreateFeatureMap(e.Payload), e.Payload.ToArray<byte>());
+                            this.NewFeatureMap(this, args);
                         }
                         break;
 
-                    case 0x49:
+                    case SCFMessageTypes.InspectionReport:
                         if (this.NewInspectionXml != null)
                         {
-                            string str3 = Encoding.UTF8.GetString(e.Payload);
-                            this.NewInspectionXml(this, str3);
+                            string xml = Encoding.UTF8.GetString(e.Payload);
+                            this.NewInspectionXml(this, xml);
                         }
                         break;
                 }
@@ -311,7 +310,7 @@ namespace EVTARA.FIT.SmartClassFiber
                 {
                     string header = msg.Header;
                     string payload = msg.Payload;
-                    string[] strArray = payload.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] fields = payload.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
                     switch (header)
                     {
@@ -352,11 +351,11 @@ namespace EVTARA.FIT.SmartClassFiber
                             // Reply format is "<status> : <size> <checksum|bytes>". Size and
                             // checksum accumulate across chunks, and the word "bytes" marks the
                             // checksum as unavailable (-1).
-                            this._lastUploadStatus = int.Parse(strArray[0]);
-                            if ((strArray.Length >= 4) && (strArray[1] == ":"))
+                            this._lastUploadStatus = int.Parse(fields[0]);
+                            if ((fields.Length >= 4) && (fields[1] == ":"))
                             {
-                                this._lastUploadSize += int.Parse(strArray[2]);
-                                if (strArray[3] == "bytes")
+                                this._lastUploadSize += int.Parse(fields[2]);
+                                if (fields[3] == "bytes")
                                 {
                                     this._lastUploadChecksum = -1;
                                 }
@@ -364,8 +363,8 @@ namespace EVTARA.FIT.SmartClassFiber
                                 {
                                     // Accepts the checksum with or without a 0x prefix, e.g.
                                     // "0x1A2B" and "1A2B" both parse to 6699.
-                                    string str5 = strArray[3].StartsWith("0x") ? strArray[3].Substring(2) : strArray[3];
-                                    this._lastUploadChecksum += int.Parse(str5, NumberStyles.HexNumber);
+                                    string checksumText = fields[3].StartsWith("0x") ? fields[3].Substring(2) : fields[3];
+                                    this._lastUploadChecksum += int.Parse(checksumText, NumberStyles.HexNumber);
                                 }
                             }
                             this._uploadWaitHandle.Set();
@@ -492,24 +491,24 @@ namespace EVTARA.FIT.SmartClassFiber
                 return 0;
             }
             int length = data.Length;
-            int num2 = 0;
-            foreach (byte num5 in data)
+            int checksum = 0;
+            foreach (byte value in data)
             {
                 // Additive byte sum in an int. The device's per-chunk checksums are summed the
                 // same way for comparison, e.g. bytes 1, 2, 255 give 258.
-                num2 += num5;
+                checksum += value;
             }
-            Logger.Debug("Upload: size={0} checksum={1}", new object[] { length, num2 });
-            int num3 = (int)(0.0012 * length);
+            Logger.Debug("Upload: size={0} checksum={1}", new object[] { length, checksum });
+            int std = (int)(0.0012 * length);
             // Expected time is about 1 ms per byte. The data wait uses six times that but at least
             // 1000 ms, e.g. 100 bytes gives 1000 ms and 1 MiB about 6.3e6 ms.
-            int num4 = (int)(1.0 * length);
-            Logger.Debug("Upload: expectedTimeMS={0} (std={1})", new object[] { num4, num3 });
+            int expectedTimeMS = (int)(1.0 * length);
+            Logger.Debug("Upload: expectedTimeMS={0} (std={1})", new object[] { expectedTimeMS, std });
             this._uploadWaitHandle.Reset();
             this._lastUploadStatus = 0;
             this._lastUploadSize = 0;
             this._lastUploadChecksum = 0;
-            int num6 = 0;
+            int offset = 0;
             int sizeN = 0;
             while (length > 0)
             {
@@ -525,27 +524,26 @@ namespace EVTARA.FIT.SmartClassFiber
                 }
                 length -= sizeN;
                 byte[] dataN = new byte[sizeN];
-                int num7 = num6;
+                int dataIndex = offset;
                 for (int j = 0; j < sizeN; j++)
                 {
-                    dataN[j] = data[num7];
-                    num7++;
+                    dataN[j] = data[dataIndex];
+                    dataIndex++;
                 }
-                string arg = "UPL " + sizeN.ToString() + " " + num6.ToString();
-                this.Send(arg);
-                num6 += sizeN;
-                bool flag = this._uploadWaitHandle.WaitOne(500);
+                this.Send("UPL " + sizeN.ToString() + " " + offset.ToString());
+                offset += sizeN;
+                bool acknowledged = this._uploadWaitHandle.WaitOne(500);
                 this._uploadWaitHandle.Reset();
                 // Stops only on an explicit non-OK status. If no acknowledgement arrives within
                 // 500 ms, the data is sent anyway.
-                if ((this._lastUploadStatus != 1) && flag)
+                if ((this._lastUploadStatus != 1) && acknowledged)
                 {
                     break;
                 }
                 this._lastUploadStatus = 0;
                 this.Send(dataN);
-                int millisecondsTimeout = Math.Max(0x3e8, 6 * num4);
-                flag = this._uploadWaitHandle.WaitOne(millisecondsTimeout);
+                int millisecondsTimeout = Math.Max(0x3e8, 6 * expectedTimeMS);
+                acknowledged = this._uploadWaitHandle.WaitOne(millisecondsTimeout);
                 this._uploadWaitHandle.Reset();
             }
             Logger.Debug("Upload: UPL ack wait expired");
@@ -555,7 +553,7 @@ namespace EVTARA.FIT.SmartClassFiber
             {
                 return this._lastUploadSize;
             }
-            if (num2 != this._lastUploadChecksum)
+            if (checksum != this._lastUploadChecksum)
             {
                 return -1;
             }

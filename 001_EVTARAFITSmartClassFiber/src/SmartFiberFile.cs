@@ -348,19 +348,19 @@ namespace EVTARA.FIT.SmartClassFiber
                             profileDict[matchCol[0].Value] = maxscra;
                             break;
                         case "profilekind":
-                            int schema = 0;
+                            int profileKind = 0;
                             // The value is hex digits, with the "0x" prefix UnparseProfileData
                             // writes or without it. An unparsable value skips the line.
                             String kind = matchCol[1].Value;
                             if (kind.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
                                 kind = kind.Substring(2);
-                            if (!Int32.TryParse(kind, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out schema))
+                            if (!Int32.TryParse(kind, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out profileKind))
                                 continue;
-                            profileDict[matchCol[0].Value] = schema;
+                            profileDict[matchCol[0].Value] = profileKind;
                             break;
                         case "endfacedetection":
-                            Boolean eye = MiscUtils.EqualsIgnoreCase(matchCol[1].Value, "ON");
-                            profileDict[matchCol[0].Value] = eye;
+                            Boolean endfaceDetection = MiscUtils.EqualsIgnoreCase(matchCol[1].Value, "ON");
+                            profileDict[matchCol[0].Value] = endfaceDetection;
                             break;
                         case "zon":
                             // Zone lines need the zone number, the property name and a value.
@@ -390,7 +390,7 @@ namespace EVTARA.FIT.SmartClassFiber
                                     case "color":
                                         // An unparsable colour falls back to 0 before alpha is
                                         // forced to opaque, so it becomes opaque black.
-                                        zoneDict[matchCol[2].Value] = Color.FromArgb((int)MiscUtils.TryParseHexInt(matchCol[3].Value, 0x00000000) | unchecked((int)0xFF000000));
+                                        zoneDict[matchCol[2].Value] = Color.FromArgb(MiscUtils.TryParseHexInt(matchCol[3].Value, 0x00000000) | unchecked((int)0xFF000000));
                                         break;
                                     case "active":
                                         // The active flag is kept as raw text ("on"/"off"), not as
