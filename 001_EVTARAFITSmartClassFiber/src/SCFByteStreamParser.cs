@@ -13,7 +13,7 @@ namespace EVTARA.FIT.SmartClassFiber
 	public class SCFByteStreamParser : StreamAdapter<SCFBinaryMessage, byte[]>
 	{
 		/// <summary>
-		/// Short for MessageFrame.
+		/// One frame being parsed.
 		/// </summary>
 		class MessageFrame
 		{
@@ -215,8 +215,7 @@ namespace EVTARA.FIT.SmartClassFiber
         /// </summary>
 		private void _DispatchMsg()
 		{
-			SCFBinaryMessage msgDispatchVersion = new SCFBinaryMessage(_Msg.Type, _Msg.Data);
-			RaiseOuterMessageReceived(msgDispatchVersion);
+			RaiseOuterMessageReceived(new SCFBinaryMessage(_Msg.Type, _Msg.Data));
 		}
 
         /// <summary>
@@ -311,7 +310,7 @@ namespace EVTARA.FIT.SmartClassFiber
 						_State = State.msgTypeA;
 
                         // Compute the ID as a number only, and log potential skipped messages.
-                        uint newMsgID = ((uint)seqIDChar3A - 48u) +
+                        uint newMsgID = (seqIDChar3A - 48u) +
                             (10 * (((_Msg.SequenceID >> 8) & 0xff) - 48u)) +
                             (100 * ((_Msg.SequenceID & 0xff) - 48u));
 
@@ -351,32 +350,32 @@ namespace EVTARA.FIT.SmartClassFiber
 				// STATE: msgLen1
 				else if (_State == State.msgLen1)
 				{
-					byte msgLen4 = inData[i++];
-					_Msg.Length = (msgLen4);
+					byte msgLen1 = inData[i++];
+					_Msg.Length = (msgLen1);
 					_State = State.msgLen2;
 				}
 
 				// STATE: msgLen2
 				else if (_State == State.msgLen2)
 				{
-					byte msgLen1 = inData[i++];
-					_Msg.Length |= (msgLen1 << 8);
+					byte msgLen2 = inData[i++];
+					_Msg.Length |= (msgLen2 << 8);
 					_State = State.msgLen3;
 				}
 
 				// STATE: msgLen3
 				else if (_State == State.msgLen3)
 				{
-					byte msgLen2 = inData[i++];
-					_Msg.Length |= (msgLen2<<16);
+					byte msgLen3 = inData[i++];
+					_Msg.Length |= (msgLen3<<16);
 					_State = State.msgLen4;
 				}
 
 				// STATE: msgLen4
 				else if (_State == State.msgLen4)
 				{
-					byte msgLen3 = inData[i++];
-					_Msg.Length |= (msgLen3<<24);
+					byte msgLen4 = inData[i++];
+					_Msg.Length |= (msgLen4<<24);
 					if (_Msg.Length < 0)
 					{
 						Reset();
@@ -404,7 +403,7 @@ namespace EVTARA.FIT.SmartClassFiber
                             (_Msg.Type == (byte)'S'))
                         {
                             // Send "progress notification".
-                            UInt16 Header = (UInt16)(0x5000 | (UInt16)_Msg.Type);
+                            UInt16 Header = (UInt16)(0x5000 | _Msg.Type);
                             byte[] progressInfo = new byte[8];
                             System.Array.Copy(BitConverter.GetBytes(_Msg.BytesReceived), 0, progressInfo, 0, 4);
                             System.Array.Copy(BitConverter.GetBytes(_Msg.Length), 0, progressInfo, 4, 4);

@@ -171,7 +171,7 @@ namespace EVTARA.FIT.SmartClassFiber
 				packetBuffer[4] = (byte)seqNumString[0];
 				packetBuffer[5] = (byte)seqNumString[1];
 				packetBuffer[6] = (byte)seqNumString[2];
-				packetBuffer[7] = (byte)((byte)msg.Header);
+				packetBuffer[7] = (byte)msg.Header;
 
 				System.Array.Copy(BitConverter.GetBytes(payloadLength), 0, packetBuffer, 8, 4);
 
@@ -181,7 +181,7 @@ namespace EVTARA.FIT.SmartClassFiber
 				packetBuffer[payloadLength + 16] = (byte)seqNumString[0];
 				packetBuffer[payloadLength + 17] = (byte)seqNumString[1];
 				packetBuffer[payloadLength + 18] = (byte)seqNumString[2];
-				packetBuffer[payloadLength + 19] = (byte)((byte)msg.Header);
+				packetBuffer[payloadLength + 19] = (byte)msg.Header;
 
 				this.InnerStream.Send(packetBuffer);
 			}

@@ -30,8 +30,7 @@ namespace EVTARA.FIT.SmartClassFiber
             // Only process 'N' and 'T' flagged messages, drop the rest
             if (flag == (byte)'N' || flag == (byte)'T')
             {
-                string str = Encoding.UTF8.GetString(msg.Payload);
-                OnNotification(str);
+                OnNotification(Encoding.UTF8.GetString(msg.Payload));
             }
         }
 
@@ -40,8 +39,7 @@ namespace EVTARA.FIT.SmartClassFiber
             if (msg == null)
                 return;
 
-            SCFStringMessage stringMsg = Parse(msg);
-            RaiseOuterMessageReceived(stringMsg);
+            RaiseOuterMessageReceived(Parse(msg));
         }
 
         public static SCFStringMessage Parse(string msg)
@@ -120,8 +118,7 @@ namespace EVTARA.FIT.SmartClassFiber
 
         public void Send(string msg)
         {
-            SCFBinaryMessage binaryMsg = new SCFBinaryMessage(null, Encoding.UTF8.GetBytes("\r" + msg + "\r"));
-            base.InnerStream.Send(binaryMsg);
+            base.InnerStream.Send(new SCFBinaryMessage(null, Encoding.UTF8.GetBytes("\r" + msg + "\r")));
         }
     }
 }

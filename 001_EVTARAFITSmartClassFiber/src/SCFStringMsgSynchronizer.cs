@@ -120,7 +120,7 @@ namespace EVTARA.FIT.SmartClassFiber
 
         private IList<SCFStringMessage> AddAccumulator(string command)
         {
-            IList<SCFStringMessage> __list;
+            IList<SCFStringMessage> accumulator;
 
             lock (_lock)
             {
@@ -129,7 +129,7 @@ namespace EVTARA.FIT.SmartClassFiber
 
                 if (_accumulators.ContainsKey(command))
                 {
-                    __list = _accumulators[command];
+                    accumulator = _accumulators[command];
                 }
                 else
                 {
@@ -137,11 +137,11 @@ namespace EVTARA.FIT.SmartClassFiber
                     // Keys are stored upper-cased; lookup ignores case anyway, so a repeat call
                     // with other casing reuses the same list.
                     _accumulators.Add(command.ToUpperInvariant(), list);
-                    __list = list;
+                    accumulator = list;
                 }
             }
 
-            return __list;
+            return accumulator;
         }
 
         private void RemoveAccumulator(string command)

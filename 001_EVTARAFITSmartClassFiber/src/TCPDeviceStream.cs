@@ -22,14 +22,14 @@ namespace EVTARA.FIT.SmartClassFiber
 		{
 			get
 			{
-				var model = new EVTARA.FIT.Devices.HardwareID();
+				var hardwareID = new EVTARA.FIT.Devices.HardwareID();
 				if ( Properties.ContainsKey("HardwareID") )
 				{
 					object val = Properties["HardwareID"];
 					if ( val is EVTARA.FIT.Devices.HardwareID )
-						model = (EVTARA.FIT.Devices.HardwareID)val;
+						hardwareID = (EVTARA.FIT.Devices.HardwareID)val;
 				}
-				return model;
+				return hardwareID;
 			}
 			internal set
 			{

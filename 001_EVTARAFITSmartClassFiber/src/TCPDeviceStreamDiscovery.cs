@@ -39,7 +39,7 @@ namespace EVTARA.FIT.SmartClassFiber
 		/// </summary>
 		/// <param name="port"></param>
 		public TCPDeviceStreamDiscovery(int port, string ipAddress)
-			: base(s => ((SystemIOStreamWrapper)s).ConnectionString)
+			: base(s => s.ConnectionString)
 		{
 			_port = port;
 			StreamFormat = "SCF";
@@ -56,7 +56,7 @@ namespace EVTARA.FIT.SmartClassFiber
 		/// <param name="port"></param>
 		/// <param name="ipAddressWatcher"></param>
 		public TCPDeviceStreamDiscovery(int port, WifiIPAddressWatcher ipAddressWatcher, EVTARA.FIT.Devices.DeviceFamily deviceFamily, string streamFormat, int sendBufferSize = 4096, int receiveBufferSize = 4096, bool useDedicatedReadThread = false)
-			: base(s => ((SystemIOStreamWrapper)s).ConnectionString)
+			: base(s => s.ConnectionString)
 		{
 			_port = port;
 			_ipAddressWatcher = ipAddressWatcher;
