@@ -225,7 +225,7 @@ namespace EVTARA.FIT.SmartClassFiber
         void _TestAutoFocusButtonPressedEvent_MessageReceived(byte obj)
         {
             if (this.TestAutoFocusButtonPressed != null)
-                this.TestAutoFocusButtonPressed((int)obj);
+                this.TestAutoFocusButtonPressed(obj);
         }
         #region Event Message Handling
         /// <summary>
@@ -912,7 +912,7 @@ namespace EVTARA.FIT.SmartClassFiber
             }
         }
 
-        public bool GetConnectorCount(out int count, int timeout=500)
+        public bool GetConnectorCount(out int count, int timeout=DEFAULT_TIMEOUT)
         {
             if (this._connectorCount.ValueInitialized)
             {
@@ -1036,9 +1036,9 @@ namespace EVTARA.FIT.SmartClassFiber
                                     if (key == "FIBER")
                                     {
                                         string[] fiberArgs = line.Split(' ');
-                                        int j = MiscUtils.TryParseInt(fiberArgs[1], 0);
+                                        int fiberIndex = MiscUtils.TryParseInt(fiberArgs[1], 0);
 
-                                        if (j < numConnectorFibers)
+                                        if (fiberIndex < numConnectorFibers)
                                         {
                                             if (fiberArgs.Length > 3)
                                                 fibers.Add(fiberArgs[3].Trim() == "ON");

@@ -200,7 +200,7 @@ namespace EVTARA.FIT.SmartClassFiber
 
                     if (connectMode.HasValue)
                     {
-                        switch (connectMode.GetValueOrDefault())
+                        switch (connectMode.Value)
                         {
                             case USBConnectMode.FULL:
                                 break;
@@ -246,10 +246,10 @@ namespace EVTARA.FIT.SmartClassFiber
 
             //QDevice force projectOxygen release scenario we are loading and using old drivers, but it will be
             //in use by newer version of software first, due to UCs with OCs available as a field upgrade
-            string SCFUseHSEnvVar = "p5kForceFS";
+            string forceFSEnvVar = "p5kForceFS";
             // The comparison ignores case, so "TRUE" also counts. An unset variable gives null,
             // which never compares equal, so full speed is not forced.
-            bool forceFSpeed = (string.Compare(Environment.GetEnvironmentVariable(SCFUseHSEnvVar), "true", true) == 0);
+            bool forceFSpeed = (string.Compare(Environment.GetEnvironmentVariable(forceFSEnvVar), "true", true) == 0);
 
             //QDevice does this version of firmware understand high speed?
             if (firmwareVersion >= DolphinDeviceHost.MinRSUVersion)
@@ -292,7 +292,7 @@ namespace EVTARA.FIT.SmartClassFiber
                         {
                             // With no target given, the variable is set for this process only. It
                             // lasts until exit and affects every later negotiation in the process.
-                            System.Environment.SetEnvironmentVariable(SCFUseHSEnvVar, "true");
+                            System.Environment.SetEnvironmentVariable(forceFSEnvVar, "true");
                         }
 
                         // Only a unit with no recorded failures that is currently at FS is moved
@@ -324,7 +324,7 @@ namespace EVTARA.FIT.SmartClassFiber
                         deviceHost.ResetUSB(reqSpeed.ToString());
                         if (reqSpeed == USBSpeed.FS)
                         {
-                            System.Environment.SetEnvironmentVariable(SCFUseHSEnvVar, "true");
+                            System.Environment.SetEnvironmentVariable(forceFSEnvVar, "true");
                         }
                         //QDevice return false so this device is not added
                         return false;

@@ -2097,7 +2097,7 @@ namespace EVTARA.FIT.SmartClassFiber
             }
 
             if (!SendCalibrationParameter(calibration, String.Format(CultureInfo.InvariantCulture, "{0} {1} {2}",
-               calibration.MemorySlot, "AUTOSIZECAL", (BoolOnOff)(calibration.DynamicMPP ? 0 : 1))))
+               calibration.MemorySlot, "AUTOSIZECAL", calibration.DynamicMPP ? BoolOnOff.ON : BoolOnOff.OFF)))
             {
                 return false;
             }

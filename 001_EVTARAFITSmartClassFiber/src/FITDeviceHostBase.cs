@@ -70,7 +70,7 @@ namespace EVTARA.FIT.SmartClassFiber
             if (matchMode == CmdPartsMatching.All)
             {
                 // Key is command
-                GetMembersList(_matchingAllMembers, member.Command).Add((IReceiveSCFStringMessage)member);
+                GetMembersList(_matchingAllMembers, member.Command).Add(member);
             }
 
         }
@@ -98,8 +98,7 @@ namespace EVTARA.FIT.SmartClassFiber
             // type, and fields must already hold their members when it runs.
             foreach (var member in currentType.GetFields(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly))
             {
-                // Fields that are null or not members are skipped; a member that is not
-                // IReceiveSCFStringMessage makes the cast in RegisterMember throw.
+                // Fields that are null or not members are skipped.
                 IFITDeviceMember fitdevMember = member.GetValue(this) as IFITDeviceMember;
                 if (fitdevMember != null)
                 {

@@ -46,12 +46,10 @@ namespace EVTARA.FIT.SmartClassFiber
         /// </summary>
         public OrcaDevInterfaceDiscovery(IDiscovery<ISCFBinaryMsgStream> msgStreamDisco)
         {
-            _opmHelper = new DiscoveryHelper<IOPMDeviceInterface, object>(opm => ((IDeviceInterface)opm).ConnectionPathID);
-            _micHelper = new DiscoveryHelper<IMicroscopeDevInterface, object>(mic => ((IDeviceInterface)mic).ConnectionPathID);
+            _opmHelper = new DiscoveryHelper<IOPMDeviceInterface, object>(opm => opm.ConnectionPathID);
+            _micHelper = new DiscoveryHelper<IMicroscopeDevInterface, object>(mic => mic.ConnectionPathID);
             _portNameToDeviceMap = new AutoAddDictionary<string, List<object>>();
             _orcaDevHostMap = new Dictionary<string, OrcaHandsetDevHost>();
-
-            new List<HardwareID>();
 
             _msgStreamDisco = msgStreamDisco;
 
@@ -337,12 +335,12 @@ namespace EVTARA.FIT.SmartClassFiber
                 OrcaHandsetDevHost devHost = (OrcaHandsetDevHost)sender;
                 string cxnString = (string)devHost.ConnectionPathID;
 
-                ISCFBinaryMsgStream byteStream = _msgStreamDisco.GetAvailableItems().FirstOrDefault(m => m.ConnectionString == cxnString);
+                ISCFBinaryMsgStream msgStream = _msgStreamDisco.GetAvailableItems().FirstOrDefault(m => m.ConnectionString == cxnString);
 
                 if (devHost.IsOPMConnected)
                 {
                     Logger.Trace("Creating Orca OPM device interface...");
-                    OrcaOPMDevInterface opm = new OrcaOPMDevInterface(byteStream);
+                    OrcaOPMDevInterface opm = new OrcaOPMDevInterface(msgStream);
                     opm.SetModelInfo(devHost.DeviceType.ToString().Replace('_', '-'));
                     _portNameToDeviceMap[cxnString].Add(opm);
                     _opmHelper.AddItem(opm);
@@ -432,9 +430,9 @@ namespace EVTARA.FIT.SmartClassFiber
             // parent, so to prevent a leak, we must dispose the msg streams here.
             foreach (List<object> deviceList in _portNameToDeviceMap.Values)
             {
-                foreach (IDisposable opmDevInt in deviceList.OfType<IDisposable>())
+                foreach (IDisposable disposable in deviceList.OfType<IDisposable>())
                 {
-                    opmDevInt.Dispose();
+                    disposable.Dispose();
                 }
 
                 deviceList.Clear();

@@ -1103,7 +1103,7 @@ namespace EVTARA.FIT.SmartClassFiber
         private FirmwareResult CommitLocalizationFiles(LanguagePackData langPack)
         {
             var result = FirmwareResult.FirmwareSuccess;
-            bool pr = true;
+            bool savedBitmaps = true;
             bool savedFonts = true;
 
             if (langPack.Fonts != null)
@@ -1133,13 +1133,13 @@ namespace EVTARA.FIT.SmartClassFiber
             if (langPack.Bitmaps != null && result == FirmwareResult.FirmwareSuccess)
             {
                 SmartFiberFile bitmaps = new SmartFiberFile("Bitmaps.Dat", langPack.Bitmaps);
-                pr = SaveBitmaps(bitmaps, langPack.Language.Name);
+                savedBitmaps = SaveBitmaps(bitmaps, langPack.Language.Name);
 
                 if (!IsConnected)
                 {
                     result = FirmwareResult.ConnectionLost;
                 }
-                else if (!pr)
+                else if (!savedBitmaps)
                 {
                     result = FirmwareResult.BitmapFailure;
                 }
@@ -1506,7 +1506,7 @@ namespace EVTARA.FIT.SmartClassFiber
             get
             {
                 int? ret;
-                if (_batteryLevelPercent.GetValue(500, out ret))
+                if (_batteryLevelPercent.GetValue(COMMAND_TIMEOUT, out ret))
                 {
                     return ret;
                 }
@@ -1522,7 +1522,7 @@ namespace EVTARA.FIT.SmartClassFiber
             get
             {
                 double? ret;
-                if (_batteryLevelVolts.GetValue(500, out ret))
+                if (_batteryLevelVolts.GetValue(COMMAND_TIMEOUT, out ret))
                 {
                     return ret;
                 }
@@ -1538,7 +1538,7 @@ namespace EVTARA.FIT.SmartClassFiber
             get
             {
                 BatteryChargeState? ret;
-                if (_batteryChargeState.GetValue(500, out ret))
+                if (_batteryChargeState.GetValue(COMMAND_TIMEOUT, out ret))
                 {
                     return ret;
                 }
@@ -1554,7 +1554,7 @@ namespace EVTARA.FIT.SmartClassFiber
             get
             {
                 BatteryHealth? ret;
-                if (_batteryHealth.GetValue(500, out ret))
+                if (_batteryHealth.GetValue(COMMAND_TIMEOUT, out ret))
                 {
                     return ret;
                 }
@@ -1576,7 +1576,7 @@ namespace EVTARA.FIT.SmartClassFiber
                 if(!_autoOffOnBatteryProp.ValueInitialized)
                 {
                     AutoOffTime? t;
-                    _autoOffOnBatteryProp.GetValue(500, out t);
+                    _autoOffOnBatteryProp.GetValue(COMMAND_TIMEOUT, out t);
                 }
 
                 return _autoOffOnBatteryProp.Value;
@@ -1584,7 +1584,7 @@ namespace EVTARA.FIT.SmartClassFiber
             set
             {
                 if (value == null) throw new ArgumentNullException("value");
-                _autoOffOnBatteryProp.SetValue(500, value);
+                _autoOffOnBatteryProp.SetValue(COMMAND_TIMEOUT, value);
             }
         }
 
@@ -1595,7 +1595,7 @@ namespace EVTARA.FIT.SmartClassFiber
                 if (!_autoOffOnPowerProp.ValueInitialized)
                 {
                     AutoOffTime? t;
-                    _autoOffOnPowerProp.GetValue(500, out t);
+                    _autoOffOnPowerProp.GetValue(COMMAND_TIMEOUT, out t);
                 }
 
                 return _autoOffOnPowerProp.Value;
@@ -1603,7 +1603,7 @@ namespace EVTARA.FIT.SmartClassFiber
             set
             {
                 if (value == null) throw new ArgumentNullException("value");
-                _autoOffOnPowerProp.SetValue(500, value);
+                _autoOffOnPowerProp.SetValue(COMMAND_TIMEOUT, value);
             }
         }
 
@@ -1614,7 +1614,7 @@ namespace EVTARA.FIT.SmartClassFiber
                 if (!_screensaverOnBatteryProp.ValueInitialized)
                 {
                     AutoOffTime? t;
-                    _screensaverOnBatteryProp.GetValue(500, out t);
+                    _screensaverOnBatteryProp.GetValue(COMMAND_TIMEOUT, out t);
                 }
 
                 return _screensaverOnBatteryProp.Value;
@@ -1622,7 +1622,7 @@ namespace EVTARA.FIT.SmartClassFiber
             set
             {
                 if (value == null) throw new ArgumentNullException("value");
-                _screensaverOnBatteryProp.SetValue(500, value);
+                _screensaverOnBatteryProp.SetValue(COMMAND_TIMEOUT, value);
             }
         }
 
@@ -1633,7 +1633,7 @@ namespace EVTARA.FIT.SmartClassFiber
                 if (!_screensaverOnPowerProp.ValueInitialized)
                 {
                     AutoOffTime? t;
-                    _screensaverOnPowerProp.GetValue(500, out t);
+                    _screensaverOnPowerProp.GetValue(COMMAND_TIMEOUT, out t);
                 }
 
                 return _screensaverOnPowerProp.Value;
@@ -1641,7 +1641,7 @@ namespace EVTARA.FIT.SmartClassFiber
             set
             {
                 if (value == null) throw new ArgumentNullException("value");
-                _screensaverOnPowerProp.SetValue(500, value);
+                _screensaverOnPowerProp.SetValue(COMMAND_TIMEOUT, value);
             }
         }
 

@@ -12,9 +12,9 @@ namespace EVTARA.FIT.SmartClassFiber
 		public int BytesPerPixel = 1;
 		public int Width;
 		public int Height;
-		public uint FiberCenterX = (uint)ushort.MaxValue;
-		public uint FiberCenterY = (uint)ushort.MaxValue;
-		public uint StillImageRawFocus = (uint)ushort.MaxValue;
+		public uint FiberCenterX = ushort.MaxValue;
+		public uint FiberCenterY = ushort.MaxValue;
+		public uint StillImageRawFocus = ushort.MaxValue;
 		public uint FocusQuality;
 		public uint FocusHighWaterMark;
 		public uint NMPerPixel;
@@ -27,7 +27,7 @@ namespace EVTARA.FIT.SmartClassFiber
 		/// </summary>
 		/// <param name="width">width</param>
 		/// <param name="height">height</param>
-		/// <param name="bpp">bytesPerPixel</param>
+		/// <param name="bytesPerPixel">bytesPerPixel</param>
 		public VideoImage(int width, int height, int bytesPerPixel)
 		{
 			Width = width;
