@@ -21,9 +21,6 @@ namespace EVTARA.FIT.SmartClassFiber
 
     public enum BoolOnOff { ON, OFF }
 
-  /// <summary>
-  /// Indentation differs from its neighbours; the declaration itself is ordinary.
-  /// </summary>
   public enum OrcaConfiguration { EVTARA, ATT }
 
     /// <summary>

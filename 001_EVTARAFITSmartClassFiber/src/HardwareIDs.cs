@@ -9,9 +9,9 @@ namespace EVTARA.FIT.SmartClassFiber
     /// USB serial ports by these ids, and SCFUtils.GetDeviceFamily maps an id back to its family.
     /// </summary>
     /// <remarks>
-    /// The vendor id is the one the power meters use (OPMHardwareIDs.PowerChek). The first commit
-    /// holds no product ids for the SCF families: the ones here are this project's own, one per
-    /// list, and the simulated SCF devices enumerate with them.
+    /// The vendor id is the one the power meters use (OPMHardwareIDs.PowerChek). The product ids
+    /// here are this project's own, one per list, and the simulated SCF devices enumerate
+    /// with them.
     /// </remarks>
     public static class HardwareIDs
     {

@@ -11,7 +11,7 @@ namespace EVTARA.FIT.SmartClassFiber
     /// Microscope interface over the message link; the only addition to the base interface is the
     /// device type, which decides autofocus support.
     /// </summary>
-    public class OrcaBTMDevInterface2 : OrcaDevInterface2, IMicroscopeDevInterface2, IObjectInterface, IMessageStream<InterfaceMessage>, IMessageStream, IDisposable, ISendMessage<InterfaceMessage>, IReceiveMessage<InterfaceMessage>, IMicroscopeDevInterface, EVTARA.FIT.Devices.IDeviceInterface, EVTARA.FIT.Devices.ISendInterfaceMessage, EVTARA.FIT.Devices.IInterfaceMessageReceived, EVTARA.FIT.Devices.IDiscoverable
+    public class OrcaBTMDevInterface2 : OrcaDevInterface2, IMicroscopeDevInterface2, EVTARA.FIT.Devices.IDiscoverable
     {
         private OrcaDeviceType _deviceType;
 

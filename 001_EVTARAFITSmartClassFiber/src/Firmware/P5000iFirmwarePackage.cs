@@ -28,8 +28,7 @@ namespace EVTARA.FIT.SmartClassFiber.Firmware
 			if ( IsDolphin141(model, currentVersion) )
 				return GetComponent("Dolphin141.hex");
 
-			var hexInfo = _info.HexFileMap.Get(model);
-			return GetHex(hexInfo);
+			return GetHex(_info.HexFileMap.Get(model));
 		}
 
 		public override LanguagePackData GetLanguagePack(CultureInfo language)

@@ -47,8 +47,7 @@ namespace EVTARA.FIT.SmartClassFiber.Firmware
 		/// <returns>firmware HEX bytes</returns>
 		public byte[] GetHex()
 		{
-			var hexInfo = _info.HexFileMap.Values.FirstOrDefault();
-			return GetHex(hexInfo);
+			return GetHex(_info.HexFileMap.Values.FirstOrDefault());
 		}
 
 		internal byte[] GetHex(HexFileInfo hexInfo)
