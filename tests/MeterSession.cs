@@ -53,6 +53,8 @@ namespace Tests
         public void Dispose()
         {
             Meter.Dispose();
+            // The removal, raised on a pool thread, reaches this discovery and not a later one's.
+            WaitFor(() => !StreamDiscovery.GetAvailableItems().Any());
             StreamDiscovery.Dispose();
             Host.Dispose();
         }

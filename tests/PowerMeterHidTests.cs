@@ -99,12 +99,16 @@ namespace Tests
                 var devInterface = disco.GetAvailableItems().Single();
                 var reconnected = new ManualResetEvent(false);
                 ((IOPMDeviceInterface)devInterface).Reconnected += (s, e) => reconnected.Set();
+                var disconnected = new ManualResetEvent(false);
+                devInterface.Disconnected += (s, e) => disconnected.Set();
                 var removed = new List<IOPMDeviceInterface>();
                 disco.ItemRemoved += (s, e) => removed.Add(e);
 
                 Assert.True(disco.AddResurrectionCandidate(devInterface.ConnectionPathID));
                 session.Meter.Detach();
                 MeterSession.WaitFor(() => !session.StreamDiscovery.GetAvailableItems().Any() && !devInterface.IsConnected);
+                // The removal has reached the interface before the meter comes back.
+                Assert.True(disconnected.WaitOne(5000));
                 Assert.Same(devInterface, disco.GetAvailableItems().Single());
 
                 session.Meter.FirmwareVersion = new Version(1, 3, 0);
