@@ -106,9 +106,9 @@ namespace Tests
 
                 Assert.True(disco.AddResurrectionCandidate(devInterface.ConnectionPathID));
                 session.Meter.Detach();
-                MeterSession.WaitFor(() => !session.StreamDiscovery.GetAvailableItems().Any() && !devInterface.IsConnected);
-                // The removal has reached the interface before the meter comes back.
+                // The removal has reached the interface (its stream gone) before the meter comes back.
                 Assert.True(disconnected.WaitOne(5000));
+                Assert.False(devInterface.IsConnected);
                 Assert.Same(devInterface, disco.GetAvailableItems().Single());
 
                 session.Meter.FirmwareVersion = new Version(1, 3, 0);
